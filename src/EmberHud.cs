@@ -1,0 +1,1165 @@
+using UnityEngine;
+
+namespace DifferentStrokes;
+
+/// <summary>
+/// All animation state is static and advanced by each Draw call. Drawing twice in one frame would
+/// age fades, particles and rings twice.
+/// </summary>
+internal static class EmberHud
+{
+	private struct Bubble
+	{
+		public Vector2 pos;
+
+		public Vector2 vel;
+
+		public float life;
+
+		public float max;
+
+		public float size;
+	}
+
+	private struct Particle
+	{
+		public Vector2 pos;
+
+		public Vector2 vel;
+
+		public float life;
+
+		public float max;
+
+		public float size;
+
+		public Color col;
+	}
+
+	/// <summary>
+	/// Per-frame input to Draw; Draw reads it and writes nothing back. Period must be non-zero, and
+	/// so must Cap for the streak fraction.
+	/// </summary>
+	public struct State
+	{
+		public float C;
+
+		public float Drv;
+
+		public float Period;
+
+		public float PerfSec;
+
+		public float GoodSec;
+
+		public bool Right;
+
+		public bool Holding;
+
+		public int Streak;
+
+		public int Cap;
+
+		public float BonusPct;
+
+		public bool CatchEvt;
+
+		public bool FinEvt;
+
+		public Color CatchCol;
+
+		public Color FinCol;
+
+		public bool CatchTick;
+
+		public bool FinTick;
+
+		public float CatchTickPhase;
+
+		public float FinTickPhase;
+
+		public string CatchText;
+
+		public string FinText;
+
+		public float CatchAge;
+
+		public float FinAge;
+
+		public int Blister;
+
+		public int Sore;
+
+		public float BlisterFrac;
+
+		public float SoreFrac;
+
+		public float WinPct;
+
+		public float ThrustPct;
+
+		public float Speed;
+
+		public int Held;
+
+		public bool Rev;
+
+		public bool NoHints;
+	}
+
+	private static string _spdTxt;
+
+	private static string _bonTxt;
+
+	public const float PanelW = 700f;
+
+	public const float PanelH = 350f;
+
+	private const float WaterY = 200f;
+
+	private static float _blue;
+
+	private static float _skSm;
+
+	private static float _flashT;
+
+	private static int _prevStreak;
+
+	private static float _arcNext;
+
+	private static Vector2 _ringAt;
+
+	private static Vector2 _ringAtF;
+
+	private static Color _ringCol;
+
+	private static Color _ringColF;
+
+	private static int _pn;
+
+	private static int _bn;
+
+	private static float _ripX;
+
+	private static int _spdKey = int.MinValue;
+
+	private static int _bonKey = int.MinValue;
+
+	private static readonly float[] _lit = new float[20];
+
+	private static readonly Vector2[] _rpos = new Vector2[20];
+
+	private static readonly float[] _rph = new float[20];
+
+	private static float _prevC = -1f;
+
+	private static readonly Vector2[] _pts = new Vector2[200];
+
+	private static readonly float[] _ys = new float[10];
+
+	private static float _ringAge = 9f;
+
+	private static float _ringAgeF = 9f;
+
+	private static readonly Particle[] _ps = new Particle[220];
+
+	private static readonly Bubble[] _bub = new Bubble[40];
+
+	private static float _ripT = 9f;
+
+	private static Vector2[][] _arcE = new Vector2[0][];
+
+	private static int[] _arcPathJ = new int[0];
+
+	private static float[][] _arcPathJit = new float[0][];
+
+	private static readonly string[] Words = new string[4] { "kriba", "trifa", "liuka", "huila" };
+
+	private const int N = 200;
+
+	private const int NR = 20;
+
+	/// <summary>
+	/// Water surface height at screen x. It follows the path height at the current phase, flattened
+	/// to 0.6 of the path scale. With sg negative the curve is read mirrored.
+	/// </summary>
+	private static float SurfAt(float x, float x0, float x1, float sg, float cc, Vector2 o, float s)
+	{
+		float num = Mathf.Clamp01((x - x0) / (x1 - x0));
+		float num2 = EmberPath.Height(cc, (sg > 0f) ? num : (1f - num));
+		return o.y + (200f - num2 * 260f * 0.6f) * s;
+	}
+
+	/// <summary>
+	/// Three travelling sines give idle waves. A wave near the blade scales with prox and decays
+	/// over 60 units. A splash from ripX decays over 90 units and fades as e^(-1.7 ripT). The
+	/// result is in unscaled units times s.
+	/// </summary>
+	private static float Ripple(float x, float t, float emx, float prox, float s, float ripX, float ripT)
+	{
+		float num = x / s;
+		float num2 = 1.5f * Mathf.Sin(num * 0.09f + t * 3.2f) + 0.8f * Mathf.Sin(num * 0.23f - t * 4.7f) + 0.5f * Mathf.Sin(num * 0.41f + t * 6.1f);
+		float num3 = Mathf.Abs(x - emx) / s;
+		float num4 = num2 + prox * 3.4f * Mathf.Sin(num3 * 0.3f - t * 10f) * Mathf.Exp((0f - num3) / 60f);
+		float num5 = Mathf.Abs(x - ripX) / s;
+		return (num4 + 5.5f * Mathf.Sin(num5 * 0.26f - ripT * 13f) * Mathf.Exp((0f - num5) / 90f) * Mathf.Exp((0f - ripT) * 1.7f)) * s;
+	}
+
+	/// <summary>
+	/// Tells whether phase moved forward past `at` since the last frame, on a unit circle. A
+	/// negative prev means there is no earlier frame; `_prevC` starts at -1, so nothing fires on
+	/// the first draw. Steps of half a cycle or more count as no crossing. Example: prev 0.95, now
+	/// 0.05, at 0 gives 0.05 &lt;= 0.1, so it fires. A target equal to prev is excluded and one
+	/// equal to now is included, so a point fires once and not again on the next frame.
+	/// </summary>
+	private static bool Crossed(float prev, float now, float at)
+	{
+		if (prev < 0f)
+		{
+			return false;
+		}
+		float value = Mathf.Repeat(at - prev, 1f);
+		float value2 = Mathf.Repeat(now - prev, 1f);
+		return value2 < 0.5f && value > 0f && value <= value2;
+	}
+
+	private static float WrapDist(float a, float b)
+	{
+		return Mathf.Abs(Mathf.Repeat(a - b + 0.5f, 1f) - 0.5f);
+	}
+
+	/// <summary>
+	/// Particles live in a fixed ring of 220. Spawning more than that while the old ones are alive
+	/// overwrites the oldest. Positions are kept relative to the panel and divided by s, so they
+	/// follow the panel when it moves or rescales.
+	/// </summary>
+	private static void Burst(Vector2 at, Color col, int n, float power)
+	{
+		for (int i = 0; i < n; i++)
+		{
+			int num = _pn++ % _ps.Length;
+			_ps[num].pos = at;
+			_ps[num].vel = new Vector2(UnityEngine.Random.Range(-100f, 100f) * power, (0f - UnityEngine.Random.Range(120f, 300f)) * power);
+			Particle[] ps = _ps;
+			Particle[] ps2 = _ps;
+			int num2 = num;
+			// life and max get the same random value; max stays fixed so life/max gives the fade
+			// fraction.
+			float num4 = (ps[num].max = (ps2[num2].life = UnityEngine.Random.Range(0.55f, 1f)));
+			_ps[num].size = UnityEngine.Random.Range(2.2f, 4.4f);
+			_ps[num].col = col;
+		}
+	}
+
+	/// <summary>
+	/// Each glyph is a list of segments, four floats each (x0, y0, x1, y1) in a unit box with y up.
+	/// A character not listed returns no segments and draws nothing.
+	/// </summary>
+	private static float[] Glyph(char c)
+	{
+		return c switch
+		{
+			'k' => new float[8] { 0.3f, 0f, 0.3f, 1f, 0.3f, 0.72f, 0.82f, 0.32f }, 
+			'r' => new float[16]
+			{
+				0.2f, 0f, 0.2f, 1f, 0.2f, 1f, 0.8f, 0.74f, 0.8f, 0.74f,
+				0.2f, 0.48f, 0.2f, 0.48f, 0.8f, 0f
+			}, 
+			'i' => new float[4] { 0.5f, 0f, 0.5f, 1f }, 
+			'b' => new float[20]
+			{
+				0.2f, 0f, 0.2f, 1f, 0.2f, 1f, 0.78f, 0.75f, 0.78f, 0.75f,
+				0.2f, 0.5f, 0.2f, 0.5f, 0.78f, 0.25f, 0.78f, 0.25f, 0.2f, 0f
+			}, 
+			'a' => new float[8] { 0.45f, 0f, 0.45f, 1f, 0.45f, 0.62f, 0.88f, 0.22f }, 
+			't' => new float[12]
+			{
+				0.5f, 0f, 0.5f, 1f, 0.5f, 1f, 0.12f, 0.62f, 0.5f, 1f,
+				0.88f, 0.62f
+			}, 
+			'f' => new float[12]
+			{
+				0.35f, 0f, 0.35f, 1f, 0.35f, 0.5f, 0.85f, 0.88f, 0.35f, 0.18f,
+				0.85f, 0.56f
+			}, 
+			'l' => new float[8] { 0.3f, 0f, 0.3f, 1f, 0.3f, 0.4f, 0.82f, 0.88f }, 
+			'u' => new float[12]
+			{
+				0.2f, 0f, 0.2f, 1f, 0.2f, 1f, 0.8f, 0.64f, 0.8f, 0.64f,
+				0.8f, 0f
+			}, 
+			'h' => new float[12]
+			{
+				0.5f, 0f, 0.5f, 1f, 0.12f, 0.18f, 0.88f, 0.82f, 0.12f, 0.82f,
+				0.88f, 0.18f
+			}, 
+			_ => new float[0], 
+		};
+	}
+
+	/// <summary>
+	/// Phase is clamped to 0..3, so out-of-range values show the first or last word. The letters
+	/// are spaced 0.8 of size apart and centred on center.
+	/// </summary>
+	public static void RuneWord(int phase, Vector2 center, float size, Color lit, float s)
+	{
+		Carve.Init();
+		string text = Words[Mathf.Clamp(phase, 0, 3)];
+		float num = size * 0.8f;
+		float num2 = center.x - num * (float)(text.Length - 1) * 0.5f;
+		for (int i = 0; i < text.Length; i++)
+		{
+			DrawGlyph(text[i], new Vector2(num2 + (float)i * num, center.y), size, 1f, lit, lit, 2.6f * s, s, 1f);
+		}
+	}
+
+	/// <summary>
+	/// Glyph strokes are drawn in four passes: glow, a highlight 1.5 px lower, the dark groove,
+	/// then the lit fill. Glow and fill are skipped when li is near 0, leaving a bare groove.
+	/// </summary>
+	private static void DrawGlyph(char ch, Vector2 center, float size, float li, Color litCol, Color glowCol, float th, float s, float B)
+	{
+		float[] array = Glyph(ch);
+		for (int i = 0; i < 4; i++)
+		{
+			if ((i == 0 || i == 3) && li <= 0.02f)
+			{
+				continue;
+			}
+			for (int j = 0; j + 3 < array.Length; j += 4)
+			{
+				// Width is squeezed to 0.7 of height, and y is flipped for screen space.
+				Vector2 vector = center + new Vector2((array[j] - 0.5f) * 0.7f * size, (0.5f - array[j + 1]) * size);
+				Vector2 vector2 = center + new Vector2((array[j + 2] - 0.5f) * 0.7f * size, (0.5f - array[j + 3]) * size);
+				switch (i)
+				{
+				case 0:
+					Carve.Line(vector, vector2, th * (3.6f + 1.4f * B), new Color(glowCol.r, glowCol.g, glowCol.b, Mathf.Clamp01(0.22f * li * B)));
+					break;
+				case 1:
+					Carve.Line(vector + new Vector2(0f, 1.5f * s), vector2 + new Vector2(0f, 1.5f * s), th * 1.2f, new Color(0.85f, 0.8f, 0.7f, 0.2f));
+					break;
+				case 2:
+					Carve.Line(vector, vector2, th * 1.25f, new Color(0.04f, 0.03f, 0.025f, 0.92f));
+					break;
+				default:
+					Carve.Line(vector, vector2, th * 0.7f, new Color(litCol.r, litCol.g, litCol.b, Mathf.Clamp01(li * (0.8f + 0.2f * B))));
+					break;
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Path model to screen. x is centred on 350, half of PanelW, and mirrored by sg. Model y
+	/// points up and is drawn down from WaterY at 260 units per model unit.
+	/// </summary>
+	private static Vector2 Scr(Vector2 m, Vector2 o, float s, float sg)
+	{
+		return new Vector2(o.x + (350f + sg * (m.x - EmberPath.XMid) * EmberPath.Kx) * s, o.y + (200f - m.y * 260f) * s);
+	}
+
+	public static void Draw(Rect panel, float s, ref State st, GUIStyle label, float stoneAlpha)
+	{
+		Carve.Init();
+		// Capped at 50 ms so a long hitch does not jump every fade and particle.
+		float dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
+		// Fades toward the capped look over about 0.6 s, and back when the streak drops.
+		_blue = Mathf.MoveTowards(_blue, (st.Streak >= st.Cap) ? 1f : 0f, dt * 1.6f);
+		float blue = _blue;
+		_skSm = Mathf.MoveTowards(_skSm, Mathf.Clamp01((float)st.Streak / (float)st.Cap), dt * 1.8f);
+		float skSm = _skSm;
+		// The flash starts only on the frame the streak first reaches the cap, not while it stays
+		// there.
+		if (st.Streak >= st.Cap && _prevStreak < st.Cap)
+		{
+			_flashT = 1f;
+		}
+		_prevStreak = st.Streak;
+		_flashT = Mathf.MoveTowards(_flashT, 0f, dt / 1.1f);
+		float num = (st.Right ? 1f : (-1f));
+		Vector2 position = panel.position;
+		Color outGlow;
+		Color skin = Ui.EmberRamp(skSm, out outGlow);
+		float topW = 0.78f + 0.62f * skSm + 0.3f * blue;
+		float alphaK = Mathf.Min(1f, topW);
+		Color baseC = Color.Lerp(new Color(0.45f, 0.96f, 0.4f), new Color(0.55f, 1f, 1f), blue);
+		Color hotC = Color.Lerp(new Color(1f, 0.8f, 0.3f), new Color(0.45f, 0.75f, 1f), blue);
+		Color outline = Color.Lerp(skin, Color.white, _flashT * 0.9f);
+		outline.a = Mathf.Clamp01(0.16f + 0.5f * skSm + 0.22f * blue + 0.6f * _flashT);
+		Carve.Slab(panel, s, stoneAlpha, 3.7f, outline, 1f);
+		// Whole cycles are dropped, so any real C is accepted as a phase.
+		float num2 = Mathf.Repeat(st.C, 1f);
+		float num3 = (st.Rev ? Mathf.Repeat(RevMap(num2, st.Drv), 1f) : num2);
+		Vector2 p = Scr(EmberPath.Along(num3, st.Drv), position, s, num);
+		Vector2 vector = Vector2.zero;
+		for (int i = 0; i < 200; i++)
+		{
+			_pts[i] = Scr(EmberPath.Along((float)i / 200f, st.Drv), position, s, num);
+			vector += _pts[i];
+		}
+		vector /= 200f;
+		float cc = st.PerfSec / st.Period;
+		float pf = st.GoodSec / st.Period;
+		float v = num3;
+		Vector2 vector2 = EmberPath.Pivot - EmberPath.Along(v, st.Drv);
+		// Blade point: 30.5 px from the handle point, on the side away from the pivot, with x
+		// mirrored by facing.
+		Vector2 vector3 = p - new Vector2(num * vector2.x, 0f - vector2.y).normalized * (30.5f * s);
+		// Phase that shapes the water. In reverse it is shifted back by Drv, so the surface
+		// matches the reversed stroke.
+		float y = (st.Rev ? Mathf.Repeat(num2 - st.Drv, 1f) : v);
+		float sg2 = (st.Rev ? (0f - num) : num);
+		float num4 = float.MaxValue;
+		float num5 = float.MinValue;
+		for (int j = 0; j < 200; j++)
+		{
+			num4 = Mathf.Min(num4, _pts[j].x);
+			num5 = Mathf.Max(num5, _pts[j].x);
+		}
+		int num6 = Cfg.HudQuality.Value;
+		// Strip width follows the quality setting: 3, 4.5 or 6 units times s, never under 2 px.
+		// Fewer strips means fewer fills per frame.
+		float num7 = Mathf.Max(2f, Mathf.Round(((num6 >= 2) ? 3f : ((num6 == 1) ? 4.5f : 6f)) * s));
+		num4 = Mathf.Floor(num4);
+		int num8 = Mathf.CeilToInt((num5 - num4) / num7);
+		float unscaledTime = Time.unscaledTime;
+		Color c = new Color(0f, 0f, 0f, 0.3f);
+		Color c2 = Color.Lerp(new Color(0.3f, 0.6f, 0.92f, 0.24f), new Color(0.28f, 0.55f, 1f, 0.28f), blue);
+		Color c3 = Color.Lerp(new Color(0.04f, 0.14f, 0.38f, 0.42f), new Color(0.05f, 0.12f, 0.5f, 0.46f), blue);
+		Color c4 = Color.Lerp(new Color(0.62f, 0.95f, 1f, 0.34f), new Color(0.7f, 0.9f, 1f, 0.4f), blue);
+		// Phase quantised to 1/64 of a cycle, so the hashed foam dots stay put within each step
+		// instead of flickering every frame.
+		int num9 = (int)(y * 64f);
+		float num10 = SurfAt(vector3.x, num4, num5, sg2, y, position, s);
+		// Closeness of the blade to the surface, falling off by e every 30 px. It drives the local
+		// ripple and the glow under the blade.
+		float num11 = Mathf.Exp(0f - Mathf.Abs(vector3.y - num10) / (30f * s)) * (0.45f + 0.55f * Mathf.Min(1f, 0.6f + skSm));
+		// True while the blade is above the water (screen y grows downward). Bubbles spawn only
+		// while it is below.
+		bool num12 = vector3.y < num10;
+		_ripT += dt;
+		Color baseA = Color.Lerp(skin, Color.white, 0.35f);
+		// Fills the closed path by vertical strips. For each strip centre it collects where the
+		// path edges cross that x, sorts them, and fills between pairs (even-odd). At most 8
+		// crossings are kept per strip, and any beyond that are dropped.
+		for (int k = 0; k < num8; k++)
+		{
+			float num13 = num4 + (float)k * num7;
+			float num14 = num13 + num7 * 0.5f;
+			int num15 = 0;
+			for (int l = 0; l < 200 && num15 < 8; l++)
+			{
+				Vector2 vector4 = _pts[l];
+				Vector2 vector5 = _pts[(l + 1) % 200];
+				if ((vector4.x <= num14 && vector5.x > num14) || (vector5.x <= num14 && vector4.x > num14))
+				{
+					_ys[num15++] = vector4.y + (num14 - vector4.x) / (vector5.x - vector4.x) * (vector5.y - vector4.y);
+				}
+			}
+			// Insertion sort; with no more than 8 values this is enough to order the crossings top
+			// to bottom.
+			for (int m = 1; m < num15; m++)
+			{
+				float num16 = _ys[m];
+				int num17 = m - 1;
+				while (num17 >= 0 && _ys[num17] > num16)
+				{
+					_ys[num17 + 1] = _ys[num17];
+					num17--;
+				}
+				_ys[num17 + 1] = num16;
+			}
+			float num18 = SurfAt(num14, num4, num5, sg2, y, position, s) + Ripple(num14, unscaledTime, vector3.x, num11, s, _ripX, _ripT);
+			float val = Ripple(num14 + num7, unscaledTime, vector3.x, num11, s, _ripX, _ripT) - Ripple(num14 - num7, unscaledTime, vector3.x, num11, s, _ripX, _ripT);
+			float alpha = 0.55f + 0.45f * Mathf.Sin(num14 / s * 0.055f + unscaledTime * 0.55f) * Mathf.Sin(num14 / s * 0.021f - unscaledTime * 0.31f + 1.7f);
+			// Pairs are taken as (top, bottom) spans inside the shape. An odd leftover crossing is
+			// ignored.
+			for (int n = 0; n + 1 < num15; n += 2)
+			{
+				float num19 = _ys[n];
+				float num20 = _ys[n + 1];
+				if (num20 - num19 < 0.5f)
+				{
+					continue;
+				}
+				Ui.Fill(new Rect(num13, num19, num7, num20 - num19), c);
+				// Water covers only the part of a span below the surface line; a span wholly above
+				// it gets the dark fill only.
+				float num21 = Mathf.Max(num19, num18);
+				if (num21 >= num20)
+				{
+					continue;
+				}
+				float num22 = num20 - num21;
+				Ui.Fill(new Rect(num13, num21, num7, num22), c2);
+				Carve.VGrad(new Rect(num13, num21 + num22 * 0.25f, num7, num22 * 0.75f), c3, flip: false);
+				if (num6 >= 1)
+				{
+					Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 26f * s)), new Color(c4.r, c4.g, c4.b, c4.a * alpha), flip: true);
+				}
+				if (num12 && num11 > 0.05f)
+				{
+					float num23 = (num14 - vector3.x) / s;
+					float num24 = Mathf.Exp((0f - num23) * num23 / 338f) * num11 * (0.65f + 0.35f * Mathf.Sin(unscaledTime * 17f + num14 * 0.4f));
+					if (num24 > 0.03f)
+					{
+						Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 64f * s)), new Color(baseA.r, baseA.g, baseA.b, Mathf.Clamp01(0.55f * num24)), flip: true);
+					}
+				}
+				if (num18 >= num19)
+				{
+					float num25 = Mathf.Clamp01(0.55f - val * 0.045f / s);
+					Ui.Fill(new Rect(num13, num21 - 1f * s, num7, 2f * s), new Color(0.92f, 0.98f, 1f, 0.38f + 0.45f * num25));
+					float f = ((sg2 > 0f) ? ((num14 - num4) / (num5 - num4)) : (1f - (num14 - num4) / (num5 - num4)));
+					// Foam shows only where the surface rises or falls quickly with phase (over
+					// 0.014 per 0.012 of phase) or the ripple slope is steep.
+					if (Mathf.Abs(EmberPath.Height(y + 0.012f, f) - EmberPath.Height(y, f)) > 0.014f || Mathf.Abs(val) > 5f * s)
+					{
+						float num26 = Carve.Hash(k, num9);
+						if (num26 > 0.55f)
+						{
+							Carve.Dot(new Vector2(num14, Mathf.Max(num19, num21 - (2f + 8f * Carve.Hash(num9, k)) * s)), 2.3f * s, new Color(0.92f, 0.98f, 1f, 0.6f));
+						}
+					}
+				}
+				// The sparkle seed changes seven times per second; within each tick the sine fades
+				// the dot in and out. Roughly 2.5% of strips pass the 0.975 hash test.
+				int num27 = (int)(unscaledTime * 7f);
+				float num28 = unscaledTime * 7f - (float)num27;
+				if (num6 >= 2 && Carve.Hash(k * 7 + 3, num27) > 0.975f)
+				{
+					Carve.Dot(new Vector2(num14, num21 + (5f + 0.7f * num22 * Carve.Hash(num27, k)) * s), 2.4f * s, new Color(0.9f, 1f, 1f, 0.55f * Mathf.Sin(num28 * Mathf.PI)));
+				}
+			}
+		}
+		// About 16 bubbles per second, and only while the blade is under water and within 140 px
+		// of the surface.
+		if (!num12 && vector3.y < num10 + 140f * s && UnityEngine.Random.value < dt * 16f)
+		{
+			int num29 = _bn++ % _bub.Length;
+			_bub[num29].pos = vector3 + new Vector2(UnityEngine.Random.Range(-6f, 6f) * s, 0f);
+			_bub[num29].vel = new Vector2(UnityEngine.Random.Range(-8f, 8f), 0f - UnityEngine.Random.Range(34f, 70f));
+			Bubble[] bub = _bub;
+			Bubble[] bub2 = _bub;
+			int num30 = num29;
+			float num32 = (bub[num29].max = (bub2[num30].life = UnityEngine.Random.Range(0.8f, 1.6f)));
+			_bub[num29].size = UnityEngine.Random.Range(1.4f, 3.2f);
+		}
+		for (int num33 = 0; num33 < _bub.Length; num33++)
+		{
+			if (!(_bub[num33].life <= 0f))
+			{
+				_bub[num33].life -= dt;
+				_bub[num33].pos += new Vector2(_bub[num33].vel.x + 7f * Mathf.Sin(unscaledTime * 5f + (float)num33), _bub[num33].vel.y) * dt * s;
+				// A bubble that rises above the surface is killed at once rather than fading out.
+				if (_bub[num33].pos.y < SurfAt(_bub[num33].pos.x, num4, num5, sg2, y, position, s))
+				{
+					_bub[num33].life = 0f;
+					continue;
+				}
+				float num34 = Mathf.Clamp01(_bub[num33].life / _bub[num33].max);
+				Carve.Hard(_bub[num33].pos, _bub[num33].size * s, new Color(0.8f, 0.95f, 1f, 0.28f * num34));
+				Carve.Hard(_bub[num33].pos + new Vector2(-0.4f, -0.5f) * s, _bub[num33].size * 0.45f * s, new Color(1f, 1f, 1f, 0.7f * num34));
+			}
+		}
+		for (int num35 = 0; num35 < 200; num35++)
+		{
+			Carve.Hard(_pts[num35] + new Vector2(0f, 1.8f * s), 8.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.16f));
+		}
+		for (int num36 = 0; num36 < 200; num36++)
+		{
+			Carve.Hard(_pts[num36], 7.6f * s, new Color(0.03f, 0.025f, 0.02f, 0.93f));
+		}
+		float num37 = 0.5f;
+		float num38 = 0.07f + 0.03f * skSm;
+		for (int num39 = 0; num39 < 200; num39++)
+		{
+			float num40 = (float)num39 / 200f;
+			// num41 is how far this point lies behind the head in the direction of travel; the
+			// tail fades over half a cycle. val2 is how far ahead it lies; a short lead of 0.07 to
+			// 0.10 cycle glows at 0.7 strength.
+			float num41 = (st.Rev ? Mathf.Repeat(num40 - v, 1f) : Mathf.Repeat(v - num40, 1f));
+			float val2 = (st.Rev ? Mathf.Repeat(v - num40, 1f) : Mathf.Repeat(num40 - v, 1f));
+			float num42 = ((num41 < num37) ? (Mathf.Pow(1f - num41 / num37, 2f) * 1f) : 0f);
+			float num43 = ((val2 < num38) ? (Mathf.Pow(1f - val2 / num38, 2f) * 0.7f) : 0f);
+			float num44 = Mathf.Max(num42, num43);
+			Carve.Dot(_pts[num39], 4.8f * s, new Color(skin.r, skin.g, skin.b, 0.1f + 0.06f * skSm));
+			if (num44 <= 0.01f)
+			{
+				continue;
+			}
+			// The wide halo is drawn on even points only, half of the 200.
+			if ((num39 & 1) == 0)
+			{
+				Carve.Dot(_pts[num39], (22f + 10f * skSm) * s, new Color(skin.r, skin.g, skin.b, Mathf.Clamp01(0.08f * num44 * topW)));
+			}
+			Carve.Dot(_pts[num39], (3.6f + 3.8f * num44 * topW) * s, new Color(Mathf.Lerp(skin.r, outGlow.r, num44), Mathf.Lerp(skin.g, outGlow.g, num44), Mathf.Lerp(skin.b, outGlow.b, num44), 0.95f * num44 * alphaK));
+		}
+		float drv2 = st.Drv;
+		// In reverse mode each half of the cycle is stretched onto the other half's length, so
+		// window widths are scaled by the ratio. With drv 0.4, kLo is 0.667 and kHi is 1.5. As
+		// above, drv 0 or 1 divides by zero.
+		float kLo = drv2 / (1f - drv2);
+		float kHi = (1f - drv2) / drv2;
+		if (!st.Rev)
+		{
+			// Inlay's window arguments are the perfect and good windows as fractions of the
+			// period. Each reaches that far on both sides of its centre. PerfSec 0.1 with Period 2
+			// gives 0.05 of a cycle each way.
+			Inlay(0f, drv2, cc, pf, baseC, hotC, position, s, num);
+			Inlay(drv2, drv2, cc, pf, baseC, hotC, position, s, num);
+		}
+		else
+		{
+			Inlay(0f, drv2, cc, pf, baseC, hotC, position, s, num, kHi, kLo);
+			Inlay(drv2, drv2, cc, pf, baseC, hotC, position, s, num, kLo, kHi);
+		}
+		DrawRunes(position, s, num, st.Drv, v, vector, dt, skin, outGlow, topW, label, st.Rev);
+		if (!st.NoHints)
+		{
+			DrawKeyHints(panel, position, s, num, st, vector, label);
+		}
+		Vector2 vector6 = p;
+		Vector2 vector7 = EmberPath.Pivot - EmberPath.Along(v, st.Drv);
+		Vector2 vector8 = new Vector2(num * vector7.x, 0f - vector7.y).normalized;
+		float flashT = _flashT;
+		Color color = Color.Lerp(skin, Color.white, flashT * 0.85f);
+		Color color2 = Color.Lerp(outGlow, Color.white, flashT);
+		float num45 = 0.88f + 0.12f * Mathf.Sin(Time.unscaledTime * 23f) + 0.06f * Mathf.Sin(Time.unscaledTime * 11f);
+		float num46 = (st.Holding ? 1.25f : 1f);
+		float num47 = 0.85f + 0.5f * skSm + 0.35f * blue + 0.9f * flashT;
+		float num48 = (54f + 14f * skSm) * s * (1f + 0.25f * flashT);
+		Vector2 vector9 = vector6 - vector8 * (num48 * 0.5f);
+		Vector2 vector10 = vector6 + vector8 * (num48 * 0.5f);
+		Carve.Dot(vector6, 34f * s * num45 * num46 * num47, new Color(color.r, color.g, color.b, Mathf.Clamp01(0.2f * topW + 0.5f * flashT)));
+		Carve.Line(vector9, vector10, 15f * s * num46 * (1f + 0.5f * flashT), new Color(color.r, color.g, color.b, Mathf.Clamp01(0.18f * topW + 0.3f * flashT)));
+		Carve.Line(vector9, vector10, 8f * s * num46, new Color(color.r, color.g, color.b, Mathf.Clamp01(0.85f * alphaK + 0.15f * flashT)));
+		Carve.Line(Vector2.Lerp(vector9, vector10, 0.04f), Vector2.Lerp(vector9, vector10, 0.96f), 3.6f * s, new Color(color2.r, color2.g, color2.b, 0.95f));
+		Carve.Line(Vector2.Lerp(vector9, vector10, 0.15f), Vector2.Lerp(vector9, vector10, 0.85f), 1.5f * s, new Color(1f, 1f, 1f, 0.95f));
+		// Layered head: the outer pulse, the oar line, then the bright core on top. Reordering
+		// changes which glow covers which.
+		Carve.Dot(vector6, 18f * s * num45 * num46 * num47, new Color(color.r, color.g, color.b, Mathf.Clamp01(0.55f * alphaK + 0.4f * flashT)));
+		Carve.Dot(vector6, 9f * s * num46 * (0.9f + 0.4f * skSm), new Color(color2.r, color2.g, color2.b, 0.95f));
+		Carve.Dot(vector6, 4.4f * s, new Color(1f, 1f, 1f, 1f));
+		// flashT is already decayed by dt/1.1 this frame. It stays above 0.98 only on the flash's
+		// first frame, and only when the frame time is under about 22 ms. For example, 60 fps
+		// leaves 0.985, so the burst fires once.
+		if (flashT > 0.98f)
+		{
+			Burst((vector6 - position) / s, Color.white, 34, 1.7f);
+			_ringAge = 0f;
+			_ringAt = vector6;
+			_ringCol = Color.white;
+		}
+		if (st.CatchTick)
+		{
+			Marker(Scr(EmberPath.Along(st.CatchTickPhase, st.Drv), position, s, num), st.CatchCol, s);
+		}
+		if (st.FinTick)
+		{
+			Marker(Scr(EmberPath.Along(st.FinTickPhase, st.Drv), position, s, num), st.FinCol, s);
+		}
+		Vector2 vector11 = new Vector2(0f, 26f * s);
+		Vector2 vector12 = Scr(EmberPath.Along(st.Rev ? st.Drv : 0f, st.Drv), position, s, num) + vector11;
+		Vector2 vector13 = Scr(EmberPath.Along(st.Rev ? 0f : st.Drv, st.Drv), position, s, num) + vector11;
+		Color color3 = Color.Lerp(new Color(0.85f, 0.95f, 1f, 0.9f), outGlow, 0.35f * blue);
+		Vector2 vector14 = Scr(EmberPath.Along(0f, st.Drv), position, s, num) + vector11;
+		Vector2 vector15 = Scr(EmberPath.Along(st.Drv, st.Drv), position, s, num) + vector11;
+		// Passing phase 0 or Drv starts a splash ripple at that end. If both are passed in one
+		// frame, the later one wins.
+		if (Crossed(_prevC, num2, 0f))
+		{
+			Burst((vector14 - position) / s, color3, 14, 1f);
+			_ripX = vector14.x;
+			_ripT = 0f;
+		}
+		if (Crossed(_prevC, num2, st.Drv))
+		{
+			Burst((vector15 - position) / s, color3, 12, 0.85f);
+			_ripX = vector15.x;
+			_ripT = 0f;
+		}
+		if (st.CatchEvt)
+		{
+			Burst((vector12 - position) / s, st.CatchCol, 22, 1.35f);
+			_ringAge = 0f;
+			_ringAt = vector12;
+			_ringCol = st.CatchCol;
+		}
+		if (st.FinEvt)
+		{
+			Burst((vector13 - position) / s, st.FinCol, 22, 1.2f);
+			_ringAgeF = 0f;
+			_ringAtF = vector13;
+			_ringColF = st.FinCol;
+		}
+		// Must be stored after both Crossed checks, so the next frame tests against this frame's
+		// phase.
+		_prevC = num2;
+		for (int num49 = 0; num49 < _ps.Length; num49++)
+		{
+			if (!(_ps[num49].life <= 0f))
+			{
+				_ps[num49].life -= dt;
+				ref Vector2 reference = ref _ps[num49].vel;
+				// 720 units/s² of gravity, in screen-down y. The spawn velocity is upward, so
+				// particles arc and fall.
+				reference.y += 720f * dt;
+				ref Vector2 reference2 = ref _ps[num49].pos;
+				reference2 += _ps[num49].vel * dt;
+				float num50 = Mathf.Clamp01(_ps[num49].life / _ps[num49].max);
+				Color col = _ps[num49].col;
+				col.a *= num50;
+				Carve.Dot(position + _ps[num49].pos * s, _ps[num49].size * s * (0.6f + 0.6f * num50), col);
+			}
+		}
+		DrawRing(ref _ringAge, _ringAt, _ringCol, dt, s);
+		DrawRing(ref _ringAgeF, _ringAtF, _ringColF, dt, s);
+		Floating(label, st.CatchText, st.CatchAge, vector12, st.CatchCol, s);
+		Floating(label, st.FinText, st.FinAge, vector13, st.FinCol, s);
+		DrawPips(panel, s, st, blue, label);
+		// Lightning arcs appear only when mostly in the capped look. Their shapes are rebuilt
+		// every 50 ms, not each frame.
+		if (blue > 0.5f)
+		{
+			if (Time.unscaledTime >= _arcNext)
+			{
+				_arcNext = Time.unscaledTime + 0.05f;
+				BuildArcs();
+			}
+			Color c5 = new Color(0.35f, 0.65f, 1f, 0.26f * blue);
+			Color c6 = new Color(0.85f, 0.96f, 1f, 0.95f * blue);
+			for (int num51 = 0; num51 < _arcE.Length; num51++)
+			{
+				Vector2[] array = _arcE[num51];
+				for (int num52 = 0; num52 + 1 < array.Length; num52++)
+				{
+					Vector2 vector16 = vector6 + array[num52] * s;
+					Vector2 vector17 = vector6 + array[num52 + 1] * s;
+					Carve.Line(vector16, vector17, 5f * s, c5);
+					Carve.Line(vector16, vector17, 1.8f * s, c6);
+				}
+			}
+			for (int num53 = 0; num53 < _arcPathJ.Length; num53++)
+			{
+				int num54 = _arcPathJ[num53];
+				float[] array2 = _arcPathJit[num53];
+				Vector2 vector18 = _pts[num54 % 200];
+				Vector2 normalized = (_pts[(num54 + 12) % 200] - _pts[num54 % 200]).normalized;
+				for (int num55 = 1; num55 < array2.Length; num55++)
+				{
+					Vector2 vector19 = Vector2.Lerp(_pts[num54 % 200], _pts[(num54 + 12) % 200], (float)num55 / (float)(array2.Length - 1));
+					// The last jitter value is zeroed so each path arc ends on the path. The first
+					// value is never read, since the loop starts at 1.
+					vector19 += new Vector2(0f - normalized.y, normalized.x) * array2[num55] * s * ((num55 == array2.Length - 1) ? 0f : 1f);
+					Carve.Line(vector18, vector19, 4f * s, c5);
+					Carve.Line(vector18, vector19, 1.5f * s, c6);
+					vector18 = vector19;
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Shows only the text after the first colon. It is visible from 0 to 1.15 s: full alpha until
+	/// 0.55 s, fading over the next 0.6 s. It pops to 1.5x size at age 0 and rises 30 px over 0.8
+	/// s.
+	/// </summary>
+	private static void Floating(GUIStyle label, string text, float age, Vector2 at, Color col, float s)
+	{
+		if (age < 0f || age > 1.15f || string.IsNullOrEmpty(text))
+		{
+			return;
+		}
+		int num = text.IndexOf(':');
+		string text2 = ((num >= 0) ? text.Substring(num + 1).Trim() : text);
+		float num2 = ((age < 0.55f) ? 1f : Mathf.Clamp01(1f - (age - 0.55f) / 0.6f));
+		float num3 = 1f + 0.5f * Mathf.Exp(-age * 10f);
+		int num4 = label.fontSize;
+		TextAnchor alignment = label.alignment;
+		label.alignment = TextAnchor.MiddleCenter;
+		label.fontSize = Mathf.RoundToInt(28f * s * num3);
+		Vector2 vector = at + new Vector2(0f, (-34f - 30f * Mathf.Clamp01(age / 0.8f)) * s);
+		DifferentStrokesPlugin.TextOut(new Rect(vector.x - 90f * s, vector.y - 16f * s, 180f * s, 32f * s), text2, new Color(col.r, col.g, col.b, num2), label);
+		// The label style is shared, so its size and alignment are put back after each use.
+		label.fontSize = num4;
+		label.alignment = alignment;
+	}
+
+	internal static void GuideKey(Vector2 c, int dir, Color lit, float s)
+	{
+		OneKey(c, dir, on: true, held: false, 0f, lit, s);
+	}
+
+	/// <summary>
+	/// dir 0 is up, 1 down, 2 left, 3 right, with screen y down. The arrow scales with the key,
+	/// which grows by up to 22% as near reaches 1.
+	/// </summary>
+	private static void OneKey(Vector2 c, int dir, bool on, bool held, float near, Color lit, float s)
+	{
+		float num = 19f * s * (on ? (1f + 0.22f * near) : 1f);
+		Rect arg = new Rect(c.x - num * 0.5f, c.y - num * 0.5f, num, num);
+		if (on && near > 0.02f)
+		{
+			Carve.Dot(c, num * (1.1f + 0.6f * near), new Color(lit.r, lit.g, lit.b, 0.35f * near));
+		}
+		Color col = (on ? new Color(lit.r * 0.3f, lit.g * 0.3f, lit.b * 0.3f, 0.92f) : new Color(0.09f, 0.09f, 0.09f, 0.7f));
+		if (held)
+		{
+			col = new Color(lit.r, lit.g, lit.b, 0.95f);
+		}
+		Ui.Fill(arg, col);
+		Ui.Frame(arg, on ? new Color(lit.r, lit.g, lit.b, 0.95f) : new Color(0.34f, 0.34f, 0.34f, 0.55f), Mathf.Max(1f, 1.2f * s));
+		Vector2 vector = ((dir == 0) ? new Vector2(0f, -1f) : ((dir == 1) ? new Vector2(0f, 1f) : ((dir == 2) ? new Vector2(-1f, 0f) : new Vector2(1f, 0f))));
+		Vector2 vector2 = new Vector2(0f - vector.y, vector.x);
+		Color col2 = (on ? (held ? new Color(0.05f, 0.05f, 0.05f, 0.95f) : new Color(1f, 1f, 1f, 0.95f)) : new Color(0.42f, 0.42f, 0.42f, 0.55f));
+		float num2 = num / (13f * s);
+		Vector2 vector3 = c + vector * 3.4f * s * num2;
+		Carve.Line(vector3, c - vector * 1.8f * s * num2 + vector2 * 2.8f * s * num2, 1.5f * s, col2);
+		Carve.Line(vector3, c - vector * 1.8f * s * num2 - vector2 * 2.8f * s * num2, 1.5f * s, col2);
+		Carve.Line(vector3, c - vector * 3.4f * s * num2, 1.5f * s, col2);
+		// With the setting on, an underline marks keys lit in a red-dominant colour, so the two
+		// ends differ by shape as well as colour.
+		if (on && Cfg.ShapeMarks.Value && lit.r > lit.g + 0.2f)
+		{
+			Carve.Line(new Vector2(c.x - num * 0.34f, arg.yMax - 1.6f * s), new Vector2(c.x + num * 0.34f, arg.yMax - 1.6f * s), 1.6f * s, col2);
+		}
+	}
+
+	private static void Inlay(float center, float drv, float pf, float gf, Color perfC, Color goodC, Vector2 o, float s, float sg, float kLo = 1f, float kHi = 1f)
+	{
+		Polyline(center - gf * kLo, center - pf * kLo, goodC, 2.8f * s, 0.62f, drv, o, s, sg);
+		Polyline(center + pf * kHi, center + gf * kHi, goodC, 2.8f * s, 0.62f, drv, o, s, sg);
+		Polyline(center - pf * kLo, center + pf * kHi, perfC, 4.6f * s, 0.95f, drv, o, s, sg);
+		EndStop(center - gf * kLo, goodC, drv, o, s, sg);
+		EndStop(center + gf * kHi, goodC, drv, o, s, sg);
+		EndStop(center - pf * kLo, perfC, drv, o, s, sg);
+		EndStop(center + pf * kHi, perfC, drv, o, s, sg);
+	}
+
+	/// <summary>
+	/// Reverses the cycle piecewise. Phase in [0,d) runs from 1 down to d, and phase in [d,1) runs
+	/// from d down to 0. Example with d 0.4: c 0.2 gives 0.7, and c 0.7 gives 0.2. d must be
+	/// strictly between 0 and 1, because both branches divide by d or 1-d.
+	/// </summary>
+	private static float RevMap(float c, float d)
+	{
+		if (!(c < d))
+		{
+			return d * (1f - (c - d) / (1f - d));
+		}
+		return 1f - c / d * (1f - d);
+	}
+
+	/// <summary>
+	/// About 420 segments per whole cycle, never fewer than 2.
+	/// </summary>
+	private static void Polyline(float from, float to, Color col, float th, float alpha, float drv, Vector2 o, float s, float sg)
+	{
+		int num = Mathf.Max(2, (int)((to - from) * 420f));
+		Vector2 vector = Scr(EmberPath.Along(from, drv), o, s, sg);
+		Color c = new Color(col.r, col.g, col.b, 0.22f * alpha);
+		Color c2 = new Color(col.r, col.g, col.b, alpha);
+		for (int i = 1; i <= num; i++)
+		{
+			Vector2 vector2 = Scr(EmberPath.Along(from + (to - from) * (float)i / (float)num, drv), o, s, sg);
+			Carve.Line(vector, vector2, th * 2.4f, c);
+			Carve.Line(vector, vector2, th, c2);
+			vector = vector2;
+		}
+	}
+
+	/// <summary>
+	/// The tangent comes from points 0.004 of phase either side; the tick is drawn across it, dark
+	/// 22 px under coloured 18 px.
+	/// </summary>
+	private static void EndStop(float c, Color col, float drv, Vector2 o, float s, float sg)
+	{
+		Vector2 vector = Scr(EmberPath.Along(c, drv), o, s, sg);
+		Vector2 vector2 = Scr(EmberPath.Along(c + 0.004f, drv), o, s, sg);
+		Vector2 vector3 = Scr(EmberPath.Along(c - 0.004f, drv), o, s, sg);
+		Vector2 normalized = (vector2 - vector3).normalized;
+		Vector2 vector4 = new Vector2(0f - normalized.y, normalized.x);
+		Carve.Line(vector - vector4 * 11f * s, vector + vector4 * 11f * s, 2.2f * s, new Color(0.04f, 0.03f, 0.025f, 0.9f));
+		Carve.Line(vector - vector4 * 9f * s, vector + vector4 * 9f * s, 1.3f * s, new Color(col.r, col.g, col.b, 0.9f));
+	}
+
+	private static void Marker(Vector2 p, Color col, float s)
+	{
+		Carve.Hard(p, 7.5f * s, new Color(0.04f, 0.03f, 0.025f, 0.9f));
+		Carve.Hard(p, 5.2f * s, col);
+		Carve.Dot(p, 14f * s, new Color(col.r, col.g, col.b, 0.28f));
+	}
+
+	/// <summary>
+	/// A ring lasts 0.55 s, growing from 10 to 72 px and fading to nothing. It is squashed to an
+	/// ellipse. An age of 9 means idle.
+	/// </summary>
+	private static void DrawRing(ref float age, Vector2 at, Color col, float dt, float s)
+	{
+		if (!(age >= 0.55f))
+		{
+			age += dt;
+			float num = Mathf.Clamp01(age / 0.55f);
+			float num2 = (10f + 62f * num) * s;
+			Color c = col;
+			c.a *= 1f - num;
+			for (int i = 0; i < 20; i++)
+			{
+				float f = (float)i * Mathf.PI * 2f / 20f;
+				Carve.Dot(at + new Vector2(Mathf.Cos(f), Mathf.Sin(f) * 0.55f) * num2, 3.2f * s, c);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Four arcs branch from the head, each with 7 segments and a length of 24 to 74 units. Their
+	/// sideways jitter follows a sine that is zero at both ends. Three more arcs run between path
+	/// points j and j+12.
+	/// </summary>
+	private static void BuildArcs()
+	{
+		int num = 4;
+		_arcE = new Vector2[num][];
+		for (int i = 0; i < num; i++)
+		{
+			float f = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+			float num2 = UnityEngine.Random.Range(24f, 74f);
+			int num3 = 7;
+			Vector2[] array = new Vector2[num3 + 1];
+			Vector2 v = new Vector2(Mathf.Cos(f), Mathf.Sin(f));
+			Vector2 vector = new Vector2(0f - v.y, v.x);
+			for (int j = 1; j <= num3; j++)
+			{
+				float num4 = (float)j / (float)num3;
+				array[j] = v * num2 * num4 + vector * UnityEngine.Random.Range(-9f, 9f) * Mathf.Sin(num4 * Mathf.PI);
+			}
+			_arcE[i] = array;
+		}
+		int num5 = 3;
+		_arcPathJ = new int[num5];
+		_arcPathJit = new float[num5][];
+		for (int k = 0; k < num5; k++)
+		{
+			_arcPathJ[k] = UnityEngine.Random.Range(0, 200);
+			float[] array2 = new float[7];
+			for (int l = 0; l < array2.Length; l++)
+			{
+				array2[l] = UnityEngine.Random.Range(-10f, 10f);
+			}
+			_arcPathJit[k] = array2;
+		}
+	}
+
+	private static void DrawDebuff(Vector2 c, float s, int kind, int stacks, float frac, float pct, GUIStyle label)
+	{
+		if (stacks <= 0)
+		{
+			return;
+		}
+		Color color = ((kind == 0) ? new Color(1f, 0.52f, 0.36f) : new Color(0.78f, 0.58f, 1f));
+		float num = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * (4f + 2f * (float)stacks));
+		Carve.Dot(c, (30f + 6f * (float)stacks) * s, new Color(color.r, color.g, color.b, 0.1f + 0.05f * (float)stacks * num));
+		Carve.Hard(c, 22f * s, new Color(0.04f, 0.03f, 0.025f, 0.92f));
+		Carve.Hard(c + new Vector2(0f, 1.2f * s), 22.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.1f));
+		Carve.Hard(c, 20f * s, new Color(0.1f, 0.08f, 0.07f, 0.95f));
+		for (int i = 0; i < 28; i++)
+		{
+			float f = -Mathf.PI / 2f + (float)i * Mathf.PI * 2f / 28f;
+			bool num2 = (float)i / 28f < frac;
+			Carve.Hard(c + new Vector2(Mathf.Cos(f), Mathf.Sin(f)) * 25.5f * s, (num2 ? 2f : 1.2f) * s, num2 ? new Color(color.r, color.g, color.b, 0.95f) : new Color(0.4f, 0.35f, 0.3f, 0.5f));
+		}
+		Color col = new Color(color.r, color.g, color.b, 0.95f);
+		if (kind == 0)
+		{
+			Carve.Hard(c + new Vector2(0f, 4f) * s, 7.2f * s, col);
+			for (int j = 0; j < 4; j++)
+			{
+				Carve.Line(c + new Vector2(-6f + (float)j * 4f, -1f) * s, c + new Vector2(-7f + (float)j * 4.6f, -12f + ((j == 1 || j == 2) ? (-2f) : 0f)) * s, 2.6f * s, col);
+			}
+			Carve.Line(c + new Vector2(-6f, 5f) * s, c + new Vector2(-12f, -1f) * s, 2.8f * s, col);
+			for (int k = 0; k < 3; k++)
+			{
+				Carve.Line(c + new Vector2(-6.5f, 1f + (float)k * 3.2f) * s, c + new Vector2(6.5f, 3.5f + (float)k * 3.2f - 2f) * s, 2.2f * s, new Color(0.97f, 0.93f, 0.82f, 0.95f));
+			}
+			Carve.Hard(c + new Vector2(2f, 5f) * s, 1.8f * s, new Color(0.9f, 0.15f, 0.1f, 0.95f));
+		}
+		else
+		{
+			Carve.Dot(c + new Vector2(0f, 1f) * s, 14f * s, new Color(1f, 0.25f, 0.2f, 0.45f + 0.3f * num));
+			for (int l = 0; l < 6; l++)
+			{
+				float num3 = (float)l / 5f;
+				Carve.Hard(c + new Vector2(Mathf.Sin(num3 * 3.1f) * 3.5f, -13f + num3 * 26f) * s, (2.8f + 0.5f * Mathf.Sin(num3 * 3.1f)) * s, col);
+			}
+		}
+		for (int m = 0; m < 3; m++)
+		{
+			Vector2 at = c + new Vector2((m - 1) * 9, 33f) * s;
+			Carve.Hard(at, 3.6f * s, new Color(0.04f, 0.03f, 0.025f, 0.9f));
+			Carve.Hard(at, 2.6f * s, (m < stacks) ? col : new Color(0.3f, 0.26f, 0.22f, 0.7f));
+		}
+		int fontSize = label.fontSize;
+		TextAnchor alignment = label.alignment;
+		label.alignment = TextAnchor.MiddleCenter;
+		label.fontSize = Mathf.RoundToInt(19f * s);
+		DifferentStrokesPlugin.TextOut(new Rect(c.x - 62f * s, c.y + 38f * s, 124f * s, 20f * s), "-" + Mathf.RoundToInt(pct) + ((kind == 0) ? "% window" : "% thrust"), col, label);
+		label.fontSize = fontSize;
+		label.alignment = alignment;
+	}
+
+	/// <summary>
+	/// Always 10 pips, whatever Cap is; colour runs over i/9.
+	/// </summary>
+	private static void DrawPips(Rect panel, float s, State st, float bl, GUIStyle label)
+	{
+		float num = panel.y + 322f * s;
+		float num2 = 21f * s;
+		float num3 = panel.x + panel.width * 0.5f - num2 * 4.5f;
+		float num4 = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 9f);
+		for (int i = 0; i < 10; i++)
+		{
+			Vector2 vector = new Vector2(num3 + (float)i * num2, num);
+			float t = (float)i / 9f;
+			Color color = Color.Lerp(new Color(1f, 0.82f, 0.22f), new Color(1f, 0.13f, 0.06f), t);
+			color = Color.Lerp(color, new Color(0.45f, 0.8f, 1f), bl);
+			Carve.Hard(vector, 8.2f * s, new Color(0.04f, 0.03f, 0.025f, 0.92f));
+			Carve.Hard(vector + new Vector2(0f, 1.2f * s), 8.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.12f));
+			if (st.Streak > i)
+			{
+				Carve.Dot(vector, 15f * s, new Color(color.r, color.g, color.b, 0.28f + 0.2f * bl * num4));
+				Carve.Hard(vector, 5.6f * s, color);
+				Carve.Hard(vector - new Vector2(1.2f, 1.6f) * s, 2f * s, new Color(1f, 1f, 1f, 0.7f));
+			}
+			else
+			{
+				Carve.Hard(vector, 3f * s, new Color(0.3f, 0.26f, 0.22f, 0.8f));
+			}
+		}
+		int fontSize = label.fontSize;
+		TextAnchor alignment = label.alignment;
+		label.alignment = TextAnchor.MiddleRight;
+		label.fontSize = Mathf.RoundToInt(24f * s);
+		// The speed text is rebuilt only when the shown tenths change, so OnGUI does not allocate
+		// a string every frame. Example: 3.46 becomes 35, shown as "3.5 m/s". The first call
+		// always builds, because the key starts at int.MinValue and the text at null.
+		int thousandths = Mathf.RoundToInt(st.Speed * 10f);
+		if (thousandths != _spdKey || _spdTxt == null)
+		{
+			_spdKey = thousandths;
+			_spdTxt = (thousandths / 10f).ToString("F1") + " m/s";
+		}
+		DifferentStrokesPlugin.TextOut(new Rect(num3 - 200f * s, num - 13f * s, 188f * s, 26f * s), _spdTxt, new Color(0.82f, 0.9f, 1f, 0.85f), label);
+		label.fontSize = fontSize;
+		label.alignment = alignment;
+		if (st.Streak > 0)
+		{
+			int fontSize2 = label.fontSize;
+			TextAnchor alignment2 = label.alignment;
+			label.alignment = TextAnchor.MiddleLeft;
+			label.fontSize = Mathf.RoundToInt(24f * s);
+			Color c = ((st.Streak >= st.Cap) ? new Color(0.7f, 0.92f, 1f) : Color.Lerp(new Color(1f, 0.9f, 0.5f), new Color(1f, 0.55f, 0.4f), (float)st.Streak / 9f));
+			int pct = Mathf.RoundToInt(st.BonusPct);
+			// The bonus text is cached the same way, keyed on the rounded percent.
+			if (pct != _bonKey || _bonTxt == null)
+			{
+				_bonKey = pct;
+				_bonTxt = "+" + pct + "% speed";
+			}
+			DifferentStrokesPlugin.TextOut(new Rect(num3 + 9.7f * num2, num - 13f * s, 190f * s, 26f * s), _bonTxt, c, label);
+			label.fontSize = fontSize2;
+			label.alignment = alignment2;
+		}
+	}
+
+	/// <summary>
+	/// Twenty runes in four groups of five. They cluster around the catch (±0.055), span the drive,
+	/// cluster around the finish, and span the recovery. Each sits 40 px off the path on the side
+	/// away from the centroid.
+	/// </summary>
+	private static void DrawRunes(Vector2 o, float s, float sg, float drv, float cc, Vector2 cen, float dt, Color baseC, Color hotC, float B, GUIStyle label, bool rev)
+	{
+		float num = 0.075f;
+		int num2 = 0;
+		for (int i = 0; i < 4; i++)
+		{
+			for (int j = 0; j < 5; j++)
+			{
+				float num3 = (float)j / 4f;
+				float num4 = i switch
+				{
+					0 => Mathf.Lerp(-0.055f, 0.055f, num3), 
+					1 => Mathf.Lerp(0.085f, Mathf.Max(0.2f, drv - 0.075f), num3), 
+					2 => drv + Mathf.Lerp(-0.055f, 0.055f, num3), 
+					_ => Mathf.Lerp(drv + 0.085f, 0.915f, num3), 
+				};
+				_rph[num2] = num4;
+				Vector2 vector = Scr(EmberPath.Along(num4, drv), o, s, sg);
+				Vector2 vector2 = Scr(EmberPath.Along(num4 + 0.004f, drv), o, s, sg) - Scr(EmberPath.Along(num4 - 0.004f, drv), o, s, sg);
+				Vector2 normalized = new Vector2(0f - vector2.y, vector2.x).normalized;
+				if (Vector2.Dot(normalized, vector - cen) < 0f)
+				{
+					normalized = -normalized;
+				}
+				_rpos[num2] = vector + normalized * 40f * s;
+				float num5 = (rev ? Mathf.Repeat(cc - num4, 1f) : Mathf.Repeat(num4 - cc, 1f));
+				float y = (rev ? Mathf.Repeat(num4 - cc, 1f) : Mathf.Repeat(cc - num4, 1f));
+				// A rune brightens as the head approaches within 0.075 of a cycle, and stays full
+				// for 0.025 after the head passes.
+				float num6 = ((num5 < num) ? Mathf.Pow(1f - num5 / num, 0.8f) : ((y < 0.025f) ? 1f : 0f));
+				// It rises fast (14 per second) and falls slowly (1.1 per second, about 0.9 s from
+				// full to dark).
+				_lit[num2] = ((num6 > _lit[num2]) ? Mathf.MoveTowards(_lit[num2], num6, dt * 14f) : Mathf.MoveTowards(_lit[num2], num6, dt * 1.1f));
+				num2++;
+			}
+		}
+		num2 = 0;
+		Color hotC2 = hotC;
+		Color baseC2 = baseC;
+		for (int k = 0; k < 4; k++)
+		{
+			for (int l = 0; l < 5; l++)
+			{
+				DrawGlyph(Words[k][l], _rpos[num2], 27f * s, _lit[num2], hotC2, baseC2, (2f + 0.9f * _lit[num2]) * s, s, B);
+				num2++;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Two key groups, one at the catch and one at the finish. Up is lit at the catch, down at the
+	/// finish. Left and right swap ends with facing.
+	/// </summary>
+	private static void DrawKeyHints(Rect panel, Vector2 o, float s, float sg, State st, Vector2 cen, GUIStyle label)
+	{
+		float num = (st.Right ? 1f : (-1f));
+		bool a = false;
+		bool b = true;
+		bool c = num < 0f;
+		bool d = num > 0f;
+		Color e = new Color(0.42f, 0.95f, 0.45f);
+		Color f = new Color(1f, 0.36f, 0.32f);
+		float num2 = Mathf.Repeat(st.C, 1f);
+		for (int i = 0; i < 2; i++)
+		{
+			bool flag = i == 1;
+			Color lit = (flag ? f : e);
+			Vector2 vector = Scr(EmberPath.Along(flag ? st.Drv : 0f, st.Drv), o, s, sg);
+			Vector2 normalized = (vector - cen).normalized;
+			Vector2 vector2 = vector + normalized * 106f * s;
+			vector2.x = Mathf.Clamp(vector2.x, panel.x + 42f * s, panel.xMax - 42f * s);
+			vector2.y = Mathf.Clamp(vector2.y, panel.y + 60f * s, panel.y + 232f * s);
+			// Distance from this end in seconds, via Period. near ramps from 1 at the end to 0 at
+			// 0.7 s away.
+			float num3 = Mathf.Abs((float)Beat.Wrap(num2 - (flag ? st.Drv : 0f))) * st.Period;
+			float near = Mathf.Clamp01(1f - num3 / 0.7f);
+			float num4 = 19f * s;
+			float num5 = 3f * s;
+			OneKey(vector2 + new Vector2(0f, 0f - (num4 + num5)), 0, a == flag, st.Held == 0, near, lit, s);
+			OneKey(vector2 + new Vector2(0f - (num4 + num5), 0f), 2, c == flag, st.Held == 2, near, lit, s);
+			OneKey(vector2, 1, b == flag, st.Held == 1, near, lit, s);
+			OneKey(vector2 + new Vector2(num4 + num5, 0f), 3, d == flag, st.Held == 3, near, lit, s);
+		}
+	}
+}
