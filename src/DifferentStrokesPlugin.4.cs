@@ -421,7 +421,7 @@ namespace DifferentStrokes
         /// <summary>
         /// The invite appears only while the tutorial question is still unanswered.
         /// </summary>
-        private bool OpenInvite() { return Cfg.TutorialChoice.Value == TutorialAnswer.Unasked && OpenPopup(true); }
+        private bool OpenInvite() { return Cfg.TutorialChoice.Value == TutorialAnswer.NotAsked && OpenPopup(true); }
         private bool OpenPopup(bool invite)
         {
             // An already open pop-up is left as it is, with its page and look lock kept.
@@ -467,7 +467,7 @@ namespace DifferentStrokes
         }
         private void AnswerInvite(bool yes)
         {
-            Cfg.TutorialChoice.Value = yes ? TutorialAnswer.Yes : TutorialAnswer.No;
+            Cfg.TutorialChoice.Value = yes ? TutorialAnswer.Accepted : TutorialAnswer.Declined;
             if (yes)
             {
                 // Accepting turns the invite into the tutorial at page 0 without closing it.

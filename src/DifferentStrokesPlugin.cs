@@ -385,7 +385,7 @@ namespace DifferentStrokes
                 TutorialAnswer a;
                 // A carried answer never overrides one the player has already given. The carry is
                 // removed either way, so it applies at most once.
-                if (Cfg.TutorialChoice.Value == TutorialAnswer.Unanswered &&
+                if (Cfg.TutorialChoice.Value == TutorialAnswer.NotAsked &&
                     Enum.TryParse(carry, out a)) Cfg.TutorialChoice.Value = a;
                 d.Remove("TutorialCarry");
                 WriteState(d);

@@ -493,10 +493,10 @@ internal static class EmberHud
 				}
 				float num22 = num20 - num21;
 				Ui.Fill(new Rect(num13, num21, num7, num22), c2);
-				Carve.VGrad(new Rect(num13, num21 + num22 * 0.25f, num7, num22 * 0.75f), c3, flip: false);
+				Carve.VGrad(new Rect(num13, num21 + num22 * 0.25f, num7, num22 * 0.75f), c3, fadeDown: false);
 				if (num6 >= 1)
 				{
-					Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 26f * s)), new Color(c4.r, c4.g, c4.b, c4.a * alpha), flip: true);
+					Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 26f * s)), new Color(c4.r, c4.g, c4.b, c4.a * alpha), fadeDown: true);
 				}
 				if (num12 && num11 > 0.05f)
 				{
@@ -504,7 +504,7 @@ internal static class EmberHud
 					float num24 = Mathf.Exp((0f - num23) * num23 / 338f) * num11 * (0.65f + 0.35f * Mathf.Sin(unscaledTime * 17f + num14 * 0.4f));
 					if (num24 > 0.03f)
 					{
-						Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 64f * s)), new Color(baseA.r, baseA.g, baseA.b, Mathf.Clamp01(0.55f * num24)), flip: true);
+						Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 64f * s)), new Color(baseA.r, baseA.g, baseA.b, Mathf.Clamp01(0.55f * num24)), fadeDown: true);
 					}
 				}
 				if (num18 >= num19)
