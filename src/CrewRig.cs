@@ -178,7 +178,8 @@ namespace DifferentStrokes
                 else if (rowing && age < 1.5)
                 {
                     _dip = true;
-                    _perfect = quality >= 0.97f && Streak >= 1;
+                    // The catch publishes only its 0.65 share of the quality.
+                    _perfect = quality >= 0.65f * 0.97f && Streak >= 1;
                 }
             }
             if (!rowing) { _crab = false; _dip = false; }

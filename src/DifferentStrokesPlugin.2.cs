@@ -560,8 +560,8 @@ namespace DifferentStrokes
 
             if (graphOn) { Ui.Use(Cfg.GraphOpacity); DrawGraph(sg * 0.78f); }
 
-            // The key list, with its own scale, hidden while a game menu is open.
-            if (Cfg.ShowKeys.Value && !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen())
+            // The key list, with its own scale, hidden while a game menu is open or in minimal UI.
+            if (Cfg.ShowKeys.Value && !Cfg.MinimalUi.Value && !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen())
             { Ui.Use(Cfg.KeyListOpacity); DrawKeys(Ui.ScaleOf(Cfg.KeyListScale)); }
 
             // The speed card sits below the graph when the graph is shown.

@@ -23,6 +23,9 @@ namespace DifferentStrokes
             double t0 = now - span;
             float stroke = (float)Per;
             float drv = Drv;
+            // Beat bands sit on the ship's stroke clock, which starts at its Anchor.
+            CrewShip cs = _rowShip != null ? _rowShip : _aboardShip;
+            double anchor = cs != null ? cs.Anchor : 0.0;
             float vMin = 1e9f,
                 vMax = -1e9f,
                 aMax = 1f;
@@ -77,11 +80,11 @@ namespace DifferentStrokes
                 // Beat indices run one stroke past each edge of the 12 s window, so bands and
                 // markers whose beat lies just outside still get their visible part drawn. Assumes
                 // Per is positive, since the index range is divided by it.
-                long j0 = (long)Math.Floor(t0 / stroke) - 1;
-                long j1 = (long)Math.Ceiling(now / stroke) + 1;
+                long j0 = (long)Math.Floor((t0 - anchor) / stroke) - 1;
+                long j1 = (long)Math.Ceiling((now - anchor) / stroke) + 1;
                 for (long j = j0; j <= j1; j++)
                 {
-                    double tj = j * (double)stroke;
+                    double tj = anchor + j * (double)stroke;
                     float x = r.x + (float)((tj - t0) / span) * pw;
                     float cx = x - 0.14f * stroke / (float)span * pw;
                     // The band is centred on the beat and 0.28 strokes wide; a 2 s stroke gives
@@ -212,13 +215,11 @@ namespace DifferentStrokes
                     even = (Mathf.Abs(j) % 2 == 0);
                 Color gc = zero ? new Color(1f, 0.97f, 0.85f, 0.7f)
                     : new Color(1f, 1f, 1f, even ? 0.2f : 0.16f);
-                if (zero)
-                {
-                    dash = Mathf.Max(1.5f, 1.8f * s);
-                }
+                // The zero line is thicker; the other lines keep the plain thickness.
+                float th = zero ? Mathf.Max(1.5f, 1.8f * s) : dash;
                 if (even)
                 {
-                    Ui.Fill(new Rect(r.x, y - dash * 0.5f, r.width, dash), gc);
+                    Ui.Fill(new Rect(r.x, y - th * 0.5f, r.width, th), gc);
                 }
                 else
                 {
@@ -226,7 +227,7 @@ namespace DifferentStrokes
                         gw = 6f * s;
                     for (float x = r.x; x < r.xMax; x += dw + gw)
                     {
-                        Ui.Fill(new Rect(x, y - dash * 0.5f, Mathf.Min(dw, r.xMax - x), dash), gc);
+                        Ui.Fill(new Rect(x, y - th * 0.5f, Mathf.Min(dw, r.xMax - x), th), gc);
                     }
                 }
                 // Labels fade within one label height of the top or bottom edge and are skipped

@@ -235,7 +235,8 @@ namespace DifferentStrokes
             Carve.Init();
             Carve.Slab(panel, s, StoneAlpha, 8.1f, new Color(1f, 0.62f, 0.25f, 0.25f), 1f);
             double now = Compat.NetTime();
-            float ph = (float)Beat.Phase(now, 2.4);
+            // The lamps follow the drum ship's stroke clock.
+            float ph = (float)(_drumShip != null ? _drumShip.PhaseAt(now) : Beat.Phase(now, 2.4));
             float gx = panel.x + 90f * s, gX = panel.xMax - 90f * s, gy = panel.y + 28f * s;
             for (int i = 0; i < 4; i++)
             {

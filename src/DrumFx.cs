@@ -26,11 +26,12 @@ namespace DifferentStrokes
                 // destroyed.
                 if (_src == null || _src[0] == null)
                 {
-                    GameObject go = new GameObject("DifferentStrokes_Taps");
-                    UnityEngine.Object.DontDestroyOnLoad(go);
                     _src = new AudioSource[8];
                     for (int i = 0; i < _src.Length; i++)
                     {
+                        // Each source has its own object, so placing one moves no other.
+                        GameObject go = new GameObject("DifferentStrokes_Taps");
+                        UnityEngine.Object.DontDestroyOnLoad(go);
                         AudioSource s = go.AddComponent<AudioSource>();
                         s.playOnAwake = false;
                         s.rolloffMode = AudioRolloffMode.Linear;

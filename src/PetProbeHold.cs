@@ -39,6 +39,8 @@ namespace DifferentStrokes
         /// </summary>
         internal void Begin(Character pet, CrewShip ship, Vector3 local, bool pin)
         {
+            // An unpinned pet is never moved onto the spot, so its spot is where it stands.
+            if (!pin) local = ship.transform.InverseTransformPoint(pet.transform.position);
             _pet = pet; Ship = ship; _local = local; _pin = pin;
             _ai = pet.GetBaseAI() as MonsterAI;
             _tame = pet.GetComponent<Tameable>();

@@ -22,11 +22,12 @@ namespace DifferentStrokes
                 // destroyed.
                 if (_src == null || _src[0] == null)
                 {
-                    GameObject go = new GameObject("DifferentStrokes_Sfx");
-                    UnityEngine.Object.DontDestroyOnLoad(go);
                     _src = new AudioSource[6];
                     for (int i = 0; i < _src.Length; i++)
                     {
+                        // Each source has its own object, so placing one moves no other.
+                        GameObject go = new GameObject("DifferentStrokes_Sfx");
+                        UnityEngine.Object.DontDestroyOnLoad(go);
                         AudioSource s = go.AddComponent<AudioSource>();
                         s.playOnAwake = false;
                         s.rolloffMode = AudioRolloffMode.Linear;

@@ -122,7 +122,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             if (TomlText.TryRead(value, SettingType, out object v)) BoxedValue = v;
-            else Console.Out.WriteLine("[Warning:BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored: " + value);
+            else System.Console.Out.WriteLine("[Warning:BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored: " + value);
         }
         public void WriteDescription(TextWriter w)
         {
@@ -182,6 +182,8 @@ namespace BepInEx.Configuration
         {
             lock (_lock)
             {
+                bool save = SaveOnConfigSet;
+                SaveOnConfigSet = false;
                 _orphans.Clear();
                 string section = "";
                 foreach (string raw in File.ReadAllLines(ConfigFilePath))
@@ -195,6 +197,7 @@ namespace BepInEx.Configuration
                     string val = line.Substring(eq + 1).Trim();
                     if (_entries.TryGetValue(def, out var e)) e.SetSerializedValue(val); else _orphans[def] = val;
                 }
+                SaveOnConfigSet = save;
             }
         }
 
@@ -295,17 +298,18 @@ namespace BepInEx.Configuration
             var keys = new List<KeyCode>();
             foreach (string p in (str ?? "").Split(new[] { '+', ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                if (!Enum.TryParse(p.Trim(), true, out KeyCode k)) { Console.Out.WriteLine("[Warning:BepInEx] Failed to read keybind from settings: " + str); return Empty; }
+                if (!Enum.TryParse(p.Trim(), true, out KeyCode k)) { System.Console.Out.WriteLine("[Warning:BepInEx] Failed to read keybind from settings: " + str); return Empty; }
                 keys.Add(k);
             }
             return keys.Count == 0 ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
         public string Serialize() => _keys == null ? "" : string.Join(" + ", _keys);
         public override string ToString() => Serialize();
-        private bool Mods() { foreach (KeyCode m in Modifiers) if (!Input.GetKey(m)) return false; return true; }
-        public bool IsDown() => MainKey != default(KeyCode) && Input.GetKeyDown(MainKey) && Mods();
-        public bool IsPressed() => MainKey != default(KeyCode) && Input.GetKey(MainKey) && Mods();
-        public bool IsUp() => MainKey != default(KeyCode) && Input.GetKeyUp(MainKey) && Mods();
+        private static bool K(string m, KeyCode k) => (bool)typeof(Input).GetMethod(m, new[] { typeof(KeyCode) }).Invoke(null, new object[] { k }); // TEMP until Input exists
+        private bool Mods() { foreach (KeyCode m in Modifiers) if (!K("GetKey", m)) return false; return true; }
+        public bool IsDown() => MainKey != default(KeyCode) && K("GetKeyDown", MainKey) && Mods();
+        public bool IsPressed() => MainKey != default(KeyCode) && K("GetKey", MainKey) && Mods();
+        public bool IsUp() => MainKey != default(KeyCode) && K("GetKeyUp", MainKey) && Mods();
         public bool Equals(KeyboardShortcut o) => MainKey == o.MainKey && Modifiers.SequenceEqual(o.Modifiers);
         public override bool Equals(object o) => o is KeyboardShortcut k && Equals(k);
         public override int GetHashCode() { int h = (int)MainKey; foreach (KeyCode m in Modifiers) h = h * 31 + (int)m; return h; }
@@ -326,7 +330,7 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data)
         {
-            lock (Lock) { Console.Out.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data); Console.Out.Flush(); }
+            lock (Lock) { System.Console.Out.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data); System.Console.Out.Flush(); }
         }
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
