@@ -719,6 +719,9 @@ internal static class EmberHud
 		Floating(label, st.CatchText, st.CatchAge, vector12, st.CatchCol, s);
 		Floating(label, st.FinText, st.FinAge, vector13, st.FinCol, s);
 		DrawPips(panel, s, st, blue, label);
+		// The debuff dials sit in the slab's upper corners: blistered hands left, sore back right.
+		DrawDebuff(new Vector2(panel.x + 60f * s, panel.y + 70f * s), s, 0, st.Blister, st.BlisterFrac, st.WinPct, label);
+		DrawDebuff(new Vector2(panel.xMax - 60f * s, panel.y + 70f * s), s, 1, st.Sore, st.SoreFrac, st.ThrustPct, label);
 		// Lightning arcs appear only when mostly in the capped look. Their shapes are rebuilt
 		// every 50 ms, not each frame.
 		if (blue > 0.5f)

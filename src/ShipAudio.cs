@@ -35,6 +35,7 @@ public class ShipAudio : MonoBehaviour
     readonly HashSet<long> _doneB = new();
     float _nextTap;
     readonly Dictionary<long, int> _tapSeq = new();
+    readonly Dictionary<long, int> _blisterSeen = new(), _soreSeen = new();
     const int OperaTicks = 336, OperaStrokes = 28;
     readonly List<CueHit> _cue = new();
     double _cueFor = -1;
@@ -336,6 +337,28 @@ public class ShipAudio : MonoBehaviour
         }
     }
 
+    // Each debuff counter is read like DrumSeq: a rise is the cox's call at that player's place.
+    void PollCalls()
+    {
+        foreach (var pl in Player.GetAllPlayers())
+        {
+            if (pl == null || !_ship.IsAboard(pl)) continue;
+            var zdo = Compat.GetZdo(pl);
+            if (zdo == null) continue;
+            long id = pl.GetPlayerID();
+            if (Rose(_blisterSeen, id, zdo.GetInt(Keys.BlisterEvt, 0))) Sfx.Blister(pl.transform.position);
+            if (Rose(_soreSeen, id, zdo.GetInt(Keys.SoreEvt, 0))) Sfx.Sore(pl.transform.position);
+        }
+    }
+
+    // The first sample seen for a player is their state, not an event
+    static bool Rose(Dictionary<long, int> seen, long id, int n)
+    {
+        bool rose = seen.TryGetValue(id, out int prev) && n > prev;
+        seen[id] = n;
+        return rose;
+    }
+
     void FreePool()
     {
         if (_poolGo != null) UnityEngine.Object.Destroy(_poolGo);
@@ -460,7 +483,7 @@ public class ShipAudio : MonoBehaviour
             // Checked 4 times a second. With no camera, the ship counts as near.
             _near = cam == null || (cam.transform.position - transform.position).sqrMagnitude < 150f * 150f;
         }
-        if (_near) PollTaps();
+        if (_near) { PollTaps(); PollCalls(); }
 
         _rowers = _ship.RowerCount;
         _streak = _ship.StreakMax;
