@@ -168,7 +168,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -230,7 +229,6 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null) => Bind(definition.Section, definition.Key, defaultValue, configDescription);
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (!TomlText.CanConvert(typeof(T))) throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system");
@@ -288,10 +286,10 @@ namespace BepInEx.Configuration
         private readonly KeyCode[] _keys;
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
-            _keys = mainKey == default(KeyCode) ? new KeyCode[0]
-                : new[] { mainKey }.Concat((modifiers ?? new KeyCode[0]).Where(m => m != mainKey && m != default(KeyCode)).Distinct()).ToArray();
+            _keys = mainKey == KeyCode.None ? new KeyCode[0]
+                : new[] { mainKey }.Concat((modifiers ?? new KeyCode[0]).Where(m => m != mainKey && m != KeyCode.None).Distinct()).ToArray();
         }
-        public KeyCode MainKey => _keys != null && _keys.Length > 0 ? _keys[0] : default(KeyCode);
+        public KeyCode MainKey => _keys != null && _keys.Length > 0 ? _keys[0] : KeyCode.None;
         public IEnumerable<KeyCode> Modifiers => _keys == null ? Enumerable.Empty<KeyCode>() : _keys.Skip(1);
         public static KeyboardShortcut Deserialize(string str)
         {
@@ -305,11 +303,10 @@ namespace BepInEx.Configuration
         }
         public string Serialize() => _keys == null ? "" : string.Join(" + ", _keys);
         public override string ToString() => Serialize();
-        private static bool K(string m, KeyCode k) => (bool)typeof(Input).GetMethod(m, new[] { typeof(KeyCode) }).Invoke(null, new object[] { k }); // TEMP until Input exists
-        private bool Mods() { foreach (KeyCode m in Modifiers) if (!K("GetKey", m)) return false; return true; }
-        public bool IsDown() => MainKey != default(KeyCode) && K("GetKeyDown", MainKey) && Mods();
-        public bool IsPressed() => MainKey != default(KeyCode) && K("GetKey", MainKey) && Mods();
-        public bool IsUp() => MainKey != default(KeyCode) && K("GetKeyUp", MainKey) && Mods();
+        private bool Mods() { foreach (KeyCode m in Modifiers) if (!Input.GetKey(m)) return false; return true; }
+        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Mods();
+        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Mods();
+        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Mods();
         public bool Equals(KeyboardShortcut o) => MainKey == o.MainKey && Modifiers.SequenceEqual(o.Modifiers);
         public override bool Equals(object o) => o is KeyboardShortcut k && Equals(k);
         public override int GetHashCode() { int h = (int)MainKey; foreach (KeyCode m in Modifiers) h = h * 31 + (int)m; return h; }

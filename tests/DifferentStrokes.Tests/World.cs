@@ -1,0 +1,39 @@
+// Test helpers: a fresh world with the plug-in loaded from a new BepInEx folder, and access to the plug-in's private parts.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using DifferentStrokes;
+using Example;
+using Stubs;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DifferentStrokes.Tests
+{
+    public static class World
+    {
+        // Resets the stand-ins, points the loader at a new folder (prepare may fill it first) and starts the host.
+        public static Host Start(Action<string> prepare = null)
+        {
+            Driver.Reset();
+            Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "ds-tests", Guid.NewGuid().ToString("N"));
+            prepare?.Invoke(Paths.ConfigPath);
+            return Host.Start(typeof(DifferentStrokesPlugin));
+        }
+
+        public static string CfgFile => Path.Combine(Paths.ConfigPath, DifferentStrokesPlugin.Guid + ".cfg");
+
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        public static T Get<T>(object o, string field) { return (T)Field(o, field).GetValue(o is Type ? null : o); }
+        public static void Set(object o, string field, object v) { Field(o, field).SetValue(o is Type ? null : o, v); }
+        public static object Call(object o, string method, params object[] args)
+        {
+            Type t = o as Type ?? o.GetType();
+            return t.GetMethod(method, Any).Invoke(o is Type ? null : o, args);
+        }
+        static FieldInfo Field(object o, string name) { return (o as Type ?? o.GetType()).GetField(name, Any); }
+    }
+}
