@@ -118,6 +118,7 @@ namespace Example
             if (Camera.main != null) b.AppendLine("camera: fov " + Camera.main.fieldOfView.ToString("0.0", CultureInfo.InvariantCulture));
             foreach (GameObject o in Driver.Live.OfType<GameObject>().Where(o => o.name.StartsWith("DS_") && o.activeInHierarchy))
                 b.AppendLine("shown: " + o.name + " at " + o.transform.position.ToString("F2"));
+            b.AppendLine("player: emote " + (Me.InEmote() ? Me.m_emote : "none") + ", move " + Me.GetMoveDir().ToString("F2"));
             Dictionary<int, object> zdo = Me.GetComponent<ZNetView>().GetZDO().GetAll().ToDictionary(p => p.Key, p => p.Value);
             b.AppendLine("zdo: " + string.Join("  ", Keys().Where(k => zdo.ContainsKey(k.Value))
                 .Select(k => k.Key + "=" + Convert.ToString(zdo[k.Value], CultureInfo.InvariantCulture))));
