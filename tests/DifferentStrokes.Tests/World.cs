@@ -18,6 +18,9 @@ namespace DifferentStrokes.Tests
         public static Host Start(Action<string> prepare = null)
         {
             Driver.Reset();
+            // The pop-up's statics outlive a world whose clock restarts at 0.
+            DifferentStrokesPlugin.IntroOpen = DifferentStrokesPlugin.InviteMode = false;
+            DifferentStrokesPlugin.IntroClosedAt = -99f; DifferentStrokesPlugin.IntroEscFrame = -99;
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "ds-tests", Guid.NewGuid().ToString("N"));
             prepare?.Invoke(Paths.ConfigPath);
             return Host.Start(typeof(DifferentStrokesPlugin));
