@@ -128,6 +128,12 @@ public class Floating : MonoBehaviour
 {
     public float m_waterLevelOffset;
     public float m_damping = 0.05f;
+    // Buoyancy keeps the hull upright: a pull back to level (a roll of about 4 s).
+    private void FixedUpdate()
+    {
+        Rigidbody b = GetComponent<Rigidbody>();
+        if (b != null) b.AddTorque(Vector3.Cross(transform.up, Vector3.up) * 2.5f, ForceMode.Acceleration);
+    }
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f) { return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f; }
 }
 
@@ -148,7 +154,8 @@ public class Ship : MonoBehaviour
         GameObject go = new GameObject(name);
         go.transform.position = pos;
         go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
+        // The water's damping: 0.12 per second on the way (the game's, as the plug-in's NativeDragPerSecond gives it), 0.5 on turning.
+        Rigidbody rb = go.AddComponent<Rigidbody>(); rb.drag = 0.12f; rb.angularDrag = 0.5f;
         go.AddComponent<BoxCollider>().size = hullSize;
         GameObject fc = new GameObject("FloatCollider");
         fc.transform.SetParent(go.transform);
@@ -198,7 +205,8 @@ public class Menu : MonoBehaviour
     public static Menu instance;
     private static bool s_visible;
     private void Awake() { instance = this; }
-    private void OnDestroy() { if (instance == this) instance = null; }
+    // A menu that is gone is not showing.
+    private void OnDestroy() { if (instance == this) { instance = null; s_visible = false; } }
     public static bool IsVisible() { return s_visible; }
     // Escape opens the menu, or closes it when open.
     private void Update() { if (Input.GetKeyDown(KeyCode.Escape)) { if (s_visible) Hide(); else Show(); } }
@@ -252,7 +260,15 @@ public class Minimap : MonoBehaviour
     public static Minimap instance;
     public MapMode m_mode = MapMode.Small;
     public GameObject m_smallRoot;
-    private void Awake() { instance = this; }
+    // The small map: a 240 px square in the HUD's screen-space overlay canvas, 10 px in from the top-right corner.
+    private void Awake()
+    {
+        instance = this;
+        Transform hud = new GameObject("GUI", typeof(Canvas)).transform; hud.SetParent(transform, false);
+        m_smallRoot = new GameObject("small", typeof(RectTransform));
+        RectTransform rt = (RectTransform)m_smallRoot.transform; rt.SetParent(hud, false);
+        rt.sizeDelta = new Vector2(240f, 240f); rt.pivot = new Vector2(1f, 1f); rt.position = new Vector3(Screen.width - 10f, Screen.height - 10f, 0f);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsOpen() { return instance != null && instance.m_mode == MapMode.Large; }
     public void SetMapMode(MapMode mode) { m_mode = mode; }
