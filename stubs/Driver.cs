@@ -42,7 +42,7 @@ namespace Stubs
         {
             foreach (var b in Life.Sorted()) if (!b._started && b._onEnabled && !b._destroyed) { b._started = true; Life.Call(b, "Start"); }
         }
-        // One frame: fixed steps at 1/fixedDeltaTime as due (FixedUpdate, then every Rigidbody), Update, LateUpdate, then OnGUI once per GUI event.
+        // One frame: fixed steps at 1/fixedDeltaTime as due (FixedUpdate, then every Rigidbody), Update, the Animators, LateUpdate, then OnGUI once per GUI event.
         public static void Frame()
         {
             Time._frame++; Time._dt = FrameTime;
@@ -61,6 +61,8 @@ namespace Stubs
             }
             Each("Update");
             RunStarts();
+            // The engine's animation pass: every enabled Animator writes its bones before LateUpdate.
+            foreach (Animator a in Object.AllLive(typeof(Animator), false)) if (a.enabled) a.Update(Time.deltaTime);
             Each("LateUpdate");
             RunStarts();
             var events = new List<EventType>();
@@ -70,7 +72,7 @@ namespace Stubs
             events.Add(EventType.Repaint);
             foreach (var t in events)
             {
-                if (t == EventType.Repaint) Record.Texts.Clear();
+                if (t == EventType.Repaint) { Record.Texts.Clear(); Record.Draws.Clear(); }
                 SetEvent(t);
                 // The engine gives every OnGUI a fresh GUI state.
                 foreach (var b in Life.Sorted())
@@ -96,7 +98,7 @@ namespace Stubs
             Errors.Clear();
             Time._time = Time._fixedTime = 0; Time._frame = 0; Time._inFixed = false; Time.fixedDeltaTime = 0.02f;
             Held.Clear(); Down.Clear(); Up.Clear(); MousePos = Vector2.zero; MouseHeld = MouseDown = MouseUp = MouseMoved = false;
-            Record.Texts.Clear(); Record.Messages.Clear(); Record.Sounds.Clear(); Record.Particles.Clear();
+            Record.Texts.Clear(); Record.Draws.Clear(); Record.Messages.Clear(); Record.Sounds.Clear(); Record.Particles.Clear();
             PlayerPrefs.DeleteAll(); UnityEngine.Random.InitState(12345);
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for Unity's immediate-mode GUI, input and UI (UnityEngine GUI/Event/Input, UnityEngine.UI): records what is drawn.
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Stubs;
 
@@ -209,12 +210,12 @@ namespace UnityEngine
             float v = left + (right - left) * Math.Clamp(t, 0f, 1f);
             changed = true; return v;
         }
-        public static void DrawTexture(Rect r, Texture image) { }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend) { }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend, float imageAspect) { }
-        public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
-        public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords, bool alphaBlend) { }
+        public static void DrawTexture(Rect r, Texture image) { if (Repaint) Record.Draws.Add(new KeyValuePair<Rect, Color>(r, color)); }
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode) => DrawTexture(r, image);
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend) => DrawTexture(r, image);
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend, float imageAspect) => DrawTexture(r, image);
+        public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) => DrawTexture(r, image);
+        public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords, bool alphaBlend) => DrawTexture(r, image);
     }
 
     public static class GUIUtility

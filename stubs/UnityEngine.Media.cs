@@ -272,6 +272,13 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null ? avatar.isHuman : GetBoneTransform(HumanBodyBones.Hips) != null;
         public float speed { get; set; } = 1f;
+        // No clips here: each frame it writes every bone back to the pose it found on its first update (the model's standing pose).
+        Dictionary<Transform, Quaternion> _pose;
+        public void Update(float deltaTime)
+        {
+            if (_pose == null) { _pose = new Dictionary<Transform, Quaternion>(); foreach (Transform t in GetComponentsInChildren<Transform>(true)) if (t != transform) _pose[t] = t.localRotation; }
+            foreach (var kv in _pose) if (kv.Key != null) kv.Key.localRotation = kv.Value;
+        }
         static string Alias(HumanBodyBones b)
         {
             string s = b.ToString(), side = s.StartsWith("Left") ? "Left" : s.StartsWith("Right") ? "Right" : "", rest = s.Substring(side.Length);
