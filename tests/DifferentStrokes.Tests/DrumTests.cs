@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Example;
 using Stubs;
 using UnityEngine;
@@ -15,8 +14,7 @@ namespace DifferentStrokes.Tests
         static Host Start()
         {
             Host h = World.Start();
-            DifferentStrokesPlugin.IntroOpen = false;   // a static, left open by an earlier world
-            SpinWait.SpinUntil(() => World.Get<bool>(typeof(Synth), "_ready"), 10000);
+            World.SynthReady();
             return h;
         }
         // The local player at the helm, the tutorial declined; 4/4 with a slot every 0.3 s.

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Example;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -13,14 +12,11 @@ namespace DifferentStrokes.Tests
 {
     public class MusicTests
     {
-        // A fresh world once the synth's worker has rendered and its clips are made, with Mix's cached group cleared.
+        // A fresh world once the synth's worker has rendered and its clips are made.
         static Host Ready()
         {
             Host h = World.Start();
-            Synth.Build();
-            Assert.True(SpinWait.SpinUntil(() => World.Get<bool>(typeof(Synth), "_ready"), 60000));
-            Synth.Pump();
-            World.Set(typeof(Mix), "_g", null); World.Set(typeof(Mix), "_next", 0f);
+            World.SynthReady();
             return h;
         }
         static readonly string[] Sit = { "2.0 tap UpArrow", "2.5 tap Alpha2" };

@@ -11,15 +11,13 @@ using Record = Stubs.Record;
 
 namespace DifferentStrokes.Tests
 {
-    // The pop-up's and the menu's statics outlive a world whose clock restarts at 0: each test starts and ends with them cleared.
+    // A guard fault's statics outlive a world: each test starts and ends with them cleared.
     public class TutorialTests : IDisposable
     {
         public TutorialTests() { Clear(); }
         public void Dispose() { Clear(); }
         static void Clear()
         {
-            if (Menu.instance != null) Menu.instance.Hide();
-            P.IntroOpen = P.InviteMode = false; P.IntroClosedAt = -99f; P.IntroEscFrame = -99;
             if (World.Get<bool>(typeof(P), "_guardsDead")) { World.Set(typeof(P), "_guardsDead", false); World.Set(typeof(P), "_patched", false); }
         }
 

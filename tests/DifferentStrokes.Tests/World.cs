@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using BepInEx;
 using DifferentStrokes;
 using Example;
@@ -21,9 +22,19 @@ namespace DifferentStrokes.Tests
             // The pop-up's statics outlive a world whose clock restarts at 0.
             DifferentStrokesPlugin.IntroOpen = DifferentStrokesPlugin.InviteMode = false;
             DifferentStrokesPlugin.IntroClosedAt = -99f; DifferentStrokesPlugin.IntroEscFrame = -99;
+            // So does Mix's cached mixer group.
+            Set(typeof(Mix), "_g", null); Set(typeof(Mix), "_next", 0f);
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "ds-tests", Guid.NewGuid().ToString("N"));
             prepare?.Invoke(Paths.ConfigPath);
             return Host.Start(typeof(DifferentStrokesPlugin));
+        }
+
+        // Waits for the synth's worker to render the built-in clips, then makes them.
+        public static void SynthReady()
+        {
+            Synth.Build();
+            Assert.True(SpinWait.SpinUntil(() => Get<bool>(typeof(Synth), "_ready"), 60000));
+            Synth.Pump();
         }
 
         public static string CfgFile => Path.Combine(Paths.ConfigPath, DifferentStrokesPlugin.Guid + ".cfg");
