@@ -1,4 +1,4 @@
-// Stand-in for the game's own classes (global namespace): Player, Ship, ZNetView, ZDO, SEMan, Hud, Menu and the rest that the plug-in calls.
+// Stand-in for the game's character classes (global namespace): Character, Player (with a plain skeleton), PlayerController, SEMan, StatusEffect, Tameable, MonsterAI and the rest they need.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
