@@ -10,7 +10,6 @@ namespace DifferentStrokes.Tests
     // Crew thrust and steering (CrewShip.Evaluate, FixedUpdate), the ownership claim, the version warning and the meter.
     public class CrewTests
     {
-        static ZDO Z(Host h, string name) { return h.Players[name].GetComponent<ZNetView>().GetZDO(); }
         static CrewShip Crew(Host h) { return h.Ship.GetComponent<CrewShip>(); }
         static float Speed(Host h) { return Vector3.Dot(h.Ship.m_body.linearVelocity, h.Ship.transform.forward); }
         // A stroke as a rower's client publishes it (starboard oar), age seconds ago.
@@ -49,8 +48,8 @@ namespace DifferentStrokes.Tests
             Host h = World.Start();
             h.Play(new[] { "1 player Bob 1 0 2", "1 player Cat 1 0 -2", "1 player Dan 0 0 -3" });
             h.RunTo(9);   // the passengers' share ramps in at one a PassengerRampSeconds (2.5 s)
-            Stroke(Z(h, "Bob"), 1f); Stroke(Z(h, "Cat"), 1f, cmd, err, age);
-            if (drum) { ZDO d = Z(h, "Dan"); d.Set(Keys.Drumming, true); d.Set(Keys.Drum, 1f); d.Set(Keys.DrumTime, (long)(Compat.NetTime() * 1000)); }
+            Stroke(Compat.GetZdo(h.Players["Bob"]), 1f); Stroke(Compat.GetZdo(h.Players["Cat"]), 1f, cmd, err, age);
+            if (drum) { ZDO d = Compat.GetZdo(h.Players["Dan"]); d.Set(Keys.Drumming, true); d.Set(Keys.Drum, 1f); d.Set(Keys.DrumTime, (long)(Compat.NetTime() * 1000)); }
             World.Set(Crew(h), "_stAt", -1f);
             CrewStatus st = Crew(h).Evaluate();
             Assert.Equal((boost, synced, cmd == 3 ? 1f : 0f), ((float)Math.Round(st.Boost, 4), st.Synced, st.YawUnit));
@@ -66,7 +65,7 @@ namespace DifferentStrokes.Tests
             h.Play(new[] { "0.5 player Bob 1 0 2", "0.5 zdo Bob Rowing true" });
             h.RunTo(1);
             h.Ship.m_body.linearVelocity = h.Ship.transform.forward * 3f;
-            ZDO z = Z(h, "Bob");
+            ZDO z = Compat.GetZdo(h.Players["Bob"]);
             Stroke(z, q, cmd); z.Set(Keys.Turn, turn);
             h.RunTo(1.5);
             Assert.Equal(yaw, Math.Sign(Mathf.DeltaAngle(0f, h.Ship.transform.eulerAngles.y)));
@@ -82,7 +81,7 @@ namespace DifferentStrokes.Tests
             Host h = World.Start();
             h.Play(new[] { "0.5 player Bob -1 0 2" });
             ZDO ship = h.Ship.GetComponent<ZNetView>().GetZDO();
-            long owner = ownerAboard ? Z(h, "Bob").GetOwner() : 99;
+            long owner = ownerAboard ? Compat.GetZdo(h.Players["Bob"]).GetOwner() : 99;
             ship.SetOwner(owner);
             h.Play(new[] { "1 tap UpArrow" });
             h.RunTo(1.5);

@@ -9,7 +9,6 @@ namespace DifferentStrokes.Tests
 {
     public class DebuffTests
     {
-        static ZDO Zdo(Player p) { return p.GetComponent<ZNetView>().GetZDO(); }
         static string[] Held(Player p) { return p.GetSEMan().GetStatusEffects().Select(s => s.m_name + " [" + s.GetIconText() + "]").ToArray(); }
         static int Sounds(string clip) { return Record.Sounds.Count(s => s.StartsWith(clip)); }
 
@@ -24,7 +23,7 @@ namespace DifferentStrokes.Tests
             Assert.Equal(new[] { "Blistered hands x2 [Lv 2]", "Sore back [Lv 1]" }, Held(h.Me));
             Assert.Contains("-16% window", Record.Texts);
             Assert.Contains("-8% thrust", Record.Texts);
-            ZDO z = Zdo(h.Me);
+            ZDO z = Compat.GetZdo(h.Me);
             Assert.Equal(new[] { 2, 1, 2, 1 }, new[] { Keys.Blister, Keys.Sore, Keys.BlisterEvt, Keys.SoreEvt }.Select(k => z.GetInt(k)));
             Assert.Equal(2, Sounds("db/blister_"));
             Assert.Equal(1, Sounds("db/sore_"));
@@ -54,10 +53,10 @@ namespace DifferentStrokes.Tests
             Assert.Equal(new[] { "Blistered hands x2 [Lv 2]" }, Held(h.Me));
             h.RunTo(6.2);
             Assert.Equal(new[] { "Blistered hands [Lv 1]" }, Held(h.Me));
-            Assert.Equal(1, Zdo(h.Me).GetInt(Keys.Blister));
+            Assert.Equal(1, Compat.GetZdo(h.Me).GetInt(Keys.Blister));
             h.RunTo(11.2);
             Assert.Empty(Held(h.Me));
-            Assert.Equal(0, Zdo(h.Me).GetInt(Keys.Blister, -1));
+            Assert.Equal(0, Compat.GetZdo(h.Me).GetInt(Keys.Blister, -1));
         }
 
         [Theory]

@@ -10,28 +10,20 @@ namespace DifferentStrokes.Tests
 {
     public class DrumTests
     {
-        // A world whose drum clips are rendered (Pump makes them on the next frame).
-        static Host Start()
-        {
-            Host h = World.Start();
-            World.SynthReady();
-            return h;
-        }
         // The local player at the helm, the tutorial declined; 4/4 with a slot every 0.3 s.
         static Host Helm()
         {
-            Host h = Start();
+            Host h = World.StartRendered();
             h.Do("helm on"); h.RunTo(1); h.Do("tap Alpha2"); h.RunTo(1.5);
             return h;
         }
-        static ZDO Zdo(Player p) { return p.GetComponent<ZNetView>().GetZDO(); }
         static void At(Host h, double t, string ev) { h.RunTo(t); h.Do(ev); h.RunTo(t + 0.05); }
 
         [Fact]
         public void TapsOnAndOffTheBeatMoveTheCadenceTheZdoAndTheCrewBonus()
         {
             Host h = Helm();
-            ZDO z = Zdo(h.Me);
+            ZDO z = Compat.GetZdo(h.Me);
             At(h, 1.5, "tap N");
             Assert.True(z.GetBool(Keys.Drumming));
             Assert.Contains("CADENCE 0%   crew +0% thrust", Record.Texts);
@@ -100,17 +92,17 @@ namespace DifferentStrokes.Tests
             Host h = Helm();
             World.Set(h.Plugin, "_drumCad", 0.5f);
             World.Set(h.Plugin, "_drumStreak", streak);
-            World.Call(h.Plugin, "DrumResult", Zdo(h.Me), q, tap, h.Me, accent);
+            World.Call(h.Plugin, "DrumResult", Compat.GetZdo(h.Me), q, tap, h.Me, accent);
             Assert.Equal(cad, World.Get<float>(h.Plugin, "_drumCad"), 4);
             Assert.Equal(streakAfter, World.Get<int>(h.Plugin, "_drumStreak"));
-            Assert.Equal(cad, Zdo(h.Me).GetFloat(Keys.Drum), 4);
+            Assert.Equal(cad, Compat.GetZdo(h.Me).GetFloat(Keys.Drum), 4);
         }
 
         [Fact]
         public void FreestyleHitsTheThreeZonesAndTheirEnergyBecomesCappedCadence()
         {
             Host h = Helm();
-            ZDO z = Zdo(h.Me);
+            ZDO z = Compat.GetZdo(h.Me);
             At(h, 1.5, "tap N");
             At(h, 1.6, "tap Semicolon");
             Assert.True(z.GetBool(Keys.DrumFree));
@@ -143,7 +135,7 @@ namespace DifferentStrokes.Tests
         public void DrummingStopsAndClearsTheZdo(string how)
         {
             Host h = Helm();
-            ZDO z = Zdo(h.Me);
+            ZDO z = Compat.GetZdo(h.Me);
             At(h, 1.5, "tap N");
             World.Set(h.Plugin, "_drumCad", 0.5f); z.Set(Keys.Drum, 0.5f);
             if (how == "dead") h.Me.SetHealth(0f);
@@ -158,7 +150,7 @@ namespace DifferentStrokes.Tests
         [Fact]
         public void AnotherDrummersTapsAreHeardOnEachChangeButNeverOnTheFirstSample()
         {
-            Host h = Start(); h.RunTo(2.1);
+            Host h = World.StartRendered(); h.RunTo(2.1);
             int n = Record.Sounds.Count;
             foreach (string ev in new[] { "player Oda 0 0 4", "player Eik 0 0 -4", "zdo Oda Drumming true", "zdo Oda DrumSeq 7", "zdo Eik Drumming true" }) h.Do(ev);
             h.RunTo(2.5);
@@ -181,7 +173,7 @@ namespace DifferentStrokes.Tests
             foreach (var (name, drum, ms) in new[] { ("Oda", 0.5f, now), ("Eik", 0.3f, now), ("Ulf", 0.9f, now - 3500) })
             {
                 h.Do($"player {name} 0 0 {drum * 4}");
-                ZDO z = Zdo(h.Players[name]);
+                ZDO z = Compat.GetZdo(h.Players[name]);
                 z.Set(Keys.Drumming, true); z.Set(Keys.Drum, drum); z.Set(Keys.DrumGroove, 1f); z.Set(Keys.DrumTime, ms);
             }
             h.RunTo(2.2);

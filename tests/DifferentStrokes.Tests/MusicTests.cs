@@ -12,13 +12,6 @@ namespace DifferentStrokes.Tests
 {
     public class MusicTests
     {
-        // A fresh world once the synth's worker has rendered and its clips are made.
-        static Host Ready()
-        {
-            Host h = World.Start();
-            World.SynthReady();
-            return h;
-        }
         static readonly string[] Sit = { "2.0 tap UpArrow", "2.5 tap Alpha2" };
 
         [Theory]
@@ -26,7 +19,7 @@ namespace DifferentStrokes.Tests
         [InlineData(true, "DS_More0", "at=2.40", "DS_More1", "at=3.60")]
         public void RowingPlaysHeaveAndHoOnTheStrokeClockThroughTheSfxGroup(bool band, string heave, string heaveAt, string ho, string hoAt)
         {
-            Host h = Ready();
+            Host h = World.StartRendered();
             Cfg.BandSounds.Value = band;
             h.Play(Sit);
             h.RunTo(3.8);
@@ -42,7 +35,7 @@ namespace DifferentStrokes.Tests
         [InlineData(false)]  // the camera 200 m off
         public void NothingPlaysWithDrumsAndChantOffOrTheCameraFar(bool off)
         {
-            Host h = Ready();
+            Host h = World.StartRendered();
             if (off) Cfg.MusicEnabled.Value = false;
             else { GameCamera.instance.enabled = false; Camera.main.transform.position = h.Ship.transform.position + Vector3.up * 200f; }
             h.Play(Sit);
@@ -53,7 +46,7 @@ namespace DifferentStrokes.Tests
         [Fact]
         public void SynthMakesEveryClipAt32kHzAndNoneSilent()
         {
-            Ready();
+            World.StartRendered();
             var clips = typeof(Synth).GetFields().Where(f => f.FieldType == typeof(AudioClip)).Select(f => (AudioClip)f.GetValue(null)).Concat(Synth.More).ToList();
             Assert.Equal(31, clips.Count);
             Assert.All(clips, c =>
@@ -117,7 +110,7 @@ namespace DifferentStrokes.Tests
         [Fact]
         public void VolumeSliderWritesItsSettingRoundedAndMasterPlaysAPreviewTap()
         {
-            Host h = Ready();
+            Host h = World.StartRendered();
             h.Play(new[] { "1.0 menu on", "1.2 mouse 1889 277", "1.5 mouse 1772 364 down", "1.6 mouse 1740 364", "1.7 mouse 1740 364 up" });
             Assert.Equal(0.29f, Cfg.ChantVolume.Value);
             Assert.Contains("ChantVolume = 0.29", File.ReadAllText(World.CfgFile));

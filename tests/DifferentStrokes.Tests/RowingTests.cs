@@ -23,7 +23,6 @@ namespace DifferentStrokes.Tests
             h.Play(new[] { "1 tap UpArrow" });
             return h;
         }
-        static ZDO Z(Host h) { return h.Me.GetComponent<ZNetView>().GetZDO(); }
         static Vector3 Walk(Host h) { h.Me.SetControls(Vector3.forward, false, false, false, false, false, false); return h.Me.GetMoveDir(); }
         static string Logged(Action a)
         {
@@ -41,7 +40,7 @@ namespace DifferentStrokes.Tests
             World.Set(typeof(DifferentStrokesPlugin), "_guardOff", false); World.Set(typeof(DifferentStrokesPlugin), "_inputPatched", false);
             Host h = null;
             string log = Logged(() => h = Row("[Visuals]\nMinigameStyle = " + style + "\n"));
-            ZDO z = Z(h);
+            ZDO z = Compat.GetZdo(h.Me);
             Assert.Single(Regex.Matches(log, "walking guard on Player.SetControls applied"));
             Assert.True(z.GetBool(Keys.Rowing)); Assert.Equal(1f, z.GetFloat(Keys.Side)); Assert.Equal("4.16.0", z.GetString(Keys.Ver));
             Assert.Equal("sit", h.Me.m_emote);
@@ -126,8 +125,8 @@ namespace DifferentStrokes.Tests
         {
             Host h = World.Start();
             World.Set(h.Plugin, "_catchQ", catchQ); World.Set(h.Plugin, "_streak", before);
-            World.Call(h.Plugin, "EndStroke", Z(h), 0.5 + late / 2.4, forced);
-            Assert.Equal(after, Z(h).GetInt(Keys.Streak));
+            World.Call(h.Plugin, "EndStroke", Compat.GetZdo(h.Me), 0.5 + late / 2.4, forced);
+            Assert.Equal(after, Compat.GetZdo(h.Me).GetInt(Keys.Streak));
             Assert.Equal(flash, World.Get<string>(h.Plugin, "_flashFinish"));
         }
 
@@ -142,8 +141,8 @@ namespace DifferentStrokes.Tests
             Host h = Row();
             h.Play(keys.Split(',').Concat(new[] { "4.8 press UpArrow", "6.0 release UpArrow" }).OrderBy(l => double.Parse(l.Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture)));
             h.RunTo(7.5);
-            Assert.Equal(strokes, Z(h).GetInt(Keys.Stroke));
-            if (strokes == 2) Assert.InRange(Z(h).GetLong(Keys.Time), 6250, 6300);
+            Assert.Equal(strokes, Compat.GetZdo(h.Me).GetInt(Keys.Stroke));
+            if (strokes == 2) Assert.InRange(Compat.GetZdo(h.Me).GetLong(Keys.Time), 6250, 6300);
         }
 
         [Fact]
@@ -152,10 +151,10 @@ namespace DifferentStrokes.Tests
             Host h = Row();
             h.Play(new[] { "2 tap Keypad0", "4.8 press UpArrow", "5 tap Insert" });
             h.RunTo(5.1);
-            Assert.Equal(-1f, Z(h).GetFloat(Keys.Side));
+            Assert.Equal(-1f, Compat.GetZdo(h.Me).GetFloat(Keys.Side));
             h.Play(new[] { "6 release UpArrow", "6.5 tap Insert" });
             h.RunTo(6.6);
-            Assert.Equal(1f, Z(h).GetFloat(Keys.Side));
+            Assert.Equal(1f, Compat.GetZdo(h.Me).GetFloat(Keys.Side));
         }
 
         [Theory]
@@ -167,9 +166,9 @@ namespace DifferentStrokes.Tests
         {
             Host h = Row();
             string log = Logged(() => { if (act == "die") h.Me.SetHealth(0f); else if (act != "wait") h.Do(act); h.RunTo(act == "wait" ? 12.9 : 1.1); });
-            if (act == "wait") { Assert.True(Z(h).GetBool(Keys.Rowing)); log += Logged(() => h.RunTo(13.1)); }
+            if (act == "wait") { Assert.True(Compat.GetZdo(h.Me).GetBool(Keys.Rowing)); log += Logged(() => h.RunTo(13.1)); }
             Assert.Contains("rowing stopped: " + why, log);
-            Assert.False(Z(h).GetBool(Keys.Rowing)); Assert.False(h.Me.InEmote());
+            Assert.False(Compat.GetZdo(h.Me).GetBool(Keys.Rowing)); Assert.False(h.Me.InEmote());
         }
     }
 }

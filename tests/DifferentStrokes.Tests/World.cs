@@ -29,12 +29,14 @@ namespace DifferentStrokes.Tests
             return Host.Start(typeof(DifferentStrokesPlugin));
         }
 
-        // Waits for the synth's worker to render the built-in clips, then makes them.
-        public static void SynthReady()
+        // A fresh world once the synth's worker has rendered the built-in clips and they are made.
+        public static Host StartRendered()
         {
+            Host h = Start();
             Synth.Build();
             Assert.True(SpinWait.SpinUntil(() => Get<bool>(typeof(Synth), "_ready"), 60000));
             Synth.Pump();
+            return h;
         }
 
         public static string CfgFile => Path.Combine(Paths.ConfigPath, DifferentStrokesPlugin.Guid + ".cfg");
