@@ -38,6 +38,9 @@ namespace Example
             return h;
         }
 
+        // The ship's speed along its heading.
+        public float Speed => Vector3.Dot(Ship.m_body.linearVelocity, Ship.transform.forward);
+
         // A ship-local spot, Y above the deck.
         public Vector3 Deck(float x, float y, float z) { return Ship.transform.TransformPoint(new Vector3(x, DeckY + y, z)); }
 
@@ -112,8 +115,7 @@ namespace Example
                 b.AppendLine("status held: " + se.m_name + " [" + se.GetIconText() + "] " + se.GetRemaningTime().ToString("0", CultureInfo.InvariantCulture) + " s");
             foreach (KeyValuePair<string, int> p in Record.Particles.OrderBy(p => p.Key)) b.AppendLine("particles: " + p.Key + " " + p.Value);
             Record.Particles.Clear();
-            Vector3 v = Ship.m_body.linearVelocity;
-            b.AppendLine("ship: speed " + Vector3.Dot(v, Ship.transform.forward).ToString("0.00", CultureInfo.InvariantCulture) + " m/s, heading "
+            b.AppendLine("ship: speed " + Speed.ToString("0.00", CultureInfo.InvariantCulture) + " m/s, heading "
                 + Ship.transform.eulerAngles.y.ToString("0.0", CultureInfo.InvariantCulture) + " deg, setting " + Ship.m_speed);
             if (Camera.main != null) b.AppendLine("camera: fov " + Camera.main.fieldOfView.ToString("0.0", CultureInfo.InvariantCulture));
             foreach (GameObject o in Driver.Live.OfType<GameObject>().Where(o => o.name.StartsWith("DS_") && o.activeInHierarchy))

@@ -11,7 +11,6 @@ namespace DifferentStrokes.Tests
     public class CrewTests
     {
         static CrewShip Crew(Host h) { return h.Ship.GetComponent<CrewShip>(); }
-        static float Speed(Host h) { return Vector3.Dot(h.Ship.m_body.linearVelocity, h.Ship.transform.forward); }
         // A stroke as a rower's client publishes it (starboard oar), age seconds ago.
         static void Stroke(ZDO z, float q, int cmd = 0, float err = 0f, double age = 0)
         {
@@ -27,11 +26,11 @@ namespace DifferentStrokes.Tests
             Host h = World.Start();
             h.Play(new[] { "1 player Bob -1 0 2", "1.5 zdo Bob Ver 3.0.0", "1.5 zdo Bob Rowing true", "2 zdo Bob Quality 1", "2 zdo Bob Stroke 1", "2 zdo Bob Time 2000" });
             h.RunTo(3);
-            float v = Speed(h);
+            float v = h.Speed;
             h.Play(new[] { "5 zdo Bob Stroke 2", "5 zdo Bob Time 5000" });
             h.RunTo(6);
             Assert.Equal(Ship.Speed.Stop, h.Ship.m_speed);
-            Assert.True(v > 0.2f && Speed(h) > v + 0.5f);
+            Assert.True(v > 0.2f && h.Speed > v + 0.5f);
             Assert.Single(Stubs.Record.Messages, m => m == "Bob runs DifferentStrokes 3.0.0 (you have 4.16.0).");
         }
 
@@ -70,7 +69,7 @@ namespace DifferentStrokes.Tests
             h.RunTo(1.5);
             Assert.Equal(yaw, Math.Sign(Mathf.DeltaAngle(0f, h.Ship.transform.eulerAngles.y)));
             Assert.Equal(crab, Mathf.Abs(Mathf.DeltaAngle(0f, h.Ship.transform.eulerAngles.z)) > 0.5f);
-            Assert.Equal(crab, Speed(h) < 2.4f);
+            Assert.Equal(crab, h.Speed < 2.4f);
         }
 
         [Theory]
