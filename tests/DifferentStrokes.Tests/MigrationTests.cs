@@ -30,6 +30,23 @@ namespace DifferentStrokes.Tests
             ab.Save(path);
         }
 
+        // The static constructor migrates, once a process: a fresh copy of the plug-in runs it for this folder and is
+        // unloaded again, so that no second copy of the plug-in's methods stays loaded beside the one under test.
+        static void Migrate()
+        {
+            WeakReference copy = RunFreshCopy();
+            for (int i = 0; copy.IsAlive && i < 100; i++) { GC.Collect(); GC.WaitForPendingFinalizers(); }
+            Assert.False(copy.IsAlive);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static WeakReference RunFreshCopy()
+        {
+            var context = new AssemblyLoadContext(null, true);
+            RuntimeHelpers.RunClassConstructor(context.LoadFromAssemblyPath(P.Assembly.Location).GetType(P.FullName).TypeHandle);
+            context.Unload();
+            return new WeakReference(context);
+        }
+
         [Fact]
         public void OldVersionIsBackedUpResetAndItsTutorialAnswerCarried()
         {
@@ -42,9 +59,7 @@ namespace DifferentStrokes.Tests
                 Write(World.CfgFile + ".bak-4.14.0", "older");
                 File.Copy(P.Assembly.Location, Path.Combine(Directory.CreateDirectory(Path.Combine(plugins, "Old")).FullName, "DifferentStrokes.dll"));
                 Write(Path.Combine(plugins, "Old", "manifest.json"), "{}");
-                // The static constructor migrates, once a process: a fresh copy of the plug-in runs it for this folder.
-                Type fresh = new AssemblyLoadContext(null).LoadFromAssemblyPath(P.Assembly.Location).GetType(P.FullName);
-                RuntimeHelpers.RunClassConstructor(fresh.TypeHandle);
+                Migrate();
             });
             string cfg = File.ReadAllText(World.CfgFile);
             Assert.Contains("TutorialChoice = Accepted", cfg);
