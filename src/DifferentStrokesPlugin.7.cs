@@ -399,14 +399,14 @@ namespace DifferentStrokes
                 // adds 0.315.
                 _drumCad = Mathf.Min(1f, _drumCad + 0.14f * acen * bonus);
                 _drumStreak++;
-                if (tap) _drumEvt = 1;
+                if (tap) _drumEvt = 2;
                 // Every 8th perfect in a row shows the groove count instead of PERFECT.
                 _drumFlash = (_drumStreak % 8 == 0) ? "GROOVE x" + _drumStreak : "PERFECT";
                 _drumFlashCol = (_drumStreak % 8 == 0) ? Ui.Gold : Ui.Good;
             }
             else if (qual > 0f)
             {
-                if (tap) _drumEvt = 2;
+                if (tap) _drumEvt = 1;
                 _drumCad = Mathf.Min(1f, _drumCad + 0.07f * acen * bonus);
                 _drumFlash = "GOOD"; _drumFlashCol = Ui.Ok;
             }

@@ -303,10 +303,6 @@ namespace BepInEx.Configuration
         }
         public string Serialize() => _keys == null ? "" : string.Join(" + ", _keys);
         public override string ToString() => Serialize();
-        private bool Mods() { foreach (KeyCode m in Modifiers) if (!Input.GetKey(m)) return false; return true; }
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Mods();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Mods();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Mods();
         public bool Equals(KeyboardShortcut o) => MainKey == o.MainKey && Modifiers.SequenceEqual(o.Modifiers);
         public override bool Equals(object o) => o is KeyboardShortcut k && Equals(k);
         public override int GetHashCode() { int h = (int)MainKey; foreach (KeyCode m in Modifiers) h = h * 31 + (int)m; return h; }
@@ -329,11 +325,8 @@ namespace BepInEx.Logging
         {
             lock (Lock) { System.Console.Out.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data); System.Console.Out.Flush(); }
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -13,7 +13,6 @@ public class ZDO
 
     public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
-    public bool HasOwner() { return m_owner != 0; }
     public bool IsOwner() { return m_owner == ZNet.GetUID(); }
 
     private void Put(int key, object v) { m_values[key] = v; m_dataRevision++; }
@@ -83,16 +82,11 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     private static long s_uid = 1;
     public static long GetUID() { return s_uid; }
-    public static void SetUID(long uid) { s_uid = uid; }
     // Server clock minus local clock, seconds.
     public double m_timeOffset;
-    public bool m_isServer = true;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public double GetTimeSeconds() { return Time.timeAsDouble + m_timeOffset; }
-    public DateTime GetTime() { return new DateTime((long)(GetTimeSeconds() * TimeSpan.TicksPerSecond)); }
-    public bool IsServer() { return m_isServer; }
-    public bool IsDedicated() { return false; }
 
     // Makes the game's managers (ZNet, ZoneSystem, Hud, Menu, Chat, MessageHud, Minimap, EnemyHud, InventoryGui) and a
     // "Main Camera" with Camera and GameCamera. ObjectDB is left out: with none, every item counts as existing.
@@ -110,7 +104,6 @@ public class ZNet : MonoBehaviour
 public static class ZDOVars
 {
     public static readonly int s_follow = "follow".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -126,7 +119,6 @@ public class ZoneSystem : MonoBehaviour
 
 public class Floating : MonoBehaviour
 {
-    public float m_waterLevelOffset;
     public float m_damping = 0.05f;
     // Buoyancy keeps the hull upright: a pull back to level (a roll of about 4 s).
     private void FixedUpdate()
@@ -145,7 +137,6 @@ public class Ship : MonoBehaviour
     public Rigidbody m_body;
     public BoxCollider m_floatCollider;
     public Speed m_speed = Speed.Stop;
-    public float m_rudderValue;
     private bool m_fwdHeld, m_backHeld;
 
     // A ship as the game builds one: ZNetView, Rigidbody, a hull BoxCollider of hullSize and a "FloatCollider" child of the same size, Ship, Floating.
@@ -174,10 +165,8 @@ public class Ship : MonoBehaviour
         foreach (BoxCollider b in GetComponentsInChildren<BoxCollider>()) if (b.gameObject != gameObject || m_floatCollider == null) m_floatCollider = b;
     }
     private void OnDestroy() { s_currentShips.Remove(this); }
-    public Speed GetSpeedSetting() { return m_speed; }
-    public float GetRudderValue() { return m_rudderValue; }
 
-    // The helm: a fresh forward push raises the speed setting one step, a fresh back push lowers it; sideways sets the rudder.
+    // The helm: a fresh forward push raises the speed setting one step, a fresh back push lowers it.
     public void ApplyControls(Vector3 dir)
     {
         bool fwd = dir.z > 0.5f, back = dir.z < -0.5f;
@@ -185,7 +174,6 @@ public class Ship : MonoBehaviour
         if (fwd && !m_fwdHeld && i < s_order.Length - 1) m_speed = s_order[i + 1];
         if (back && !m_backHeld && i > 0) m_speed = s_order[i - 1];
         m_fwdHeld = fwd; m_backHeld = back;
-        m_rudderValue = Mathf.Clamp(dir.x, -1f, 1f);
     }
 }
 
@@ -197,7 +185,6 @@ public class Hud : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsUserHidden() { return instance != null && instance.m_userHidden; }
-    public void SetUserHidden(bool hidden) { m_userHidden = hidden; }
 }
 
 public class Menu : MonoBehaviour
@@ -271,7 +258,6 @@ public class Minimap : MonoBehaviour
     }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsOpen() { return instance != null && instance.m_mode == MapMode.Large; }
-    public void SetMapMode(MapMode mode) { m_mode = mode; }
 }
 
 public class MessageHud : MonoBehaviour
@@ -280,7 +266,6 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null) { Show(type, text); }
     public static void Show(MessageType type, string text)
     {
         System.Console.WriteLine("[message] " + text);

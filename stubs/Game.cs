@@ -7,6 +7,8 @@ public static class StringExtensionMethods
 {
     public static int GetStableHashCode(this string s)
     {
+        // The scheme of the plug-in's own DebuffStatus.Hash, which looks status effects up by the
+        // hash it computes itself: the two must agree.
         int b0 = 5381, b1 = b0;
         for (int i = 0; i < s.Length && s[i] != '\0'; i += 2)
         {
@@ -74,7 +76,6 @@ public class Character : MonoBehaviour
     public void SetTamed(bool tamed) { m_tamed = tamed; }
     public virtual string GetHoverName() { return m_name; }
     public int GetLevel() { return m_level; }
-    public void SetLevel(int level) { m_level = level; }
     public float GetMaxHealth() { return m_health; }
     public float GetHealth() { return m_hp < 0f ? m_health : m_hp; }
     public void SetHealth(float hp) { m_hp = Mathf.Max(0f, hp); }
@@ -193,8 +194,6 @@ public class Player : Humanoid
     public string GetPlayerName() { return m_name; }
     public long GetPlayerID() { return m_playerID; }
     public SEMan GetSEMan() { return m_seman; }
-    public float GetStamina() { return m_stamina; }
-    public float GetMaxStamina() { return m_maxStamina; }
     public bool HaveStamina(float amount = 0f) { return m_stamina >= amount; }
     public void UseStamina(float v) { if (v <= 0f) return; m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaUsedAt = Time.time; }
 
@@ -317,7 +316,6 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) if (se.NameHash() == nameHash) return se;
         return null;
     }
-    public bool HaveStatusEffect(int nameHash) { return GetStatusEffect(nameHash) != null; }
     public List<StatusEffect> GetStatusEffects() { return m_statusEffects; }
 
     // Counts each effect's time up and drops those whose ttl ran out.

@@ -96,7 +96,6 @@ namespace UnityEngine
     {
         public string text = "";
         public Texture image;
-        public string tooltip = "";
         public static GUIContent none => new GUIContent();
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
@@ -132,12 +131,6 @@ namespace UnityEngine
             float iw = content?.image != null ? content.image.width : 0f, ih = content?.image != null ? content.image.height : 0f;
             return new Vector2(w * Size * 0.55f + iw + padding.horizontal,
                 Math.Max(lines.Length * Size * 1.3f, ih) + padding.vertical);
-        }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            int n = 0; int per = Math.Max(1, (int)((width - padding.horizontal) / (Size * 0.55f)));
-            foreach (string l in Lines(content)) n += wordWrap ? Math.Max(1, (l.Length + per - 1) / per) : 1;
-            return n * Size * 1.3f + padding.vertical;
         }
     }
 
@@ -257,21 +250,11 @@ namespace UnityEngine
         }
         int Index(int x, int y) => Wrap(y, h) * w + Wrap(x, w);
         public void SetPixel(int x, int y, Color c) { if (w > 0 && h > 0) px[Index(x, y)] = c; }
-        public Color GetPixel(int x, int y) => w > 0 && h > 0 ? px[Index(x, y)] : default;
-        public Color[] GetPixels() => (Color[])px.Clone();
-        public void SetPixels(Color[] colors) { if (colors.Length < px.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, px, px.Length); }
-        public Color32[] GetPixels32()
-        {
-            var o = new Color32[px.Length];
-            for (int i = 0; i < px.Length; i++) o[i] = new Color32(B(px[i].r), B(px[i].g), B(px[i].b), B(px[i].a));
-            return o;
-        }
         public void SetPixels32(Color32[] colors)
         {
             if (colors.Length < px.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < px.Length; i++) px[i] = new Color(colors[i].r / 255f, colors[i].g / 255f, colors[i].b / 255f, colors[i].a / 255f);
         }
-        static byte B(float f) => (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f);
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }

@@ -15,7 +15,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
@@ -40,13 +39,7 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) data[i] = _data.Length == 0 ? 0f : _data[(offsetSamples * channels + i) % _data.Length];
             return true;
         }
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            for (int i = 0; i < data.Length && _data.Length > 0; i++) _data[(offsetSamples * channels + i) % _data.Length] = data[i];
-            return true;
-        }
     }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
     public class AudioSource : Behaviour
@@ -55,7 +48,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
@@ -64,9 +56,6 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public int priority { get; set; } = 128;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         bool _on;
         double _start, _end = double.MaxValue;
@@ -91,33 +80,22 @@ namespace UnityEngine
             Stubs.Record.Sounds.Add(string.Format(CultureInfo.InvariantCulture, "{0} vol={1:0.00} pitch={2:0.00} at={3:0.00} pos=({4:0.00}, {5:0.00}, {6:0.00})", c.name, vol, pitch, at, p.x, p.y, p.z));
         }
         public void Play() => Begin(AudioSettings.dspTime, true);
-        public void PlayDelayed(float delay) => Begin(AudioSettings.dspTime + delay, true);
         public void PlayScheduled(double time) => Begin(Math.Max(time, AudioSettings.dspTime), true);
-        public void SetScheduledEndTime(double time) { if (_on) _end = time; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) Rec(clip, volume * volumeScale, AudioSettings.dspTime); }
         public void Stop() { _on = false; _offset = 0f; }
-        public void Pause() { if (isPlaying) { _offset = time; _on = false; _paused = true; } }
-        public void UnPause() { if (_paused) { _paused = false; Begin(AudioSettings.dspTime, false); } }
-        bool _paused;
     }
 
     public static class AudioSettings
     {
         public static double dspTime => Time.timeAsDouble;
-        public static int outputSampleRate { get; set; } = 48000;
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
     }
 
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         float _aspect = -1f;
         public float aspect { get => _aspect > 0f ? _aspect : Screen.width / (float)Math.Max(1, Screen.height); set => _aspect = value; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public static Camera main
         {
             get
@@ -144,14 +122,6 @@ namespace UnityEngine
             Vector3 v = WorldToViewportPoint(position);
             return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float t = TanHalf;
-            var l = new Vector3((position.x * 2f - 1f) * position.z * t * aspect, (position.y * 2f - 1f) * position.z * t, position.z);
-            return transform.position + transform.rotation * l;
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / Screen.width, position.y / Screen.height, position.z));
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / Screen.width, position.y / Screen.height, position.z);
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -182,11 +152,10 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier { get; set; }
             public MinMaxCurve startLifetime { get; set; } = 5f;
             public MinMaxCurve startSize { get; set; } = 1f;
-            public MinMaxCurve startSpeed { get; set; } = 5f;
             public MinMaxGradient startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
             public int maxParticles { get; set; } = 1000;
         }
-        public class EmissionModule { public bool enabled { get; set; } = true; public MinMaxCurve rateOverTime { get; set; } = 10f; }
+        public class EmissionModule { public bool enabled { get; set; } = true; }
         public class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = new Color(1f, 1f, 1f, 1f); }
         public class SizeOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve size { get; set; } = 1f; }
         public struct EmitParams
@@ -200,7 +169,6 @@ namespace UnityEngine
         readonly List<float> _dies = new List<float>();
         bool _playing;
         public bool isPlaying => _playing;
-        public bool isStopped => !_playing;
         public int particleCount { get { _dies.RemoveAll(d => d <= Time.time); return _dies.Count; } }
         public void Emit(int count) => Add(count, main.startLifetime.constant);
         public void Emit(EmitParams emitParams, int count) => Add(count, emitParams.startLifetime > 0f ? emitParams.startLifetime : main.startLifetime.constant);
@@ -254,7 +222,6 @@ namespace UnityEngine
         public int renderQueue { get => _queue >= 0 ? _queue : 2000; set => _queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool HasProperty(string name) => _p.ContainsKey(name);
         public void SetColor(string name, Color value) => _p[name] = value;
         public Color GetColor(string name) => _p.TryGetValue(name, out object v) && v is Color c ? c : new Color(1f, 1f, 1f, 1f);
         public void SetFloat(string name, float value) => _p[name] = value;
@@ -265,7 +232,7 @@ namespace UnityEngine
         public Texture GetTexture(string name) => _p.TryGetValue(name, out object v) ? v as Texture : null;
     }
 
-    public class Avatar : Object { public bool isHuman { get; set; } = true; public bool isValid { get; set; } = true; }
+    public class Avatar : Object { public bool isHuman { get; set; } = true; }
 
     public class Animator : Behaviour
     {
@@ -337,7 +304,6 @@ namespace UnityEngine
         public float stretchingStiffness { get; set; } = 1f;
         public float bendingStiffness { get; set; }
         public Vector3 randomAcceleration { get; set; }
-        public Vector3 externalAcceleration { get; set; }
     }
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -375,7 +341,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public Keyframe[] keys { get => _k.ToArray(); set { _k.Clear(); if (value != null) _k.AddRange(value); _k.Sort((a, b) => a.time.CompareTo(b.time)); } }
         public int length => _k.Count;
-        public int AddKey(float time, float value) { _k.Add(new Keyframe(time, value)); _k.Sort((a, b) => a.time.CompareTo(b.time)); return _k.FindIndex(k => k.time == time); }
         public float Evaluate(float time)
         {
             if (_k.Count == 0) return 0f;
@@ -388,17 +353,10 @@ namespace UnityEngine
 }
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
+    public class AudioMixerGroup : Object { }
     public class AudioMixer : Object
     {
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-        {
-            var r = new List<AudioMixerGroup>();
-            foreach (AudioMixerGroup g in Resources.FindObjectsOfTypeAll<AudioMixerGroup>())
-                if (g != null && g.audioMixer == this && (string.IsNullOrEmpty(subPath) || g.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0)) r.Add(g);
-            return r.ToArray();
-        }
     }
 }
 namespace UnityEngine.Rendering { public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha } }

@@ -284,9 +284,7 @@ namespace UnityEngine
             return new Vector4(m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w, m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
                 m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w, m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
         }
-        public Vector3 MultiplyPoint(Vector3 p) { Vector4 v = this * new Vector4(p.x, p.y, p.z, 1); return v.w == 0 ? (Vector3)v : new Vector3(v.x / v.w, v.y / v.w, v.z / v.w); }
         public Vector3 MultiplyPoint3x4(Vector3 p) { return this * new Vector4(p.x, p.y, p.z, 1); }
-        public Vector3 MultiplyVector(Vector3 p) { return this * new Vector4(p.x, p.y, p.z, 0); }
         public Matrix4x4 inverse
         {
             get
@@ -357,12 +355,10 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble => _inFixed ? _fixedTime : _time;
-        public static float fixedTime => (float)_fixedTime;
         public static float deltaTime => _inFixed ? fixedDeltaTime : _dt;
         // No time scale here: unscaled and real time run with game time.
         public static float unscaledTime => (float)_time;
         public static float unscaledDeltaTime => _dt;
-        public static float realtimeSinceStartup => (float)_time;
         public static double realtimeSinceStartupAsDouble => _time;
         public static int frameCount => _frame;
     }
@@ -382,7 +378,6 @@ namespace UnityEngine
         public static void Log(object m) { System.Console.WriteLine(m); }
         public static void LogWarning(object m) { System.Console.WriteLine("Warning: " + m); }
         public static void LogError(object m) { System.Console.Error.WriteLine("Error: " + m); }
-        public static void LogException(Exception e) { System.Console.Error.WriteLine(e); }
     }
 
 
@@ -394,8 +389,8 @@ namespace UnityEngine
         public static float GetFloat(string k, float d = 0f) { return _d.TryGetValue(k, out var v) && v is float f ? f : d; }
         public static int GetInt(string k, int d = 0) { return _d.TryGetValue(k, out var v) && v is int i ? i : d; }
         public static string GetString(string k, string d = "") { return _d.TryGetValue(k, out var v) && v is string s ? s : d; }
-        public static void SetFloat(string k, float v) { _d[k] = v; } public static void SetInt(string k, int v) { _d[k] = v; } public static void SetString(string k, string v) { _d[k] = v; }
-        public static bool HasKey(string k) { return _d.ContainsKey(k); } public static void DeleteKey(string k) { _d.Remove(k); } public static void DeleteAll() { _d.Clear(); } public static void Save() { }
+        public static void SetFloat(string k, float v) { _d[k] = v; } public static void SetInt(string k, int v) { _d[k] = v; }
+        public static void DeleteAll() { _d.Clear(); } public static void Save() { }
     }
 
     public static class Resources
@@ -589,7 +584,6 @@ namespace UnityEngine
     {
         bool _enabled = true;
         public bool enabled { get { return _enabled; } set { if (_enabled == value) return; _enabled = value; if (this is MonoBehaviour mb) Life.Sync(mb); } }
-        public bool isActiveAndEnabled => _enabled && !_destroyed && _go != null && _go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -668,7 +662,6 @@ namespace UnityEngine
         public Quaternion rotation { get { return _parent == null ? _lr : _parent.rotation * _lr; } set { _lr = (_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value).normalized; } }
         public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return _lr.eulerAngles; } set { _lr = Quaternion.Euler(value); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
         public Vector3 right { get { return rotation * Vector3.right; } set { rotation = Quaternion.FromToRotation(Vector3.right, value); } }
         public Vector3 up { get { return rotation * Vector3.up; } set { rotation = Quaternion.FromToRotation(Vector3.up, value); } }
@@ -714,8 +707,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(float x, float y, float z) { return rotation * new Vector3(x, y, z); }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
         public Vector3 InverseTransformDirection(float x, float y, float z) { return InverseTransformDirection(new Vector3(x, y, z)); }
-        public Vector3 TransformVector(Vector3 v) { return TransformPoint(v) - TransformPoint(Vector3.zero); }
-        public Vector3 InverseTransformVector(Vector3 v) { return InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero); }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
 
@@ -818,7 +809,6 @@ namespace UnityEngine
             }
         }
         public void AddForce(float x, float y, float z, ForceMode m = ForceMode.Force) { AddForce(new Vector3(x, y, z), m); }
-        public void AddRelativeForce(Vector3 f, ForceMode m = ForceMode.Force) { AddForce(transform.TransformDirection(f), m); }
         // Torques as world-space vectors; Acceleration / VelocityChange bypass the inertia tensor.
         public void AddTorque(Vector3 t, ForceMode m = ForceMode.Force)
         {
@@ -831,13 +821,6 @@ namespace UnityEngine
             }
         }
         public void AddTorque(float x, float y, float z, ForceMode m = ForceMode.Force) { AddTorque(new Vector3(x, y, z), m); }
-        public void AddRelativeTorque(Vector3 t, ForceMode m = ForceMode.Force) { AddTorque(transform.TransformDirection(t), m); }
-        public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode m = ForceMode.Force)
-        {
-            AddForce(f, m);
-            Vector3 tq = Vector3.Cross(p - worldCenterOfMass, f);
-            if (m == ForceMode.Force || m == ForceMode.Impulse) AddTorque(tq, m); else AddTorque(tq * mass, m == ForceMode.Acceleration ? ForceMode.Force : ForceMode.Impulse);
-        }
         Vector3 ApplyInvInertia(Vector3 t) { Quaternion r = transform.rotation; Vector3 l = Quaternion.Inverse(r) * t, I = inertiaTensor; return r * new Vector3(l.x / I.x, l.y / I.y, l.z / I.z); }
         Vector3 ApplyInertia(Vector3 a) { Quaternion r = transform.rotation; Vector3 l = Quaternion.Inverse(r) * a; return r * Vector3.Scale(l, inertiaTensor); }
         public Vector3 GetPointVelocity(Vector3 p) { return velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass); }

@@ -82,12 +82,12 @@ namespace DifferentStrokes.Tests
         }
 
         [Theory]
-        [InlineData(1f, true, true, 16, 0.5f + 0.14f * 1.5f * 1.5f, 17)]
-        [InlineData(0.6f, true, false, 4, 0.5f + 0.07f * 1.125f, 4)]
-        [InlineData(0f, true, false, 4, 0.43f, 0)]
-        [InlineData(0f, false, true, 4, 0.35f, 0)]
-        [InlineData(0f, false, false, 0, 0.4f, 0)]
-        public void ResultsMoveCadenceAndStreak(float q, bool tap, bool accent, int streak, float cad, int streakAfter)
+        [InlineData(1f, true, true, 16, 0.5f + 0.14f * 1.5f * 1.5f, 17, 2)]
+        [InlineData(0.6f, true, false, 4, 0.5f + 0.07f * 1.125f, 4, 1)]
+        [InlineData(0f, true, false, 4, 0.43f, 0, 3)]
+        [InlineData(0f, false, true, 4, 0.35f, 0, 0)]
+        [InlineData(0f, false, false, 0, 0.4f, 0, 0)]
+        public void ResultsMoveCadenceStreakAndTheSparksGrade(float q, bool tap, bool accent, int streak, float cad, int streakAfter, int evt)
         {
             Host h = Helm();
             World.Set(h.Plugin, "_drumCad", 0.5f);
@@ -96,6 +96,7 @@ namespace DifferentStrokes.Tests
             Assert.Equal(cad, World.Get<float>(h.Plugin, "_drumCad"), 4);
             Assert.Equal(streakAfter, World.Get<int>(h.Plugin, "_drumStreak"));
             Assert.Equal(cad, Compat.GetZdo(h.Me).GetFloat(Keys.Drum), 4);
+            Assert.Equal(evt, World.Get<int>(h.Plugin, "_drumEvt"));   // DrumHud: 1 good, 2 perfect
         }
 
         [Fact]
