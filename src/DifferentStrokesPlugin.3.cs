@@ -492,10 +492,11 @@ namespace DifferentStrokes
 	
 		 float cap = Screen.width * 0.34f;
 			
-			// Up to three passes: measure at the current scale, then place the card below the
+			// Up to four passes: measure at the current scale, then place the card below the
 			// minimap, the status icons and 18% of the screen height. If it is wider than 34% of
-			// the screen or taller than the space below hy, shrink it.
-			for (int pass = 0; pass < 3; pass++)
+			// the screen or taller than the space below hy, shrink it, at most three times, so the
+			// last pass measures the final scale.
+			for (int pass = 0; pass < 4; pass++)
 			{
 				kw = 0f;
 				cw = 0f;
@@ -530,7 +531,7 @@ namespace DifferentStrokes
                     hy = Mathf.Max(hy, ((graphG ? 134f * gsG : 12f * cardSG)) + 74f * cardSG + 30f * s);
                 float ny = Screen.height - pad - hy;
                 float fit = Mathf.Min(new float[]{1f, cap / hw, ny / pillH});
-				if (fit >= 0.995f)
+				if (fit >= 0.995f || pass == 3)
 				{
 					break;
 				}

@@ -6,7 +6,8 @@ using HarmonyLib;
 using UnityEngine;
 namespace DifferentStrokes {
 public partial class DifferentStrokesPlugin : BaseUnityPlugin {
-    // Arrow glyph: 0 down, 1 up, 2 left, 3 right. Every arrow in the intro is
+    // Arrow glyph: 0 up, 1 down, 2 left, 3 right on screen, as ArrowDir numbers
+    // them (GUI y grows downward, so up is Vector2.down). Every arrow in the intro is
     // drawn here so the keys and the swimming marker agree.
     private void Arrow(Vector2 c, int dir, float r, Color col) {
         Vector2 i = dir == 0 ? Vector2.down : dir == 1 ? Vector2.up : dir == 2 ? Vector2.left : Vector2.right;

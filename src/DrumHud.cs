@@ -81,10 +81,10 @@ internal static class DrumHud {
         float gHalf = st.GoodSlots * PerSlot * s, pHalf = st.PerfSlots * PerSlot * s;
         // The wider good window is filled first so the narrower perfect window lies over it. With
         // GoodSlots 0.5, PerSlot 36 and s 1, the band reaches 18 px each side of the marker.
-        Ui.Fill(new Rect(hitX - gHalf, ty - 38f * s, gHalf * 2f, 76f * s), new Color(cPerf.r, cPerf.g, cPerf.b, 0.10f));
-        Ui.Fill(new Rect(hitX - pHalf, ty - 38f * s, pHalf * 2f, 76f * s), new Color(cGood.r, cGood.g, cGood.b, 0.16f));
-        StopLine(hitX - gHalf, ty, cPerf, 0.65f, s); StopLine(hitX + gHalf, ty, cPerf, 0.65f, s);
-        StopLine(hitX - pHalf, ty, cGood, 0.95f, s); StopLine(hitX + pHalf, ty, cGood, 0.95f, s);
+        Ui.Fill(new Rect(hitX - gHalf, ty - 38f * s, gHalf * 2f, 76f * s), new Color(cGood.r, cGood.g, cGood.b, 0.10f));
+        Ui.Fill(new Rect(hitX - pHalf, ty - 38f * s, pHalf * 2f, 76f * s), new Color(cPerf.r, cPerf.g, cPerf.b, 0.16f));
+        StopLine(hitX - gHalf, ty, cGood, 0.65f, s); StopLine(hitX + gHalf, ty, cGood, 0.65f, s);
+        StopLine(hitX - pHalf, ty, cPerf, 0.95f, s); StopLine(hitX + pHalf, ty, cPerf, 0.95f, s);
 
         // The hit marker: a ring of dots that pulses on each hit
         _pulse = Mathf.MoveTowards(_pulse, 0f, dt * 3f);

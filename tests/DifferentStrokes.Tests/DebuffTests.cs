@@ -78,16 +78,20 @@ namespace DifferentStrokes.Tests
         public void ACrewmatesCallPlaysOncePerRiseAtThemAndNotForTheFirstValue()
         {
             Host h = World.Start();
-            h.Play(new[] { "0.1 player Ann 0 0 2", "0.1 zdo Ann BlisterEvt 5", "0.1 zdo Ann SoreEvt 2" });
+            h.Play(new[] { "0.1 player Ann 0 0 2", "0.1 player Bo 0 0 -2", "0.1 zdo Ann BlisterEvt 5", "0.1 zdo Bo SoreEvt 2" });
             h.RunTo(3);
             Assert.Equal(0, Sounds("db/"));
-            h.Play(new[] { "3 zdo Ann BlisterEvt 6", "4 zdo Ann BlisterEvt 6", "4 zdo Ann SoreEvt 3" });
+            h.Play(new[] { "3 zdo Ann BlisterEvt 6", "4 zdo Ann BlisterEvt 6", "4 zdo Bo SoreEvt 3" });
             h.RunTo(5);
             Assert.Equal(1, Sounds("db/blister_"));
             Assert.Equal(1, Sounds("db/sore_"));
             Vector3 at = h.Players["Ann"].transform.position + Vector3.up * 1.4f;
             Assert.EndsWith(string.Format(CultureInfo.InvariantCulture, "pos=({0:0.00}, {1:0.00}, {2:0.00})", at.x, at.y, at.z),
                 Record.Sounds.First(s => s.StartsWith("db/blister_")));
+            // Bo's call, placed later, leaves Ann's source where it was
+            var src = World.Get<AudioSource[]>(typeof(Sfx), "_src").Select(a => a.transform.position).ToList();
+            Assert.Contains(at, src);
+            Assert.Contains(src, p => p.z == -2f);
         }
     }
 }
