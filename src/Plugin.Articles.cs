@@ -288,8 +288,8 @@ namespace DifferentStrokes
                         // the crew's band, with this step's player highlighted
                         int s = 0;
                         // The players of steps k down to 0 are read as one flat list, newest
-                        // first, and s counts through it. The break leaves only the inner loop; name != null then
-                        // stops the outer one.
+                        // first, and s counts through it. The break leaves only the inner loop;
+                        // name != null then stops the outer one.
                         for (int i = k; i >= 0 && name == null; i--)
                             for (int j = 0; j < inBand[i].Length; j++, s++)
                                 if (s == r) { name = inBand[i][j]; mine = (i == k); break; }
