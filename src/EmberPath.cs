@@ -15,8 +15,8 @@ namespace DifferentStrokes
 		public const float PathPx = 430f;
 		public const float Ky = 260f;
 		public static float XMin, XMax, YMin, YMax, XMid, Kx;
-		private static Vector2[] _p;
-		private static sbyte[] _w;
+		private static Vector2[] _path;
+		private static sbyte[] _water;
 		private static readonly float[] _cumD = new float[257];
 		private static readonly float[] _cumR = new float[257];
 		/// <summary>
@@ -26,7 +26,7 @@ namespace DifferentStrokes
 
 		private static void Load()
 		{
-			if (_p != null)
+			if (_path != null)
 				return;
 			byte[] pb = System.Convert.FromBase64String(
 				EmberData.Path);
@@ -45,10 +45,10 @@ namespace DifferentStrokes
 			var weights = new sbyte[wb.Length];
 			for (int i = 0; i < wb.Length; i++)
 				weights[i] = (sbyte)wb[i];
-			_w = weights;
-			// _p must be set before Table runs, because Table calls At, and At calls Load again
-			// while _p is still null.
-			_p = path;
+			_water = weights;
+			// _path must be set before Table runs, because Table calls At, and At calls Load again
+			// while _path is still null.
+			_path = path;
 			XMin = YMin = 1e9f; XMax = YMax = -1e9f;
 			for (int i = 0; i < n; i++)
 			{
@@ -82,13 +82,13 @@ namespace DifferentStrokes
 
 		public static Vector2 At(float w)
 		{
-			if (_p == null) Load();
+			if (_path == null) Load();
 			int n = EmberData.PathN;
 			// w wraps into [0, 1), and j wraps from 127 back to 0, so the last segment closes the
 			// curve.
 			float t = Mathf.Repeat(w, 1f) * n;
 			int i = ((int)t) % n, j = (i + 1) % n;
-			return Vector2.Lerp(_p[i], _p[j], t - Mathf.Floor(t));
+			return Vector2.Lerp(_path[i], _path[j], t - Mathf.Floor(t));
 		}
 
 		private static float Inv(float[] cum, float w0, float span, float f)
@@ -103,14 +103,14 @@ namespace DifferentStrokes
 				int mid = (lo + hi) >> 1;
 				if (cum[mid] <= target) lo = mid; else hi = mid;
 			}
-			float span2 = cum[hi] - cum[lo];
-			e = (lo + (span2 > 1e-4f ? (target - cum[lo]) / span2 : 0f)) / LT;
+			float segLen = cum[hi] - cum[lo];
+			e = (lo + (segLen > 1e-4f ? (target - cum[lo]) / segLen : 0f)) / LT;
 			return w0 + span * e;
 		}
 
 		public static Vector2 Along(float c, float drv)
 		{
-			if (_p == null) Load();
+			if (_path == null) Load();
 			c = Mathf.Repeat(c, 1f);
 			// c below drv maps to the draw phase and the rest to the return phase. With drv at 0
 			// or 1, one phase is skipped and there is no division by zero.
@@ -122,7 +122,7 @@ namespace DifferentStrokes
 
 		public static float Height(float c, float xn)
 		{
-			if (_p == null) Load();
+			if (_path == null) Load();
 			const int n = EmberData.WaterT;   // 가로 방향(w)
 			const int m = EmberData.WaterM;   // 세로 방향(x)
 			// The grid is 64 rows by c, with 48 weights per row. The row index wraps from 63 back
@@ -133,8 +133,8 @@ namespace DifferentStrokes
 			float u = Mathf.Clamp01(xn) * (m - 1);
 			int a = (int)u, b = Mathf.Min(a + 1, m - 1);
 			float cu = u - a;
-			float h0 = Mathf.Lerp((float)_w[i * m + a], (float)_w[i * m + b], cu);
-			float h1 = Mathf.Lerp((float)_w[j * m + a], (float)_w[j * m + b], cu);
+			float h0 = Mathf.Lerp(_water[i * m + a], _water[i * m + b], cu);
+			float h1 = Mathf.Lerp(_water[j * m + a], _water[j * m + b], cu);
 			// Scales a weight of 127 to 0.4 and -128 to about -0.403.
 			return Mathf.Lerp(h0, h1, ct) / 127f * EmberData.WaterAmp;
 		}
