@@ -185,9 +185,9 @@ internal static class EmberHud
 	/// </summary>
 	private static float SurfAt(float x, float x0, float x1, float sg, float cc, Vector2 o, float s)
 	{
-		float num = Mathf.Clamp01((x - x0) / (x1 - x0));
-		float num2 = EmberPath.Height(cc, (sg > 0f) ? num : (1f - num));
-		return o.y + (200f - num2 * 260f * 0.6f) * s;
+		float xn = Mathf.Clamp01((x - x0) / (x1 - x0));
+		float height = EmberPath.Height(cc, (sg > 0f) ? xn : (1f - xn));
+		return o.y + (WaterY - height * EmberPath.Ky * 0.6f) * s;
 	}
 
 	/// <summary>
@@ -197,12 +197,12 @@ internal static class EmberHud
 	/// </summary>
 	private static float Ripple(float x, float t, float emx, float prox, float s, float ripX, float ripT)
 	{
-		float num = x / s;
-		float num2 = 1.5f * Mathf.Sin(num * 0.09f + t * 3.2f) + 0.8f * Mathf.Sin(num * 0.23f - t * 4.7f) + 0.5f * Mathf.Sin(num * 0.41f + t * 6.1f);
-		float num3 = Mathf.Abs(x - emx) / s;
-		float num4 = num2 + prox * 3.4f * Mathf.Sin(num3 * 0.3f - t * 10f) * Mathf.Exp((0f - num3) / 60f);
-		float num5 = Mathf.Abs(x - ripX) / s;
-		return (num4 + 5.5f * Mathf.Sin(num5 * 0.26f - ripT * 13f) * Mathf.Exp((0f - num5) / 90f) * Mathf.Exp((0f - ripT) * 1.7f)) * s;
+		float ux = x / s;
+		float idle = 1.5f * Mathf.Sin(ux * 0.09f + t * 3.2f) + 0.8f * Mathf.Sin(ux * 0.23f - t * 4.7f) + 0.5f * Mathf.Sin(ux * 0.41f + t * 6.1f);
+		float bladeDist = Mathf.Abs(x - emx) / s;
+		float wave = idle + prox * 3.4f * Mathf.Sin(bladeDist * 0.3f - t * 10f) * Mathf.Exp(-bladeDist / 60f);
+		float splashDist = Mathf.Abs(x - ripX) / s;
+		return (wave + 5.5f * Mathf.Sin(splashDist * 0.26f - ripT * 13f) * Mathf.Exp(-splashDist / 90f) * Mathf.Exp(-ripT * 1.7f)) * s;
 	}
 
 	/// <summary>
@@ -218,9 +218,9 @@ internal static class EmberHud
 		{
 			return false;
 		}
-		float value = Mathf.Repeat(at - prev, 1f);
-		float value2 = Mathf.Repeat(now - prev, 1f);
-		return value2 < 0.5f && value > 0f && value <= value2;
+		float toAt = Mathf.Repeat(at - prev, 1f);
+		float step = Mathf.Repeat(now - prev, 1f);
+		return step < 0.5f && toAt > 0f && toAt <= step;
 	}
 
 	private static float WrapDist(float a, float b)
@@ -237,17 +237,14 @@ internal static class EmberHud
 	{
 		for (int i = 0; i < n; i++)
 		{
-			int num = _pn++ % _ps.Length;
-			_ps[num].pos = at;
-			_ps[num].vel = new Vector2(UnityEngine.Random.Range(-100f, 100f) * power, (0f - UnityEngine.Random.Range(120f, 300f)) * power);
-			Particle[] ps = _ps;
-			Particle[] ps2 = _ps;
-			int num2 = num;
+			int slot = _pn++ % _ps.Length;
+			_ps[slot].pos = at;
+			_ps[slot].vel = new Vector2(UnityEngine.Random.Range(-100f, 100f) * power, -UnityEngine.Random.Range(120f, 300f) * power);
 			// life and max get the same random value; max stays fixed so life/max gives the fade
 			// fraction.
-			float num4 = (ps[num].max = (ps2[num2].life = UnityEngine.Random.Range(0.55f, 1f)));
-			_ps[num].size = UnityEngine.Random.Range(2.2f, 4.4f);
-			_ps[num].col = col;
+			_ps[slot].max = _ps[slot].life = UnityEngine.Random.Range(0.55f, 1f);
+			_ps[slot].size = UnityEngine.Random.Range(2.2f, 4.4f);
+			_ps[slot].col = col;
 		}
 	}
 
@@ -304,12 +301,12 @@ internal static class EmberHud
 	public static void RuneWord(int phase, Vector2 center, float size, Color lit, float s)
 	{
 		Carve.Init();
-		string text = Words[Mathf.Clamp(phase, 0, 3)];
-		float num = size * 0.8f;
-		float num2 = center.x - num * (float)(text.Length - 1) * 0.5f;
-		for (int i = 0; i < text.Length; i++)
+		string word = Words[Mathf.Clamp(phase, 0, 3)];
+		float pitch = size * 0.8f;
+		float x0 = center.x - pitch * (word.Length - 1) * 0.5f;
+		for (int i = 0; i < word.Length; i++)
 		{
-			DrawGlyph(text[i], new Vector2(num2 + (float)i * num, center.y), size, 1f, lit, lit, 2.6f * s, s, 1f);
+			DrawGlyph(word[i], new Vector2(x0 + i * pitch, center.y), size, 1f, lit, lit, 2.6f * s, s, 1f);
 		}
 	}
 
@@ -319,31 +316,31 @@ internal static class EmberHud
 	/// </summary>
 	private static void DrawGlyph(char ch, Vector2 center, float size, float li, Color litCol, Color glowCol, float th, float s, float B)
 	{
-		float[] array = Glyph(ch);
+		float[] segs = Glyph(ch);
 		for (int i = 0; i < 4; i++)
 		{
 			if ((i == 0 || i == 3) && li <= 0.02f)
 			{
 				continue;
 			}
-			for (int j = 0; j + 3 < array.Length; j += 4)
+			for (int j = 0; j + 3 < segs.Length; j += 4)
 			{
 				// Width is squeezed to 0.7 of height, and y is flipped for screen space.
-				Vector2 vector = center + new Vector2((array[j] - 0.5f) * 0.7f * size, (0.5f - array[j + 1]) * size);
-				Vector2 vector2 = center + new Vector2((array[j + 2] - 0.5f) * 0.7f * size, (0.5f - array[j + 3]) * size);
+				Vector2 from = center + new Vector2((segs[j] - 0.5f) * 0.7f * size, (0.5f - segs[j + 1]) * size);
+				Vector2 to = center + new Vector2((segs[j + 2] - 0.5f) * 0.7f * size, (0.5f - segs[j + 3]) * size);
 				switch (i)
 				{
 				case 0:
-					Carve.Line(vector, vector2, th * (3.6f + 1.4f * B), new Color(glowCol.r, glowCol.g, glowCol.b, Mathf.Clamp01(0.22f * li * B)));
+					Carve.Line(from, to, th * (3.6f + 1.4f * B), new Color(glowCol.r, glowCol.g, glowCol.b, Mathf.Clamp01(0.22f * li * B)));
 					break;
 				case 1:
-					Carve.Line(vector + new Vector2(0f, 1.5f * s), vector2 + new Vector2(0f, 1.5f * s), th * 1.2f, new Color(0.85f, 0.8f, 0.7f, 0.2f));
+					Carve.Line(from + new Vector2(0f, 1.5f * s), to + new Vector2(0f, 1.5f * s), th * 1.2f, new Color(0.85f, 0.8f, 0.7f, 0.2f));
 					break;
 				case 2:
-					Carve.Line(vector, vector2, th * 1.25f, new Color(0.04f, 0.03f, 0.025f, 0.92f));
+					Carve.Line(from, to, th * 1.25f, new Color(0.04f, 0.03f, 0.025f, 0.92f));
 					break;
 				default:
-					Carve.Line(vector, vector2, th * 0.7f, new Color(litCol.r, litCol.g, litCol.b, Mathf.Clamp01(li * (0.8f + 0.2f * B))));
+					Carve.Line(from, to, th * 0.7f, new Color(litCol.r, litCol.g, litCol.b, Mathf.Clamp01(li * (0.8f + 0.2f * B))));
 					break;
 				}
 			}
@@ -356,7 +353,7 @@ internal static class EmberHud
 	/// </summary>
 	private static Vector2 Scr(Vector2 m, Vector2 o, float s, float sg)
 	{
-		return new Vector2(o.x + (350f + sg * (m.x - EmberPath.XMid) * EmberPath.Kx) * s, o.y + (200f - m.y * 260f) * s);
+		return new Vector2(o.x + (350f + sg * (m.x - EmberPath.XMid) * EmberPath.Kx) * s, o.y + (WaterY - m.y * EmberPath.Ky) * s);
 	}
 
 	public static void Draw(Rect panel, float s, ref State st, GUIStyle label, float stoneAlpha)
