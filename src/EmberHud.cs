@@ -374,7 +374,7 @@ internal static class EmberHud
 		}
 		_prevStreak = st.Streak;
 		_flashT = Mathf.MoveTowards(_flashT, 0f, dt / 1.1f);
-		float num = (st.Right ? 1f : (-1f));
+		float sg = (st.Right ? 1f : (-1f));
 		Vector2 position = panel.position;
 		Color outGlow;
 		Color skin = Ui.EmberRamp(skSm, out outGlow);
@@ -386,335 +386,327 @@ internal static class EmberHud
 		outline.a = Mathf.Clamp01(0.16f + 0.5f * skSm + 0.22f * blue + 0.6f * _flashT);
 		Carve.Slab(panel, s, stoneAlpha, 3.7f, outline, 1f);
 		// Whole cycles are dropped, so any real C is accepted as a phase.
-		float num2 = Mathf.Repeat(st.C, 1f);
-		float num3 = (st.Rev ? Mathf.Repeat(RevMap(num2, st.Drv), 1f) : num2);
-		Vector2 p = Scr(EmberPath.Along(num3, st.Drv), position, s, num);
-		Vector2 vector = Vector2.zero;
+		float phase = Mathf.Repeat(st.C, 1f);
+		float headPhase = (st.Rev ? Mathf.Repeat(RevMap(phase, st.Drv), 1f) : phase);
+		Vector2 headPos = Scr(EmberPath.Along(headPhase, st.Drv), position, s, sg);
+		Vector2 cen = Vector2.zero;
 		for (int i = 0; i < 200; i++)
 		{
-			_pts[i] = Scr(EmberPath.Along((float)i / 200f, st.Drv), position, s, num);
-			vector += _pts[i];
+			_pts[i] = Scr(EmberPath.Along((float)i / 200f, st.Drv), position, s, sg);
+			cen += _pts[i];
 		}
-		vector /= 200f;
-		float cc = st.PerfSec / st.Period;
-		float pf = st.GoodSec / st.Period;
-		float v = num3;
-		Vector2 vector2 = EmberPath.Pivot - EmberPath.Along(v, st.Drv);
+		cen /= 200f;
+		float pf = st.PerfSec / st.Period;
+		float gf = st.GoodSec / st.Period;
+		Vector2 toPivot = EmberPath.Pivot - EmberPath.Along(headPhase, st.Drv);
 		// Blade point: 30.5 px from the handle point, on the side away from the pivot, with x
 		// mirrored by facing.
-		Vector2 vector3 = p - new Vector2(num * vector2.x, 0f - vector2.y).normalized * (30.5f * s);
+		Vector2 bladePos = headPos - new Vector2(sg * toPivot.x, 0f - toPivot.y).normalized * (30.5f * s);
 		// Phase that shapes the water. In reverse it is shifted back by Drv, so the surface
 		// matches the reversed stroke.
-		float y = (st.Rev ? Mathf.Repeat(num2 - st.Drv, 1f) : v);
-		float sg2 = (st.Rev ? (0f - num) : num);
-		float num4 = float.MaxValue;
-		float num5 = float.MinValue;
+		float waterC = (st.Rev ? Mathf.Repeat(phase - st.Drv, 1f) : headPhase);
+		float waterSg = (st.Rev ? -sg : sg);
+		float xMin = float.MaxValue;
+		float xMax = float.MinValue;
 		for (int j = 0; j < 200; j++)
 		{
-			num4 = Mathf.Min(num4, _pts[j].x);
-			num5 = Mathf.Max(num5, _pts[j].x);
+			xMin = Mathf.Min(xMin, _pts[j].x);
+			xMax = Mathf.Max(xMax, _pts[j].x);
 		}
-		int num6 = Cfg.HudQuality.Value;
+		int quality = Cfg.HudQuality.Value;
 		// Strip width follows the quality setting: 3, 4.5 or 6 units times s, never under 2 px.
 		// Fewer strips means fewer fills per frame.
-		float num7 = Mathf.Max(2f, Mathf.Round(((num6 >= 2) ? 3f : ((num6 == 1) ? 4.5f : 6f)) * s));
-		num4 = Mathf.Floor(num4);
-		int num8 = Mathf.CeilToInt((num5 - num4) / num7);
+		float stripW = Mathf.Max(2f, Mathf.Round(((quality >= 2) ? 3f : ((quality == 1) ? 4.5f : 6f)) * s));
+		xMin = Mathf.Floor(xMin);
+		int strips = Mathf.CeilToInt((xMax - xMin) / stripW);
 		float unscaledTime = Time.unscaledTime;
-		Color c = new Color(0f, 0f, 0f, 0.3f);
-		Color c2 = Color.Lerp(new Color(0.3f, 0.6f, 0.92f, 0.24f), new Color(0.28f, 0.55f, 1f, 0.28f), blue);
-		Color c3 = Color.Lerp(new Color(0.04f, 0.14f, 0.38f, 0.42f), new Color(0.05f, 0.12f, 0.5f, 0.46f), blue);
-		Color c4 = Color.Lerp(new Color(0.62f, 0.95f, 1f, 0.34f), new Color(0.7f, 0.9f, 1f, 0.4f), blue);
+		Color darkCol = new Color(0f, 0f, 0f, 0.3f);
+		Color waterCol = Color.Lerp(new Color(0.3f, 0.6f, 0.92f, 0.24f), new Color(0.28f, 0.55f, 1f, 0.28f), blue);
+		Color deepCol = Color.Lerp(new Color(0.04f, 0.14f, 0.38f, 0.42f), new Color(0.05f, 0.12f, 0.5f, 0.46f), blue);
+		Color shineCol = Color.Lerp(new Color(0.62f, 0.95f, 1f, 0.34f), new Color(0.7f, 0.9f, 1f, 0.4f), blue);
 		// Phase quantised to 1/64 of a cycle, so the hashed foam dots stay put within each step
 		// instead of flickering every frame.
-		int num9 = (int)(y * 64f);
-		float num10 = SurfAt(vector3.x, num4, num5, sg2, y, position, s);
+		int foamStep = (int)(waterC * 64f);
+		float bladeSurfY = SurfAt(bladePos.x, xMin, xMax, waterSg, waterC, position, s);
 		// Closeness of the blade to the surface, falling off by e every 30 px. It drives the local
 		// ripple and the glow under the blade.
-		float num11 = Mathf.Exp(0f - Mathf.Abs(vector3.y - num10) / (30f * s)) * (0.45f + 0.55f * Mathf.Min(1f, 0.6f + skSm));
+		float prox = Mathf.Exp(-Mathf.Abs(bladePos.y - bladeSurfY) / (30f * s)) * (0.45f + 0.55f * Mathf.Min(1f, 0.6f + skSm));
 		// True while the blade is above the water (screen y grows downward). Bubbles spawn only
 		// while it is below.
-		bool num12 = vector3.y < num10;
+		bool bladeAbove = bladePos.y < bladeSurfY;
 		_ripT += dt;
 		Color baseA = Color.Lerp(skin, Color.white, 0.35f);
 		// Fills the closed path by vertical strips. For each strip centre it collects where the
 		// path edges cross that x, sorts them, and fills between pairs (even-odd). At most 8
 		// crossings are kept per strip, and any beyond that are dropped.
-		for (int k = 0; k < num8; k++)
+		for (int k = 0; k < strips; k++)
 		{
-			float num13 = num4 + (float)k * num7;
-			float num14 = num13 + num7 * 0.5f;
-			int num15 = 0;
-			for (int l = 0; l < 200 && num15 < 8; l++)
+			float stripX = xMin + k * stripW;
+			float midX = stripX + stripW * 0.5f;
+			int hits = 0;
+			for (int l = 0; l < 200 && hits < 8; l++)
 			{
-				Vector2 vector4 = _pts[l];
-				Vector2 vector5 = _pts[(l + 1) % 200];
-				if ((vector4.x <= num14 && vector5.x > num14) || (vector5.x <= num14 && vector4.x > num14))
+				Vector2 p0 = _pts[l];
+				Vector2 p1 = _pts[(l + 1) % 200];
+				if ((p0.x <= midX && p1.x > midX) || (p1.x <= midX && p0.x > midX))
 				{
-					_ys[num15++] = vector4.y + (num14 - vector4.x) / (vector5.x - vector4.x) * (vector5.y - vector4.y);
+					_ys[hits++] = p0.y + (midX - p0.x) / (p1.x - p0.x) * (p1.y - p0.y);
 				}
 			}
 			// Insertion sort; with no more than 8 values this is enough to order the crossings top
 			// to bottom.
-			for (int m = 1; m < num15; m++)
+			for (int m = 1; m < hits; m++)
 			{
-				float num16 = _ys[m];
-				int num17 = m - 1;
-				while (num17 >= 0 && _ys[num17] > num16)
+				float key = _ys[m];
+				int j = m - 1;
+				while (j >= 0 && _ys[j] > key)
 				{
-					_ys[num17 + 1] = _ys[num17];
-					num17--;
+					_ys[j + 1] = _ys[j];
+					j--;
 				}
-				_ys[num17 + 1] = num16;
+				_ys[j + 1] = key;
 			}
-			float num18 = SurfAt(num14, num4, num5, sg2, y, position, s) + Ripple(num14, unscaledTime, vector3.x, num11, s, _ripX, _ripT);
-			float val = Ripple(num14 + num7, unscaledTime, vector3.x, num11, s, _ripX, _ripT) - Ripple(num14 - num7, unscaledTime, vector3.x, num11, s, _ripX, _ripT);
-			float alpha = 0.55f + 0.45f * Mathf.Sin(num14 / s * 0.055f + unscaledTime * 0.55f) * Mathf.Sin(num14 / s * 0.021f - unscaledTime * 0.31f + 1.7f);
+			float surfY = SurfAt(midX, xMin, xMax, waterSg, waterC, position, s) + Ripple(midX, unscaledTime, bladePos.x, prox, s, _ripX, _ripT);
+			float slope = Ripple(midX + stripW, unscaledTime, bladePos.x, prox, s, _ripX, _ripT) - Ripple(midX - stripW, unscaledTime, bladePos.x, prox, s, _ripX, _ripT);
+			float alpha = 0.55f + 0.45f * Mathf.Sin(midX / s * 0.055f + unscaledTime * 0.55f) * Mathf.Sin(midX / s * 0.021f - unscaledTime * 0.31f + 1.7f);
 			// Pairs are taken as (top, bottom) spans inside the shape. An odd leftover crossing is
 			// ignored.
-			for (int n = 0; n + 1 < num15; n += 2)
+			for (int n = 0; n + 1 < hits; n += 2)
 			{
-				float num19 = _ys[n];
-				float num20 = _ys[n + 1];
-				if (num20 - num19 < 0.5f)
+				float top = _ys[n];
+				float bottom = _ys[n + 1];
+				if (bottom - top < 0.5f)
 				{
 					continue;
 				}
-				Ui.Fill(new Rect(num13, num19, num7, num20 - num19), c);
+				Ui.Fill(new Rect(stripX, top, stripW, bottom - top), darkCol);
 				// Water covers only the part of a span below the surface line; a span wholly above
 				// it gets the dark fill only.
-				float num21 = Mathf.Max(num19, num18);
-				if (num21 >= num20)
+				float wetTop = Mathf.Max(top, surfY);
+				if (wetTop >= bottom)
 				{
 					continue;
 				}
-				float num22 = num20 - num21;
-				Ui.Fill(new Rect(num13, num21, num7, num22), c2);
-				Carve.VGrad(new Rect(num13, num21 + num22 * 0.25f, num7, num22 * 0.75f), c3, fadeDown: false);
-				if (num6 >= 1)
+				float wetH = bottom - wetTop;
+				Ui.Fill(new Rect(stripX, wetTop, stripW, wetH), waterCol);
+				Carve.VGrad(new Rect(stripX, wetTop + wetH * 0.25f, stripW, wetH * 0.75f), deepCol, fadeDown: false);
+				if (quality >= 1)
 				{
-					Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 26f * s)), new Color(c4.r, c4.g, c4.b, c4.a * alpha), fadeDown: true);
+					Carve.VGrad(new Rect(stripX, wetTop, stripW, Mathf.Min(wetH, 26f * s)), new Color(shineCol.r, shineCol.g, shineCol.b, shineCol.a * alpha), fadeDown: true);
 				}
-				if (num12 && num11 > 0.05f)
+				if (bladeAbove && prox > 0.05f)
 				{
-					float num23 = (num14 - vector3.x) / s;
-					float num24 = Mathf.Exp((0f - num23) * num23 / 338f) * num11 * (0.65f + 0.35f * Mathf.Sin(unscaledTime * 17f + num14 * 0.4f));
-					if (num24 > 0.03f)
+					float dx = (midX - bladePos.x) / s;
+					float bladeGlow = Mathf.Exp(-dx * dx / 338f) * prox * (0.65f + 0.35f * Mathf.Sin(unscaledTime * 17f + midX * 0.4f));
+					if (bladeGlow > 0.03f)
 					{
-						Carve.VGrad(new Rect(num13, num21, num7, Mathf.Min(num22, 64f * s)), new Color(baseA.r, baseA.g, baseA.b, Mathf.Clamp01(0.55f * num24)), fadeDown: true);
+						Carve.VGrad(new Rect(stripX, wetTop, stripW, Mathf.Min(wetH, 64f * s)), new Color(baseA.r, baseA.g, baseA.b, Mathf.Clamp01(0.55f * bladeGlow)), fadeDown: true);
 					}
 				}
-				if (num18 >= num19)
+				if (surfY >= top)
 				{
-					float num25 = Mathf.Clamp01(0.55f - val * 0.045f / s);
-					Ui.Fill(new Rect(num13, num21 - 1f * s, num7, 2f * s), new Color(0.92f, 0.98f, 1f, 0.38f + 0.45f * num25));
-					float f = ((sg2 > 0f) ? ((num14 - num4) / (num5 - num4)) : (1f - (num14 - num4) / (num5 - num4)));
+					float lineLit = Mathf.Clamp01(0.55f - slope * 0.045f / s);
+					Ui.Fill(new Rect(stripX, wetTop - 1f * s, stripW, 2f * s), new Color(0.92f, 0.98f, 1f, 0.38f + 0.45f * lineLit));
+					float xn = ((waterSg > 0f) ? ((midX - xMin) / (xMax - xMin)) : (1f - (midX - xMin) / (xMax - xMin)));
 					// Foam shows only where the surface rises or falls quickly with phase (over
 					// 0.014 per 0.012 of phase) or the ripple slope is steep.
-					if (Mathf.Abs(EmberPath.Height(y + 0.012f, f) - EmberPath.Height(y, f)) > 0.014f || Mathf.Abs(val) > 5f * s)
+					if (Mathf.Abs(EmberPath.Height(waterC + 0.012f, xn) - EmberPath.Height(waterC, xn)) > 0.014f || Mathf.Abs(slope) > 5f * s)
 					{
-						float num26 = Carve.Hash(k, num9);
-						if (num26 > 0.55f)
+						if (Carve.Hash(k, foamStep) > 0.55f)
 						{
-							Carve.Dot(new Vector2(num14, Mathf.Max(num19, num21 - (2f + 8f * Carve.Hash(num9, k)) * s)), 2.3f * s, new Color(0.92f, 0.98f, 1f, 0.6f));
+							Carve.Dot(new Vector2(midX, Mathf.Max(top, wetTop - (2f + 8f * Carve.Hash(foamStep, k)) * s)), 2.3f * s, new Color(0.92f, 0.98f, 1f, 0.6f));
 						}
 					}
 				}
 				// The sparkle seed changes seven times per second; within each tick the sine fades
 				// the dot in and out. Roughly 2.5% of strips pass the 0.975 hash test.
-				int num27 = (int)(unscaledTime * 7f);
-				float num28 = unscaledTime * 7f - (float)num27;
-				if (num6 >= 2 && Carve.Hash(k * 7 + 3, num27) > 0.975f)
+				int sparkTick = (int)(unscaledTime * 7f);
+				float sparkFrac = unscaledTime * 7f - sparkTick;
+				if (quality >= 2 && Carve.Hash(k * 7 + 3, sparkTick) > 0.975f)
 				{
-					Carve.Dot(new Vector2(num14, num21 + (5f + 0.7f * num22 * Carve.Hash(num27, k)) * s), 2.4f * s, new Color(0.9f, 1f, 1f, 0.55f * Mathf.Sin(num28 * Mathf.PI)));
+					Carve.Dot(new Vector2(midX, wetTop + (5f + 0.7f * wetH * Carve.Hash(sparkTick, k)) * s), 2.4f * s, new Color(0.9f, 1f, 1f, 0.55f * Mathf.Sin(sparkFrac * Mathf.PI)));
 				}
 			}
 		}
 		// About 16 bubbles per second, and only while the blade is under water and within 140 px
 		// of the surface.
-		if (!num12 && vector3.y < num10 + 140f * s && UnityEngine.Random.value < dt * 16f)
+		if (!bladeAbove && bladePos.y < bladeSurfY + 140f * s && UnityEngine.Random.value < dt * 16f)
 		{
-			int num29 = _bn++ % _bub.Length;
-			_bub[num29].pos = vector3 + new Vector2(UnityEngine.Random.Range(-6f, 6f) * s, 0f);
-			_bub[num29].vel = new Vector2(UnityEngine.Random.Range(-8f, 8f), 0f - UnityEngine.Random.Range(34f, 70f));
-			Bubble[] bub = _bub;
-			Bubble[] bub2 = _bub;
-			int num30 = num29;
-			float num32 = (bub[num29].max = (bub2[num30].life = UnityEngine.Random.Range(0.8f, 1.6f)));
-			_bub[num29].size = UnityEngine.Random.Range(1.4f, 3.2f);
+			int slot = _bn++ % _bub.Length;
+			_bub[slot].pos = bladePos + new Vector2(UnityEngine.Random.Range(-6f, 6f) * s, 0f);
+			_bub[slot].vel = new Vector2(UnityEngine.Random.Range(-8f, 8f), -UnityEngine.Random.Range(34f, 70f));
+			_bub[slot].max = _bub[slot].life = UnityEngine.Random.Range(0.8f, 1.6f);
+			_bub[slot].size = UnityEngine.Random.Range(1.4f, 3.2f);
 		}
-		for (int num33 = 0; num33 < _bub.Length; num33++)
+		for (int i = 0; i < _bub.Length; i++)
 		{
-			if (!(_bub[num33].life <= 0f))
+			if (!(_bub[i].life <= 0f))
 			{
-				_bub[num33].life -= dt;
-				_bub[num33].pos += new Vector2(_bub[num33].vel.x + 7f * Mathf.Sin(unscaledTime * 5f + (float)num33), _bub[num33].vel.y) * dt * s;
+				_bub[i].life -= dt;
+				_bub[i].pos += new Vector2(_bub[i].vel.x + 7f * Mathf.Sin(unscaledTime * 5f + i), _bub[i].vel.y) * dt * s;
 				// A bubble that rises above the surface is killed at once rather than fading out.
-				if (_bub[num33].pos.y < SurfAt(_bub[num33].pos.x, num4, num5, sg2, y, position, s))
+				if (_bub[i].pos.y < SurfAt(_bub[i].pos.x, xMin, xMax, waterSg, waterC, position, s))
 				{
-					_bub[num33].life = 0f;
+					_bub[i].life = 0f;
 					continue;
 				}
-				float num34 = Mathf.Clamp01(_bub[num33].life / _bub[num33].max);
-				Carve.Hard(_bub[num33].pos, _bub[num33].size * s, new Color(0.8f, 0.95f, 1f, 0.28f * num34));
-				Carve.Hard(_bub[num33].pos + new Vector2(-0.4f, -0.5f) * s, _bub[num33].size * 0.45f * s, new Color(1f, 1f, 1f, 0.7f * num34));
+				float fade = Mathf.Clamp01(_bub[i].life / _bub[i].max);
+				Carve.Hard(_bub[i].pos, _bub[i].size * s, new Color(0.8f, 0.95f, 1f, 0.28f * fade));
+				Carve.Hard(_bub[i].pos + new Vector2(-0.4f, -0.5f) * s, _bub[i].size * 0.45f * s, new Color(1f, 1f, 1f, 0.7f * fade));
 			}
 		}
-		for (int num35 = 0; num35 < 200; num35++)
+		for (int i = 0; i < 200; i++)
 		{
-			Carve.Hard(_pts[num35] + new Vector2(0f, 1.8f * s), 8.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.16f));
+			Carve.Hard(_pts[i] + new Vector2(0f, 1.8f * s), 8.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.16f));
 		}
-		for (int num36 = 0; num36 < 200; num36++)
+		for (int i = 0; i < 200; i++)
 		{
-			Carve.Hard(_pts[num36], 7.6f * s, new Color(0.03f, 0.025f, 0.02f, 0.93f));
+			Carve.Hard(_pts[i], 7.6f * s, new Color(0.03f, 0.025f, 0.02f, 0.93f));
 		}
-		float num37 = 0.5f;
-		float num38 = 0.07f + 0.03f * skSm;
-		for (int num39 = 0; num39 < 200; num39++)
+		float tailLen = 0.5f;
+		float leadLen = 0.07f + 0.03f * skSm;
+		for (int i = 0; i < 200; i++)
 		{
-			float num40 = (float)num39 / 200f;
-			// num41 is how far this point lies behind the head in the direction of travel; the
-			// tail fades over half a cycle. val2 is how far ahead it lies; a short lead of 0.07 to
+			float ptC = i / 200f;
+			// behind is how far this point lies behind the head in the direction of travel; the
+			// tail fades over half a cycle. ahead is how far ahead it lies; a short lead of 0.07 to
 			// 0.10 cycle glows at 0.7 strength.
-			float num41 = (st.Rev ? Mathf.Repeat(num40 - v, 1f) : Mathf.Repeat(v - num40, 1f));
-			float val2 = (st.Rev ? Mathf.Repeat(v - num40, 1f) : Mathf.Repeat(num40 - v, 1f));
-			float num42 = ((num41 < num37) ? (Mathf.Pow(1f - num41 / num37, 2f) * 1f) : 0f);
-			float num43 = ((val2 < num38) ? (Mathf.Pow(1f - val2 / num38, 2f) * 0.7f) : 0f);
-			float num44 = Mathf.Max(num42, num43);
-			Carve.Dot(_pts[num39], 4.8f * s, new Color(skin.r, skin.g, skin.b, 0.1f + 0.06f * skSm));
-			if (num44 <= 0.01f)
+			float behind = (st.Rev ? Mathf.Repeat(ptC - headPhase, 1f) : Mathf.Repeat(headPhase - ptC, 1f));
+			float ahead = (st.Rev ? Mathf.Repeat(headPhase - ptC, 1f) : Mathf.Repeat(ptC - headPhase, 1f));
+			float tail = ((behind < tailLen) ? (Mathf.Pow(1f - behind / tailLen, 2f) * 1f) : 0f);
+			float lead = ((ahead < leadLen) ? (Mathf.Pow(1f - ahead / leadLen, 2f) * 0.7f) : 0f);
+			float glow = Mathf.Max(tail, lead);
+			Carve.Dot(_pts[i], 4.8f * s, new Color(skin.r, skin.g, skin.b, 0.1f + 0.06f * skSm));
+			if (glow <= 0.01f)
 			{
 				continue;
 			}
 			// The wide halo is drawn on even points only, half of the 200.
-			if ((num39 & 1) == 0)
+			if ((i & 1) == 0)
 			{
-				Carve.Dot(_pts[num39], (22f + 10f * skSm) * s, new Color(skin.r, skin.g, skin.b, Mathf.Clamp01(0.08f * num44 * topW)));
+				Carve.Dot(_pts[i], (22f + 10f * skSm) * s, new Color(skin.r, skin.g, skin.b, Mathf.Clamp01(0.08f * glow * topW)));
 			}
-			Carve.Dot(_pts[num39], (3.6f + 3.8f * num44 * topW) * s, new Color(Mathf.Lerp(skin.r, outGlow.r, num44), Mathf.Lerp(skin.g, outGlow.g, num44), Mathf.Lerp(skin.b, outGlow.b, num44), 0.95f * num44 * alphaK));
+			Carve.Dot(_pts[i], (3.6f + 3.8f * glow * topW) * s, new Color(Mathf.Lerp(skin.r, outGlow.r, glow), Mathf.Lerp(skin.g, outGlow.g, glow), Mathf.Lerp(skin.b, outGlow.b, glow), 0.95f * glow * alphaK));
 		}
-		float drv2 = st.Drv;
+		float drv = st.Drv;
 		// In reverse mode each half of the cycle is stretched onto the other half's length, so
 		// window widths are scaled by the ratio. With drv 0.4, kLo is 0.667 and kHi is 1.5. As
 		// above, drv 0 or 1 divides by zero.
-		float kLo = drv2 / (1f - drv2);
-		float kHi = (1f - drv2) / drv2;
+		float kLo = drv / (1f - drv);
+		float kHi = (1f - drv) / drv;
 		if (!st.Rev)
 		{
 			// Inlay's window arguments are the perfect and good windows as fractions of the
 			// period. Each reaches that far on both sides of its centre. PerfSec 0.1 with Period 2
 			// gives 0.05 of a cycle each way.
-			Inlay(0f, drv2, cc, pf, baseC, hotC, position, s, num);
-			Inlay(drv2, drv2, cc, pf, baseC, hotC, position, s, num);
+			Inlay(0f, drv, pf, gf, baseC, hotC, position, s, sg);
+			Inlay(drv, drv, pf, gf, baseC, hotC, position, s, sg);
 		}
 		else
 		{
-			Inlay(0f, drv2, cc, pf, baseC, hotC, position, s, num, kHi, kLo);
-			Inlay(drv2, drv2, cc, pf, baseC, hotC, position, s, num, kLo, kHi);
+			Inlay(0f, drv, pf, gf, baseC, hotC, position, s, sg, kHi, kLo);
+			Inlay(drv, drv, pf, gf, baseC, hotC, position, s, sg, kLo, kHi);
 		}
-		DrawRunes(position, s, num, st.Drv, v, vector, dt, skin, outGlow, topW, label, st.Rev);
+		DrawRunes(position, s, sg, st.Drv, headPhase, cen, dt, skin, outGlow, topW, label, st.Rev);
 		if (!st.NoHints)
 		{
-			DrawKeyHints(panel, position, s, num, st, vector, label);
+			DrawKeyHints(panel, position, s, sg, st, cen, label);
 		}
-		Vector2 vector6 = p;
-		Vector2 vector7 = EmberPath.Pivot - EmberPath.Along(v, st.Drv);
-		Vector2 vector8 = new Vector2(num * vector7.x, 0f - vector7.y).normalized;
+		Vector2 oarToPivot = EmberPath.Pivot - EmberPath.Along(headPhase, st.Drv);
+		Vector2 oarDir = new Vector2(sg * oarToPivot.x, 0f - oarToPivot.y).normalized;
 		float flashT = _flashT;
-		Color color = Color.Lerp(skin, Color.white, flashT * 0.85f);
-		Color color2 = Color.Lerp(outGlow, Color.white, flashT);
-		float num45 = 0.88f + 0.12f * Mathf.Sin(Time.unscaledTime * 23f) + 0.06f * Mathf.Sin(Time.unscaledTime * 11f);
-		float num46 = (st.Holding ? 1.25f : 1f);
-		float num47 = 0.85f + 0.5f * skSm + 0.35f * blue + 0.9f * flashT;
-		float num48 = (54f + 14f * skSm) * s * (1f + 0.25f * flashT);
-		Vector2 vector9 = vector6 - vector8 * (num48 * 0.5f);
-		Vector2 vector10 = vector6 + vector8 * (num48 * 0.5f);
-		Carve.Dot(vector6, 34f * s * num45 * num46 * num47, new Color(color.r, color.g, color.b, Mathf.Clamp01(0.2f * topW + 0.5f * flashT)));
-		Carve.Line(vector9, vector10, 15f * s * num46 * (1f + 0.5f * flashT), new Color(color.r, color.g, color.b, Mathf.Clamp01(0.18f * topW + 0.3f * flashT)));
-		Carve.Line(vector9, vector10, 8f * s * num46, new Color(color.r, color.g, color.b, Mathf.Clamp01(0.85f * alphaK + 0.15f * flashT)));
-		Carve.Line(Vector2.Lerp(vector9, vector10, 0.04f), Vector2.Lerp(vector9, vector10, 0.96f), 3.6f * s, new Color(color2.r, color2.g, color2.b, 0.95f));
-		Carve.Line(Vector2.Lerp(vector9, vector10, 0.15f), Vector2.Lerp(vector9, vector10, 0.85f), 1.5f * s, new Color(1f, 1f, 1f, 0.95f));
+		Color headCol = Color.Lerp(skin, Color.white, flashT * 0.85f);
+		Color coreCol = Color.Lerp(outGlow, Color.white, flashT);
+		float flicker = 0.88f + 0.12f * Mathf.Sin(Time.unscaledTime * 23f) + 0.06f * Mathf.Sin(Time.unscaledTime * 11f);
+		float holdK = (st.Holding ? 1.25f : 1f);
+		float glowK = 0.85f + 0.5f * skSm + 0.35f * blue + 0.9f * flashT;
+		float oarLen = (54f + 14f * skSm) * s * (1f + 0.25f * flashT);
+		Vector2 farEnd = headPos - oarDir * (oarLen * 0.5f);
+		Vector2 nearEnd = headPos + oarDir * (oarLen * 0.5f);
+		Carve.Dot(headPos, 34f * s * flicker * holdK * glowK, new Color(headCol.r, headCol.g, headCol.b, Mathf.Clamp01(0.2f * topW + 0.5f * flashT)));
+		Carve.Line(farEnd, nearEnd, 15f * s * holdK * (1f + 0.5f * flashT), new Color(headCol.r, headCol.g, headCol.b, Mathf.Clamp01(0.18f * topW + 0.3f * flashT)));
+		Carve.Line(farEnd, nearEnd, 8f * s * holdK, new Color(headCol.r, headCol.g, headCol.b, Mathf.Clamp01(0.85f * alphaK + 0.15f * flashT)));
+		Carve.Line(Vector2.Lerp(farEnd, nearEnd, 0.04f), Vector2.Lerp(farEnd, nearEnd, 0.96f), 3.6f * s, new Color(coreCol.r, coreCol.g, coreCol.b, 0.95f));
+		Carve.Line(Vector2.Lerp(farEnd, nearEnd, 0.15f), Vector2.Lerp(farEnd, nearEnd, 0.85f), 1.5f * s, new Color(1f, 1f, 1f, 0.95f));
 		// Layered head: the outer pulse, the oar line, then the bright core on top. Reordering
 		// changes which glow covers which.
-		Carve.Dot(vector6, 18f * s * num45 * num46 * num47, new Color(color.r, color.g, color.b, Mathf.Clamp01(0.55f * alphaK + 0.4f * flashT)));
-		Carve.Dot(vector6, 9f * s * num46 * (0.9f + 0.4f * skSm), new Color(color2.r, color2.g, color2.b, 0.95f));
-		Carve.Dot(vector6, 4.4f * s, new Color(1f, 1f, 1f, 1f));
+		Carve.Dot(headPos, 18f * s * flicker * holdK * glowK, new Color(headCol.r, headCol.g, headCol.b, Mathf.Clamp01(0.55f * alphaK + 0.4f * flashT)));
+		Carve.Dot(headPos, 9f * s * holdK * (0.9f + 0.4f * skSm), new Color(coreCol.r, coreCol.g, coreCol.b, 0.95f));
+		Carve.Dot(headPos, 4.4f * s, new Color(1f, 1f, 1f, 1f));
 		// flashT is already decayed by dt/1.1 this frame. It stays above 0.98 only on the flash's
 		// first frame, and only when the frame time is under about 22 ms. For example, 60 fps
 		// leaves 0.985, so the burst fires once.
 		if (flashT > 0.98f)
 		{
-			Burst((vector6 - position) / s, Color.white, 34, 1.7f);
+			Burst((headPos - position) / s, Color.white, 34, 1.7f);
 			_ringAge = 0f;
-			_ringAt = vector6;
+			_ringAt = headPos;
 			_ringCol = Color.white;
 		}
 		if (st.CatchTick)
 		{
-			Marker(Scr(EmberPath.Along(st.CatchTickPhase, st.Drv), position, s, num), st.CatchCol, s);
+			Marker(Scr(EmberPath.Along(st.CatchTickPhase, st.Drv), position, s, sg), st.CatchCol, s);
 		}
 		if (st.FinTick)
 		{
-			Marker(Scr(EmberPath.Along(st.FinTickPhase, st.Drv), position, s, num), st.FinCol, s);
+			Marker(Scr(EmberPath.Along(st.FinTickPhase, st.Drv), position, s, sg), st.FinCol, s);
 		}
-		Vector2 vector11 = new Vector2(0f, 26f * s);
-		Vector2 vector12 = Scr(EmberPath.Along(st.Rev ? st.Drv : 0f, st.Drv), position, s, num) + vector11;
-		Vector2 vector13 = Scr(EmberPath.Along(st.Rev ? 0f : st.Drv, st.Drv), position, s, num) + vector11;
-		Color color3 = Color.Lerp(new Color(0.85f, 0.95f, 1f, 0.9f), outGlow, 0.35f * blue);
-		Vector2 vector14 = Scr(EmberPath.Along(0f, st.Drv), position, s, num) + vector11;
-		Vector2 vector15 = Scr(EmberPath.Along(st.Drv, st.Drv), position, s, num) + vector11;
+		Vector2 below = new Vector2(0f, 26f * s);
+		Vector2 catchAt = Scr(EmberPath.Along(st.Rev ? st.Drv : 0f, st.Drv), position, s, sg) + below;
+		Vector2 finAt = Scr(EmberPath.Along(st.Rev ? 0f : st.Drv, st.Drv), position, s, sg) + below;
+		Color splashCol = Color.Lerp(new Color(0.85f, 0.95f, 1f, 0.9f), outGlow, 0.35f * blue);
+		Vector2 zeroAt = Scr(EmberPath.Along(0f, st.Drv), position, s, sg) + below;
+		Vector2 drvAt = Scr(EmberPath.Along(st.Drv, st.Drv), position, s, sg) + below;
 		// Passing phase 0 or Drv starts a splash ripple at that end. If both are passed in one
 		// frame, the later one wins.
-		if (Crossed(_prevC, num2, 0f))
+		if (Crossed(_prevC, phase, 0f))
 		{
-			Burst((vector14 - position) / s, color3, 14, 1f);
-			_ripX = vector14.x;
+			Burst((zeroAt - position) / s, splashCol, 14, 1f);
+			_ripX = zeroAt.x;
 			_ripT = 0f;
 		}
-		if (Crossed(_prevC, num2, st.Drv))
+		if (Crossed(_prevC, phase, st.Drv))
 		{
-			Burst((vector15 - position) / s, color3, 12, 0.85f);
-			_ripX = vector15.x;
+			Burst((drvAt - position) / s, splashCol, 12, 0.85f);
+			_ripX = drvAt.x;
 			_ripT = 0f;
 		}
 		if (st.CatchEvt)
 		{
-			Burst((vector12 - position) / s, st.CatchCol, 22, 1.35f);
+			Burst((catchAt - position) / s, st.CatchCol, 22, 1.35f);
 			_ringAge = 0f;
-			_ringAt = vector12;
+			_ringAt = catchAt;
 			_ringCol = st.CatchCol;
 		}
 		if (st.FinEvt)
 		{
-			Burst((vector13 - position) / s, st.FinCol, 22, 1.2f);
+			Burst((finAt - position) / s, st.FinCol, 22, 1.2f);
 			_ringAgeF = 0f;
-			_ringAtF = vector13;
+			_ringAtF = finAt;
 			_ringColF = st.FinCol;
 		}
 		// Must be stored after both Crossed checks, so the next frame tests against this frame's
 		// phase.
-		_prevC = num2;
-		for (int num49 = 0; num49 < _ps.Length; num49++)
+		_prevC = phase;
+		for (int i = 0; i < _ps.Length; i++)
 		{
-			if (!(_ps[num49].life <= 0f))
+			if (!(_ps[i].life <= 0f))
 			{
-				_ps[num49].life -= dt;
-				ref Vector2 reference = ref _ps[num49].vel;
+				_ps[i].life -= dt;
 				// 720 units/s² of gravity, in screen-down y. The spawn velocity is upward, so
 				// particles arc and fall.
-				reference.y += 720f * dt;
-				ref Vector2 reference2 = ref _ps[num49].pos;
-				reference2 += _ps[num49].vel * dt;
-				float num50 = Mathf.Clamp01(_ps[num49].life / _ps[num49].max);
-				Color col = _ps[num49].col;
-				col.a *= num50;
-				Carve.Dot(position + _ps[num49].pos * s, _ps[num49].size * s * (0.6f + 0.6f * num50), col);
+				_ps[i].vel.y += 720f * dt;
+				_ps[i].pos += _ps[i].vel * dt;
+				float fade = Mathf.Clamp01(_ps[i].life / _ps[i].max);
+				Color col = _ps[i].col;
+				col.a *= fade;
+				Carve.Dot(position + _ps[i].pos * s, _ps[i].size * s * (0.6f + 0.6f * fade), col);
 			}
 		}
 		DrawRing(ref _ringAge, _ringAt, _ringCol, dt, s);
 		DrawRing(ref _ringAgeF, _ringAtF, _ringColF, dt, s);
-		Floating(label, st.CatchText, st.CatchAge, vector12, st.CatchCol, s);
-		Floating(label, st.FinText, st.FinAge, vector13, st.FinCol, s);
+		Floating(label, st.CatchText, st.CatchAge, catchAt, st.CatchCol, s);
+		Floating(label, st.FinText, st.FinAge, finAt, st.FinCol, s);
 		DrawPips(panel, s, st, blue, label);
 		// The debuff dials sit in the slab's upper corners: blistered hands left, sore back right.
 		DrawDebuff(new Vector2(panel.x + 60f * s, panel.y + 70f * s), s, 0, st.Blister, st.BlisterFrac, st.WinPct, label);
@@ -728,34 +720,34 @@ internal static class EmberHud
 				_arcNext = Time.unscaledTime + 0.05f;
 				BuildArcs();
 			}
-			Color c5 = new Color(0.35f, 0.65f, 1f, 0.26f * blue);
-			Color c6 = new Color(0.85f, 0.96f, 1f, 0.95f * blue);
-			for (int num51 = 0; num51 < _arcE.Length; num51++)
+			Color arcGlow = new Color(0.35f, 0.65f, 1f, 0.26f * blue);
+			Color arcCore = new Color(0.85f, 0.96f, 1f, 0.95f * blue);
+			for (int i = 0; i < _arcE.Length; i++)
 			{
-				Vector2[] array = _arcE[num51];
-				for (int num52 = 0; num52 + 1 < array.Length; num52++)
+				Vector2[] arc = _arcE[i];
+				for (int j = 0; j + 1 < arc.Length; j++)
 				{
-					Vector2 vector16 = vector6 + array[num52] * s;
-					Vector2 vector17 = vector6 + array[num52 + 1] * s;
-					Carve.Line(vector16, vector17, 5f * s, c5);
-					Carve.Line(vector16, vector17, 1.8f * s, c6);
+					Vector2 p0 = headPos + arc[j] * s;
+					Vector2 p1 = headPos + arc[j + 1] * s;
+					Carve.Line(p0, p1, 5f * s, arcGlow);
+					Carve.Line(p0, p1, 1.8f * s, arcCore);
 				}
 			}
-			for (int num53 = 0; num53 < _arcPathJ.Length; num53++)
+			for (int i = 0; i < _arcPathJ.Length; i++)
 			{
-				int num54 = _arcPathJ[num53];
-				float[] array2 = _arcPathJit[num53];
-				Vector2 vector18 = _pts[num54 % 200];
-				Vector2 normalized = (_pts[(num54 + 12) % 200] - _pts[num54 % 200]).normalized;
-				for (int num55 = 1; num55 < array2.Length; num55++)
+				int j = _arcPathJ[i];
+				float[] jit = _arcPathJit[i];
+				Vector2 prev = _pts[j % 200];
+				Vector2 along = (_pts[(j + 12) % 200] - _pts[j % 200]).normalized;
+				for (int k = 1; k < jit.Length; k++)
 				{
-					Vector2 vector19 = Vector2.Lerp(_pts[num54 % 200], _pts[(num54 + 12) % 200], (float)num55 / (float)(array2.Length - 1));
+					Vector2 next = Vector2.Lerp(_pts[j % 200], _pts[(j + 12) % 200], (float)k / (jit.Length - 1));
 					// The last jitter value is zeroed so each path arc ends on the path. The first
 					// value is never read, since the loop starts at 1.
-					vector19 += new Vector2(0f - normalized.y, normalized.x) * array2[num55] * s * ((num55 == array2.Length - 1) ? 0f : 1f);
-					Carve.Line(vector18, vector19, 4f * s, c5);
-					Carve.Line(vector18, vector19, 1.5f * s, c6);
-					vector18 = vector19;
+					next += new Vector2(0f - along.y, along.x) * jit[k] * s * ((k == jit.Length - 1) ? 0f : 1f);
+					Carve.Line(prev, next, 4f * s, arcGlow);
+					Carve.Line(prev, next, 1.5f * s, arcCore);
+					prev = next;
 				}
 			}
 		}
