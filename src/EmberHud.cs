@@ -764,18 +764,18 @@ internal static class EmberHud
 		{
 			return;
 		}
-		int num = text.IndexOf(':');
-		string text2 = ((num >= 0) ? text.Substring(num + 1).Trim() : text);
-		float num2 = ((age < 0.55f) ? 1f : Mathf.Clamp01(1f - (age - 0.55f) / 0.6f));
-		float num3 = 1f + 0.5f * Mathf.Exp(-age * 10f);
-		int num4 = label.fontSize;
+		int colon = text.IndexOf(':');
+		string shown = ((colon >= 0) ? text.Substring(colon + 1).Trim() : text);
+		float alpha = ((age < 0.55f) ? 1f : Mathf.Clamp01(1f - (age - 0.55f) / 0.6f));
+		float pop = 1f + 0.5f * Mathf.Exp(-age * 10f);
+		int fontSize = label.fontSize;
 		TextAnchor alignment = label.alignment;
 		label.alignment = TextAnchor.MiddleCenter;
-		label.fontSize = Mathf.RoundToInt(28f * s * num3);
-		Vector2 vector = at + new Vector2(0f, (-34f - 30f * Mathf.Clamp01(age / 0.8f)) * s);
-		DifferentStrokesPlugin.TextOut(new Rect(vector.x - 90f * s, vector.y - 16f * s, 180f * s, 32f * s), text2, new Color(col.r, col.g, col.b, num2), label);
+		label.fontSize = Mathf.RoundToInt(28f * s * pop);
+		Vector2 pos = at + new Vector2(0f, (-34f - 30f * Mathf.Clamp01(age / 0.8f)) * s);
+		DifferentStrokesPlugin.TextOut(new Rect(pos.x - 90f * s, pos.y - 16f * s, 180f * s, 32f * s), shown, new Color(col.r, col.g, col.b, alpha), label);
 		// The label style is shared, so its size and alignment are put back after each use.
-		label.fontSize = num4;
+		label.fontSize = fontSize;
 		label.alignment = alignment;
 	}
 
@@ -790,32 +790,32 @@ internal static class EmberHud
 	/// </summary>
 	private static void OneKey(Vector2 c, int dir, bool on, bool held, float near, Color lit, float s)
 	{
-		float num = 19f * s * (on ? (1f + 0.22f * near) : 1f);
-		Rect arg = new Rect(c.x - num * 0.5f, c.y - num * 0.5f, num, num);
+		float size = 19f * s * (on ? (1f + 0.22f * near) : 1f);
+		Rect box = new Rect(c.x - size * 0.5f, c.y - size * 0.5f, size, size);
 		if (on && near > 0.02f)
 		{
-			Carve.Dot(c, num * (1.1f + 0.6f * near), new Color(lit.r, lit.g, lit.b, 0.35f * near));
+			Carve.Dot(c, size * (1.1f + 0.6f * near), new Color(lit.r, lit.g, lit.b, 0.35f * near));
 		}
 		Color col = (on ? new Color(lit.r * 0.3f, lit.g * 0.3f, lit.b * 0.3f, 0.92f) : new Color(0.09f, 0.09f, 0.09f, 0.7f));
 		if (held)
 		{
 			col = new Color(lit.r, lit.g, lit.b, 0.95f);
 		}
-		Ui.Fill(arg, col);
-		Ui.Frame(arg, on ? new Color(lit.r, lit.g, lit.b, 0.95f) : new Color(0.34f, 0.34f, 0.34f, 0.55f), Mathf.Max(1f, 1.2f * s));
-		Vector2 vector = ((dir == 0) ? new Vector2(0f, -1f) : ((dir == 1) ? new Vector2(0f, 1f) : ((dir == 2) ? new Vector2(-1f, 0f) : new Vector2(1f, 0f))));
-		Vector2 vector2 = new Vector2(0f - vector.y, vector.x);
-		Color col2 = (on ? (held ? new Color(0.05f, 0.05f, 0.05f, 0.95f) : new Color(1f, 1f, 1f, 0.95f)) : new Color(0.42f, 0.42f, 0.42f, 0.55f));
-		float num2 = num / (13f * s);
-		Vector2 vector3 = c + vector * 3.4f * s * num2;
-		Carve.Line(vector3, c - vector * 1.8f * s * num2 + vector2 * 2.8f * s * num2, 1.5f * s, col2);
-		Carve.Line(vector3, c - vector * 1.8f * s * num2 - vector2 * 2.8f * s * num2, 1.5f * s, col2);
-		Carve.Line(vector3, c - vector * 3.4f * s * num2, 1.5f * s, col2);
+		Ui.Fill(box, col);
+		Ui.Frame(box, on ? new Color(lit.r, lit.g, lit.b, 0.95f) : new Color(0.34f, 0.34f, 0.34f, 0.55f), Mathf.Max(1f, 1.2f * s));
+		Vector2 fwd = ((dir == 0) ? new Vector2(0f, -1f) : ((dir == 1) ? new Vector2(0f, 1f) : ((dir == 2) ? new Vector2(-1f, 0f) : new Vector2(1f, 0f))));
+		Vector2 side = new Vector2(0f - fwd.y, fwd.x);
+		Color arrowCol = (on ? (held ? new Color(0.05f, 0.05f, 0.05f, 0.95f) : new Color(1f, 1f, 1f, 0.95f)) : new Color(0.42f, 0.42f, 0.42f, 0.55f));
+		float scale = size / (13f * s);
+		Vector2 tip = c + fwd * 3.4f * s * scale;
+		Carve.Line(tip, c - fwd * 1.8f * s * scale + side * 2.8f * s * scale, 1.5f * s, arrowCol);
+		Carve.Line(tip, c - fwd * 1.8f * s * scale - side * 2.8f * s * scale, 1.5f * s, arrowCol);
+		Carve.Line(tip, c - fwd * 3.4f * s * scale, 1.5f * s, arrowCol);
 		// With the setting on, an underline marks keys lit in a red-dominant colour, so the two
 		// ends differ by shape as well as colour.
 		if (on && Cfg.ShapeMarks.Value && lit.r > lit.g + 0.2f)
 		{
-			Carve.Line(new Vector2(c.x - num * 0.34f, arg.yMax - 1.6f * s), new Vector2(c.x + num * 0.34f, arg.yMax - 1.6f * s), 1.6f * s, col2);
+			Carve.Line(new Vector2(c.x - size * 0.34f, box.yMax - 1.6f * s), new Vector2(c.x + size * 0.34f, box.yMax - 1.6f * s), 1.6f * s, arrowCol);
 		}
 	}
 
@@ -849,16 +849,16 @@ internal static class EmberHud
 	/// </summary>
 	private static void Polyline(float from, float to, Color col, float th, float alpha, float drv, Vector2 o, float s, float sg)
 	{
-		int num = Mathf.Max(2, (int)((to - from) * 420f));
-		Vector2 vector = Scr(EmberPath.Along(from, drv), o, s, sg);
-		Color c = new Color(col.r, col.g, col.b, 0.22f * alpha);
-		Color c2 = new Color(col.r, col.g, col.b, alpha);
-		for (int i = 1; i <= num; i++)
+		int segs = Mathf.Max(2, (int)((to - from) * 420f));
+		Vector2 prev = Scr(EmberPath.Along(from, drv), o, s, sg);
+		Color glowCol = new Color(col.r, col.g, col.b, 0.22f * alpha);
+		Color lineCol = new Color(col.r, col.g, col.b, alpha);
+		for (int i = 1; i <= segs; i++)
 		{
-			Vector2 vector2 = Scr(EmberPath.Along(from + (to - from) * (float)i / (float)num, drv), o, s, sg);
-			Carve.Line(vector, vector2, th * 2.4f, c);
-			Carve.Line(vector, vector2, th, c2);
-			vector = vector2;
+			Vector2 next = Scr(EmberPath.Along(from + (to - from) * (float)i / segs, drv), o, s, sg);
+			Carve.Line(prev, next, th * 2.4f, glowCol);
+			Carve.Line(prev, next, th, lineCol);
+			prev = next;
 		}
 	}
 
@@ -868,13 +868,13 @@ internal static class EmberHud
 	/// </summary>
 	private static void EndStop(float c, Color col, float drv, Vector2 o, float s, float sg)
 	{
-		Vector2 vector = Scr(EmberPath.Along(c, drv), o, s, sg);
-		Vector2 vector2 = Scr(EmberPath.Along(c + 0.004f, drv), o, s, sg);
-		Vector2 vector3 = Scr(EmberPath.Along(c - 0.004f, drv), o, s, sg);
-		Vector2 normalized = (vector2 - vector3).normalized;
-		Vector2 vector4 = new Vector2(0f - normalized.y, normalized.x);
-		Carve.Line(vector - vector4 * 11f * s, vector + vector4 * 11f * s, 2.2f * s, new Color(0.04f, 0.03f, 0.025f, 0.9f));
-		Carve.Line(vector - vector4 * 9f * s, vector + vector4 * 9f * s, 1.3f * s, new Color(col.r, col.g, col.b, 0.9f));
+		Vector2 at = Scr(EmberPath.Along(c, drv), o, s, sg);
+		Vector2 ahead = Scr(EmberPath.Along(c + 0.004f, drv), o, s, sg);
+		Vector2 behind = Scr(EmberPath.Along(c - 0.004f, drv), o, s, sg);
+		Vector2 tangent = (ahead - behind).normalized;
+		Vector2 normal = new Vector2(0f - tangent.y, tangent.x);
+		Carve.Line(at - normal * 11f * s, at + normal * 11f * s, 2.2f * s, new Color(0.04f, 0.03f, 0.025f, 0.9f));
+		Carve.Line(at - normal * 9f * s, at + normal * 9f * s, 1.3f * s, new Color(col.r, col.g, col.b, 0.9f));
 	}
 
 	private static void Marker(Vector2 p, Color col, float s)
@@ -893,14 +893,14 @@ internal static class EmberHud
 		if (!(age >= 0.55f))
 		{
 			age += dt;
-			float num = Mathf.Clamp01(age / 0.55f);
-			float num2 = (10f + 62f * num) * s;
+			float t = Mathf.Clamp01(age / 0.55f);
+			float radius = (10f + 62f * t) * s;
 			Color c = col;
-			c.a *= 1f - num;
+			c.a *= 1f - t;
 			for (int i = 0; i < 20; i++)
 			{
 				float f = (float)i * Mathf.PI * 2f / 20f;
-				Carve.Dot(at + new Vector2(Mathf.Cos(f), Mathf.Sin(f) * 0.55f) * num2, 3.2f * s, c);
+				Carve.Dot(at + new Vector2(Mathf.Cos(f), Mathf.Sin(f) * 0.55f) * radius, 3.2f * s, c);
 			}
 		}
 	}
@@ -912,35 +912,35 @@ internal static class EmberHud
 	/// </summary>
 	private static void BuildArcs()
 	{
-		int num = 4;
-		_arcE = new Vector2[num][];
-		for (int i = 0; i < num; i++)
+		int headArcs = 4;
+		_arcE = new Vector2[headArcs][];
+		for (int i = 0; i < headArcs; i++)
 		{
 			float f = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
-			float num2 = UnityEngine.Random.Range(24f, 74f);
-			int num3 = 7;
-			Vector2[] array = new Vector2[num3 + 1];
-			Vector2 v = new Vector2(Mathf.Cos(f), Mathf.Sin(f));
-			Vector2 vector = new Vector2(0f - v.y, v.x);
-			for (int j = 1; j <= num3; j++)
+			float len = UnityEngine.Random.Range(24f, 74f);
+			int segs = 7;
+			Vector2[] pts = new Vector2[segs + 1];
+			Vector2 dir = new Vector2(Mathf.Cos(f), Mathf.Sin(f));
+			Vector2 side = new Vector2(0f - dir.y, dir.x);
+			for (int j = 1; j <= segs; j++)
 			{
-				float num4 = (float)j / (float)num3;
-				array[j] = v * num2 * num4 + vector * UnityEngine.Random.Range(-9f, 9f) * Mathf.Sin(num4 * Mathf.PI);
+				float t = (float)j / segs;
+				pts[j] = dir * len * t + side * UnityEngine.Random.Range(-9f, 9f) * Mathf.Sin(t * Mathf.PI);
 			}
-			_arcE[i] = array;
+			_arcE[i] = pts;
 		}
-		int num5 = 3;
-		_arcPathJ = new int[num5];
-		_arcPathJit = new float[num5][];
-		for (int k = 0; k < num5; k++)
+		int pathArcs = 3;
+		_arcPathJ = new int[pathArcs];
+		_arcPathJit = new float[pathArcs][];
+		for (int k = 0; k < pathArcs; k++)
 		{
 			_arcPathJ[k] = UnityEngine.Random.Range(0, 200);
-			float[] array2 = new float[7];
-			for (int l = 0; l < array2.Length; l++)
+			float[] jit = new float[7];
+			for (int l = 0; l < jit.Length; l++)
 			{
-				array2[l] = UnityEngine.Random.Range(-10f, 10f);
+				jit[l] = UnityEngine.Random.Range(-10f, 10f);
 			}
-			_arcPathJit[k] = array2;
+			_arcPathJit[k] = jit;
 		}
 	}
 
