@@ -950,19 +950,19 @@ internal static class EmberHud
 		{
 			return;
 		}
-		Color color = ((kind == 0) ? new Color(1f, 0.52f, 0.36f) : new Color(0.78f, 0.58f, 1f));
-		float num = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * (4f + 2f * (float)stacks));
-		Carve.Dot(c, (30f + 6f * (float)stacks) * s, new Color(color.r, color.g, color.b, 0.1f + 0.05f * (float)stacks * num));
+		Color tint = ((kind == 0) ? new Color(1f, 0.52f, 0.36f) : new Color(0.78f, 0.58f, 1f));
+		float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * (4f + 2f * (float)stacks));
+		Carve.Dot(c, (30f + 6f * (float)stacks) * s, new Color(tint.r, tint.g, tint.b, 0.1f + 0.05f * (float)stacks * pulse));
 		Carve.Hard(c, 22f * s, new Color(0.04f, 0.03f, 0.025f, 0.92f));
 		Carve.Hard(c + new Vector2(0f, 1.2f * s), 22.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.1f));
 		Carve.Hard(c, 20f * s, new Color(0.1f, 0.08f, 0.07f, 0.95f));
 		for (int i = 0; i < 28; i++)
 		{
 			float f = -Mathf.PI / 2f + (float)i * Mathf.PI * 2f / 28f;
-			bool num2 = (float)i / 28f < frac;
-			Carve.Hard(c + new Vector2(Mathf.Cos(f), Mathf.Sin(f)) * 25.5f * s, (num2 ? 2f : 1.2f) * s, num2 ? new Color(color.r, color.g, color.b, 0.95f) : new Color(0.4f, 0.35f, 0.3f, 0.5f));
+			bool filled = (float)i / 28f < frac;
+			Carve.Hard(c + new Vector2(Mathf.Cos(f), Mathf.Sin(f)) * 25.5f * s, (filled ? 2f : 1.2f) * s, filled ? new Color(tint.r, tint.g, tint.b, 0.95f) : new Color(0.4f, 0.35f, 0.3f, 0.5f));
 		}
-		Color col = new Color(color.r, color.g, color.b, 0.95f);
+		Color col = new Color(tint.r, tint.g, tint.b, 0.95f);
 		if (kind == 0)
 		{
 			Carve.Hard(c + new Vector2(0f, 4f) * s, 7.2f * s, col);
@@ -979,11 +979,11 @@ internal static class EmberHud
 		}
 		else
 		{
-			Carve.Dot(c + new Vector2(0f, 1f) * s, 14f * s, new Color(1f, 0.25f, 0.2f, 0.45f + 0.3f * num));
+			Carve.Dot(c + new Vector2(0f, 1f) * s, 14f * s, new Color(1f, 0.25f, 0.2f, 0.45f + 0.3f * pulse));
 			for (int l = 0; l < 6; l++)
 			{
-				float num3 = (float)l / 5f;
-				Carve.Hard(c + new Vector2(Mathf.Sin(num3 * 3.1f) * 3.5f, -13f + num3 * 26f) * s, (2.8f + 0.5f * Mathf.Sin(num3 * 3.1f)) * s, col);
+				float t = (float)l / 5f;
+				Carve.Hard(c + new Vector2(Mathf.Sin(t * 3.1f) * 3.5f, -13f + t * 26f) * s, (2.8f + 0.5f * Mathf.Sin(t * 3.1f)) * s, col);
 			}
 		}
 		for (int m = 0; m < 3; m++)
@@ -1006,13 +1006,13 @@ internal static class EmberHud
 	/// </summary>
 	private static void DrawPips(Rect panel, float s, State st, float bl, GUIStyle label)
 	{
-		float num = panel.y + 322f * s;
-		float num2 = 21f * s;
-		float num3 = panel.x + panel.width * 0.5f - num2 * 4.5f;
-		float num4 = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 9f);
+		float rowY = panel.y + 322f * s;
+		float step = 21f * s;
+		float x0 = panel.x + panel.width * 0.5f - step * 4.5f;
+		float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 9f);
 		for (int i = 0; i < 10; i++)
 		{
-			Vector2 vector = new Vector2(num3 + (float)i * num2, num);
+			Vector2 vector = new Vector2(x0 + (float)i * step, rowY);
 			float t = (float)i / 9f;
 			Color color = Color.Lerp(new Color(1f, 0.82f, 0.22f), new Color(1f, 0.13f, 0.06f), t);
 			color = Color.Lerp(color, new Color(0.45f, 0.8f, 1f), bl);
@@ -1020,7 +1020,7 @@ internal static class EmberHud
 			Carve.Hard(vector + new Vector2(0f, 1.2f * s), 8.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.12f));
 			if (st.Streak > i)
 			{
-				Carve.Dot(vector, 15f * s, new Color(color.r, color.g, color.b, 0.28f + 0.2f * bl * num4));
+				Carve.Dot(vector, 15f * s, new Color(color.r, color.g, color.b, 0.28f + 0.2f * bl * pulse));
 				Carve.Hard(vector, 5.6f * s, color);
 				Carve.Hard(vector - new Vector2(1.2f, 1.6f) * s, 2f * s, new Color(1f, 1f, 1f, 0.7f));
 			}
@@ -1036,13 +1036,13 @@ internal static class EmberHud
 		// The speed text is rebuilt only when the shown tenths change, so OnGUI does not allocate
 		// a string every frame. Example: 3.46 becomes 35, shown as "3.5 m/s". The first call
 		// always builds, because the key starts at int.MinValue and the text at null.
-		int thousandths = Mathf.RoundToInt(st.Speed * 10f);
-		if (thousandths != _spdKey || _spdTxt == null)
+		int tenths = Mathf.RoundToInt(st.Speed * 10f);
+		if (tenths != _spdKey || _spdTxt == null)
 		{
-			_spdKey = thousandths;
-			_spdTxt = (thousandths / 10f).ToString("F1") + " m/s";
+			_spdKey = tenths;
+			_spdTxt = (tenths / 10f).ToString("F1") + " m/s";
 		}
-		DifferentStrokesPlugin.TextOut(new Rect(num3 - 200f * s, num - 13f * s, 188f * s, 26f * s), _spdTxt, new Color(0.82f, 0.9f, 1f, 0.85f), label);
+		DifferentStrokesPlugin.TextOut(new Rect(x0 - 200f * s, rowY - 13f * s, 188f * s, 26f * s), _spdTxt, new Color(0.82f, 0.9f, 1f, 0.85f), label);
 		label.fontSize = fontSize;
 		label.alignment = alignment;
 		if (st.Streak > 0)
@@ -1059,7 +1059,7 @@ internal static class EmberHud
 				_bonKey = pct;
 				_bonTxt = "+" + pct + "% speed";
 			}
-			DifferentStrokesPlugin.TextOut(new Rect(num3 + 9.7f * num2, num - 13f * s, 190f * s, 26f * s), _bonTxt, c, label);
+			DifferentStrokesPlugin.TextOut(new Rect(x0 + 9.7f * step, rowY - 13f * s, 190f * s, 26f * s), _bonTxt, c, label);
 			label.fontSize = fontSize2;
 			label.alignment = alignment2;
 		}
@@ -1072,49 +1072,47 @@ internal static class EmberHud
 	/// </summary>
 	private static void DrawRunes(Vector2 o, float s, float sg, float drv, float cc, Vector2 cen, float dt, Color baseC, Color hotC, float B, GUIStyle label, bool rev)
 	{
-		float num = 0.075f;
-		int num2 = 0;
+		float reach = 0.075f;
+		int idx = 0;
 		for (int i = 0; i < 4; i++)
 		{
 			for (int j = 0; j < 5; j++)
 			{
-				float num3 = (float)j / 4f;
-				float num4 = i switch
+				float t = (float)j / 4f;
+				float runeC = i switch
 				{
-					0 => Mathf.Lerp(-0.055f, 0.055f, num3), 
-					1 => Mathf.Lerp(0.085f, Mathf.Max(0.2f, drv - 0.075f), num3), 
-					2 => drv + Mathf.Lerp(-0.055f, 0.055f, num3), 
-					_ => Mathf.Lerp(drv + 0.085f, 0.915f, num3), 
+					0 => Mathf.Lerp(-0.055f, 0.055f, t), 
+					1 => Mathf.Lerp(0.085f, Mathf.Max(0.2f, drv - 0.075f), t), 
+					2 => drv + Mathf.Lerp(-0.055f, 0.055f, t), 
+					_ => Mathf.Lerp(drv + 0.085f, 0.915f, t), 
 				};
-				_rph[num2] = num4;
-				Vector2 vector = Scr(EmberPath.Along(num4, drv), o, s, sg);
-				Vector2 vector2 = Scr(EmberPath.Along(num4 + 0.004f, drv), o, s, sg) - Scr(EmberPath.Along(num4 - 0.004f, drv), o, s, sg);
-				Vector2 normalized = new Vector2(0f - vector2.y, vector2.x).normalized;
-				if (Vector2.Dot(normalized, vector - cen) < 0f)
+				_rph[idx] = runeC;
+				Vector2 at = Scr(EmberPath.Along(runeC, drv), o, s, sg);
+				Vector2 tangent = Scr(EmberPath.Along(runeC + 0.004f, drv), o, s, sg) - Scr(EmberPath.Along(runeC - 0.004f, drv), o, s, sg);
+				Vector2 normal = new Vector2(0f - tangent.y, tangent.x).normalized;
+				if (Vector2.Dot(normal, at - cen) < 0f)
 				{
-					normalized = -normalized;
+					normal = -normal;
 				}
-				_rpos[num2] = vector + normalized * 40f * s;
-				float num5 = (rev ? Mathf.Repeat(cc - num4, 1f) : Mathf.Repeat(num4 - cc, 1f));
-				float y = (rev ? Mathf.Repeat(num4 - cc, 1f) : Mathf.Repeat(cc - num4, 1f));
+				_rpos[idx] = at + normal * 40f * s;
+				float ahead = (rev ? Mathf.Repeat(cc - runeC, 1f) : Mathf.Repeat(runeC - cc, 1f));
+				float behind = (rev ? Mathf.Repeat(runeC - cc, 1f) : Mathf.Repeat(cc - runeC, 1f));
 				// A rune brightens as the head approaches within 0.075 of a cycle, and stays full
 				// for 0.025 after the head passes.
-				float num6 = ((num5 < num) ? Mathf.Pow(1f - num5 / num, 0.8f) : ((y < 0.025f) ? 1f : 0f));
+				float target = ((ahead < reach) ? Mathf.Pow(1f - ahead / reach, 0.8f) : ((behind < 0.025f) ? 1f : 0f));
 				// It rises fast (14 per second) and falls slowly (1.1 per second, about 0.9 s from
 				// full to dark).
-				_lit[num2] = ((num6 > _lit[num2]) ? Mathf.MoveTowards(_lit[num2], num6, dt * 14f) : Mathf.MoveTowards(_lit[num2], num6, dt * 1.1f));
-				num2++;
+				_lit[idx] = ((target > _lit[idx]) ? Mathf.MoveTowards(_lit[idx], target, dt * 14f) : Mathf.MoveTowards(_lit[idx], target, dt * 1.1f));
+				idx++;
 			}
 		}
-		num2 = 0;
-		Color hotC2 = hotC;
-		Color baseC2 = baseC;
+		idx = 0;
 		for (int k = 0; k < 4; k++)
 		{
 			for (int l = 0; l < 5; l++)
 			{
-				DrawGlyph(Words[k][l], _rpos[num2], 27f * s, _lit[num2], hotC2, baseC2, (2f + 0.9f * _lit[num2]) * s, s, B);
-				num2++;
+				DrawGlyph(Words[k][l], _rpos[idx], 27f * s, _lit[idx], hotC, baseC, (2f + 0.9f * _lit[idx]) * s, s, B);
+				idx++;
 			}
 		}
 	}
@@ -1125,33 +1123,33 @@ internal static class EmberHud
 	/// </summary>
 	private static void DrawKeyHints(Rect panel, Vector2 o, float s, float sg, State st, Vector2 cen, GUIStyle label)
 	{
-		float num = (st.Right ? 1f : (-1f));
-		bool a = false;
-		bool b = true;
-		bool c = num < 0f;
-		bool d = num > 0f;
-		Color e = new Color(0.42f, 0.95f, 0.45f);
-		Color f = new Color(1f, 0.36f, 0.32f);
-		float num2 = Mathf.Repeat(st.C, 1f);
+		float facing = (st.Right ? 1f : (-1f));
+		bool upAtFin = false;
+		bool downAtFin = true;
+		bool leftAtFin = facing < 0f;
+		bool rightAtFin = facing > 0f;
+		Color catchCol = new Color(0.42f, 0.95f, 0.45f);
+		Color finCol = new Color(1f, 0.36f, 0.32f);
+		float phase = Mathf.Repeat(st.C, 1f);
 		for (int i = 0; i < 2; i++)
 		{
-			bool flag = i == 1;
-			Color lit = (flag ? f : e);
-			Vector2 vector = Scr(EmberPath.Along(flag ? st.Drv : 0f, st.Drv), o, s, sg);
-			Vector2 normalized = (vector - cen).normalized;
-			Vector2 vector2 = vector + normalized * 106f * s;
-			vector2.x = Mathf.Clamp(vector2.x, panel.x + 42f * s, panel.xMax - 42f * s);
-			vector2.y = Mathf.Clamp(vector2.y, panel.y + 60f * s, panel.y + 232f * s);
+			bool atFin = i == 1;
+			Color lit = (atFin ? finCol : catchCol);
+			Vector2 end = Scr(EmberPath.Along(atFin ? st.Drv : 0f, st.Drv), o, s, sg);
+			Vector2 outDir = (end - cen).normalized;
+			Vector2 at = end + outDir * 106f * s;
+			at.x = Mathf.Clamp(at.x, panel.x + 42f * s, panel.xMax - 42f * s);
+			at.y = Mathf.Clamp(at.y, panel.y + 60f * s, panel.y + 232f * s);
 			// Distance from this end in seconds, via Period. near ramps from 1 at the end to 0 at
 			// 0.7 s away.
-			float num3 = Mathf.Abs((float)Beat.Wrap(num2 - (flag ? st.Drv : 0f))) * st.Period;
-			float near = Mathf.Clamp01(1f - num3 / 0.7f);
-			float num4 = 19f * s;
-			float num5 = 3f * s;
-			OneKey(vector2 + new Vector2(0f, 0f - (num4 + num5)), 0, a == flag, st.Held == 0, near, lit, s);
-			OneKey(vector2 + new Vector2(0f - (num4 + num5), 0f), 2, c == flag, st.Held == 2, near, lit, s);
-			OneKey(vector2, 1, b == flag, st.Held == 1, near, lit, s);
-			OneKey(vector2 + new Vector2(num4 + num5, 0f), 3, d == flag, st.Held == 3, near, lit, s);
+			float secs = Mathf.Abs((float)Beat.Wrap(phase - (atFin ? st.Drv : 0f))) * st.Period;
+			float near = Mathf.Clamp01(1f - secs / 0.7f);
+			float keyW = 19f * s;
+			float gap = 3f * s;
+			OneKey(at + new Vector2(0f, 0f - (keyW + gap)), 0, upAtFin == atFin, st.Held == 0, near, lit, s);
+			OneKey(at + new Vector2(0f - (keyW + gap), 0f), 2, leftAtFin == atFin, st.Held == 2, near, lit, s);
+			OneKey(at, 1, downAtFin == atFin, st.Held == 1, near, lit, s);
+			OneKey(at + new Vector2(keyW + gap, 0f), 3, rightAtFin == atFin, st.Held == 3, near, lit, s);
 		}
 	}
 }
