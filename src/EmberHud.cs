@@ -1012,7 +1012,7 @@ internal static class EmberHud
 		float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 9f);
 		for (int i = 0; i < 10; i++)
 		{
-			Vector2 vector = new Vector2(x0 + (float)i * step, rowY);
+			Vector2 vector = new Vector2(x0 + i * step, rowY);
 			float t = (float)i / 9f;
 			Color color = Color.Lerp(new Color(1f, 0.82f, 0.22f), new Color(1f, 0.13f, 0.06f), t);
 			color = Color.Lerp(color, new Color(0.45f, 0.8f, 1f), bl);
