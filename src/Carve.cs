@@ -8,7 +8,7 @@ namespace DifferentStrokes;
 internal static class Carve
 {
     static Texture2D _soft, _hard, _stone;
-    static float[] _sv;
+    static float[] _stoneGrey;
     public static void Init()
     {
         // Checking one texture stands in for all; Unity treats a destroyed texture as false, so
@@ -16,7 +16,7 @@ internal static class Carve
         if (_soft) return;
         _soft = Disc(64, false);
         _hard = Disc(64, true);
-        _sv = new float[128 * 128];
+        _stoneGrey = new float[128 * 128];
         var stone = new Texture2D(128, 128, TextureFormat.RGBA32, false);
         for (int y = 0; y < 128; y++)
             for (int x = 0; x < 128; x++)
@@ -26,11 +26,11 @@ internal static class Carve
                         + 0.15f * Mathf.PerlinNoise(x * 0.40f + 5.5f, y * 0.40f + 9.2f);
                 // Only a narrow band where this noise crosses 0.5 is darkened, which leaves thin
                 // scratch streaks at 0.55 brightness.
-                float scr = Mathf.Abs(Mathf.PerlinNoise(x * 0.035f + 20f, y * 0.035f + 40f) - 0.5f) < 0.012f ? 0.55f : 1f;
+                float scratch = Mathf.Abs(Mathf.PerlinNoise(x * 0.035f + 20f, y * 0.035f + 40f) - 0.5f) < 0.012f ? 0.55f : 1f;
                 // Grey stays roughly in 0.17–0.36, before scratches.
-                float g = (0.17f + 0.19f * v) * scr;
+                float g = (0.17f + 0.19f * v) * scratch;
                 stone.SetPixel(x, y, new Color(g * 1.04f, g, g * 0.94f, 1));
-                _sv[y * 128 + x] = g;
+                _stoneGrey[y * 128 + x] = g;
             }
         stone.wrapMode = TextureWrapMode.Repeat; stone.Apply(); _stone = stone;
         // full-length gradient step textures (1xN / Nx1, smooth, bilinear-stretched)
@@ -70,31 +70,31 @@ internal static class Carve
     public static void Hard(Vector2 c, float r, Color col) => Disc(c, r, col, _hard);
     static void Disc(Vector2 c, float r, Color col, Texture2D tex)
     {
-        var k = GUI.color; GUI.color = Ui.A(col);
+        var was = GUI.color; GUI.color = Ui.A(col);
         GUI.DrawTexture(new Rect(c.x - r, c.y - r, 2 * r, 2 * r), tex);
-        GUI.color = k;
+        GUI.color = was;
     }
     static Texture2D _gradV, _gradH; // full-length smooth gradients (one per orientation), white alpha ramp
     public static void VGrad(Rect r, Color c, bool fadeDown)
     {
         if (r.height < .5f || c.a < .004f) return;
-        var k = GUI.color; GUI.color = Ui.A(c);
+        var was = GUI.color; GUI.color = Ui.A(c);
         if (fadeDown) GUI.DrawTexture(r, _gradV);
         else GUI.DrawTextureWithTexCoords(r, _gradV, new Rect(0, 1, 1, -1));
-        GUI.color = k;
+        GUI.color = was;
     }
     /// <summary>Crisp rotated segment.</summary>
     public static void Line(Vector2 a, Vector2 b, float th, Color col)
     {
         // Segments under 0.3 px are skipped, since their angle is meaningless.
         Vector2 d = b - a; float len = d.magnitude; if (len < .3f) return;
-        var m = GUI.matrix; var k = GUI.color;
+        var m = GUI.matrix; var was = GUI.color;
         // Rotates about a, so the rect drawn from a along +x lands on the segment. The saved
         // matrix is restored afterwards.
         GUIUtility.RotateAroundPivot(Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg, a);
         GUI.color = Ui.A(col);
         GUI.DrawTexture(new Rect(a.x, a.y - th * .5f, len, th), Texture2D.whiteTexture);
-        GUI.color = k; GUI.matrix = m;
+        GUI.color = was; GUI.matrix = m;
     }
 
     // ---- Beveled SDF panels: the plate's edge profile is a shaped chamfer band from an SDF (fillet→flat rim→thin edge);
@@ -146,7 +146,7 @@ internal static class Carve
             int i = y * w + x;
             // Samples the stone tile in unscaled pixel units at 0.8 scale, offset by the seed and
             // wrapped to 128.
-            sdf[i] = f; rd[i] = _sv[((int)(y / sk * .8f) + shift & 127) * 128 + ((int)(x / sk * .8f) + shift * 3 & 127)];
+            sdf[i] = f; rd[i] = _stoneGrey[((int)(y / sk * .8f) + shift & 127) * 128 + ((int)(x / sk * .8f) + shift * 3 & 127)];
             // profile: full plate to the bevel start, smoothstep down to flat rim, band to the thin-edge separation, then a steep
             // lip drop at the very edge that produces the specular edge highlight.
             float pr = f <= 0 ? 0 : f < rim * .45f ? Sm(f / (rim * .45f)) : f < rim * .78f ? 1 : f < rim ? 1 - .65f * Sm((f - rim * .78f) / (rim * .22f)) : .35f;
@@ -238,13 +238,13 @@ internal static class Carve
                 }
             }
         }
-        var col = GUI.color;
+        var was = GUI.color;
         GUI.color = Ui.A(new Color(1, 1, 1, Mathf.Clamp01(fillA)));
         GUI.DrawTexture(r, pack[0]);
         GUI.color = Ui.A(new Color(1, 1, 1, Mathf.Clamp01(rimA)));
         GUI.DrawTexture(r, pack[1]);
         if (glow.a > .004f) { GUI.color = Ui.A(glow); GUI.DrawTexture(r, pack[2]); }
-        GUI.color = col;
+        GUI.color = was;
     }
     /// <summary>SDF-rounded dark squircle plate with a specular rim (sliders / toggles / bars / block markers).</summary>
     public static void Slab(Rect r, float s, float alpha, float seed, Color glow, float fade = 1f)
@@ -264,12 +264,12 @@ internal static class Carve
     {
         Init();
         float w = Screen.width, hh = Screen.height, D = 110 * s;
-        var k = GUI.color; GUI.color = Ui.A(new Color(c.r, c.g, c.b, a));
+        var was = GUI.color; GUI.color = Ui.A(new Color(c.r, c.g, c.b, a));
         GUI.DrawTexture(new Rect(0, 0, w, D), _gradV);
         GUI.DrawTextureWithTexCoords(new Rect(0, hh - D, w, D), _gradV, new Rect(0, 1, 1, -1));
         GUI.DrawTexture(new Rect(0, 0, D, hh), _gradH);
         GUI.DrawTextureWithTexCoords(new Rect(w - D, 0, D, hh), _gradH, new Rect(1, 0, -1, 1));
-        GUI.color = k;
+        GUI.color = was;
     }
 
     /// <summary>Vector speaker glyph.</summary>
