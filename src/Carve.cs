@@ -100,7 +100,7 @@ internal static class Carve
     // ---- Beveled SDF panels: the plate's edge profile is a shaped chamfer band from an SDF (fillet→flat rim→thin edge);
     //      normals follow the gradient of the profile (dh/dx, dh/dy) so the bevel reads as a rounded plate.
     static float Noise(float v) => Mathf.PerlinNoise(v, 3.7f) - 0.5f;
-    static float Sm(float t) { t = Mathf.Clamp01(t); return t * t * (3 - 2 * t); }
+    static float Smoothstep(float t) { t = Mathf.Clamp01(t); return t * t * (3 - 2 * t); }
 
     static Texture2D[] Bake(int gw, int gh, int kind, float rimG, float seed)
     {
@@ -109,7 +109,7 @@ internal static class Carve
         float sk = Mathf.Min(1f, 480f / Mathf.Max(gw, gh));
         int w = Mathf.Max(8, Mathf.RoundToInt(gw * sk)), h = Mathf.Max(8, Mathf.RoundToInt(gh * sk));
         float rim = Mathf.Max(2f, rimG * sk);
-        float[] sdf = new float[w * h], h01 = new float[w * h], rd = new float[w * h];
+        float[] sdf = new float[w * h], bump = new float[w * h], grey = new float[w * h];
         int shift = ((int)(seed * 37)) & 127;
         for (int y = 0; y < h; y++)
         for (int x = 0; x < w; x++)
@@ -146,15 +146,15 @@ internal static class Carve
             int i = y * w + x;
             // Samples the stone tile in unscaled pixel units at 0.8 scale, offset by the seed and
             // wrapped to 128.
-            sdf[i] = f; rd[i] = _stoneGrey[((int)(y / sk * .8f) + shift & 127) * 128 + ((int)(x / sk * .8f) + shift * 3 & 127)];
+            sdf[i] = f; grey[i] = _stoneGrey[((int)(y / sk * .8f) + shift & 127) * 128 + ((int)(x / sk * .8f) + shift * 3 & 127)];
             // profile: full plate to the bevel start, smoothstep down to flat rim, band to the thin-edge separation, then a steep
             // lip drop at the very edge that produces the specular edge highlight.
-            float pr = f <= 0 ? 0 : f < rim * .45f ? Sm(f / (rim * .45f)) : f < rim * .78f ? 1 : f < rim ? 1 - .65f * Sm((f - rim * .78f) / (rim * .22f)) : .35f;
+            float profile = f <= 0 ? 0 : f < rim * .45f ? Smoothstep(f / (rim * .45f)) : f < rim * .78f ? 1 : f < rim ? 1 - .65f * Smoothstep((f - rim * .78f) / (rim * .22f)) : .35f;
             // Stone brightness becomes bump height: strong across the bevel and a fixed 7 units on
             // the inner surface.
-            h01[i] = pr * rim * .9f + (rd[i] - .27f) * (f < rim ? rim * .9f : 7f);
+            bump[i] = profile * rim * .9f + (grey[i] - .27f) * (f < rim ? rim * .9f : 7f);
         }
-        var ALB = new Color32[w * h]; var WR = new Color32[w * h]; var EG = new Color32[w * h];
+        var albedoLayer = new Color32[w * h]; var wearLayer = new Color32[w * h]; var edgeLayer = new Color32[w * h];
         Vector3 lt = new Vector3(-.5f, .6f, .62f).normalized;          // key light vector
         float rimw = Mathf.Max(1.4f, rim * .22f);                    // thin-edge highlight band width
         for (int y = 0; y < h; y++)
@@ -164,40 +164,40 @@ internal static class Carve
                 // half a one-sided difference.
                 int i = y * w + x; int xl = x > 0 ? i - 1 : i, xr = x < w - 1 ? i + 1 : i;
                 int yu = y > 0 ? i - w : i, yd = y < h - 1 ? i + w : i;
-                float sx = (h01[xr] - h01[xl]) * .5f, sy = (h01[yd] - h01[yu]) * .5f;
+                float sx = (bump[xr] - bump[xl]) * .5f, sy = (bump[yd] - bump[yu]) * .5f;
                 Vector3 n = new Vector3(-sx * .9f, -sy * .9f, 1f).normalized;
                 // A flat, upward-facing normal gives exactly 1, so only slopes brighten or darken.
                 float spec = Mathf.Clamp(1f + 2.4f * (Vector3.Dot(n, lt) - lt.z), .3f, 1.9f);  // crisper, subtler catchlight
-                float gd = sdf[i], rv = rd[i];
+                float gd = sdf[i], rv = grey[i];
                 // Gives a one-pixel anti-aliased outline, with alpha 0.5 exactly on the edge.
                 float aa = Mathf.Clamp01(gd + .5f);
                 float hn = y / (float)h;
                 // Darkens to 0.55 up to the rim and recovers towards 1 deeper inside.
                 float shade = 1f - .45f * Mathf.Exp(-Mathf.Max(0, gd - rim) / (rim * 1.6f)); // broad deep-layer shading
                 float hl = spec * shade * (.85f + .3f * hn);                                 // 3D rim lighting + layer shade
-                ALB[i] = new Color32(B(rv * 1.04f * hl), B(rv * 1.00f * hl), B(rv * .94f * hl), B(aa));
+                albedoLayer[i] = new Color32(ToByte(rv * 1.04f * hl), ToByte(rv * 1.00f * hl), ToByte(rv * .94f * hl), ToByte(aa));
                 // Full alpha within the rim, fading to zero by 1.5 px past it, so this layer
                 // covers only the edge band.
                 float wr = gd < rim ? 1f : Mathf.Clamp01(1f - (gd - rim) / 1.5f);             // wear only on the flat surface,
                 // Halves brightness on the outline, ramping to full over 1.8 px.
                 float gb = gd < 1.8f ? .5f + .5f * Mathf.Clamp01(gd / 1.8f) : 1f;             // sharply clipped at the EDGE so
                 float @base = (rv * 1.9f + .04f) * spec * gb;                                 // nothing overlaps the bevel
-                WR[i] = new Color32(B(@base * 1.05f), B(@base), B(@base * .9f), B(aa * wr));
+                wearLayer[i] = new Color32(ToByte(@base * 1.05f), ToByte(@base), ToByte(@base * .9f), ToByte(aa * wr));
                 // A Gaussian ridge peaking 1 px inside the rim, with a width of rimw.
                 float carve = Mathf.Exp(-((gd - (rim + 1f)) / rimw) * ((gd - (rim + 1f)) / rimw));
                 float eg = carve + 0.22f * (gd > rim ? Mathf.Exp(-(gd - rim) / (rim * 2.6f)) : 0f); // sharp cut + all-around lip wash
-                EG[i] = new Color32(255, 255, 255, B(Mathf.Clamp01(eg) * aa));
+                edgeLayer[i] = new Color32(255, 255, 255, ToByte(Mathf.Clamp01(eg) * aa));
             }
         var outs = new Texture2D[3];
-        var cols = new[] { ALB, WR, EG };
+        var layers = new[] { albedoLayer, wearLayer, edgeLayer };
         for (int k = 0; k < 3; k++)
         {
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false); t.SetPixels32(cols[k]);
+            var t = new Texture2D(w, h, TextureFormat.RGBA32, false); t.SetPixels32(layers[k]);
             t.wrapMode = TextureWrapMode.Clamp; t.filterMode = FilterMode.Bilinear; t.Apply(); outs[k] = t;
         }
         return outs;
     }
-    static byte B(float v) => (byte)Mathf.Clamp(Mathf.RoundToInt(v * 255f), 0, 255);
+    static byte ToByte(float v) => (byte)Mathf.Clamp(Mathf.RoundToInt(v * 255f), 0, 255);
 
     static readonly Dictionary<long, Texture2D[]> _panels = new();  // bake cache keyed by size, kind, rim and seed
     static readonly List<long> _panelOrder = new();
@@ -229,12 +229,12 @@ internal static class Carve
             // explicitly because Unity does not free them when dropped.
             while (_panelOrder.Count > (Cfg.HudQuality.Value >= 2 ? 28 : 12))
             {
-                long o = _panelOrder[0]; _panelOrder.RemoveAt(0);
-                if (_panels.TryGetValue(o, out var old))
+                long oldest = _panelOrder[0]; _panelOrder.RemoveAt(0);
+                if (_panels.TryGetValue(oldest, out var old))
                 {
                     for (int k = 0; k < old.Length; k++)
                         if (old[k] != null) Object.Destroy(old[k]);
-                    _panels.Remove(o);
+                    _panels.Remove(oldest);
                 }
             }
         }
