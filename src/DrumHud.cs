@@ -30,7 +30,7 @@ internal static class DrumHud {
     /// starts overwriting the first burst's sparks, which may still be alive.
     /// </summary>
     private static readonly Spark[] _sp = new Spark[80];
-    private static int _spn;
+    private static int _nextSpark;
     private static float _pulse;
 
     public struct State {
@@ -61,11 +61,11 @@ internal static class DrumHud {
         Carve.Slab(panel, s, stoneAlpha, 8.1f,
             new Color(1f, 0.62f, 0.25f, 0.2f + 0.4f * Mathf.Clamp01(st.Groove / 16f)), 1f);
 
-        Color cB = new Color(1f, 0.58f, 0.18f);   // stroke
+        Color cStroke = new Color(1f, 0.58f, 0.18f);   // stroke
         Color cAcc = new Color(1f, 0.88f, 0.5f);  // hit marker
         Color cGood = new Color(0.45f, 0.96f, 0.4f);
         Color cPerf = new Color(1f, 0.8f, 0.3f);
-        if (st.Hot) cB = new Color(1f, 0.74f, 0.25f);
+        if (st.Hot) cStroke = new Color(1f, 0.74f, 0.25f);
 
         // Every size here is in unscaled panel pixels times s. The rail runs from 52 to 728, which
         // leaves 52 px at each side of the 780 px panel.
@@ -75,7 +75,7 @@ internal static class DrumHud {
 
         // The track
         Carve.CutSeg(new Vector2(x0, ty), new Vector2(x1, ty), 12f * s, s);
-        Carve.Line(new Vector2(x0, ty), new Vector2(x1, ty), 3f * s, new Color(cB.r, cB.g, cB.b, 0.10f));
+        Carve.Line(new Vector2(x0, ty), new Vector2(x1, ty), 3f * s, new Color(cStroke.r, cStroke.g, cStroke.b, 0.10f));
 
         // The timing windows around the hit marker
         float gHalf = st.GoodSlots * PerSlot * s, pHalf = st.PerfSlots * PerSlot * s;
@@ -106,7 +106,7 @@ internal static class DrumHud {
             _pulse = 1f;
             for (int i = 0; i < 12; i++)
             {
-                int slot = _spn++ % _sp.Length;
+                int slot = _nextSpark++ % _sp.Length;
                 _sp[slot].pos = new Vector2(hitX, ty);
                 _sp[slot].life = Random.Range(0.35f, 0.7f);
                 _sp[slot].col = sc;
@@ -132,11 +132,11 @@ internal static class DrumHud {
             // Slots more than 6 px beyond either end of the rail are skipped.
             if (x < x0 - 6f * s || x > x1 + 6f * s) continue;
 
-            bool line = sl >= (gridFrom + 1) * slots;   // at or past the next bar line
+            bool pastBarLine = sl >= (gridFrom + 1) * slots;   // at or past the next bar line
             // C# % keeps the sign of the dividend, so adding slots and taking % again keeps
             // negative slots right. For example, -3 with 8 slots gives 5, not -3.
             bool bar = ((sl % slots) + slots) % slots == 0;
-            bool post = !bar && Beat.AccentAt(sl, slots, st.Finish);
+            bool accented = !bar && Beat.AccentAt(sl, slots, st.Finish);
             // Alpha ramps from 0 to 1 over the outer 40 px at each end of the rail. It is 0 in the
             // 6 px margin past either end.
             float fade = Mathf.Clamp01((x - x0) / (40f * s)) * Mathf.Clamp01((x1 - x) / (40f * s));
@@ -148,7 +148,7 @@ internal static class DrumHud {
                 Carve.Line(new Vector2(x + 1.8f * s, ty - 46f * s), new Vector2(x + 1.8f * s, ty + 46f * s),
                     1.2f * s, new Color(0.85f, 0.8f, 0.7f, 0.18f * fade));
             }
-            else if (post)   // accent lines
+            else if (accented)   // accent lines
             {
                 Carve.Line(new Vector2(x, ty - 30f * s), new Vector2(x, ty + 30f * s),
                     1.4f * s, new Color(0.04f, 0.03f, 0.025f, 0.5f * fade));
@@ -165,15 +165,15 @@ internal static class DrumHud {
             int r = st.Res[i];
             float rr = (bar ? 15f : 11.5f) * s;   // bolder strokes on the bar line
             // Strokes at or past the next bar line are drawn at 62% strength.
-            float rim = (line ? 0.62f : 1f) * fade;
+            float strength = (pastBarLine ? 0.62f : 1f) * fade;
 
             if (r == 0)
             {
                 // an open stroke
-                Carve.Dot(new Vector2(x, ty), rr * 2.3f, new Color(cB.r, cB.g, cB.b, 0.20f * rim));
-                Carve.Hard(new Vector2(x, ty), rr * 1.12f, new Color(0.04f, 0.03f, 0.025f, 0.95f * rim));
-                Carve.Hard(new Vector2(x, ty), rr * 0.82f, new Color(cB.r, cB.g, cB.b, 0.95f * rim));
-                Carve.Dot(new Vector2(x, ty), rr * 0.55f, new Color(cAcc.r, cAcc.g, cAcc.b, 0.95f * rim));
+                Carve.Dot(new Vector2(x, ty), rr * 2.3f, new Color(cStroke.r, cStroke.g, cStroke.b, 0.20f * strength));
+                Carve.Hard(new Vector2(x, ty), rr * 1.12f, new Color(0.04f, 0.03f, 0.025f, 0.95f * strength));
+                Carve.Hard(new Vector2(x, ty), rr * 0.82f, new Color(cStroke.r, cStroke.g, cStroke.b, 0.95f * strength));
+                Carve.Dot(new Vector2(x, ty), rr * 0.55f, new Color(cAcc.r, cAcc.g, cAcc.b, 0.95f * strength));
             }
             else if (r > 0)
             {
@@ -244,15 +244,15 @@ internal static class DrumHud {
         for (int i = 0; i < 8; i++)
         {
             Vector2 p = new Vector2(x0 + i * gap, y);
-            Color cold = jubil ? new Color(0.5f, 0.82f, 1f)
+            Color cupCol = jubil ? new Color(0.5f, 0.82f, 1f)
                 : Color.Lerp(new Color(1f, 0.82f, 0.22f), new Color(1f, 0.13f, 0.06f), i / 7f);
             Carve.Hard(p, 8f * s, new Color(0.04f, 0.03f, 0.025f, 0.92f));      // ink frame
             Carve.Hard(p + new Vector2(0f, 1.2f * s), 8.4f * s, new Color(0.85f, 0.8f, 0.7f, 0.12f));
             // Cup i lights once the streak exceeds i, so a streak of 0 or less lights none.
             if (streak > i || jubil)
             {
-                Carve.Dot(p, 15f * s, new Color(cold.r, cold.g, cold.b, 0.26f + (jubil ? 0.25f * jubilPulse : 0f)));
-                Carve.Hard(p, 5.4f * s, cold);
+                Carve.Dot(p, 15f * s, new Color(cupCol.r, cupCol.g, cupCol.b, 0.26f + (jubil ? 0.25f * jubilPulse : 0f)));
+                Carve.Hard(p, 5.4f * s, cupCol);
                 Carve.Hard(p - new Vector2(1.2f, 1.6f) * s, 2f * s, new Color(1f, 1f, 1f, 0.7f));   // highlight
             }
             else Carve.Hard(p, 3f * s, new Color(0.3f, 0.26f, 0.22f, 0.8f));    // unlit cup
