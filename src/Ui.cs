@@ -19,14 +19,14 @@ namespace DifferentStrokes
 
         // an ember ramp from dull through red to white-hot, with a brighter
         // companion colour returned in hot
-        public static Color EmberRamp(float sk, out Color hot)
+        public static Color EmberRamp(float heat, out Color hot)
         {
             Color low = new Color(0.58f, 0.38f, 0.2f), mid = new Color(1f, 0.16f, 0.07f), top = new Color(1f, 0.86f, 0.24f);
             Color hLow = new Color(0.78f, 0.56f, 0.34f), hMid = new Color(1f, 0.52f, 0.3f), hTop = new Color(1f, 0.97f, 0.66f);
-            sk = Mathf.Clamp01(sk);
+            heat = Mathf.Clamp01(heat);
             // Each half of the range spans two stops: 0.25 lands midway from low to mid.
-            if (sk < 0.5f) { float t = sk / 0.5f; hot = Color.Lerp(hLow, hMid, t); return Color.Lerp(low, mid, t); }
-            float u = (sk - 0.5f) / 0.5f;
+            if (heat < 0.5f) { float t = heat / 0.5f; hot = Color.Lerp(hLow, hMid, t); return Color.Lerp(low, mid, t); }
+            float u = (heat - 0.5f) / 0.5f;
             hot = Color.Lerp(hMid, hTop, u); return Color.Lerp(mid, top, u);
         }
         /// <summary>
@@ -89,8 +89,8 @@ namespace DifferentStrokes
                 if (Time.unscaledTime - _sAt > 0.5f || _sVal <= 0f)
                 {
                     _sAt = Time.unscaledTime;
-                    float u = 1f; try { u = Mathf.Clamp(PlayerPrefs.GetFloat("GuiScale", 1f), 0.5f, 1.15f); } catch (System.Exception) { }
-                    _sVal = Mathf.Clamp(Screen.height / 1080f, 0.6f, 4f) * u;
+                    float guiScale = 1f; try { guiScale = Mathf.Clamp(PlayerPrefs.GetFloat("GuiScale", 1f), 0.5f, 1.15f); } catch (System.Exception) { }
+                    _sVal = Mathf.Clamp(Screen.height / 1080f, 0.6f, 4f) * guiScale;
                 }
                 return _sVal;
             }
