@@ -197,19 +197,19 @@ namespace DifferentStrokes
             try
             {
                 var ps = WaterM.GetParameters();
-                object[] a = new object[ps.Length];
+                object[] args = new object[ps.Length];
                 // Index 0 is always a Vector3, because FindWater only accepts methods whose first
                 // parameter is a Vector3.
-                a[0] = p;
+                args[0] = p;
                 for (int i = 1; i < ps.Length; i++)
                 {
                     Type t = ps[i].ParameterType; if (t.IsByRef) t = t.GetElementType();
                     // Every parameter after the position gets a filler value: float parameters get
                     // 1, other value types get their default and reference types get null. A
                     // by-ref parameter is filled by its element type.
-                    a[i] = t == typeof(float) ? 1f : (t.IsValueType ? Activator.CreateInstance(t) : null);
+                    args[i] = t == typeof(float) ? 1f : (t.IsValueType ? Activator.CreateInstance(t) : null);
                 }
-                float v = (float)WaterM.Invoke(null, a);
+                float v = (float)WaterM.Invoke(null, args);
                 if (float.IsNaN(v) || Mathf.Abs(v - sea) > 4f) return sea; // implausible for water depth -> prefer sea level
                 return v;
             }
