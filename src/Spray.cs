@@ -344,14 +344,14 @@ namespace DifferentStrokes
                 AudioClip ac = !Cfg.BandSounds.Value ? null : (dip ? Synth.Dip : Synth.Crab);
                 if (ac != null && it.Snd != null)
                 {
-                    AudioSource a = it.Snd;
-                    a.Stop();
-                    a.outputAudioMixerGroup = Mix.Group;
-                    a.clip = ac;
+                    AudioSource snd = it.Snd;
+                    snd.Stop();
+                    snd.outputAudioMixerGroup = Mix.Group;
+                    snd.clip = ac;
                     // A dip plays at 45% of a full splash's volume.
-                    a.volume = Mathf.Clamp01(Cfg.MusicVolume.Value * Cfg.SplashVolume.Value * (dip ? 0.45f : 1f));
-                    a.pitch = dip ? UnityEngine.Random.Range(0.9f, 1.1f) : UnityEngine.Random.Range(0.92f, 1.05f);
-                    a.Play();
+                    snd.volume = Mathf.Clamp01(Cfg.MusicVolume.Value * Cfg.SplashVolume.Value * (dip ? 0.45f : 1f));
+                    snd.pitch = dip ? UnityEngine.Random.Range(0.9f, 1.1f) : UnityEngine.Random.Range(0.92f, 1.05f);
+                    snd.Play();
                 }
             }
             catch (Exception ex)
