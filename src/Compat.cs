@@ -222,9 +222,9 @@ namespace DifferentStrokes
             {
                 // An instance method invoked with no Hud.instance throws, and the catch turns that
                 // into false.
-                if (HudHiddenM != null) return (bool)HudHiddenM.Invoke(HudHiddenM.IsStatic ? null : (object)Hud.instance, null);
+                if (HudHiddenM != null) return (bool)HudHiddenM.Invoke(HudHiddenM.IsStatic ? null : Hud.instance, null);
                 // An instance field is read only when Hud.instance exists.
-                if (HudHiddenF != null) { object o = HudHiddenF.IsStatic ? null : (object)Hud.instance; if (HudHiddenF.IsStatic || o != null) return (bool)HudHiddenF.GetValue(o); }
+                if (HudHiddenF != null) { object o = HudHiddenF.IsStatic ? null : Hud.instance; if (HudHiddenF.IsStatic || o != null) return (bool)HudHiddenF.GetValue(o); }
             }
             catch (Exception) { }
             return false;
