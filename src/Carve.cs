@@ -137,11 +137,11 @@ internal static class Carve
                 float ir = Mathf.Max(rim * 1.5f, 5f);
                 float px = x + .5f - w * .5f, py = y + .5f - h * .5f;
                 float qx = Mathf.Abs(px) - (w * .5f - ir), qy = Mathf.Abs(py) - (h * .5f - ir);
-                float L = Mathf.Sqrt(Mathf.Max(qx, 0) * Mathf.Max(qx, 0) + Mathf.Max(qy, 0) * Mathf.Max(qy, 0));
-                float hh = Mathf.Min(Mathf.Max(qx, qy), 0);
+                float outside = Mathf.Sqrt(Mathf.Max(qx, 0) * Mathf.Max(qx, 0) + Mathf.Max(qy, 0) * Mathf.Max(qy, 0));
+                float inside = Mathf.Min(Mathf.Max(qx, qy), 0);
                 // Rounded-rect distance, negated so the inside is positive like the squircle. The
                 // corner radius is at least 5 px and 1.5 rims.
-                f = -(L + hh - ir);
+                f = -(outside + inside - ir);
             }
             int i = y * w + x;
             // Samples the stone tile in unscaled pixel units at 0.8 scale, offset by the seed and
@@ -263,12 +263,12 @@ internal static class Carve
     public static void Vignette(Color c, float a, float s)
     {
         Init();
-        float w = Screen.width, hh = Screen.height, D = 110 * s;
+        float w = Screen.width, h = Screen.height, depth = 110 * s;
         var was = GUI.color; GUI.color = Ui.A(new Color(c.r, c.g, c.b, a));
-        GUI.DrawTexture(new Rect(0, 0, w, D), _gradV);
-        GUI.DrawTextureWithTexCoords(new Rect(0, hh - D, w, D), _gradV, new Rect(0, 1, 1, -1));
-        GUI.DrawTexture(new Rect(0, 0, D, hh), _gradH);
-        GUI.DrawTextureWithTexCoords(new Rect(w - D, 0, D, hh), _gradH, new Rect(1, 0, -1, 1));
+        GUI.DrawTexture(new Rect(0, 0, w, depth), _gradV);
+        GUI.DrawTextureWithTexCoords(new Rect(0, h - depth, w, depth), _gradV, new Rect(0, 1, 1, -1));
+        GUI.DrawTexture(new Rect(0, 0, depth, h), _gradH);
+        GUI.DrawTextureWithTexCoords(new Rect(w - depth, 0, depth, h), _gradH, new Rect(1, 0, -1, 1));
         GUI.color = was;
     }
 
