@@ -8,7 +8,7 @@ namespace DifferentStrokes;
 internal static class Carve
 {
     static Texture2D _soft, _hard, _stone;
-    static float[] _sv;
+    static float[] _stoneGrey;
     public static void Init()
     {
         // Checking one texture stands in for all; Unity treats a destroyed texture as false, so
@@ -16,7 +16,7 @@ internal static class Carve
         if (_soft) return;
         _soft = Disc(64, false);
         _hard = Disc(64, true);
-        _sv = new float[128 * 128];
+        _stoneGrey = new float[128 * 128];
         var stone = new Texture2D(128, 128, TextureFormat.RGBA32, false);
         for (int y = 0; y < 128; y++)
             for (int x = 0; x < 128; x++)
@@ -26,11 +26,11 @@ internal static class Carve
                         + 0.15f * Mathf.PerlinNoise(x * 0.40f + 5.5f, y * 0.40f + 9.2f);
                 // Only a narrow band where this noise crosses 0.5 is darkened, which leaves thin
                 // scratch streaks at 0.55 brightness.
-                float scr = Mathf.Abs(Mathf.PerlinNoise(x * 0.035f + 20f, y * 0.035f + 40f) - 0.5f) < 0.012f ? 0.55f : 1f;
+                float scratch = Mathf.Abs(Mathf.PerlinNoise(x * 0.035f + 20f, y * 0.035f + 40f) - 0.5f) < 0.012f ? 0.55f : 1f;
                 // Grey stays roughly in 0.17–0.36, before scratches.
-                float g = (0.17f + 0.19f * v) * scr;
+                float g = (0.17f + 0.19f * v) * scratch;
                 stone.SetPixel(x, y, new Color(g * 1.04f, g, g * 0.94f, 1));
-                _sv[y * 128 + x] = g;
+                _stoneGrey[y * 128 + x] = g;
             }
         stone.wrapMode = TextureWrapMode.Repeat; stone.Apply(); _stone = stone;
         // full-length gradient step textures (1xN / Nx1, smooth, bilinear-stretched)
@@ -70,37 +70,37 @@ internal static class Carve
     public static void Hard(Vector2 c, float r, Color col) => Disc(c, r, col, _hard);
     static void Disc(Vector2 c, float r, Color col, Texture2D tex)
     {
-        var k = GUI.color; GUI.color = Ui.A(col);
+        var was = GUI.color; GUI.color = Ui.A(col);
         GUI.DrawTexture(new Rect(c.x - r, c.y - r, 2 * r, 2 * r), tex);
-        GUI.color = k;
+        GUI.color = was;
     }
     static Texture2D _gradV, _gradH; // full-length smooth gradients (one per orientation), white alpha ramp
     public static void VGrad(Rect r, Color c, bool fadeDown)
     {
         if (r.height < .5f || c.a < .004f) return;
-        var k = GUI.color; GUI.color = Ui.A(c);
+        var was = GUI.color; GUI.color = Ui.A(c);
         if (fadeDown) GUI.DrawTexture(r, _gradV);
         else GUI.DrawTextureWithTexCoords(r, _gradV, new Rect(0, 1, 1, -1));
-        GUI.color = k;
+        GUI.color = was;
     }
     /// <summary>Crisp rotated segment.</summary>
     public static void Line(Vector2 a, Vector2 b, float th, Color col)
     {
         // Segments under 0.3 px are skipped, since their angle is meaningless.
         Vector2 d = b - a; float len = d.magnitude; if (len < .3f) return;
-        var m = GUI.matrix; var k = GUI.color;
+        var m = GUI.matrix; var was = GUI.color;
         // Rotates about a, so the rect drawn from a along +x lands on the segment. The saved
         // matrix is restored afterwards.
         GUIUtility.RotateAroundPivot(Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg, a);
         GUI.color = Ui.A(col);
         GUI.DrawTexture(new Rect(a.x, a.y - th * .5f, len, th), Texture2D.whiteTexture);
-        GUI.color = k; GUI.matrix = m;
+        GUI.color = was; GUI.matrix = m;
     }
 
     // ---- Beveled SDF panels: the plate's edge profile is a shaped chamfer band from an SDF (fillet→flat rim→thin edge);
     //      normals follow the gradient of the profile (dh/dx, dh/dy) so the bevel reads as a rounded plate.
     static float Noise(float v) => Mathf.PerlinNoise(v, 3.7f) - 0.5f;
-    static float Sm(float t) { t = Mathf.Clamp01(t); return t * t * (3 - 2 * t); }
+    static float Smoothstep(float t) { t = Mathf.Clamp01(t); return t * t * (3 - 2 * t); }
 
     static Texture2D[] Bake(int gw, int gh, int kind, float rimG, float seed)
     {
@@ -109,7 +109,7 @@ internal static class Carve
         float sk = Mathf.Min(1f, 480f / Mathf.Max(gw, gh));
         int w = Mathf.Max(8, Mathf.RoundToInt(gw * sk)), h = Mathf.Max(8, Mathf.RoundToInt(gh * sk));
         float rim = Mathf.Max(2f, rimG * sk);
-        float[] sdf = new float[w * h], h01 = new float[w * h], rd = new float[w * h];
+        float[] sdf = new float[w * h], bump = new float[w * h], grey = new float[w * h];
         int shift = ((int)(seed * 37)) & 127;
         for (int y = 0; y < h; y++)
         for (int x = 0; x < w; x++)
@@ -137,24 +137,24 @@ internal static class Carve
                 float ir = Mathf.Max(rim * 1.5f, 5f);
                 float px = x + .5f - w * .5f, py = y + .5f - h * .5f;
                 float qx = Mathf.Abs(px) - (w * .5f - ir), qy = Mathf.Abs(py) - (h * .5f - ir);
-                float L = Mathf.Sqrt(Mathf.Max(qx, 0) * Mathf.Max(qx, 0) + Mathf.Max(qy, 0) * Mathf.Max(qy, 0));
-                float hh = Mathf.Min(Mathf.Max(qx, qy), 0);
+                float outside = Mathf.Sqrt(Mathf.Max(qx, 0) * Mathf.Max(qx, 0) + Mathf.Max(qy, 0) * Mathf.Max(qy, 0));
+                float inside = Mathf.Min(Mathf.Max(qx, qy), 0);
                 // Rounded-rect distance, negated so the inside is positive like the squircle. The
                 // corner radius is at least 5 px and 1.5 rims.
-                f = -(L + hh - ir);
+                f = -(outside + inside - ir);
             }
             int i = y * w + x;
             // Samples the stone tile in unscaled pixel units at 0.8 scale, offset by the seed and
             // wrapped to 128.
-            sdf[i] = f; rd[i] = _sv[((int)(y / sk * .8f) + shift & 127) * 128 + ((int)(x / sk * .8f) + shift * 3 & 127)];
+            sdf[i] = f; grey[i] = _stoneGrey[((int)(y / sk * .8f) + shift & 127) * 128 + ((int)(x / sk * .8f) + shift * 3 & 127)];
             // profile: full plate to the bevel start, smoothstep down to flat rim, band to the thin-edge separation, then a steep
             // lip drop at the very edge that produces the specular edge highlight.
-            float pr = f <= 0 ? 0 : f < rim * .45f ? Sm(f / (rim * .45f)) : f < rim * .78f ? 1 : f < rim ? 1 - .65f * Sm((f - rim * .78f) / (rim * .22f)) : .35f;
+            float profile = f <= 0 ? 0 : f < rim * .45f ? Smoothstep(f / (rim * .45f)) : f < rim * .78f ? 1 : f < rim ? 1 - .65f * Smoothstep((f - rim * .78f) / (rim * .22f)) : .35f;
             // Stone brightness becomes bump height: strong across the bevel and a fixed 7 units on
             // the inner surface.
-            h01[i] = pr * rim * .9f + (rd[i] - .27f) * (f < rim ? rim * .9f : 7f);
+            bump[i] = profile * rim * .9f + (grey[i] - .27f) * (f < rim ? rim * .9f : 7f);
         }
-        var ALB = new Color32[w * h]; var WR = new Color32[w * h]; var EG = new Color32[w * h];
+        var albedoLayer = new Color32[w * h]; var wearLayer = new Color32[w * h]; var edgeLayer = new Color32[w * h];
         Vector3 lt = new Vector3(-.5f, .6f, .62f).normalized;          // key light vector
         float rimw = Mathf.Max(1.4f, rim * .22f);                    // thin-edge highlight band width
         for (int y = 0; y < h; y++)
@@ -164,40 +164,40 @@ internal static class Carve
                 // half a one-sided difference.
                 int i = y * w + x; int xl = x > 0 ? i - 1 : i, xr = x < w - 1 ? i + 1 : i;
                 int yu = y > 0 ? i - w : i, yd = y < h - 1 ? i + w : i;
-                float sx = (h01[xr] - h01[xl]) * .5f, sy = (h01[yd] - h01[yu]) * .5f;
+                float sx = (bump[xr] - bump[xl]) * .5f, sy = (bump[yd] - bump[yu]) * .5f;
                 Vector3 n = new Vector3(-sx * .9f, -sy * .9f, 1f).normalized;
                 // A flat, upward-facing normal gives exactly 1, so only slopes brighten or darken.
                 float spec = Mathf.Clamp(1f + 2.4f * (Vector3.Dot(n, lt) - lt.z), .3f, 1.9f);  // crisper, subtler catchlight
-                float gd = sdf[i], rv = rd[i];
+                float gd = sdf[i], rv = grey[i];
                 // Gives a one-pixel anti-aliased outline, with alpha 0.5 exactly on the edge.
                 float aa = Mathf.Clamp01(gd + .5f);
                 float hn = y / (float)h;
                 // Darkens to 0.55 up to the rim and recovers towards 1 deeper inside.
                 float shade = 1f - .45f * Mathf.Exp(-Mathf.Max(0, gd - rim) / (rim * 1.6f)); // broad deep-layer shading
                 float hl = spec * shade * (.85f + .3f * hn);                                 // 3D rim lighting + layer shade
-                ALB[i] = new Color32(B(rv * 1.04f * hl), B(rv * 1.00f * hl), B(rv * .94f * hl), B(aa));
+                albedoLayer[i] = new Color32(ToByte(rv * 1.04f * hl), ToByte(rv * 1.00f * hl), ToByte(rv * .94f * hl), ToByte(aa));
                 // Full alpha within the rim, fading to zero by 1.5 px past it, so this layer
                 // covers only the edge band.
                 float wr = gd < rim ? 1f : Mathf.Clamp01(1f - (gd - rim) / 1.5f);             // wear only on the flat surface,
                 // Halves brightness on the outline, ramping to full over 1.8 px.
                 float gb = gd < 1.8f ? .5f + .5f * Mathf.Clamp01(gd / 1.8f) : 1f;             // sharply clipped at the EDGE so
                 float @base = (rv * 1.9f + .04f) * spec * gb;                                 // nothing overlaps the bevel
-                WR[i] = new Color32(B(@base * 1.05f), B(@base), B(@base * .9f), B(aa * wr));
+                wearLayer[i] = new Color32(ToByte(@base * 1.05f), ToByte(@base), ToByte(@base * .9f), ToByte(aa * wr));
                 // A Gaussian ridge peaking 1 px inside the rim, with a width of rimw.
                 float carve = Mathf.Exp(-((gd - (rim + 1f)) / rimw) * ((gd - (rim + 1f)) / rimw));
                 float eg = carve + 0.22f * (gd > rim ? Mathf.Exp(-(gd - rim) / (rim * 2.6f)) : 0f); // sharp cut + all-around lip wash
-                EG[i] = new Color32(255, 255, 255, B(Mathf.Clamp01(eg) * aa));
+                edgeLayer[i] = new Color32(255, 255, 255, ToByte(Mathf.Clamp01(eg) * aa));
             }
         var outs = new Texture2D[3];
-        var cols = new[] { ALB, WR, EG };
+        var layers = new[] { albedoLayer, wearLayer, edgeLayer };
         for (int k = 0; k < 3; k++)
         {
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false); t.SetPixels32(cols[k]);
+            var t = new Texture2D(w, h, TextureFormat.RGBA32, false); t.SetPixels32(layers[k]);
             t.wrapMode = TextureWrapMode.Clamp; t.filterMode = FilterMode.Bilinear; t.Apply(); outs[k] = t;
         }
         return outs;
     }
-    static byte B(float v) => (byte)Mathf.Clamp(Mathf.RoundToInt(v * 255f), 0, 255);
+    static byte ToByte(float v) => (byte)Mathf.Clamp(Mathf.RoundToInt(v * 255f), 0, 255);
 
     static readonly Dictionary<long, Texture2D[]> _panels = new();  // bake cache keyed by size, kind, rim and seed
     static readonly List<long> _panelOrder = new();
@@ -229,22 +229,22 @@ internal static class Carve
             // explicitly because Unity does not free them when dropped.
             while (_panelOrder.Count > (Cfg.HudQuality.Value >= 2 ? 28 : 12))
             {
-                long o = _panelOrder[0]; _panelOrder.RemoveAt(0);
-                if (_panels.TryGetValue(o, out var old))
+                long oldest = _panelOrder[0]; _panelOrder.RemoveAt(0);
+                if (_panels.TryGetValue(oldest, out var old))
                 {
                     for (int k = 0; k < old.Length; k++)
                         if (old[k] != null) Object.Destroy(old[k]);
-                    _panels.Remove(o);
+                    _panels.Remove(oldest);
                 }
             }
         }
-        var col = GUI.color;
+        var was = GUI.color;
         GUI.color = Ui.A(new Color(1, 1, 1, Mathf.Clamp01(fillA)));
         GUI.DrawTexture(r, pack[0]);
         GUI.color = Ui.A(new Color(1, 1, 1, Mathf.Clamp01(rimA)));
         GUI.DrawTexture(r, pack[1]);
         if (glow.a > .004f) { GUI.color = Ui.A(glow); GUI.DrawTexture(r, pack[2]); }
-        GUI.color = col;
+        GUI.color = was;
     }
     /// <summary>SDF-rounded dark squircle plate with a specular rim (sliders / toggles / bars / block markers).</summary>
     public static void Slab(Rect r, float s, float alpha, float seed, Color glow, float fade = 1f)
@@ -263,13 +263,13 @@ internal static class Carve
     public static void Vignette(Color c, float a, float s)
     {
         Init();
-        float w = Screen.width, hh = Screen.height, D = 110 * s;
-        var k = GUI.color; GUI.color = Ui.A(new Color(c.r, c.g, c.b, a));
-        GUI.DrawTexture(new Rect(0, 0, w, D), _gradV);
-        GUI.DrawTextureWithTexCoords(new Rect(0, hh - D, w, D), _gradV, new Rect(0, 1, 1, -1));
-        GUI.DrawTexture(new Rect(0, 0, D, hh), _gradH);
-        GUI.DrawTextureWithTexCoords(new Rect(w - D, 0, D, hh), _gradH, new Rect(1, 0, -1, 1));
-        GUI.color = k;
+        float w = Screen.width, h = Screen.height, depth = 110 * s;
+        var was = GUI.color; GUI.color = Ui.A(new Color(c.r, c.g, c.b, a));
+        GUI.DrawTexture(new Rect(0, 0, w, depth), _gradV);
+        GUI.DrawTextureWithTexCoords(new Rect(0, h - depth, w, depth), _gradV, new Rect(0, 1, 1, -1));
+        GUI.DrawTexture(new Rect(0, 0, depth, h), _gradH);
+        GUI.DrawTextureWithTexCoords(new Rect(w - depth, 0, depth, h), _gradH, new Rect(1, 0, -1, 1));
+        GUI.color = was;
     }
 
     /// <summary>Vector speaker glyph.</summary>

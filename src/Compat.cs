@@ -197,19 +197,19 @@ namespace DifferentStrokes
             try
             {
                 var ps = WaterM.GetParameters();
-                object[] a = new object[ps.Length];
+                object[] args = new object[ps.Length];
                 // Index 0 is always a Vector3, because FindWater only accepts methods whose first
                 // parameter is a Vector3.
-                a[0] = p;
+                args[0] = p;
                 for (int i = 1; i < ps.Length; i++)
                 {
                     Type t = ps[i].ParameterType; if (t.IsByRef) t = t.GetElementType();
                     // Every parameter after the position gets a filler value: float parameters get
                     // 1, other value types get their default and reference types get null. A
                     // by-ref parameter is filled by its element type.
-                    a[i] = t == typeof(float) ? 1f : (t.IsValueType ? Activator.CreateInstance(t) : null);
+                    args[i] = t == typeof(float) ? 1f : (t.IsValueType ? Activator.CreateInstance(t) : null);
                 }
-                float v = (float)WaterM.Invoke(null, a);
+                float v = (float)WaterM.Invoke(null, args);
                 if (float.IsNaN(v) || Mathf.Abs(v - sea) > 4f) return sea; // implausible for water depth -> prefer sea level
                 return v;
             }
@@ -222,9 +222,9 @@ namespace DifferentStrokes
             {
                 // An instance method invoked with no Hud.instance throws, and the catch turns that
                 // into false.
-                if (HudHiddenM != null) return (bool)HudHiddenM.Invoke(HudHiddenM.IsStatic ? null : (object)Hud.instance, null);
+                if (HudHiddenM != null) return (bool)HudHiddenM.Invoke(HudHiddenM.IsStatic ? null : Hud.instance, null);
                 // An instance field is read only when Hud.instance exists.
-                if (HudHiddenF != null) { object o = HudHiddenF.IsStatic ? null : (object)Hud.instance; if (HudHiddenF.IsStatic || o != null) return (bool)HudHiddenF.GetValue(o); }
+                if (HudHiddenF != null) { object o = HudHiddenF.IsStatic ? null : Hud.instance; if (HudHiddenF.IsStatic || o != null) return (bool)HudHiddenF.GetValue(o); }
             }
             catch (Exception) { }
             return false;
