@@ -101,15 +101,15 @@ namespace DifferentStrokes
         {
             float[] t = { t1, t2, t3 };
             // Unknown codes count as level 1, and the result is always one of Codes.
-            int code = Level(cur);
+            int level = Level(cur);
             // Up needs v at or over t[level]. Down needs v under t[level-1] by max(0.5, 12%), e.g.
             // 10 becomes 8.8 and 2 becomes 1.5. The gap keeps two meters from flickering. Each
             // call moves at most one level.
-            if (code < 3 && v >= t[code])
-                code++;
-            else if (code > 0 && v <= t[code - 1] - Math.Max(0.5f, 0.12f * t[code - 1]))
-                code--;
-            return Codes[code];
+            if (level < 3 && v >= t[level])
+                level++;
+            else if (level > 0 && v <= t[level - 1] - Math.Max(0.5f, 0.12f * t[level - 1]))
+                level--;
+            return Codes[level];
         }
 
         // Real seconds per stroke cycle for a number of beats per stroke.
