@@ -91,7 +91,7 @@ namespace DifferentStrokes
         internal const float Th44 = 2.4f, Th24 = 6.7f, Th68 = 8.8f;
 
         private float _crabPend, _rollPend;
-        private float _aTs, _apS, _rowU, _rowB;
+        private float _pushSm, _pulseSm, _rowFwd, _rowBack;
 
         /// <summary>Fixed, not a function of crew strength: the adopt decision must be identical on every crew machine.</summary>
         internal static void Thresholds(int rowers, out float t1, out float t2, out float t3)
@@ -209,9 +209,9 @@ namespace DifferentStrokes
             if (_body != null && _nview.IsOwner() && PendingAt < 0 && Time.time >= _nextDecide)
             {
                 _nextDecide = Time.time + 0.05f;
-                float t1, t2, t4;
-                Thresholds(RowerCount, out t1, out t2, out t4);
-                int next = Beat.NextCode(Code, _vNow, t1, t2, t4);
+                float t1, t2, t3;
+                Thresholds(RowerCount, out t1, out t2, out t3);
+                int next = Beat.NextCode(Code, _vNow, t1, t2, t3);
                 // Upward changes apply at once. A downward change needs the speed to stay below
                 // the threshold for 1.5 s.
                 if (Beat.Level(next) < Beat.Level(Code))
@@ -413,10 +413,10 @@ namespace DifferentStrokes
                 // The strongest active drummer sets the drum bonus.
                 if (z != null && z.GetBool(Keys.Drumming) && now - z.GetLong(Keys.DrumTime, 0L) / 1000.0 < 3.0)
                 {
-                    float den = Mathf.Clamp01(z.GetFloat(Keys.Drum, 0f));
-                    float dg = Mathf.Clamp01(z.GetFloat(Keys.DrumGroove, 0f));
-                    st.DrumBonus = Mathf.Max(st.DrumBonus, den * Cfg.DrumBonusBase.Value * (1f + 0.5f * dg));
-                    drumV = Mathf.Max(drumV, den);
+                    float drum = Mathf.Clamp01(z.GetFloat(Keys.Drum, 0f));
+                    float groove = Mathf.Clamp01(z.GetFloat(Keys.DrumGroove, 0f));
+                    st.DrumBonus = Mathf.Max(st.DrumBonus, drum * Cfg.DrumBonusBase.Value * (1f + 0.5f * groove));
+                    drumV = Mathf.Max(drumV, drum);
                 }
                 if (z == null || !z.GetBool(Keys.Rowing)) continue; // not rowing: no boost
                 long t = z.GetLong(Keys.Time, 0L);
@@ -427,12 +427,12 @@ namespace DifferentStrokes
                 double age = now - t / 1000.0 - s.Delay; // virtual send time
                 if (age < 0) age = 0;
                 // Turning uses the time of the last stroke, not of the last update.
-                double cage = now - s.CatchMs / 1000.0 - s.CatchDelay;
-                if (cage < 0) cage = 0;
+                double catchAge = now - s.CatchMs / 1000.0 - s.CatchDelay;
+                if (catchAge < 0) catchAge = 0;
                 int cmd = Mathf.Clamp(z.GetInt(Keys.Cmd, 0), 0, 3);
                 float side = z.GetFloat(Keys.Side, 1f) >= 0f ? 1f : -1f;
-                float sg = cmd == 3 ? 1f : cmd == 2 ? -1f : 0f; // direction of a turn command
-                bool match = sg != 0f && sg == side; // turning toward the rower's own side
+                float turnDir = cmd == 3 ? 1f : cmd == 2 ? -1f : 0f; // direction of a turn command
+                bool match = turnDir != 0f && turnDir == side; // turning toward the rower's own side
                 // Order matters: a back command (1) overrides everything, and a turn toward the
                 // rower's own side reduces or reverses thrust.
                 float thrustSign = cmd == 1 ? -Cfg.BackThrust.Value : match ? -Cfg.InTurnThrust.Value : 1f;
@@ -445,30 +445,30 @@ namespace DifferentStrokes
                     float raw = Mathf.Min(Mathf.Clamp01(z.GetFloat(Keys.Quality, 0f)), Cfg.QualityCap(z.GetFloat(Keys.Err, 0f), z.GetFloat(Keys.FinErr, 0f)));
                     // A streak cannot exceed the published stroke count, so a stale streak from an
                     // earlier session gives no haste.
-                    int st2 = Mathf.Clamp(z.GetInt(Keys.Streak, 0), 0, Mathf.Max(0, z.GetInt(Keys.Stroke, 0))); // a streak needs a stroke since publish
-                    float haste = 1f + Cfg.RhythmFor(st2);
-                    if (raw > 0.3f && st2 > peak) peak = st2;
+                    int streak = Mathf.Clamp(z.GetInt(Keys.Streak, 0), 0, Mathf.Max(0, z.GetInt(Keys.Stroke, 0))); // a streak needs a stroke since publish
+                    float haste = 1f + Cfg.RhythmFor(streak);
+                    if (raw > 0.3f && streak > peak) peak = streak;
                     CheckVersion(p, z);
                     float thrust = raw * haste * (1f - (float)(age / decay));
                     if (thrustSign > 0) fwdPlus += thrust * thrustSign; else fwdMinus += thrust * -thrustSign;
                     if (raw > 0f) st.Rowers++;
                     if (raw >= 0.6f) st.Synced++;
                 }
-                if (cage < turnDecay)
+                if (catchAge < turnDecay)
                 {
-                    float fade = 1f - (float)(cage / turnDecay);
+                    float fade = 1f - (float)(catchAge / turnDecay);
                     float turn = Mathf.Clamp(z.GetFloat(Keys.Turn, 0f), -1f, 1f);
                     turnSum += turn * fade;
                     // Quality gates steering, but never below half strength.
                     float gate = Mathf.Min(Mathf.Clamp01(z.GetFloat(Keys.Quality, 0f)), Cfg.QualityCap(z.GetFloat(Keys.Err, 0f), z.GetFloat(Keys.FinErr, 0f)));
-                    if (sg != 0f && gate > 0.001f)
-                        yawSum += sg * fade * Mathf.Lerp(0.5f, 1f, gate);
+                    if (turnDir != 0f && gate > 0.001f)
+                        yawSum += turnDir * fade * Mathf.Lerp(0.5f, 1f, gate);
                 }
             }
-            float dt2 = Mathf.Clamp(Time.time - _lastEval, 0.01f, 0.5f); _lastEval = Time.time;
+            float dt = Mathf.Clamp(Time.time - _lastEval, 0.01f, 0.5f); _lastEval = Time.time;
             // The first player aboard is not counted as a passenger. The passenger count moves
             // toward its target over PassengerRampSeconds, never faster than 0.1 s.
-            _aboardSm = Mathf.MoveTowards(_aboardSm, Mathf.Max(0, st.Aboard - 1), dt2 / Mathf.Max(0.1f, Cfg.PassengerRampSeconds.Value));
+            _aboardSm = Mathf.MoveTowards(_aboardSm, Mathf.Max(0, st.Aboard - 1), dt / Mathf.Max(0.1f, Cfg.PassengerRampSeconds.Value));
             float hot = Cfg.Hot(peak);
             float passengers = Cfg.PerPassenger.Value * _aboardSm * hot;
             float syncBonus = Cfg.SyncBonus.Value * Mathf.Max(0, st.Synced - 1) * hot;
@@ -565,11 +565,11 @@ namespace DifferentStrokes
         void FixedUpdate()
         {
             if (!Cfg.Enabled.Value || _body == null || _nview == null || !_nview.IsValid() || !_nview.IsOwner()) return;
-            float wl = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+            float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
             // No force is applied when the boat is more than 8 m from the water level.
-            if (Mathf.Abs(_body.position.y - wl) > 8f) return; // out of the water: no thrust
+            if (Mathf.Abs(_body.position.y - waterLevel) > 8f) return; // out of the water: no thrust
             // Idle shortcut: nobody aboard and nothing left to apply.
-            if (_aboardN == 0 && _aboardSm <= 0.001f && _aTs <= 0.0001f && Mathf.Abs(_apS) <= 0.0001f && _rowU <= 0.01f && _rowB <= 0.01f && _crabPend <= 0f && Mathf.Abs(_rollPend) <= 0.0001f) return;
+            if (_aboardN == 0 && _aboardSm <= 0.001f && _pushSm <= 0.0001f && Mathf.Abs(_pulseSm) <= 0.0001f && _rowFwd <= 0.01f && _rowBack <= 0.01f && _crabPend <= 0f && Mathf.Abs(_rollPend) <= 0.0001f) return;
             Vector3 fwd = transform.forward; fwd.y = 0;
             if (fwd.sqrMagnitude < 0.01f) return;
             fwd.Normalize();
@@ -623,49 +623,49 @@ namespace DifferentStrokes
             if (!willBoost && Cfg.RowWithoutPilot.Value && st.Rowers > 0 && Compat.IsStopSetting(_ship)) willBoost = true;
 
             // Forward thrust ramps toward the crew's boost at a bounded rate; the mod's drag on the speed it added limits the top speed.
-            float fwd_ = Mathf.Max(v, 0f);
+            float fwdSpeed = Mathf.Max(v, 0f);
             // The crew's added speed can never exceed the boat's actual forward speed. This keeps
             // the drag estimate bounded after a collision or a stop.
-            _rowU = Mathf.Min(_rowU, fwd_);
+            _rowFwd = Mathf.Min(_rowFwd, fwdSpeed);
             float pushA = st.Boost > 0.001f ? (willBoost ? st.Boost : 0f) : 0f;
             float dragAt = 0f;
-            if (pushA > 0f || _rowU > 0.01f)
-                dragAt = Mathf.Max(0f, Resist(fwd_) - Resist(fwd_ - _rowU) - NativeK * _rowU) * Cfg.DragStrength.Value; // only what exceeds native drag
+            if (pushA > 0f || _rowFwd > 0.01f)
+                dragAt = Mathf.Max(0f, Resist(fwdSpeed) - Resist(fwdSpeed - _rowFwd) - NativeK * _rowFwd) * Cfg.DragStrength.Value; // only what exceeds native drag
             // Thrust ramps toward the target at 14 m/s² per second, so boost cannot step abruptly.
-            _aTs = Mathf.MoveTowards(_aTs, pushA, 14f * Time.fixedDeltaTime);
-            float tot = _aTs - dragAt;
-            // _rowU integrates the net acceleration, tracking how much of the current speed came
+            _pushSm = Mathf.MoveTowards(_pushSm, pushA, 14f * Time.fixedDeltaTime);
+            float netFwd = _pushSm - dragAt;
+            // _rowFwd integrates the net acceleration, tracking how much of the current speed came
             // from rowing.
-            _rowU = Mathf.Max(0f, _rowU + tot * Time.fixedDeltaTime);
-            if (Mathf.Abs(tot) > 1e-4f) _body.AddForce(fwd * tot, ForceMode.Acceleration);
+            _rowFwd = Mathf.Max(0f, _rowFwd + netFwd * Time.fixedDeltaTime);
+            if (Mathf.Abs(netFwd) > 1e-4f) _body.AddForce(fwd * netFwd, ForceMode.Acceleration);
             // Backing: the same model toward the stern.
-            float back_ = Mathf.Max(-v, 0f);
-            _rowB = Mathf.Min(_rowB, back_);
+            float backSpeed = Mathf.Max(-v, 0f);
+            _rowBack = Mathf.Min(_rowBack, backSpeed);
             float backA = st.Boost < -0.001f ? -st.Boost : 0f; // >0 = wants backing
             // Backing first unwinds the forward speed the crew added.
-            if (backA > 0f) _rowU = Mathf.Max(0f, _rowU - backA * dt);
-            if (backA > 0f || _rowB > 0.01f)
+            if (backA > 0f) _rowFwd = Mathf.Max(0f, _rowFwd - backA * dt);
+            if (backA > 0f || _rowBack > 0.01f)
             {
-                float dragBk = Mathf.Max(0f, Resist(back_) - Resist(back_ - _rowB) - NativeK * _rowB) * Cfg.DragStrength.Value;
+                float dragBk = Mathf.Max(0f, Resist(backSpeed) - Resist(backSpeed - _rowBack) - NativeK * _rowBack) * Cfg.DragStrength.Value;
 
-                float tb = backA - dragBk;
-                _rowB = Mathf.Max(0f, _rowB + tb * dt);
-                if (Mathf.Abs(tb) > 1e-4f) _body.AddForce(-fwd * tb, ForceMode.Acceleration);
+                float netBack = backA - dragBk;
+                _rowBack = Mathf.Max(0f, _rowBack + netBack * dt);
+                if (Mathf.Abs(netBack) > 1e-4f) _body.AddForce(-fwd * netBack, ForceMode.Acceleration);
             }
             // Stroke pulse: a surge of forward force shaped by the stroke phase.
             float pulse = 0f;
             if (willBoost && st.Activity > 0.01f && Cfg.StrokePulse.Value > 0f)
             {
-                float arm = Mathf.Clamp01(fwd_ / 2f); // grows in as the boat gets moving
+                float arm = Mathf.Clamp01(fwdSpeed / 2f); // grows in as the boat gets moving
                 pulse = Cfg.StrokePulse.Value * st.Activity * arm * Beat.Pulse(PhaseAt(Compat.NetTime()), Drive);
                 // A negative pulse is dropped if it would take forward speed below 0.3 within this
                 // tick.
-                if (pulse < 0f && fwd_ + pulse * Time.fixedDeltaTime < 0.3f) pulse = 0f; // never push the boat backwards
+                if (pulse < 0f && fwdSpeed + pulse * Time.fixedDeltaTime < 0.3f) pulse = 0f; // never push the boat backwards
             }
             // The pulse is smoothed at 80 per second so phase jumps at a meter change do not snap
             // the force.
-            _apS = Mathf.MoveTowards(_apS, pulse, 80f * Time.fixedDeltaTime);
-            if (Mathf.Abs(_apS) > 1e-4f) _body.AddForce(fwd * _apS, ForceMode.Acceleration);
+            _pulseSm = Mathf.MoveTowards(_pulseSm, pulse, 80f * Time.fixedDeltaTime);
+            if (Mathf.Abs(_pulseSm) > 1e-4f) _body.AddForce(fwd * _pulseSm, ForceMode.Acceleration);
         }
 
         private static float _nativeK = -1f;
