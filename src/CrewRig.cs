@@ -250,16 +250,16 @@ namespace DifferentStrokes
             // phase.
             float rawPhase = (float)(_ship != null ? _ship.PhaseAt(now - _off) : Beat.Phase(now - _off, period));
             float drivePhase = (float)(reverse ? Beat.RevPath(rawPhase, _df) : rawPhase);
-            float u = ClipPhase(drivePhase, _df);
-            float w = ClipFromW(u);
+            float w = ClipPhase(drivePhase, _df);
+            float u = ClipFromW(w);
 
-            RowPose poseNow = MakePose(w, u, _mirror, earlyW, lateW);
+            RowPose poseNow = MakePose(u, w, _mirror, earlyW, lateW);
             if (reverse && Cfg.RigTorso.Value)
                 poseNow.TorsoUp = Quaternion.AngleAxis(-6f, Vector3.right) * poseNow.TorsoUp;
 
             // relaxation pose
-            float restU = reverse ? _df + 0.07f * (1f - _df) : 0.93f;
-            RowPose poseRest = MakePose(ClipFromW(restU), restU, _mirror, 0f, 0f);
+            float restW = reverse ? _df + 0.07f * (1f - _df) : 0.93f;
+            RowPose poseRest = MakePose(ClipFromW(restW), restW, _mirror, 0f, 0f);
             // The resting blade is held at least this high.
             poseRest.Lift = Mathf.Max(poseRest.Lift, 0.6f);
 
@@ -272,7 +272,7 @@ namespace DifferentStrokes
             if (Cfg.DebugRig.Value && Time.time >= _nextDiag)
             {
                 _nextDiag = Time.time + 5f;
-                DifferentStrokesPlugin.Log.LogInfo("CrewRig[" + _player.GetPlayerName() + "] u=" + w.ToString("F2") +
+                DifferentStrokesPlugin.Log.LogInfo("CrewRig[" + _player.GetPlayerName() + "] u=" + u.ToString("F2") +
                     " eng=" + _eng.ToString("F2") + " side=" + (_mirror ? "right" : "left") +
                     " weight=" + _weight.ToString("F2") + " pivot=" + PivotW.ToString() + " axis=" + AxisW.ToString());
             }
@@ -533,14 +533,14 @@ namespace DifferentStrokes
             return x * x * (3f - 2f * x);
         }
         /// <summary>
-        /// LiftAt rises from 0 at u 0.348 to 1 at 0.488, and falls from u 0.886 to 1.066; values
-        /// below 0.2 are shifted by one cycle for the fall. Example: u 0.418 gives 0.5.
+        /// LiftAt rises from 0 at w 0.348 to 1 at 0.488, and falls from w 0.886 to 1.066; values
+        /// below 0.2 are shifted by one cycle for the fall. Example: w 0.418 gives 0.5.
         /// </summary>
-        private static float LiftAt(float u)
+        private static float LiftAt(float w)
         {
-            const float CE = 0.4f, LA = 0.052f, LH = 0.14f, LO = 0.886f, LX = 0.18f, LT = 1.0f;
-            float up = Ss((u - (CE - LA)) / LH), dn = Ss(((u < 0.2f ? u + 1f : u) - LO) / LX);
-            return LT * up * (1f - dn);
+            const float DriveEnd = 0.4f, Lead = 0.052f, RiseLen = 0.14f, FallAt = 0.886f, FallLen = 0.18f, Top = 1.0f;
+            float up = Ss((w - (DriveEnd - Lead)) / RiseLen), dn = Ss(((w < 0.2f ? w + 1f : w) - FallAt) / FallLen);
+            return Top * up * (1f - dn);
         }
 
         // Maps the stroke position onto the clip time, wrapping past the end of the clip.
