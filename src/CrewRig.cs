@@ -249,7 +249,7 @@ namespace DifferentStrokes
             // Sampled _off seconds earlier, so a rower's timing error shows as a lag or lead in
             // phase.
             float rawPhase = (float)(_ship != null ? _ship.PhaseAt(now - _off) : Beat.Phase(now - _off, period));
-            float drivePhase = (float)(reverse ? Beat.RevPath(rawPhase, _df) : rawPhase);
+            float drivePhase = reverse ? Beat.RevPath(rawPhase, _df) : rawPhase;
             float w = ClipPhase(drivePhase, _df);
             float u = ClipFromW(w);
 
