@@ -672,13 +672,13 @@ namespace DifferentStrokes
             {
                 // Each hand targets its grip on the shaft, pulled back toward the elbow by a
                 // palm length so the hand wraps the handle instead of sinking into it.
-                Vector3 tH = wrL - (wrL - poleL).normalized * PalmLen(_lH, _lMid);
-                Vector3 tA = wrR - (wrR - poleR).normalized * PalmLen(_rH, _rMid);
+                Vector3 handL = wrL - (wrL - poleL).normalized * PalmLen(_lH, _lMid);
+                Vector3 handR = wrR - (wrR - poleR).normalized * PalmLen(_rH, _rMid);
 
                 // Arms are solved before the hands are aligned, because AlignHand reads the new
                 // forearm and hand positions.
-                SolveArm(_lU, _lF, _lH, Vector3.Lerp(_lH.position, tH, armW), Vector3.Lerp(_lF.position, poleL, armW));
-                SolveArm(_rU, _rF, _rH, Vector3.Lerp(_rH.position, tA, armW), Vector3.Lerp(_rF.position, poleR, armW));
+                SolveArm(_lU, _lF, _lH, Vector3.Lerp(_lH.position, handL, armW), Vector3.Lerp(_lF.position, poleL, armW));
+                SolveArm(_rU, _rF, _rH, Vector3.Lerp(_rH.position, handR, armW), Vector3.Lerp(_rF.position, poleR, armW));
 
                 AlignHand(_lH, _lMid, _lF, bAxis, armW);
                 AlignHand(_rH, _rMid, _rF, bAxis, armW);
