@@ -53,7 +53,7 @@ namespace DifferentStrokes
         private bool  _idle;
 
         // drumming
-        private float _dw, _pop;
+        private float _drumWeight, _pop;
         private int   _hitHand;
         private int   _drumSeqSeen = -1;
         internal bool  DrumOn;
@@ -82,7 +82,7 @@ namespace DifferentStrokes
         // smoothed depth offset: kills the residual flicker observers used to see when two
         // offsets very nearly cancel, which makes a hypersensitive scale term jump.
         private bool  _sInit;
-        private float _sSm, _dSm;
+        private float _riseSm, _depthSm;
 
         // oarlock where the hull has one; inert unless rowing, so standing on deck is unaffected
         private Vector3 _portLocal, _portRawLocal;
@@ -126,7 +126,7 @@ namespace DifferentStrokes
             // Stays awake while a blend weight or cape override is still unwinding, or while the
             // drum flag is set even if it is stale. The reset below runs once on each entry into
             // idle.
-            if (!rowing && _weight <= 0.001f && _dw <= 0.001f && !_clothActive && !(Cfg.Enabled.Value && zdo.GetBool(Keys.Drumming)))
+            if (!rowing && _weight <= 0.001f && _drumWeight <= 0.001f && !_clothActive && !(Cfg.Enabled.Value && zdo.GetBool(Keys.Drumming)))
             {
                 if (!_idle)
                 {
@@ -207,13 +207,13 @@ namespace DifferentStrokes
                 // Each new drum beat alternates hands and restarts that hand's strike timer.
                 if (drumMode) { _hitHand ^= 1; _hitT[_hitHand] = 0f; _pop = 1f; }
             }
-            _dw  = Mathf.MoveTowards(_dw,  drumMode ? 1f : 0f, Time.deltaTime * 3f);
+            _drumWeight = Mathf.MoveTowards(_drumWeight, drumMode ? 1f : 0f, Time.deltaTime * 3f);
 
             UpdateCloth((rowing || drumMode) && Cfg.AnimateRower.Value);
 
             // Both weights have faded out, so the snaps are dropped and the animator's pose
             // becomes the base again.
-            if (_weight <= 0.001f && _dw <= 0.001f)
+            if (_weight <= 0.001f && _drumWeight <= 0.001f)
             {
                 _sInit = false;
                 ResetSnaps();
@@ -323,21 +323,21 @@ namespace DifferentStrokes
             // Taken before AimTorso, which turns the head along with the spine.
             Quaternion prevHead = _head != null ? _head.rotation : Quaternion.identity;
 
-            if (Cfg.RigTorso.Value) AimTorso(fr, p, _dw);
+            if (Cfg.RigTorso.Value) AimTorso(fr, p, _drumWeight);
 
             // At full weight the head keeps 60% of its pre-torso orientation.
-            if (_head != null && Cfg.RigHead.Value) _head.rotation = Quaternion.Slerp(_head.rotation, prevHead, 0.6f * _dw);
+            if (_head != null && Cfg.RigHead.Value) _head.rotation = Quaternion.Slerp(_head.rotation, prevHead, 0.6f * _drumWeight);
 
             if (Cfg.RigArms.Value)
             {
-                float armW = _dw;
+                float armW = _drumWeight;
                 SolveArm(_lU, _lF, _lH, Vector3.Lerp(_lH.position, center + fr * (handL * len), armW),
                                         Vector3.Lerp(_lF.position, center + fr * (elbowL * len), armW));
                 SolveArm(_rU, _rF, _rH, Vector3.Lerp(_rH.position, center + fr * (handR * len), armW),
                                         Vector3.Lerp(_rF.position, center + fr * (elbowR * len), armW));
             }
 
-            DrumOn = _dw > 0.3f;
+            DrumOn = _drumWeight > 0.3f;
             DrumFr = fr;
             DrumW = center + fr * (new Vector3(0f, -0.8f, 1.15f) * len);
             DrumCad = cad;
@@ -352,7 +352,7 @@ namespace DifferentStrokes
         private void UpdateCloth(bool rowing)
         {
             string mode = Cfg.CapeMode.Value;
-            if (ClothT == null || !rowing || Mathf.Max(_weight, _dw) <= 0.3f || mode == "Off")
+            if (ClothT == null || !rowing || Mathf.Max(_weight, _drumWeight) <= 0.3f || mode == "Off")
             {
                 if (_clothActive) RestoreCloth();
                 return;
@@ -618,15 +618,15 @@ namespace DifferentStrokes
 
             // heavily smoothed: follow the water slowly (0.35 s) and cushion the response
             // (0.05 s), so the hands hold the oar and do not twitch with the waves.
-            _dSm = _sInit ? Mathf.Lerp(_dSm, depth, 1f - Mathf.Exp(-Time.deltaTime / 0.35f)) : depth;
+            _depthSm = _sInit ? Mathf.Lerp(_depthSm, depth, 1f - Mathf.Exp(-Time.deltaTime / 0.35f)) : depth;
             // raw is the sine of the shaft's rise toward the blade. The clamp (about -38° to +20°)
             // keeps the square root below real. Example: depth 0.3, lift 1, outboard 2 gives
             // 0.375, which is clamped to 0.35.
-            float raw = Mathf.Clamp((_dSm - 0.2f + p.Lift * 0.65f) / outboard, -0.62f, 0.35f);
-            _sSm = _sInit ? Mathf.Lerp(_sSm, raw, 1f - Mathf.Exp(-Time.deltaTime / 0.05f)) : raw;
+            float raw = Mathf.Clamp((_depthSm - 0.2f + p.Lift * 0.65f) / outboard, -0.62f, 0.35f);
+            _riseSm = _sInit ? Mathf.Lerp(_riseSm, raw, 1f - Mathf.Exp(-Time.deltaTime / 0.05f)) : raw;
             _sInit = true;
 
-            float s = _sSm;
+            float s = _riseSm;
 
             // Unit length, because OarDir is horizontal and normalized and the two factors are the
             // cosine and sine of one angle.
