@@ -178,7 +178,7 @@ namespace DifferentStrokes
                         Compound = Beat.SubsOf(pc) == 3;
                         // 0.6 s per beat. Example: a four-beat meter gives 2.4 s, matching the
                         // default Period.
-                        Period = 0.6 * Meter;
+                        Period = Beat.BeatLen * Meter;
                         Drive = Beat.DriveOf(pc);
                         Anchor = pa;
                         if (changed) LastChange = Time.time;
@@ -496,14 +496,14 @@ namespace DifferentStrokes
             _verChecked[pid] = v;
             // Only the part before the first dot is compared, so 4.x matches 4.16.0. An empty
             // version always warns.
-            if (v.Length > 0 && Major(v) == Major("4.16.0")) return;
+            if (v.Length > 0 && Major(v) == Major(DifferentStrokesPlugin.Version)) return;
             string name = p.GetPlayerName();
             // The warning is keyed by name and version, so it shows once per combination for the
             // session.
             if (!_verWarned.Add(name + "|" + v)) return;
             string msg = v.Length == 0
                 ? name + " is rowing without a matching DifferentStrokes (no version published)."
-                : name + " runs DifferentStrokes " + v + " (you have 4.16.0).";
+                : name + " runs DifferentStrokes " + v + " (you have " + DifferentStrokesPlugin.Version + ").";
             DifferentStrokesPlugin.Log.LogWarning(msg);
             if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, msg);
         }
