@@ -143,11 +143,11 @@ namespace DifferentStrokes
                 why = "its AI was switched back on (another mod?)";
                 _ai.enabled = false;
             }
-            GameObject fnow = _ai != null ? _ai.GetFollowTarget() : null;
-            if (fnow != _follow)
+            GameObject followNow = _ai != null ? _ai.GetFollowTarget() : null;
+            if (followNow != _follow)
             {
-                why = "follow target changed to " + (fnow != null ? fnow.name : "none");
-                _follow = fnow;
+                why = "follow target changed to " + (followNow != null ? followNow.name : "none");
+                _follow = followNow;
             }
             // A squared length of 0.01 means any steering input over 0.1 in length.
             if (_pet.GetMoveDir().sqrMagnitude > 0.01f)
@@ -190,7 +190,7 @@ namespace DifferentStrokes
             float shipSpeed = _shipBody != null
                 ? _shipBody.GetPointVelocity(Ship.transform.position).magnitude : 0f;
             // An owner distance is only known when the follow target is a Player.
-            Player of = _follow != null ? _follow.GetComponent<Player>() : null;
+            Player owner = _follow != null ? _follow.GetComponent<Player>() : null;
             DifferentStrokesPlugin.Log.LogInfo("DifferentStrokes PetTest: t=" + (Time.time - _start).ToString("0")
                 + " s ship " + shipSpeed.ToString("0.0") + " m/s | drift per step avg " + (_steps > 0 ? (_sumDrift / _steps).ToString("0.000") : "-")
                 + " max " + _maxDrift.ToString("0.000") + " m | visible offset max " + _maxLate.ToString("0.000") + " m"
@@ -198,7 +198,7 @@ namespace DifferentStrokes
                 + " | steps >0.5 m: " + _slides
                 + " | wander attempts: " + _wanders + " | on ground " + _pet.IsOnGround()
                 + ", standing on ship " + (Compat.StandingOn(_pet) != null)
-                + " | owner distance " + (of != null ? (of.transform.position - transform.position).magnitude.ToString("0.0") + " m" : "-")
+                + " | owner distance " + (owner != null ? (owner.transform.position - transform.position).magnitude.ToString("0.0") + " m" : "-")
                 + " | health " + _pet.GetHealth().ToString("0") + "/" + _pet.GetMaxHealth().ToString("0"));
             // Each log line covers only the last second.
             _maxDrift = 0f; _sumDrift = 0f; _steps = 0; _maxLate = 0f; _maxSpeedDiff = 0f;
@@ -228,10 +228,10 @@ namespace DifferentStrokes
             if (_released) return;
             _released = true;
             bool died = _pet != null && _pet.IsDead();
-            Player of = _follow != null ? _follow.GetComponent<Player>() : null;
+            Player owner = _follow != null ? _follow.GetComponent<Player>() : null;
             DifferentStrokesPlugin.Log.LogInfo("DifferentStrokes PetTest: the held pet was REMOVED after "
                 + (Time.time - _start).ToString("0") + " s (" + (died ? "it died" : "destroyed: unsummoned or out of range")
-                + "; owner distance " + (of != null ? (of.transform.position - transform.position).magnitude.ToString("0.0") + " m" : "unknown") + ").");
+                + "; owner distance " + (owner != null ? (owner.transform.position - transform.position).magnitude.ToString("0.0") + " m" : "unknown") + ").");
         }
     }
 }
