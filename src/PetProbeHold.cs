@@ -180,8 +180,7 @@ namespace DifferentStrokes
             // Ship can already be gone here before FixedUpdate has released.
             if (_released || Ship == null) return;
             // Same spot as in FixedUpdate.
-            Vector3 target = Target;
-            float late = (transform.position - target).magnitude;
+            float late = (transform.position - Target).magnitude;
             if (late > _maxLate) _maxLate = late;
             // Everything below runs at most once a second. The visible maximum above is updated
             // every frame.
