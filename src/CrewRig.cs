@@ -551,8 +551,8 @@ namespace DifferentStrokes
             // 0.702.
             const float FracPull = 0.4f;
             return w < FracPull
-                ? 0.311f + (w / FracPull) * 0.782f
-                : 0.093f + ((w - FracPull) / (1f - FracPull)) * 0.218f;
+                ? RowClipData.CatchClip + (w / FracPull) * 0.782f
+                : RowClipData.FinishClip + ((w - FracPull) / (1f - FracPull)) * 0.218f;
         }
 
         /// <summary>
