@@ -61,7 +61,7 @@ namespace DifferentStrokes
         internal Quaternion DrumFr = Quaternion.identity;
         internal float DrumCad, DrumPop;
         private readonly float[] _hitT = { 9f, 9f };
-        private readonly float[] _hh = { 1f, 1f };
+        private readonly float[] _handH = { 1f, 1f };
 
         private bool _clothActive;
         private float _nextCloth;
@@ -72,7 +72,7 @@ namespace DifferentStrokes
 
         internal Animator Anim => _anim;
 
-        internal float[] HandH => _hh;
+        internal float[] HandH => _handH;
 
         // distance and visibility culling
         private float _nextCull, _nextWater;
@@ -301,20 +301,20 @@ namespace DifferentStrokes
             for (int i = 0; i < 2; i++)
             {
                 _hitT[i] += dt;
-                // _hh is 1 when raised and 0 when struck. For 0.05 s after a hit the hand drops at
+                // _handH is 1 when raised and 0 when struck. For 0.05 s after a hit the hand drops at
                 // 25 per second (a full drop takes 0.04 s), then rises at 4.5 per second (about
                 // 0.22 s). _hitT starts at 9 so both hands begin raised.
                 float goal = _hitT[i] < 0.05f ? 0f : 1f;
-                _hh[i] = Mathf.MoveTowards(_hh[i], goal, dt * (goal < _hh[i] ? 25f : 4.5f));
+                _handH[i] = Mathf.MoveTowards(_handH[i], goal, dt * (goal < _handH[i] ? 25f : 4.5f));
             }
             // The pop leans the torso up to 5° further and decays in about 0.14 s.
             _pop = Mathf.MoveTowards(_pop, 0f, dt * 7f);
 
             float sway = 0.02f * Mathf.Sin(Time.time * 2.2f);
-            Vector3 handL  = new Vector3(-0.3f, -0.52f + raise * Ss(_hh[0]) + sway, 0.78f - 0.08f * Ss(_hh[0]));
-            Vector3 handR  = new Vector3( 0.3f, -0.52f + raise * Ss(_hh[1]) - sway, 0.78f - 0.08f * Ss(_hh[1]));
-            Vector3 elbowL = new Vector3(-0.62f, -0.42f + 0.12f * Ss(_hh[0]), 0.18f);
-            Vector3 elbowR = new Vector3( 0.62f, -0.42f + 0.12f * Ss(_hh[1]), 0.18f);
+            Vector3 handL  = new Vector3(-0.3f, -0.52f + raise * Ss(_handH[0]) + sway, 0.78f - 0.08f * Ss(_handH[0]));
+            Vector3 handR  = new Vector3( 0.3f, -0.52f + raise * Ss(_handH[1]) - sway, 0.78f - 0.08f * Ss(_handH[1]));
+            Vector3 elbowL = new Vector3(-0.62f, -0.42f + 0.12f * Ss(_handH[0]), 0.18f);
+            Vector3 elbowR = new Vector3( 0.62f, -0.42f + 0.12f * Ss(_handH[1]), 0.18f);
 
             RowPose p = default(RowPose);
             p.TorsoUp = Quaternion.AngleAxis(7f + 5f * _pop, Vector3.right) * Vector3.up;
