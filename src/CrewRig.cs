@@ -53,7 +53,7 @@ namespace DifferentStrokes
         private bool  _idle;
 
         // drumming
-        private float _dw, _pop;
+        private float _drumWeight, _pop;
         private int   _hitHand;
         private int   _drumSeqSeen = -1;
         internal bool  DrumOn;
@@ -61,7 +61,7 @@ namespace DifferentStrokes
         internal Quaternion DrumFr = Quaternion.identity;
         internal float DrumCad, DrumPop;
         private readonly float[] _hitT = { 9f, 9f };
-        private readonly float[] _hh = { 1f, 1f };
+        private readonly float[] _handH = { 1f, 1f };
 
         private bool _clothActive;
         private float _nextCloth;
@@ -72,7 +72,7 @@ namespace DifferentStrokes
 
         internal Animator Anim => _anim;
 
-        internal float[] HandH => _hh;
+        internal float[] HandH => _handH;
 
         // distance and visibility culling
         private float _nextCull, _nextWater;
@@ -82,7 +82,7 @@ namespace DifferentStrokes
         // smoothed depth offset: kills the residual flicker observers used to see when two
         // offsets very nearly cancel, which makes a hypersensitive scale term jump.
         private bool  _sInit;
-        private float _sSm, _dSm;
+        private float _riseSm, _depthSm;
 
         // oarlock where the hull has one; inert unless rowing, so standing on deck is unaffected
         private Vector3 _portLocal, _portRawLocal;
@@ -126,7 +126,7 @@ namespace DifferentStrokes
             // Stays awake while a blend weight or cape override is still unwinding, or while the
             // drum flag is set even if it is stale. The reset below runs once on each entry into
             // idle.
-            if (!rowing && _weight <= 0.001f && _dw <= 0.001f && !_clothActive && !(Cfg.Enabled.Value && zdo.GetBool(Keys.Drumming)))
+            if (!rowing && _weight <= 0.001f && _drumWeight <= 0.001f && !_clothActive && !(Cfg.Enabled.Value && zdo.GetBool(Keys.Drumming)))
             {
                 if (!_idle)
                 {
@@ -207,13 +207,13 @@ namespace DifferentStrokes
                 // Each new drum beat alternates hands and restarts that hand's strike timer.
                 if (drumMode) { _hitHand ^= 1; _hitT[_hitHand] = 0f; _pop = 1f; }
             }
-            _dw  = Mathf.MoveTowards(_dw,  drumMode ? 1f : 0f, Time.deltaTime * 3f);
+            _drumWeight = Mathf.MoveTowards(_drumWeight, drumMode ? 1f : 0f, Time.deltaTime * 3f);
 
             UpdateCloth((rowing || drumMode) && Cfg.AnimateRower.Value);
 
             // Both weights have faded out, so the snaps are dropped and the animator's pose
             // becomes the base again.
-            if (_weight <= 0.001f && _dw <= 0.001f)
+            if (_weight <= 0.001f && _drumWeight <= 0.001f)
             {
                 _sInit = false;
                 ResetSnaps();
@@ -249,17 +249,17 @@ namespace DifferentStrokes
             // Sampled _off seconds earlier, so a rower's timing error shows as a lag or lead in
             // phase.
             float rawPhase = (float)(_ship != null ? _ship.PhaseAt(now - _off) : Beat.Phase(now - _off, period));
-            float drivePhase = (float)(reverse ? Beat.RevPath(rawPhase, _df) : rawPhase);
-            float u = ClipPhase(drivePhase, _df);
-            float w = ClipFromW(u);
+            float drivePhase = reverse ? Beat.RevPath(rawPhase, _df) : rawPhase;
+            float w = ClipPhase(drivePhase, _df);
+            float u = ClipFromW(w);
 
-            RowPose poseNow = MakePose(w, u, _mirror, earlyW, lateW);
+            RowPose poseNow = MakePose(u, w, _mirror, earlyW, lateW);
             if (reverse && Cfg.RigTorso.Value)
                 poseNow.TorsoUp = Quaternion.AngleAxis(-6f, Vector3.right) * poseNow.TorsoUp;
 
             // relaxation pose
-            float restU = reverse ? _df + 0.07f * (1f - _df) : 0.93f;
-            RowPose poseRest = MakePose(ClipFromW(restU), restU, _mirror, 0f, 0f);
+            float restW = reverse ? _df + 0.07f * (1f - _df) : 0.93f;
+            RowPose poseRest = MakePose(ClipFromW(restW), restW, _mirror, 0f, 0f);
             // The resting blade is held at least this high.
             poseRest.Lift = Mathf.Max(poseRest.Lift, 0.6f);
 
@@ -272,7 +272,7 @@ namespace DifferentStrokes
             if (Cfg.DebugRig.Value && Time.time >= _nextDiag)
             {
                 _nextDiag = Time.time + 5f;
-                DifferentStrokesPlugin.Log.LogInfo("CrewRig[" + _player.GetPlayerName() + "] u=" + w.ToString("F2") +
+                DifferentStrokesPlugin.Log.LogInfo("CrewRig[" + _player.GetPlayerName() + "] u=" + u.ToString("F2") +
                     " eng=" + _eng.ToString("F2") + " side=" + (_mirror ? "right" : "left") +
                     " weight=" + _weight.ToString("F2") + " pivot=" + PivotW.ToString() + " axis=" + AxisW.ToString());
             }
@@ -301,20 +301,20 @@ namespace DifferentStrokes
             for (int i = 0; i < 2; i++)
             {
                 _hitT[i] += dt;
-                // _hh is 1 when raised and 0 when struck. For 0.05 s after a hit the hand drops at
+                // _handH is 1 when raised and 0 when struck. For 0.05 s after a hit the hand drops at
                 // 25 per second (a full drop takes 0.04 s), then rises at 4.5 per second (about
                 // 0.22 s). _hitT starts at 9 so both hands begin raised.
                 float goal = _hitT[i] < 0.05f ? 0f : 1f;
-                _hh[i] = Mathf.MoveTowards(_hh[i], goal, dt * (goal < _hh[i] ? 25f : 4.5f));
+                _handH[i] = Mathf.MoveTowards(_handH[i], goal, dt * (goal < _handH[i] ? 25f : 4.5f));
             }
             // The pop leans the torso up to 5° further and decays in about 0.14 s.
             _pop = Mathf.MoveTowards(_pop, 0f, dt * 7f);
 
             float sway = 0.02f * Mathf.Sin(Time.time * 2.2f);
-            Vector3 handL  = new Vector3(-0.3f, -0.52f + raise * Ss(_hh[0]) + sway, 0.78f - 0.08f * Ss(_hh[0]));
-            Vector3 handR  = new Vector3( 0.3f, -0.52f + raise * Ss(_hh[1]) - sway, 0.78f - 0.08f * Ss(_hh[1]));
-            Vector3 elbowL = new Vector3(-0.62f, -0.42f + 0.12f * Ss(_hh[0]), 0.18f);
-            Vector3 elbowR = new Vector3( 0.62f, -0.42f + 0.12f * Ss(_hh[1]), 0.18f);
+            Vector3 handL  = new Vector3(-0.3f, -0.52f + raise * Ss(_handH[0]) + sway, 0.78f - 0.08f * Ss(_handH[0]));
+            Vector3 handR  = new Vector3( 0.3f, -0.52f + raise * Ss(_handH[1]) - sway, 0.78f - 0.08f * Ss(_handH[1]));
+            Vector3 elbowL = new Vector3(-0.62f, -0.42f + 0.12f * Ss(_handH[0]), 0.18f);
+            Vector3 elbowR = new Vector3( 0.62f, -0.42f + 0.12f * Ss(_handH[1]), 0.18f);
 
             RowPose p = default(RowPose);
             p.TorsoUp = Quaternion.AngleAxis(7f + 5f * _pop, Vector3.right) * Vector3.up;
@@ -323,21 +323,21 @@ namespace DifferentStrokes
             // Taken before AimTorso, which turns the head along with the spine.
             Quaternion prevHead = _head != null ? _head.rotation : Quaternion.identity;
 
-            if (Cfg.RigTorso.Value) AimTorso(fr, p, _dw);
+            if (Cfg.RigTorso.Value) AimTorso(fr, p, _drumWeight);
 
             // At full weight the head keeps 60% of its pre-torso orientation.
-            if (_head != null && Cfg.RigHead.Value) _head.rotation = Quaternion.Slerp(_head.rotation, prevHead, 0.6f * _dw);
+            if (_head != null && Cfg.RigHead.Value) _head.rotation = Quaternion.Slerp(_head.rotation, prevHead, 0.6f * _drumWeight);
 
             if (Cfg.RigArms.Value)
             {
-                float armW = _dw;
+                float armW = _drumWeight;
                 SolveArm(_lU, _lF, _lH, Vector3.Lerp(_lH.position, center + fr * (handL * len), armW),
                                         Vector3.Lerp(_lF.position, center + fr * (elbowL * len), armW));
                 SolveArm(_rU, _rF, _rH, Vector3.Lerp(_rH.position, center + fr * (handR * len), armW),
                                         Vector3.Lerp(_rF.position, center + fr * (elbowR * len), armW));
             }
 
-            DrumOn = _dw > 0.3f;
+            DrumOn = _drumWeight > 0.3f;
             DrumFr = fr;
             DrumW = center + fr * (new Vector3(0f, -0.8f, 1.15f) * len);
             DrumCad = cad;
@@ -352,7 +352,7 @@ namespace DifferentStrokes
         private void UpdateCloth(bool rowing)
         {
             string mode = Cfg.CapeMode.Value;
-            if (ClothT == null || !rowing || Mathf.Max(_weight, _dw) <= 0.3f || mode == "Off")
+            if (ClothT == null || !rowing || Mathf.Max(_weight, _drumWeight) <= 0.3f || mode == "Off")
             {
                 if (_clothActive) RestoreCloth();
                 return;
@@ -533,14 +533,14 @@ namespace DifferentStrokes
             return x * x * (3f - 2f * x);
         }
         /// <summary>
-        /// LiftAt rises from 0 at u 0.348 to 1 at 0.488, and falls from u 0.886 to 1.066; values
-        /// below 0.2 are shifted by one cycle for the fall. Example: u 0.418 gives 0.5.
+        /// LiftAt rises from 0 at w 0.348 to 1 at 0.488, and falls from w 0.886 to 1.066; values
+        /// below 0.2 are shifted by one cycle for the fall. Example: w 0.418 gives 0.5.
         /// </summary>
-        private static float LiftAt(float u)
+        private static float LiftAt(float w)
         {
-            const float CE = 0.4f, LA = 0.052f, LH = 0.14f, LO = 0.886f, LX = 0.18f, LT = 1.0f;
-            float up = Ss((u - (CE - LA)) / LH), dn = Ss(((u < 0.2f ? u + 1f : u) - LO) / LX);
-            return LT * up * (1f - dn);
+            const float DriveEnd = 0.4f, Lead = 0.052f, RiseLen = 0.14f, FallAt = 0.886f, FallLen = 0.18f, Top = 1.0f;
+            float up = Ss((w - (DriveEnd - Lead)) / RiseLen), dn = Ss(((w < 0.2f ? w + 1f : w) - FallAt) / FallLen);
+            return Top * up * (1f - dn);
         }
 
         // Maps the stroke position onto the clip time, wrapping past the end of the clip.
@@ -551,8 +551,8 @@ namespace DifferentStrokes
             // 0.702.
             const float FracPull = 0.4f;
             return w < FracPull
-                ? 0.311f + (w / FracPull) * 0.782f
-                : 0.093f + ((w - FracPull) / (1f - FracPull)) * 0.218f;
+                ? RowClipData.CatchClip + (w / FracPull) * 0.782f
+                : RowClipData.FinishClip + ((w - FracPull) / (1f - FracPull)) * 0.218f;
         }
 
         /// <summary>
@@ -618,15 +618,15 @@ namespace DifferentStrokes
 
             // heavily smoothed: follow the water slowly (0.35 s) and cushion the response
             // (0.05 s), so the hands hold the oar and do not twitch with the waves.
-            _dSm = _sInit ? Mathf.Lerp(_dSm, depth, 1f - Mathf.Exp(-Time.deltaTime / 0.35f)) : depth;
+            _depthSm = _sInit ? Mathf.Lerp(_depthSm, depth, 1f - Mathf.Exp(-Time.deltaTime / 0.35f)) : depth;
             // raw is the sine of the shaft's rise toward the blade. The clamp (about -38° to +20°)
             // keeps the square root below real. Example: depth 0.3, lift 1, outboard 2 gives
             // 0.375, which is clamped to 0.35.
-            float raw = Mathf.Clamp((_dSm - 0.2f + p.Lift * 0.65f) / outboard, -0.62f, 0.35f);
-            _sSm = _sInit ? Mathf.Lerp(_sSm, raw, 1f - Mathf.Exp(-Time.deltaTime / 0.05f)) : raw;
+            float raw = Mathf.Clamp((_depthSm - 0.2f + p.Lift * 0.65f) / outboard, -0.62f, 0.35f);
+            _riseSm = _sInit ? Mathf.Lerp(_riseSm, raw, 1f - Mathf.Exp(-Time.deltaTime / 0.05f)) : raw;
             _sInit = true;
 
-            float s = _sSm;
+            float s = _riseSm;
 
             // Unit length, because OarDir is horizontal and normalized and the two factors are the
             // cosine and sine of one angle.
@@ -672,13 +672,13 @@ namespace DifferentStrokes
             {
                 // Each hand targets its grip on the shaft, pulled back toward the elbow by a
                 // palm length so the hand wraps the handle instead of sinking into it.
-                Vector3 tH = wrL - (wrL - poleL).normalized * PalmLen(_lH, _lMid);
-                Vector3 tA = wrR - (wrR - poleR).normalized * PalmLen(_rH, _rMid);
+                Vector3 handL = wrL - (wrL - poleL).normalized * PalmLen(_lH, _lMid);
+                Vector3 handR = wrR - (wrR - poleR).normalized * PalmLen(_rH, _rMid);
 
                 // Arms are solved before the hands are aligned, because AlignHand reads the new
                 // forearm and hand positions.
-                SolveArm(_lU, _lF, _lH, Vector3.Lerp(_lH.position, tH, armW), Vector3.Lerp(_lF.position, poleL, armW));
-                SolveArm(_rU, _rF, _rH, Vector3.Lerp(_rH.position, tA, armW), Vector3.Lerp(_rF.position, poleR, armW));
+                SolveArm(_lU, _lF, _lH, Vector3.Lerp(_lH.position, handL, armW), Vector3.Lerp(_lF.position, poleL, armW));
+                SolveArm(_rU, _rF, _rH, Vector3.Lerp(_rH.position, handR, armW), Vector3.Lerp(_rF.position, poleR, armW));
 
                 AlignHand(_lH, _lMid, _lF, bAxis, armW);
                 AlignHand(_rH, _rMid, _rF, bAxis, armW);
