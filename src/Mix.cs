@@ -7,7 +7,7 @@ namespace DifferentStrokes
     // ten seconds while none has been found.
     internal static class Mix
     {
-        static AudioMixerGroup _g;
+        static AudioMixerGroup _group;
         static float _next;
 
         public static AudioMixerGroup Group
@@ -19,7 +19,7 @@ namespace DifferentStrokes
                 if (!Cfg.UseGameMixer.Value) return null;
                 // Unscaled time keeps retries going while the game is paused. A found group is
                 // kept for good.
-                if (_g != null || Time.unscaledTime < _next) return _g;
+                if (_group != null || Time.unscaledTime < _next) return _group;
                 _next = Time.unscaledTime + 10f;
                 try
                 {
@@ -27,15 +27,15 @@ namespace DifferentStrokes
                     // Priority order: any "sfx" match beats "sound", which beats "effect". Within
                     // one word, the first match in array order wins.
                     string[] want = { "sfx", "sound", "effect" };
-                    for (int w = 0; w < want.Length && _g == null; w++)
+                    for (int w = 0; w < want.Length && _group == null; w++)
                         for (int i = 0; i < all.Length; i++)
                             if (all[i] != null && all[i].name.ToLowerInvariant().Contains(want[w]))
-                            { _g = all[i]; break; }
+                            { _group = all[i]; break; }
                     if (Cfg.DebugRig.Value)
-                        DifferentStrokesPlugin.Log.LogInfo("DifferentStrokes: audio mixer group = " + (_g != null ? _g.name : "none (of " + all.Length + ")"));
+                        DifferentStrokesPlugin.Log.LogInfo("DifferentStrokes: audio mixer group = " + (_group != null ? _group.name : "none (of " + all.Length + ")"));
                 }
                 catch (System.Exception) { }
-                return _g;
+                return _group;
             }
         }
     }

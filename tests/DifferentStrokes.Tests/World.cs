@@ -23,7 +23,7 @@ namespace DifferentStrokes.Tests
             DifferentStrokesPlugin.IntroOpen = DifferentStrokesPlugin.InviteMode = false;
             DifferentStrokesPlugin.IntroClosedAt = -99f; DifferentStrokesPlugin.IntroEscFrame = -99;
             // So does Mix's cached mixer group.
-            Set(typeof(Mix), "_g", null); Set(typeof(Mix), "_next", 0f);
+            Set(typeof(Mix), "_group", null); Set(typeof(Mix), "_next", 0f);
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "ds-tests", Guid.NewGuid().ToString("N"));
             prepare?.Invoke(Paths.ConfigPath);
             return Host.Start(typeof(DifferentStrokesPlugin));
