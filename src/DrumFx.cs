@@ -11,7 +11,7 @@ namespace DifferentStrokes
         /// cuts off the oldest one instead of adding a source.
         /// </summary>
         static AudioSource[] _src;
-        static int _n;
+        static int _next;
 
         // kind: 0 = tap (up-stroke on the off beat), 1 = snare (down-stroke), 2 = punch (down-stroke on the beat)
         public static void Tap(Vector3 pos, float quality, int kind, bool local)
@@ -41,8 +41,8 @@ namespace DifferentStrokes
                         _src[i] = s;
                     }
                 }
-                AudioSource a = _src[_n];
-                _n = (_n + 1) % _src.Length;
+                AudioSource a = _src[_next];
+                _next = (_next + 1) % _src.Length;
                 a.Stop();
                 a.transform.position = pos;
                 // The local player hears the hit flat (2D). Anyone else's hit is placed in the

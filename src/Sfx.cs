@@ -11,7 +11,7 @@ namespace DifferentStrokes
         /// clip still playing.
         /// </summary>
         static AudioSource[] _src;
-        static int _n;
+        static int _next;
 
         static void Play(AudioClip clip, Vector3 pos, float volume, float pitch, float minD, float maxD)
         {
@@ -36,8 +36,8 @@ namespace DifferentStrokes
                         _src[i] = s;
                     }
                 }
-                AudioSource a = _src[_n];
-                _n = (_n + 1) % _src.Length;
+                AudioSource a = _src[_next];
+                _next = (_next + 1) % _src.Length;
                 a.Stop();
                 a.transform.position = pos;
                 // Distances are set on every call because the shared sources take whatever range
