@@ -11,8 +11,8 @@ namespace DifferentStrokes
     internal static class ChantClips
     {
         // Index 0 = hard (4/4), 1 = easy (2/4).
-        static readonly AudioClip[][] _h = new AudioClip[2][];
-        static readonly AudioClip[][] _o = new AudioClip[2][];
+        static readonly AudioClip[][] _heave = new AudioClip[2][];
+        static readonly AudioClip[][] _ho = new AudioClip[2][];
         static AudioClip[] _stomp;
         static AudioClip[] _blister;
         static AudioClip[] _sore;
@@ -34,8 +34,8 @@ namespace DifferentStrokes
             _tried = true;
             try
             {
-                _h[0] = LoadEmbedded("s2/heave_"); _o[0] = LoadEmbedded("s2/ho_");
-                _h[1] = LoadEmbedded("s3/heave_"); _o[1] = LoadEmbedded("s3/ho_");
+                _heave[0] = LoadEmbedded("s2/heave_"); _ho[0] = LoadEmbedded("s2/ho_");
+                _heave[1] = LoadEmbedded("s3/heave_"); _ho[1] = LoadEmbedded("s3/ho_");
                 _stomp = LoadEmbedded("st/stomp_");
                 _blister = LoadEmbedded("db/blister_");
                 _sore = LoadEmbedded("db/sore_");
@@ -43,8 +43,8 @@ namespace DifferentStrokes
                 var song = LoadEmbedded("s4/song");
                 // The song is the first matching resource in sorted order.
                 _song = (song.Length > 0) ? song[0] : null;
-                DifferentStrokesPlugin.Log.LogInfo("DifferentStrokes: sounds loaded: 4/4 " + _h[0].Length + "+" + _o[0].Length
-                                           + ", 2/4 " + _h[1].Length + "+" + _o[1].Length + ", stomps " + _stomp.Length
+                DifferentStrokesPlugin.Log.LogInfo("DifferentStrokes: sounds loaded: 4/4 " + _heave[0].Length + "+" + _ho[0].Length
+                                           + ", 2/4 " + _heave[1].Length + "+" + _ho[1].Length + ", stomps " + _stomp.Length
                                            + ", blister " + _blister.Length + ", sore " + _sore.Length + ", oarlock " + _oar.Length
                                            + ", song " + ((_song != null) ? _song.length.ToString("0.0") + " s" : "missing"));
             }
@@ -52,10 +52,10 @@ namespace DifferentStrokes
             {
                 DifferentStrokesPlugin.Log.LogWarning("DifferentStrokes: could not load the sounds: " + ex.Message);
             }
-            if (_h[0] == null) _h[0] = new AudioClip[0];
-            if (_o[0] == null) _o[0] = new AudioClip[0];
-            if (_h[1] == null) _h[1] = new AudioClip[0];
-            if (_o[1] == null) _o[1] = new AudioClip[0];
+            if (_heave[0] == null) _heave[0] = new AudioClip[0];
+            if (_ho[0] == null) _ho[0] = new AudioClip[0];
+            if (_heave[1] == null) _heave[1] = new AudioClip[0];
+            if (_ho[1] == null) _ho[1] = new AudioClip[0];
             if (_stomp == null) _stomp = new AudioClip[0];
             if (_blister == null) _blister = new AudioClip[0];
             if (_sore == null) _sore = new AudioClip[0];
@@ -172,8 +172,8 @@ namespace DifferentStrokes
             // clip.
             return level == 1 ? 0 : ((level == 2 || level == 3) ? 1 : -1);
         }
-        public static AudioClip Heave(int level) { int i = Set(level); if (i < 0) return null; EnsureLoaded(); return Rand(_h[i]); }
-        public static AudioClip Ho(int level) { int i = Set(level); if (i < 0) return null; EnsureLoaded(); return Rand(_o[i]); }
+        public static AudioClip Heave(int level) { int i = Set(level); if (i < 0) return null; EnsureLoaded(); return Rand(_heave[i]); }
+        public static AudioClip Ho(int level) { int i = Set(level); if (i < 0) return null; EnsureLoaded(); return Rand(_ho[i]); }
         // Lead of the "ho" ahead of the downbeat.
         public static double Pre(int level) { return level == 1 ? Pre4_4 : Pre2_4; }
         // The cox's stomp on the beat.
