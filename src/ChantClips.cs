@@ -166,14 +166,14 @@ namespace DifferentStrokes
             return a[k];
         }
 
-        static int Set(int level)
+        static int SetOf(int level)
         {
             // Level 1 takes the 4/4 set and levels 2 or 3 the 2/4 set. Any other level gets no
             // clip.
             return level == 1 ? 0 : ((level == 2 || level == 3) ? 1 : -1);
         }
-        public static AudioClip Heave(int level) { int i = Set(level); if (i < 0) return null; EnsureLoaded(); return Rand(_heave[i]); }
-        public static AudioClip Ho(int level) { int i = Set(level); if (i < 0) return null; EnsureLoaded(); return Rand(_ho[i]); }
+        public static AudioClip Heave(int level) { int i = SetOf(level); if (i < 0) return null; EnsureLoaded(); return Rand(_heave[i]); }
+        public static AudioClip Ho(int level) { int i = SetOf(level); if (i < 0) return null; EnsureLoaded(); return Rand(_ho[i]); }
         // Lead of the "ho" ahead of the downbeat.
         public static double Pre(int level) { return level == 1 ? Pre4_4 : Pre2_4; }
         // The cox's stomp on the beat.
