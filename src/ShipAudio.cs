@@ -178,7 +178,7 @@ public class ShipAudio : MonoBehaviour
                 int voice = int.Parse(f[4]);
                 var n = new ON
                 {
-                    clip = 7 + kind * 3 + (dur <= 1.5f ? 0 : dur <= 2.5f ? 1 : 2),
+                    clip = Synth.MChoir + kind * 3 + (dur <= 1.5f ? 0 : dur <= 2.5f ? 1 : 2),
                     voice = voice,
                     semis = semi,
                     vol = (voice == 2 ? 0.55f : voice == 1 ? 0.38f : 0.6f) * loud,
@@ -234,8 +234,8 @@ public class ShipAudio : MonoBehaviour
             // than panning.
             float pan = ((bar * 3 + i) % 3 - 1) * 0.4f;
             double off = k * 0.15;  // the second slot of a beat comes a little later
-            if (c == 'S') HitX(Synth.More[2], pan, 0.62f * v, g, 8 + i, dt, off);
-            else if (c == 's') HitX(Synth.More[2], pan - 2, 0.3f * v, g, 8 + i, dt, off);
+            if (c == 'S') HitX(Synth.More[Synth.MStomp], pan, 0.62f * v, g, 8 + i, dt, off);
+            else if (c == 's') HitX(Synth.More[Synth.MStomp], pan - 2, 0.3f * v, g, 8 + i, dt, off);
             else if (c == 'C') HitX(Synth.Clap, pan, 0.5f * v, g, 8 + i, dt, off);
             else HitX(Synth.Clap, 1.5f + pan, 0.2f * v, g, 8 + i, dt, off);
         }
@@ -690,10 +690,10 @@ public class ShipAudio : MonoBehaviour
         // Fuller with more rowers
         float half = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
         float vm = Cfg.MusicVolume.Value * half, v = vm * Cfg.DrumVolume.Value, vc = vm * Cfg.ChantVolume.Value;
-        bool fall = lv >= 1 && Synth.More[0] != null;
+        bool fall = lv >= 1 && Synth.More[Synth.MHeaveG] != null;
         // The call sequence starts at stroke 28. Each phrase is 8 strokes and the four phrases
         // repeat every 32.
-        bool call = lv == 3 && stroke >= OperaStrokes && Synth.More[3] != null;
+        bool call = lv == 3 && stroke >= OperaStrokes && Synth.More[Synth.MCallA] != null;
         long cs = stroke - OperaStrokes; // the call sequence's own counter
         int piece = (int)(((cs / 8 % 4) + 4) % 4); // which phrase of the sequence this is
         int beat = (int)(((cs % 8) + 8) % 8);
@@ -703,8 +703,8 @@ public class ShipAudio : MonoBehaviour
             case 0:
                 Play(Synth.Doom, 1.0f * v, 1f, delay);                                      // boom
                 // Even beats use clip 3, odd beats clip 4.
-                if (call) Play(Synth.More[(beat & 1) == 0 ? 3 : 4], 0.95f * vc, Mathf.Pow(2f, semi / 12f), delay);
-                else if (fall) Play(Synth.More[0], 1.0f * vc, 1f, delay);
+                if (call) Play(Synth.More[(beat & 1) == 0 ? Synth.MCallA : Synth.MCallB], 0.95f * vc, Mathf.Pow(2f, semi / 12f), delay);
+                else if (fall) Play(Synth.More[Synth.MHeaveG], 1.0f * vc, 1f, delay);
                 else Play(Synth.Heave, 0.85f * vc, 1f, delay);
                 break;
             case 1:
@@ -714,12 +714,12 @@ public class ShipAudio : MonoBehaviour
                     // Notes above 7 keep their pitch. Lower ones drop by half the interval, so
                     // semi 0 plays 3.5 semitones down, about 0.82.
                     float f = Mathf.Pow(2f, Mathf.Min(0, semi - 7) * 0.5f / 12f);
-                    Play(Synth.More[((piece + beat) & 1) == 0 ? 5 : 6], 1.0f * vc, f, delay);
+                    Play(Synth.More[((piece + beat) & 1) == 0 ? Synth.MRespA : Synth.MRespB], 1.0f * vc, f, delay);
                     // The last stroke of a phrase adds a lower echo at three quarters of the
                     // pitch.
-                    if (beat == 7) Play(Synth.More[5], 0.8f * vc, f * 0.75f, delay);
+                    if (beat == 7) Play(Synth.More[Synth.MRespA], 0.8f * vc, f * 0.75f, delay);
                 }
-                else if (fall) Play(Synth.More[1], 1.0f * vc, 1f, delay);
+                else if (fall) Play(Synth.More[Synth.MHoG], 1.0f * vc, 1f, delay);
                 else Play(Synth.Ho, 0.85f * vc, 1f, delay);
                 break;
             case 2: Play(Synth.Tom, 0.16f * v, 1f, delay); break;

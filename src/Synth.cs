@@ -462,18 +462,18 @@ namespace DifferentStrokes
         static float[][] BuildMore()
         {
             var m = new float[13][];
-            m[0] = Norm(Guttural(0.78f,  66f, 54f, 560f, 1500f, 900f));
-            m[1] = Norm(Guttural(0.72f,  60f, 47f, 400f,  720f, 560f));
-            m[2] = Norm(MakeStomp());
-            m[3] = Norm(Call(0));
-            m[4] = Norm(Call(1));
-            m[5] = Norm(Crowd(0));
-            m[6] = Norm(Crowd(1));
+            m[MHeaveG] = Norm(Guttural(0.78f,  66f, 54f, 560f, 1500f, 900f));
+            m[MHoG] = Norm(Guttural(0.72f,  60f, 47f, 400f,  720f, 560f));
+            m[MStomp] = Norm(MakeStomp());
+            m[MCallA] = Norm(Call(0));
+            m[MCallB] = Norm(Call(1));
+            m[MRespA] = Norm(Crowd(0));
+            m[MRespB] = Norm(Crowd(1));
             for (int v = 0; v < 2; v++)
             {
-                m[7 + v * 3]     = Norm(MakeChoir(v, 1.0f));
-                m[7 + v * 3 + 1] = Norm(MakeChoir(v, 1.9f));
-                m[7 + v * 3 + 2] = Norm(MakeChoir(v, 3.0f));
+                m[MChoir + v * 3]     = Norm(MakeChoir(v, 1.0f));
+                m[MChoir + v * 3 + 1] = Norm(MakeChoir(v, 1.9f));
+                m[MChoir + v * 3 + 2] = Norm(MakeChoir(v, 3.0f));
             }
             return m;
         }
