@@ -228,7 +228,7 @@ namespace DifferentStrokes
             int n = d.Length;
             int len = Mathf.Max(2, (int)(Rate * lenSec));
             for (int i = 0; i < len; i++)
-                d[(st + i) % n] += Rand() * a * Mathf.Exp(-i / (float)(len * 0.35f));
+                d[(st + i) % n] += Rand() * a * Mathf.Exp(-i / (len * 0.35f));
         }
         // Crackle: scattered short clicks, with bursts and a few louder pops, softly saturated.
         static float[] MakeCrackle()
