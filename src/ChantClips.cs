@@ -19,7 +19,7 @@ namespace DifferentStrokes
         static AudioClip[] _oar;
         static AudioClip _song;
         public static AudioClip Song { get { EnsureLoaded(); return _song; } }
-        public static double SongLen { get { EnsureLoaded(); return (_song == null) ? 0.0 : (double)_song.length; } }
+        public static double SongLen { get { EnsureLoaded(); return (_song == null) ? 0.0 : _song.length; } }
         static readonly System.Random _rng = new System.Random();
         static bool _tried;
         // Last index handed out per set, so the same clip never plays twice in a row.
