@@ -137,7 +137,7 @@ public class ShipAudio : MonoBehaviour
 
     // The sung part, transcribed per measure.
     // Semis are semitones: an octave is 12, and the source clip is only pitched.
-    struct ON { public int clip, voice; public float semis, vol; }
+    struct OperaNote { public int clip, voice; public float semis, vol; }
     static readonly int[] Roots = { 0, -2, 0, -5 };
     static readonly int[] RootsG = { 5, 1, -4, 3 };
     /// <summary>
@@ -145,16 +145,16 @@ public class ShipAudio : MonoBehaviour
     /// </summary>
     static readonly int[] MelG = { 12, 99, 10, 8, 5, 99, 7, 8, 10, 12, 13, 12, 10, 8, 7, 5 };
     static readonly int[] Mel = { 7, 99, 5, 3, 2, 99, 3, 5, 7, 10, 9, 7, 5, 3, 2, 0 };
-    static readonly Dictionary<int, List<ON>> Opera = BuildOpera();
+    static readonly Dictionary<int, List<OperaNote>> Opera = BuildOpera();
     static readonly float[][] CallSemis = {
         new[] { 0f, 3f, 5f, 3f, 7f, 5f, 3f, 0f },
         new[] { 5f, 7f, 8f, 7f, 5f, 3f, 5f, 3f },
         new[] { 7f, 8f, 10f, 8f, 7f, 5f, 3f, 0f },
         new[] { 3f, 5f, 7f, 10f, 12f, 10f, 7f, 3f },
     };
-    static Dictionary<int, List<ON>> BuildOpera()
+    static Dictionary<int, List<OperaNote>> BuildOpera()
     {
-        string[] R = {
+        string[] measures = {
             "0,-12,4,o,2", "0,-12,4,o,2;0,0,4,o,0",
             "0,-16,4,o,2;0,3,2,o,0;2,5,2,a,0", "0,-14,4,o,2;0,3,1,a,0;1,5,1,a,0;2,7,2,a,0",
             "0,-12,4,o,2;0,7,3,a,0;3,5,1,a,0", "0,-12,4,o,2;0,3,2,o,0;2,0,2,o,0",
@@ -163,12 +163,12 @@ public class ShipAudio : MonoBehaviour
             "0,-14,4,o,2;0,12,1,a,0;1,10,1,a,0;2,8,2,a,0", "0,-17,4,o,2;0,6,2,a,0;2,7,2,a,0",
             "0,-12,4,a,2;0,12,4,a,0;0,7,4,a,1;0,3,4,a,1", "0,-12,4,o,2;0,3,2,o,0;2,0,2,o,0",
         };
-        var notes = new Dictionary<int, List<ON>>();
-        for (int m = 0; m < R.Length; m++)
+        var notes = new Dictionary<int, List<OperaNote>>();
+        for (int m = 0; m < measures.Length; m++)
         {
             // Softer at first, louder toward the end
-            float loud = m == R.Length - 1 ? 0.8f : 0.55f + 0.45f * Mathf.Min(1, m / 12f);
-            foreach (var part in R[m].Split(';'))
+            float loud = m == measures.Length - 1 ? 0.8f : 0.55f + 0.45f * Mathf.Min(1, m / 12f);
+            foreach (var part in measures[m].Split(';'))
             {
                 var f = part.Split(',');
                 float tick = float.Parse(f[0], System.Globalization.CultureInfo.InvariantCulture);
@@ -176,7 +176,7 @@ public class ShipAudio : MonoBehaviour
                 float dur = float.Parse(f[2], System.Globalization.CultureInfo.InvariantCulture);
                 int kind = f[3] == "a" ? 0 : 1;  // aah/ooh
                 int voice = int.Parse(f[4]);
-                var n = new ON
+                var note = new OperaNote
                 {
                     clip = Synth.MChoir + kind * 3 + (dur <= 1.5f ? 0 : dur <= 2.5f ? 1 : 2),
                     voice = voice,
@@ -187,14 +187,14 @@ public class ShipAudio : MonoBehaviour
                 // OperaTicks. For example, a note at beat 2 of measure 2 lands on tick 2 * 24 + 12
                 // = 60.
                 int t = m * 24 + Mathf.RoundToInt(tick * 6);
-                if (!notes.TryGetValue(t, out var l)) notes[t] = l = new List<ON>();
-                l.Add(n);
+                if (!notes.TryGetValue(t, out var l)) notes[t] = l = new List<OperaNote>();
+                l.Add(note);
             }
         }
         return notes;
     }
 
-    void Sing(ON o, long g, int idx, double dt, float v)
+    void Sing(OperaNote o, long g, int idx, double dt, float v)
     {
         var clip = Synth.More[o.clip];
         if (clip == null || _choir == null || dt < -0.03) return;
