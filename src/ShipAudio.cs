@@ -248,8 +248,8 @@ public class ShipAudio : MonoBehaviour
         if (_band == null) MakeBand();
         if (_band == null) return;
         // Fuller with more rowers
-        float half = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        float v = Cfg.MusicVolume.Value * half * Cfg.BandVolume.Value;
+        float fullness = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
+        float v = Cfg.MusicVolume.Value * fullness * Cfg.BandVolume.Value;
         // The band runs on a 0.1 s tick grid. The window covers ticks from 0.03 s late to
         // Lookahead ahead, and the -0.03 matches the lateness check in HitX.
         long g0 = (long)Math.Ceiling((now - 0.03) / 0.1);
@@ -590,11 +590,11 @@ public class ShipAudio : MonoBehaviour
         // In level 3 the chants stay silent until the song's last measures, then fade in.
         float scale = lv == 3 ? S4Gain(Compat.NetTime() + delay) : 1f;
         if (scale <= 0.001f) return;
-        float half = Mathf.Lerp(0.7f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        if (i == 0 && lv >= 2) FireStomps(delay, half * scale);
+        float fullness = Mathf.Lerp(0.7f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
+        if (i == 0 && lv >= 2) FireStomps(delay, fullness * scale);
         if (i > 1) return; // everything below is the heave/ho voice
         AudioClip clip = i == 0 ? ChantClips.Heave(lv) : ChantClips.Ho(lv);
-        float vol = Cfg.MusicVolume.Value * Cfg.ChantVolume.Value * half * scale * 1.25f;
+        float vol = Cfg.MusicVolume.Value * Cfg.ChantVolume.Value * fullness * scale * 1.25f;
         // A louder heave and ho once a streak is reached
         if (i == 0 && _boostHeave) { vol *= 1.33f; _boostHeave = false; }
         else if (i == 1 && _boostHo) { vol *= 1.33f; _boostHo = false; }
@@ -688,8 +688,8 @@ public class ShipAudio : MonoBehaviour
         // Without band sounds the recorded chants play instead.
         if (!Cfg.BandSounds.Value) { FireChant(i, delay, lv, stroke); return; }
         // Fuller with more rowers
-        float half = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        float vm = Cfg.MusicVolume.Value * half, v = vm * Cfg.DrumVolume.Value, vc = vm * Cfg.ChantVolume.Value;
+        float fullness = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
+        float vm = Cfg.MusicVolume.Value * fullness, v = vm * Cfg.DrumVolume.Value, vc = vm * Cfg.ChantVolume.Value;
         bool fall = lv >= 1 && Synth.More[Synth.MHeaveG] != null;
         // The call sequence starts at stroke 28. Each phrase is 8 strokes and the four phrases
         // repeat every 32.
