@@ -537,8 +537,8 @@ public class ShipAudio : MonoBehaviour
                 // Only the heave of the next stroke is planned ahead. Level 2 plays only heave and
                 // ho. Level 3 keeps the two drums but not the call or drone.
                 if ((k == 1 && i != 0) || (i >= 4 && lv >= 2) || (i >= 2 && lv == 2)) break;
-                double delayOf = at + OffsetOf(i, drive, code) * p - now;
-                if (delayOf < -0.03 || delayOf > Lookahead) continue;
+                double delay = at + OffsetOf(i, drive, code) * p - now;
+                if (delay < -0.03 || delay > Lookahead) continue;
                 // Keyed by the stroke time in tenths of a second, times 16, plus the event index,
                 // so the index must stay below 16. Time is used rather than the stroke number
                 // because a pending mode restarts g at 0. For example, ho at 12.34 s gives 123 *
@@ -547,7 +547,7 @@ public class ShipAudio : MonoBehaviour
                 if (!_done.Add(key)) continue;
                 // The key is taken even when the call or drone is held back, so reaching a streak
                 // of 3 mid-stroke does not bring them in until the next stroke.
-                if (i < 4 || _streak >= 3) Fire(i, Math.Max(0, delayOf), lv, g);  // a run of good strokes brings the call and drone in
+                if (i < 4 || _streak >= 3) Fire(i, Math.Max(0, delay), lv, g);  // a run of good strokes brings the call and drone in
             }
         }
         SongUpdate(now);
@@ -555,10 +555,10 @@ public class ShipAudio : MonoBehaviour
         BandUpdate(now);
         if (_done.Count > 160)
         {
-            long ntk = (long)Math.Round(now * 10);
+            long nowTenths = (long)Math.Round(now * 10);
             // key / 16 gives back the tenths of a second, so this keeps only keys within 12 s of
             // now.
-            _done.RemoveWhere(key => Math.Abs(key / 16 - ntk) > 120);
+            _done.RemoveWhere(key => Math.Abs(key / 16 - nowTenths) > 120);
         }
     }
 
