@@ -740,7 +740,6 @@ public class ShipAudio : MonoBehaviour
         s.volume = Mathf.Clamp01(volume);
         s.pitch = pitch;
         // Scheduled on the DSP clock, less the configured audio offset, never in the past
-        double at = DspNow() + Math.Max(0, delay - Cfg.AudioOffsetMs.Value / 1000.0);
-        s.PlayScheduled(at);
+        s.PlayScheduled(DspNow() + Math.Max(0, delay - Cfg.AudioOffsetMs.Value / 1000.0));
     }
 }
