@@ -345,13 +345,13 @@ namespace DifferentStrokes
             Solid(ref px, wrist, Sh(skinT, skinB, Mathf.Clamp01((v - 0.28f) * 2.4f)), 2.4f);
             // four fingers, each with a highlight strip
             float[] fx = new[] { 0.335f, 0.445f, 0.555f, 0.665f }, fy = new[] { 0.700f, 0.770f, 0.750f, 0.670f };
-            float[] dctr = new float[4];
+            float[] finger = new float[4];
             for (int i = 0; i < 4; i++)
             {
-                dctr[i] = DSeg(u, v, fx[i], 0.46f, fx[i], fy[i], 0.046f);
-                Solid(ref px, dctr[i], Sh(skinT, skinB, Mathf.Clamp01((v - 0.40f) * 1.8f)), 2.4f);
+                finger[i] = DSeg(u, v, fx[i], 0.46f, fx[i], fy[i], 0.046f);
+                Solid(ref px, finger[i], Sh(skinT, skinB, Mathf.Clamp01((v - 0.40f) * 1.8f)), 2.4f);
                 Over(ref px, Cv(DSeg(u, v, fx[i] - 0.016f, 0.55f, fx[i] - 0.016f, fy[i] - 0.020f, 0.008f))
-                             * Cv(dctr[i] + 0.012f), new Color(1f, 1f, 0.95f, 0.40f)); // top highlight on each
+                             * Cv(finger[i] + 0.012f), new Color(1f, 1f, 0.95f, 0.40f)); // top highlight on each
             }
             // palm
             float palm = DBox(u, v, 0.50f, 0.340f, 0.205f, 0.175f, 0.090f);
@@ -377,15 +377,15 @@ namespace DifferentStrokes
             // thumbnail
             Over(ref px, Cv(DSeg(u, v, 0.700f, 0.195f, 0.78f, 0.14f, 0.006f)), new Color(0.55f, 0.45f, 0.30f, 0.7f));
             // red blister on the back of the hand
-            float key = DCirc(u, v, 0.58f, 0.40f, 0.062f);
-            Over(ref px, Cv(key - 0.03f) * Cv(dorsum + 0.01f), new Color(red.r, red.g, red.b, 0.35f));
-            Over(ref px, Cv(key) * Cv(dorsum + 0.01f), new Color(0.78f, 0.1f, 0.08f, 0.95f));
+            float blister = DCirc(u, v, 0.58f, 0.40f, 0.062f);
+            Over(ref px, Cv(blister - 0.03f) * Cv(dorsum + 0.01f), new Color(red.r, red.g, red.b, 0.35f));
+            Over(ref px, Cv(blister) * Cv(dorsum + 0.01f), new Color(0.78f, 0.1f, 0.08f, 0.95f));
             Over(ref px, Cv(DCirc(u, v, 0.565f, 0.415f, 0.016f)), new Color(1f, 0.55f, 0.45f, 0.8f)); // glint
             // hot pain strokes beside the hand
-            float[] bnd = new[] { 0.80f, 0.60f, 0.88f, 0.66f, 0.82f, 0.46f, 0.92f, 0.46f, 0.78f, 0.74f, 0.84f, 0.84f };
-            for (int b = 0; b + 3 < bnd.Length; b += 4)
+            float[] pain = new[] { 0.80f, 0.60f, 0.88f, 0.66f, 0.82f, 0.46f, 0.92f, 0.46f, 0.78f, 0.74f, 0.84f, 0.84f };
+            for (int b = 0; b + 3 < pain.Length; b += 4)
             {
-                float d = DSeg(u, v, bnd[b], bnd[b + 1], bnd[b + 2], bnd[b + 3], 0.012f);
+                float d = DSeg(u, v, pain[b], pain[b + 1], pain[b + 2], pain[b + 3], 0.012f);
                 Over(ref px, Cv(d - 0.012f), new Color(0.05f, 0.03f, 0.02f, 0.9f));
                 Over(ref px, Cv(d), redHot);
             }
@@ -437,10 +437,10 @@ namespace DifferentStrokes
                 Over(ref px, Cv(DSeg(u, v, cx - 0.018f, by, cx + 0.018f, by, 0.010f)) * Cv(panel + 0.004f), new Color(0.32f, 0.24f, 0.14f, 0.85f));
             }
             // yellow pain bolt beside the spine
-            float[] kn = new[] { 0.80f, 0.74f, 0.71f, 0.60f, 0.71f, 0.60f, 0.82f, 0.56f, 0.82f, 0.56f, 0.70f, 0.40f };
-            for (int k = 0; k + 3 < kn.Length; k += 4)
+            float[] bolt = new[] { 0.80f, 0.74f, 0.71f, 0.60f, 0.71f, 0.60f, 0.82f, 0.56f, 0.82f, 0.56f, 0.70f, 0.40f };
+            for (int k = 0; k + 3 < bolt.Length; k += 4)
             {
-                float d = DSeg(u, v, kn[k], kn[k + 1], kn[k + 2], kn[k + 3], 0.016f);
+                float d = DSeg(u, v, bolt[k], bolt[k + 1], bolt[k + 2], bolt[k + 3], 0.016f);
                 Over(ref px, Cv(d - 0.014f), new Color(0.05f, 0.03f, 0.02f, 0.9f));
                 Over(ref px, Cv(d), new Color(1f, 0.90f, 0.40f));
             }
