@@ -287,7 +287,7 @@ namespace DifferentStrokes
                     float card = DBox(x, y, 0.5f, 0.5f, 0.485f, 0.485f, 0.15f);
                     Over(ref px, Cv(card), new Color(0.04f, 0.03f, 0.02f));
                     // The frame gradient uses the row height, so it is lighter toward the top.
-                    Over(ref px, Cv(card + 0.018f), Sh(new Color(0.86f, 0.64f, 0.28f), new Color(0.44f, 0.30f, 0.12f), (yi + 0.5f) / 128f));
+                    Over(ref px, Cv(card + 0.018f), Sh(new Color(0.86f, 0.64f, 0.28f), new Color(0.44f, 0.30f, 0.12f), (yi + 0.5f) / SIZE));
                     Over(ref px, Cv(card + 0.040f), new Color(0.07f, 0.05f, 0.035f));
                     // A radial lightening of the panel centred near the upper left, at (0.30,
                     // 0.80).
