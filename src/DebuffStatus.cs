@@ -265,7 +265,7 @@ namespace DifferentStrokes
         /// <summary>
         /// v = 1 gives the top colour, and v = 0 the bottom colour.
         /// </summary>
-        private static Color Sh(Color top, Color bot, float v) { return Color.Lerp(bot, top, v); }
+        private static Color Shade(Color top, Color bot, float v) { return Color.Lerp(bot, top, v); }
 
         private static Sprite MakeIcon(int kind)
         {
@@ -287,7 +287,7 @@ namespace DifferentStrokes
                     float card = DBox(x, y, 0.5f, 0.5f, 0.485f, 0.485f, 0.15f);
                     Over(ref px, Cv(card), new Color(0.04f, 0.03f, 0.02f));
                     // The frame gradient uses the row height, so it is lighter toward the top.
-                    Over(ref px, Cv(card + 0.018f), Sh(new Color(0.86f, 0.64f, 0.28f), new Color(0.44f, 0.30f, 0.12f), (yi + 0.5f) / SIZE));
+                    Over(ref px, Cv(card + 0.018f), Shade(new Color(0.86f, 0.64f, 0.28f), new Color(0.44f, 0.30f, 0.12f), (yi + 0.5f) / SIZE));
                     Over(ref px, Cv(card + 0.040f), new Color(0.07f, 0.05f, 0.035f));
                     // A radial lightening of the panel centred near the upper left, at (0.30,
                     // 0.80).
@@ -342,20 +342,20 @@ namespace DifferentStrokes
             // drawn back to front, each solid part carries its own thin dark outline
             // wrist
             float wrist = DSeg(u, v, 0.34f, 0.34f, 0.19f, 0.52f, 0.052f);
-            Solid(ref px, wrist, Sh(skinT, skinB, Mathf.Clamp01((v - 0.28f) * 2.4f)), 2.4f);
+            Solid(ref px, wrist, Shade(skinT, skinB, Mathf.Clamp01((v - 0.28f) * 2.4f)), 2.4f);
             // four fingers, each with a highlight strip
             float[] fx = new[] { 0.335f, 0.445f, 0.555f, 0.665f }, fy = new[] { 0.700f, 0.770f, 0.750f, 0.670f };
             float[] finger = new float[4];
             for (int i = 0; i < 4; i++)
             {
                 finger[i] = DSeg(u, v, fx[i], 0.46f, fx[i], fy[i], 0.046f);
-                Solid(ref px, finger[i], Sh(skinT, skinB, Mathf.Clamp01((v - 0.40f) * 1.8f)), 2.4f);
+                Solid(ref px, finger[i], Shade(skinT, skinB, Mathf.Clamp01((v - 0.40f) * 1.8f)), 2.4f);
                 Over(ref px, Cv(DSeg(u, v, fx[i] - 0.016f, 0.55f, fx[i] - 0.016f, fy[i] - 0.020f, 0.008f))
                              * Cv(finger[i] + 0.012f), new Color(1f, 1f, 0.95f, 0.40f)); // top highlight on each
             }
             // palm
             float palm = DBox(u, v, 0.50f, 0.340f, 0.205f, 0.175f, 0.090f);
-            Solid(ref px, palm, Sh(skinT, skinB, Mathf.Clamp01((v - 0.17f) * 3.0f)), 2.6f);
+            Solid(ref px, palm, Shade(skinT, skinB, Mathf.Clamp01((v - 0.17f) * 3.0f)), 2.6f);
             // wrapped band below the palm
             float crease = DBox(u, v, 0.50f, 0.160f, 0.170f, 0.100f, 0.030f);
             Over(ref px, Cv(crease - 0.02f), new Color(0.05f, 0.035f, 0.025f));
@@ -430,10 +430,10 @@ namespace DifferentStrokes
                 Color pt = hot ? new Color(1f, 0.62f, 0.50f) : rib;
                 Color pb = hot ? new Color(0.82f, 0.22f, 0.16f) : ribD;
                 if (hot) Over(ref px, Cv(DBox(u, v, cx, by, hw + 0.030f, hh + 0.030f, 0.030f)), new Color(red.r, red.g, red.b, 0.30f));
-                Solid(ref px, DSeg(u, v, cx - hw, by, cx - hw - 0.050f, by + 0.006f, 0.014f), Sh(pt, pb, 0.7f), 1.8f);
-                Solid(ref px, DSeg(u, v, cx + hw, by, cx + hw + 0.050f, by + 0.006f, 0.014f), Sh(pt, pb, 0.7f), 1.8f);
+                Solid(ref px, DSeg(u, v, cx - hw, by, cx - hw - 0.050f, by + 0.006f, 0.014f), Shade(pt, pb, 0.7f), 1.8f);
+                Solid(ref px, DSeg(u, v, cx + hw, by, cx + hw + 0.050f, by + 0.006f, 0.014f), Shade(pt, pb, 0.7f), 1.8f);
                 float panel = DBox(u, v, cx, by, hw, hh, 0.024f);
-                Solid(ref px, panel, Sh(pt, pb, Mathf.Clamp01(0.5f + (v - by) / (hh * 2f))), 2.2f);
+                Solid(ref px, panel, Shade(pt, pb, Mathf.Clamp01(0.5f + (v - by) / (hh * 2f))), 2.2f);
                 Over(ref px, Cv(DSeg(u, v, cx - 0.018f, by, cx + 0.018f, by, 0.010f)) * Cv(panel + 0.004f), new Color(0.32f, 0.24f, 0.14f, 0.85f));
             }
             // yellow pain bolt beside the spine
