@@ -31,8 +31,8 @@ public class ShipAudio : MonoBehaviour
 
     const double Lookahead = 0.3;
     const int Events = 6;      // heave, ho, drum, drum, call, drone
-    readonly HashSet<long> _doneV = new();
-    readonly HashSet<long> _doneB = new();
+    readonly HashSet<long> _doneChoir = new();
+    readonly HashSet<long> _doneBand = new();
     float _nextTap;
     readonly Dictionary<long, int> _tapSeq = new();
     readonly Dictionary<long, int> _blisterSeen = new(), _soreSeen = new();
@@ -123,7 +123,7 @@ public class ShipAudio : MonoBehaviour
         if (clip == null || vol <= 0.001f || dt < -0.03) return;
         // The key packs tick and instrument as g * 32 + inst, so inst must stay below 32. The
         // stomp slots use 8 to 15. The pruning below divides by 32 to get the tick back.
-        if (!_doneB.Add(g * 32L + inst)) return;
+        if (!_doneBand.Add(g * 32L + inst)) return;
         // Round robin: the 25th note in flight takes the voice of the oldest.
         var s = _band[_bandNext]; _bandNext = (_bandNext + 1) % _band.Length;
         s.Stop();
@@ -200,7 +200,7 @@ public class ShipAudio : MonoBehaviour
         if (clip == null || _choir == null || dt < -0.03) return;
         // idx must stay below 8 or keys of neighbouring ticks collide. A tick of the sung part
         // holds at most four notes.
-        if (!_doneV.Add(g * 8L + idx)) return;
+        if (!_doneChoir.Add(g * 8L + idx)) return;
         var s = _choir[_choirNext]; _choirNext = (_choirNext + 1) % _choir.Length;
         s.Stop();
         s.outputAudioMixerGroup = Mix.Group; s.clip = clip;
@@ -309,10 +309,10 @@ public class ShipAudio : MonoBehaviour
             }
         }
         // Keeps about 200 ticks, 20 s, before the window.
-        if (_doneB.Count > 400)
+        if (_doneBand.Count > 400)
         {
             long lim = g0 - 200;
-            _doneB.RemoveWhere(key => key / 32 < lim);
+            _doneBand.RemoveWhere(key => key / 32 < lim);
         }
     }
 
@@ -363,7 +363,7 @@ public class ShipAudio : MonoBehaviour
     {
         if (_poolGo != null) UnityEngine.Object.Destroy(_poolGo);
         _poolGo = null; _pool = null; _band = null; _choir = null; _song = null; _songFor = -1;
-        _done.Clear(); _doneB.Clear(); _doneV.Clear();
+        _done.Clear(); _doneBand.Clear(); _doneChoir.Clear();
     }
 
     static double OffsetOf(int i, float drive, int code)
