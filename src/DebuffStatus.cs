@@ -400,7 +400,7 @@ namespace DifferentStrokes
             Over(ref px, 1f, new Color(red.r, red.g, red.b, 0.45f * glow * glow));
             Color bone = new Color(1.00f, 0.97f, 0.80f), boneD = new Color(0.86f, 0.78f, 0.55f);
             Color rib = new Color(0.98f, 0.93f, 0.80f), ribD = new Color(0.66f, 0.57f, 0.42f);
-            const float vtx = 0.80f, vby = 0.20f;                     // the vertebrae run y 0.8 to 0.2
+            const float vty = 0.80f, vby = 0.20f;                     // the vertebrae run y 0.8 to 0.2
             Solid(ref px, DSeg(u, v, SpineX(0.86f), 0.86f, SpineX(vby), vby, 0.020f), bone, 2.0f);
             // three short bones fanning up from the top of the spine
             for (int i = -1; i <= 1; i++)
@@ -421,7 +421,7 @@ namespace DifferentStrokes
             for (int b = 0; b < 9; b++)
             {
                 float t = b / 8f;
-                float by = Mathf.Lerp(vtx, vby, t);
+                float by = Mathf.Lerp(vty, vby, t);
                 float cx = SpineX(by);
                 float hw = Mathf.Lerp(0.062f, 0.098f, t);
                 float hh = Mathf.Lerp(0.026f, 0.031f, t);
