@@ -31,8 +31,8 @@ public class ShipAudio : MonoBehaviour
 
     const double Lookahead = 0.3;
     const int Events = 6;      // heave, ho, drum, drum, call, drone
-    readonly HashSet<long> _doneV = new();
-    readonly HashSet<long> _doneB = new();
+    readonly HashSet<long> _doneChoir = new();
+    readonly HashSet<long> _doneBand = new();
     float _nextTap;
     readonly Dictionary<long, int> _tapSeq = new();
     readonly Dictionary<long, int> _blisterSeen = new(), _soreSeen = new();
@@ -123,7 +123,7 @@ public class ShipAudio : MonoBehaviour
         if (clip == null || vol <= 0.001f || dt < -0.03) return;
         // The key packs tick and instrument as g * 32 + inst, so inst must stay below 32. The
         // stomp slots use 8 to 15. The pruning below divides by 32 to get the tick back.
-        if (!_doneB.Add(g * 32L + inst)) return;
+        if (!_doneBand.Add(g * 32L + inst)) return;
         // Round robin: the 25th note in flight takes the voice of the oldest.
         var s = _band[_bandNext]; _bandNext = (_bandNext + 1) % _band.Length;
         s.Stop();
@@ -137,7 +137,7 @@ public class ShipAudio : MonoBehaviour
 
     // The sung part, transcribed per measure.
     // Semis are semitones: an octave is 12, and the source clip is only pitched.
-    struct ON { public int clip, voice; public float semis, vol; }
+    struct OperaNote { public int clip, voice; public float semis, vol; }
     static readonly int[] Roots = { 0, -2, 0, -5 };
     static readonly int[] RootsG = { 5, 1, -4, 3 };
     /// <summary>
@@ -145,16 +145,16 @@ public class ShipAudio : MonoBehaviour
     /// </summary>
     static readonly int[] MelG = { 12, 99, 10, 8, 5, 99, 7, 8, 10, 12, 13, 12, 10, 8, 7, 5 };
     static readonly int[] Mel = { 7, 99, 5, 3, 2, 99, 3, 5, 7, 10, 9, 7, 5, 3, 2, 0 };
-    static readonly Dictionary<int, List<ON>> Opera = BuildOpera();
+    static readonly Dictionary<int, List<OperaNote>> Opera = BuildOpera();
     static readonly float[][] CallSemis = {
         new[] { 0f, 3f, 5f, 3f, 7f, 5f, 3f, 0f },
         new[] { 5f, 7f, 8f, 7f, 5f, 3f, 5f, 3f },
         new[] { 7f, 8f, 10f, 8f, 7f, 5f, 3f, 0f },
         new[] { 3f, 5f, 7f, 10f, 12f, 10f, 7f, 3f },
     };
-    static Dictionary<int, List<ON>> BuildOpera()
+    static Dictionary<int, List<OperaNote>> BuildOpera()
     {
-        string[] R = {
+        string[] measures = {
             "0,-12,4,o,2", "0,-12,4,o,2;0,0,4,o,0",
             "0,-16,4,o,2;0,3,2,o,0;2,5,2,a,0", "0,-14,4,o,2;0,3,1,a,0;1,5,1,a,0;2,7,2,a,0",
             "0,-12,4,o,2;0,7,3,a,0;3,5,1,a,0", "0,-12,4,o,2;0,3,2,o,0;2,0,2,o,0",
@@ -163,12 +163,12 @@ public class ShipAudio : MonoBehaviour
             "0,-14,4,o,2;0,12,1,a,0;1,10,1,a,0;2,8,2,a,0", "0,-17,4,o,2;0,6,2,a,0;2,7,2,a,0",
             "0,-12,4,a,2;0,12,4,a,0;0,7,4,a,1;0,3,4,a,1", "0,-12,4,o,2;0,3,2,o,0;2,0,2,o,0",
         };
-        var notes = new Dictionary<int, List<ON>>();
-        for (int m = 0; m < R.Length; m++)
+        var notes = new Dictionary<int, List<OperaNote>>();
+        for (int m = 0; m < measures.Length; m++)
         {
             // Softer at first, louder toward the end
-            float loud = m == R.Length - 1 ? 0.8f : 0.55f + 0.45f * Mathf.Min(1, m / 12f);
-            foreach (var part in R[m].Split(';'))
+            float loud = m == measures.Length - 1 ? 0.8f : 0.55f + 0.45f * Mathf.Min(1, m / 12f);
+            foreach (var part in measures[m].Split(';'))
             {
                 var f = part.Split(',');
                 float tick = float.Parse(f[0], System.Globalization.CultureInfo.InvariantCulture);
@@ -176,9 +176,9 @@ public class ShipAudio : MonoBehaviour
                 float dur = float.Parse(f[2], System.Globalization.CultureInfo.InvariantCulture);
                 int kind = f[3] == "a" ? 0 : 1;  // aah/ooh
                 int voice = int.Parse(f[4]);
-                var n = new ON
+                var note = new OperaNote
                 {
-                    clip = 7 + kind * 3 + (dur <= 1.5f ? 0 : dur <= 2.5f ? 1 : 2),
+                    clip = Synth.MChoir + kind * 3 + (dur <= 1.5f ? 0 : dur <= 2.5f ? 1 : 2),
                     voice = voice,
                     semis = semi,
                     vol = (voice == 2 ? 0.55f : voice == 1 ? 0.38f : 0.6f) * loud,
@@ -187,20 +187,20 @@ public class ShipAudio : MonoBehaviour
                 // OperaTicks. For example, a note at beat 2 of measure 2 lands on tick 2 * 24 + 12
                 // = 60.
                 int t = m * 24 + Mathf.RoundToInt(tick * 6);
-                if (!notes.TryGetValue(t, out var l)) notes[t] = l = new List<ON>();
-                l.Add(n);
+                if (!notes.TryGetValue(t, out var l)) notes[t] = l = new List<OperaNote>();
+                l.Add(note);
             }
         }
         return notes;
     }
 
-    void Sing(ON o, long g, int idx, double dt, float v)
+    void Sing(OperaNote o, long g, int idx, double dt, float v)
     {
         var clip = Synth.More[o.clip];
         if (clip == null || _choir == null || dt < -0.03) return;
         // idx must stay below 8 or keys of neighbouring ticks collide. A tick of the sung part
         // holds at most four notes.
-        if (!_doneV.Add(g * 8L + idx)) return;
+        if (!_doneChoir.Add(g * 8L + idx)) return;
         var s = _choir[_choirNext]; _choirNext = (_choirNext + 1) % _choir.Length;
         s.Stop();
         s.outputAudioMixerGroup = Mix.Group; s.clip = clip;
@@ -234,8 +234,8 @@ public class ShipAudio : MonoBehaviour
             // than panning.
             float pan = ((bar * 3 + i) % 3 - 1) * 0.4f;
             double off = k * 0.15;  // the second slot of a beat comes a little later
-            if (c == 'S') HitX(Synth.More[2], pan, 0.62f * v, g, 8 + i, dt, off);
-            else if (c == 's') HitX(Synth.More[2], pan - 2, 0.3f * v, g, 8 + i, dt, off);
+            if (c == 'S') HitX(Synth.More[Synth.MStomp], pan, 0.62f * v, g, 8 + i, dt, off);
+            else if (c == 's') HitX(Synth.More[Synth.MStomp], pan - 2, 0.3f * v, g, 8 + i, dt, off);
             else if (c == 'C') HitX(Synth.Clap, pan, 0.5f * v, g, 8 + i, dt, off);
             else HitX(Synth.Clap, 1.5f + pan, 0.2f * v, g, 8 + i, dt, off);
         }
@@ -248,8 +248,8 @@ public class ShipAudio : MonoBehaviour
         if (_band == null) MakeBand();
         if (_band == null) return;
         // Fuller with more rowers
-        float half = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        float v = Cfg.MusicVolume.Value * half * Cfg.BandVolume.Value;
+        float fullness = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
+        float v = Cfg.MusicVolume.Value * fullness * Cfg.BandVolume.Value;
         // The band runs on a 0.1 s tick grid. The window covers ticks from 0.03 s late to
         // Lookahead ahead, and the -0.03 matches the lateness check in HitX.
         long g0 = (long)Math.Ceiling((now - 0.03) / 0.1);
@@ -309,10 +309,10 @@ public class ShipAudio : MonoBehaviour
             }
         }
         // Keeps about 200 ticks, 20 s, before the window.
-        if (_doneB.Count > 400)
+        if (_doneBand.Count > 400)
         {
             long lim = g0 - 200;
-            _doneB.RemoveWhere(key => key / 32 < lim);
+            _doneBand.RemoveWhere(key => key / 32 < lim);
         }
     }
 
@@ -363,7 +363,7 @@ public class ShipAudio : MonoBehaviour
     {
         if (_poolGo != null) UnityEngine.Object.Destroy(_poolGo);
         _poolGo = null; _pool = null; _band = null; _choir = null; _song = null; _songFor = -1;
-        _done.Clear(); _doneB.Clear(); _doneV.Clear();
+        _done.Clear(); _doneBand.Clear(); _doneChoir.Clear();
     }
 
     static double OffsetOf(int i, float drive, int code)
@@ -537,8 +537,8 @@ public class ShipAudio : MonoBehaviour
                 // Only the heave of the next stroke is planned ahead. Level 2 plays only heave and
                 // ho. Level 3 keeps the two drums but not the call or drone.
                 if ((k == 1 && i != 0) || (i >= 4 && lv >= 2) || (i >= 2 && lv == 2)) break;
-                double delayOf = at + OffsetOf(i, drive, code) * p - now;
-                if (delayOf < -0.03 || delayOf > Lookahead) continue;
+                double delay = at + OffsetOf(i, drive, code) * p - now;
+                if (delay < -0.03 || delay > Lookahead) continue;
                 // Keyed by the stroke time in tenths of a second, times 16, plus the event index,
                 // so the index must stay below 16. Time is used rather than the stroke number
                 // because a pending mode restarts g at 0. For example, ho at 12.34 s gives 123 *
@@ -547,7 +547,7 @@ public class ShipAudio : MonoBehaviour
                 if (!_done.Add(key)) continue;
                 // The key is taken even when the call or drone is held back, so reaching a streak
                 // of 3 mid-stroke does not bring them in until the next stroke.
-                if (i < 4 || _streak >= 3) Fire(i, Math.Max(0, delayOf), lv, g);  // a run of good strokes brings the call and drone in
+                if (i < 4 || _streak >= 3) Fire(i, Math.Max(0, delay), lv, g);  // a run of good strokes brings the call and drone in
             }
         }
         SongUpdate(now);
@@ -555,10 +555,10 @@ public class ShipAudio : MonoBehaviour
         BandUpdate(now);
         if (_done.Count > 160)
         {
-            long ntk = (long)Math.Round(now * 10);
+            long nowTenths = (long)Math.Round(now * 10);
             // key / 16 gives back the tenths of a second, so this keeps only keys within 12 s of
             // now.
-            _done.RemoveWhere(key => Math.Abs(key / 16 - ntk) > 120);
+            _done.RemoveWhere(key => Math.Abs(key / 16 - nowTenths) > 120);
         }
     }
 
@@ -590,11 +590,11 @@ public class ShipAudio : MonoBehaviour
         // In level 3 the chants stay silent until the song's last measures, then fade in.
         float scale = lv == 3 ? S4Gain(Compat.NetTime() + delay) : 1f;
         if (scale <= 0.001f) return;
-        float half = Mathf.Lerp(0.7f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        if (i == 0 && lv >= 2) FireStomps(delay, half * scale);
+        float fullness = Mathf.Lerp(0.7f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
+        if (i == 0 && lv >= 2) FireStomps(delay, fullness * scale);
         if (i > 1) return; // everything below is the heave/ho voice
         AudioClip clip = i == 0 ? ChantClips.Heave(lv) : ChantClips.Ho(lv);
-        float vol = Cfg.MusicVolume.Value * Cfg.ChantVolume.Value * half * scale * 1.25f;
+        float vol = Cfg.MusicVolume.Value * Cfg.ChantVolume.Value * fullness * scale * 1.25f;
         // A louder heave and ho once a streak is reached
         if (i == 0 && _boostHeave) { vol *= 1.33f; _boostHeave = false; }
         else if (i == 1 && _boostHo) { vol *= 1.33f; _boostHo = false; }
@@ -688,12 +688,12 @@ public class ShipAudio : MonoBehaviour
         // Without band sounds the recorded chants play instead.
         if (!Cfg.BandSounds.Value) { FireChant(i, delay, lv, stroke); return; }
         // Fuller with more rowers
-        float half = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        float vm = Cfg.MusicVolume.Value * half, v = vm * Cfg.DrumVolume.Value, vc = vm * Cfg.ChantVolume.Value;
-        bool fall = lv >= 1 && Synth.More[0] != null;
+        float fullness = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
+        float vm = Cfg.MusicVolume.Value * fullness, v = vm * Cfg.DrumVolume.Value, vc = vm * Cfg.ChantVolume.Value;
+        bool fall = lv >= 1 && Synth.More[Synth.MHeaveG] != null;
         // The call sequence starts at stroke 28. Each phrase is 8 strokes and the four phrases
         // repeat every 32.
-        bool call = lv == 3 && stroke >= OperaStrokes && Synth.More[3] != null;
+        bool call = lv == 3 && stroke >= OperaStrokes && Synth.More[Synth.MCallA] != null;
         long cs = stroke - OperaStrokes; // the call sequence's own counter
         int piece = (int)(((cs / 8 % 4) + 4) % 4); // which phrase of the sequence this is
         int beat = (int)(((cs % 8) + 8) % 8);
@@ -703,8 +703,8 @@ public class ShipAudio : MonoBehaviour
             case 0:
                 Play(Synth.Doom, 1.0f * v, 1f, delay);                                      // boom
                 // Even beats use clip 3, odd beats clip 4.
-                if (call) Play(Synth.More[(beat & 1) == 0 ? 3 : 4], 0.95f * vc, Mathf.Pow(2f, semi / 12f), delay);
-                else if (fall) Play(Synth.More[0], 1.0f * vc, 1f, delay);
+                if (call) Play(Synth.More[(beat & 1) == 0 ? Synth.MCallA : Synth.MCallB], 0.95f * vc, Mathf.Pow(2f, semi / 12f), delay);
+                else if (fall) Play(Synth.More[Synth.MHeaveG], 1.0f * vc, 1f, delay);
                 else Play(Synth.Heave, 0.85f * vc, 1f, delay);
                 break;
             case 1:
@@ -714,12 +714,12 @@ public class ShipAudio : MonoBehaviour
                     // Notes above 7 keep their pitch. Lower ones drop by half the interval, so
                     // semi 0 plays 3.5 semitones down, about 0.82.
                     float f = Mathf.Pow(2f, Mathf.Min(0, semi - 7) * 0.5f / 12f);
-                    Play(Synth.More[((piece + beat) & 1) == 0 ? 5 : 6], 1.0f * vc, f, delay);
+                    Play(Synth.More[((piece + beat) & 1) == 0 ? Synth.MRespA : Synth.MRespB], 1.0f * vc, f, delay);
                     // The last stroke of a phrase adds a lower echo at three quarters of the
                     // pitch.
-                    if (beat == 7) Play(Synth.More[5], 0.8f * vc, f * 0.75f, delay);
+                    if (beat == 7) Play(Synth.More[Synth.MRespA], 0.8f * vc, f * 0.75f, delay);
                 }
-                else if (fall) Play(Synth.More[1], 1.0f * vc, 1f, delay);
+                else if (fall) Play(Synth.More[Synth.MHoG], 1.0f * vc, 1f, delay);
                 else Play(Synth.Ho, 0.85f * vc, 1f, delay);
                 break;
             case 2: Play(Synth.Tom, 0.16f * v, 1f, delay); break;
@@ -740,7 +740,6 @@ public class ShipAudio : MonoBehaviour
         s.volume = Mathf.Clamp01(volume);
         s.pitch = pitch;
         // Scheduled on the DSP clock, less the configured audio offset, never in the past
-        double at = DspNow() + Math.Max(0, delay - Cfg.AudioOffsetMs.Value / 1000.0);
-        s.PlayScheduled(at);
+        s.PlayScheduled(DspNow() + Math.Max(0, delay - Cfg.AudioOffsetMs.Value / 1000.0));
     }
 }
