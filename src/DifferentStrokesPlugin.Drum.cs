@@ -221,7 +221,7 @@ namespace DifferentStrokes
                     _zoneFlash[hit] = 1f;
                 }
             }
-            _freeEnergy = Mathf.MoveTowards(_freeEnergy, 0f, dt * KeyBuffer);
+            _freeEnergy = Mathf.MoveTowards(_freeEnergy, 0f, dt * 0.3f);
             // Freestyle cadence is energy × 0.4 capped at 0.33 (energy 0.8 gives 0.32), so it
             // stays below the 0.35 threshold for level 1.
             float e = Mathf.Min(0.33f * 1f, _freeEnergy * 0.4f);

@@ -47,8 +47,8 @@ namespace DifferentStrokes
 
             // lo is never above zero, so the zero line always lies on the speed plot. hi keeps the
             // range at least 2 wide, so InverseLerp never gets lo == hi.
-            float lo = Mathf.Min(0f, vMin - KeyBuffer);
-            float hi = Mathf.Max(vMax + KeyBuffer, lo + 2f);
+            float lo = Mathf.Min(0f, vMin - 0.3f);
+            float hi = Mathf.Max(vMax + 0.3f, lo + 2f);
             // Adds 15% headroom and rounds up, so a peak of 2.6 gives ceil(2.99) = 3. Since aMax
             // starts at 1, the scale is never tighter than ±2.
             aMax = Mathf.Ceil(aMax * 1.15f);
@@ -527,7 +527,7 @@ namespace DifferentStrokes
                 // Keeps clear of the graph and speed card when the card's left edge reaches into
                 // their centred area.
                 if (graphG && hx < cxG + 280f * gsG * 0.78f + 8f * s) hy = Mathf.Max(hy, 112f * gsG);
-                if (Cfg.ShowHud.Value && !Cfg.MinimalUi.Value && hx < cxG + IH * cardSG)
+                if (Cfg.ShowHud.Value && !Cfg.MinimalUi.Value && hx < cxG + 290f * cardSG)
                     hy = Mathf.Max(hy, ((graphG ? 134f * gsG : 12f * cardSG)) + 74f * cardSG + 30f * s);
                 float ny = Screen.height - pad - hy;
                 float fit = Mathf.Min(new float[]{1f, cap / hw, ny / pillH});

@@ -287,7 +287,7 @@ namespace DifferentStrokes
             // _side flips the player's right to where the oar points, and d is near ±1 when the
             // oar lies across the ship.
             float d = Vector3.Dot(p.transform.right * _side, _rowShip.transform.right);
-            return Mathf.Abs(d) < KeyBuffer ? 0f : Mathf.Sign(d);
+            return Mathf.Abs(d) < 0.3f ? 0f : Mathf.Sign(d);
         }
 
 
@@ -500,7 +500,7 @@ namespace DifferentStrokes
 
             Ui.Use(Cfg.MinigameOpacity);
             if (_rowing && _streak >= 10 && Cfg.MinigameStyle.Value != "Bar")
-                Carve.Vignette(new Color(KeyBuffer, 0.6f, 1f), 0.10f + 0.04f * Mathf.Sin(Time.unscaledTime * 6f), scale);
+                Carve.Vignette(new Color(0.3f, 0.6f, 1f), 0.10f + 0.04f * Mathf.Sin(Time.unscaledTime * 6f), scale);
             float sm = Ui.ScaleOf(Cfg.MinigameScale) * 0.75f;
             _label.fontSize = Mathf.RoundToInt(36f * sm); _small.fontSize = Mathf.RoundToInt(28f * sm);
             float cx = Screen.width * 0.5f;
@@ -516,7 +516,7 @@ namespace DifferentStrokes
             // Saved and restored so the pop scale touches only the minigame.
             Matrix4x4 miniMatrix = GUI.matrix;
             // Mounting takes a beat: a quick settle from just under-size with a hair of overshoot.
-            float settle = Cfg.CalmMode.Value ? 1f : Mathf.Clamp01((Time.time - _modeAt) / KeyBuffer);
+            float settle = Cfg.CalmMode.Value ? 1f : Mathf.Clamp01((Time.time - _modeAt) / 0.3f);
             if (settle < 1f && (_rowing || _drumming))
             {
                 float k = 1f - Mathf.Pow(1f - settle, 3f);
@@ -595,7 +595,7 @@ namespace DifferentStrokes
             Color lc = new[]
             {
                 new Color(0.45f, 0.95f, 0.4f), new Color(1f, 0.86f, 0.24f),
-                new Color(1f, KeyBuffer, 0.2f), new Color(0.78f, 0.92f, 1f)
+                new Color(1f, 0.3f, 0.2f), new Color(0.78f, 0.92f, 1f)
             }[Mathf.Clamp(lvl, 0, 3)];
             float segW = 190f * s;
             var seg = new Rect(outer.x + 8f * s, outer.y + 8f * s, segW, h - 16f * s);
