@@ -107,12 +107,12 @@ namespace DifferentStrokes
         /// Slot length in seconds: 0.6 split by the beat's subdivisions, e.g. 2 subdivisions give
         /// 0.3 s.
         /// </summary>
-        private double GQ { get { return 0.6 / Beat.SubsOf(GCode); } }
+        private double GQ { get { return Beat.BeatLen / Beat.SubsOf(GCode); } }
         private double GA { get { return _drumShip != null ? _drumShip.Anchor : 0d; } }
         /// <summary>
         /// Slots per cycle, e.g. a 2.4 s period over 0.3 s slots gives 8.
         /// </summary>
-        private int GSlots { get { return (int)System.Math.Round((_drumShip != null ? _drumShip.Period : 2.4) / GQ); } }
+        private int GSlots { get { return (int)System.Math.Round((_drumShip != null ? _drumShip.Period : Beat.Bar) / GQ); } }
         /// <summary>
         /// Resets the grid when the ship code changes, so masks and results from another beat are
         /// never reused.
@@ -236,7 +236,7 @@ namespace DifferentStrokes
             Carve.Slab(panel, s, StoneAlpha, 8.1f, new Color(1f, 0.62f, 0.25f, 0.25f), 1f);
             double now = Compat.NetTime();
             // The lamps follow the drum ship's stroke clock.
-            float ph = (float)(_drumShip != null ? _drumShip.PhaseAt(now) : Beat.Phase(now, 2.4));
+            float ph = (float)(_drumShip != null ? _drumShip.PhaseAt(now) : Beat.Phase(now, Beat.Bar));
             float gx = panel.x + 90f * s, gX = panel.xMax - 90f * s, gy = panel.y + 28f * s;
             for (int i = 0; i < 4; i++)
             {
@@ -381,7 +381,7 @@ namespace DifferentStrokes
                 _drumJudged = k2;
                 _slotRes[k2] = off <= perf ? (int)RowRes.Perfect : (int)RowRes.Good;
                 DrumResult(zdo, off <= perf ? 1f : 0.6f, true, p, Beat.AccentAt(k2, S, fin));
-                _drumTickPhase = (float)(_drumShip != null ? _drumShip.PhaseAt(now) : Beat.Phase(now, 2.4));
+                _drumTickPhase = (float)(_drumShip != null ? _drumShip.PhaseAt(now) : Beat.Phase(now, Beat.Bar));
                 _drumTickUntil = Time.time + 1.5f;
             }
             else DrumResult(zdo, 0f, true, p, false);   // SOUND with no tide crest
@@ -465,7 +465,7 @@ namespace DifferentStrokes
             st.Evt = _drumEvt; _drumEvt = 0;
             st.Groove = _drumStreak; st.Hot = _drumStreak >= 8;
             st.Finish = Beat.FinishSlot(GCode);
-            float w = 780f * s, h = 250f * s;
+            float w = DrumHud.PanelW * s, h = DrumHud.PanelH * s;
             Rect panel = new Rect(cx - w * 0.5f, y - h * 0.5f, w, h);
             DrumHud.PerSlot = 120f * (float)q;
             DrumHud.Draw(panel, s, ref st, StoneAlpha, _small);
@@ -485,7 +485,7 @@ namespace DifferentStrokes
         }
         private void DrawFreeDrumPanel(float cx, float y, float s)
         {
-            float w = 780f * s, h = 250f * s;
+            float w = DrumHud.PanelW * s, h = DrumHud.PanelH * s;
             Rect panel = new Rect(cx - w * 0.5f, y - h * 0.5f, w, h);
             _small.fontSize = Mathf.RoundToInt(25f * s);
             DrawFreeDrum(panel, s);

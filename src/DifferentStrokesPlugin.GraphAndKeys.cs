@@ -249,14 +249,14 @@ namespace DifferentStrokes
             Player pl = Player.m_localPlayer;
             // Fall back to the boarded ship before rowing starts.
             CrewShip ship = _rowShip != null ? _rowShip : _aboardShip;
-            if (age < 0f || age > 9f || pl == null || ship == null)
+            if (age < 0f || age > GuideSeconds || pl == null || ship == null)
             {
                 return;
             }
             Carve.Init();
             // Fades in over 0.25 s and out over the last 0.6 s of the 9 s window; at age 8.7 the
             // alpha is 0.5.
-            float a = Mathf.Clamp01(age / 0.25f) * Mathf.Clamp01((9f - age) / 0.6f);
+            float a = Mathf.Clamp01(age / 0.25f) * Mathf.Clamp01((GuideSeconds - age) / 0.6f);
             // A dot product down to -0.2 still counts as facing the bow, so standing slightly
             // sideways reads as ahead.
             bool faceBow = Vector3.Dot(pl.transform.forward, ship.transform.forward) >= -0.2f;

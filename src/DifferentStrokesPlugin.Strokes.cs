@@ -506,7 +506,7 @@ namespace DifferentStrokes
             float cx = Screen.width * 0.5f;
             Vector2 mini = Ui.MinigameCentre();
             // Keep the minigame, sized for either style, fully on screen.
-            float capW = Mathf.Max(700f, 780f) * sm * 0.5f, capH = 350f * sm * 0.5f;
+            float capW = Mathf.Max(EmberHud.PanelW, DrumHud.PanelW) * sm * 0.5f, capH = EmberHud.PanelH * sm * 0.5f;
             // Bounding against the centre keeps min no greater than max on a screen smaller than
             // the box. At 600 px wide with capW 390, both bounds collapse to 300 and the box is
             // centred.

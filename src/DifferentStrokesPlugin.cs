@@ -431,12 +431,12 @@ namespace DifferentStrokes
         /// With no ship, a 2.4 s period is used. PhaseNow and Drv fall back to the same period and
         /// a 0.5 drive share.
         /// </summary>
-        double Per { get { return _rowShip != null ? _rowShip.Period : (_aboardShip != null ? _aboardShip.Period : 2.4); } }
+        double Per { get { return _rowShip != null ? _rowShip.Period : (_aboardShip != null ? _aboardShip.Period : Beat.Bar); } }
         double PhaseNow()
         {
             CrewShip s = _rowShip != null ? _rowShip : _aboardShip;
             double now = Compat.NetTime();
-            return s != null ? s.PhaseAt(now) : Beat.Phase(now, 2.4);
+            return s != null ? s.PhaseAt(now) : Beat.Phase(now, Beat.Bar);
         }
         float Drv { get { return _rowShip != null ? _rowShip.Drive : (_aboardShip != null ? _aboardShip.Drive : 0.5f); } }
         /// <summary>
