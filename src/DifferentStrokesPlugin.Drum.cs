@@ -84,7 +84,7 @@ namespace DifferentStrokes
             }
         }
 
-        // ==== v4.13 DRUM + v4.14 GRID =========================================
+        // ==== Drum + grid ====================================================
         private string _drumFlash = "";
         private Color _drumFlashCol = Color.white;
         private string _tDrumCad = "", _tDrumHold = "";
@@ -322,7 +322,7 @@ namespace DifferentStrokes
                 _drumFree = !_drumFree; _freeEnergy = 0f; _drumCad = 0f; _txtNext = 0f; _modeAt = Time.time;
                 zdo.Set(Keys.DrumFree, _drumFree); zdo.Set(Keys.Drum, 0f); zdo.Set(Keys.DrumGroove, 0f);
                 _drumFlash = _drumFree ? "FREESTYLE" : "BEAT GAME"; _drumFlashCol = Ui.Gold;
-                _drumFlashUntil = Time.time + 0.9f; _drumLastAct = Time.time; // v4.15: switching IS input - no instant timeout
+                _drumFlashUntil = Time.time + 0.9f; _drumLastAct = Time.time; // switching IS input - no instant timeout
             }
             if (_drumming)
             {
