@@ -224,7 +224,7 @@ namespace DifferentStrokes
             _freeEnergy = Mathf.MoveTowards(_freeEnergy, 0f, dt * 0.3f);
             // Freestyle cadence is energy × 0.4 capped at 0.33 (energy 0.8 gives 0.32), so it
             // stays below the 0.35 threshold for level 1.
-            float e = Mathf.Min(0.33f * 1f, _freeEnergy * 0.4f);
+            float e = Mathf.Min(0.33f, _freeEnergy * 0.4f);
             // Sync at most every 0.25 s and only when the change exceeds 0.015, to keep network
             // writes low.
             if (Time.time >= _freeNext && Mathf.Abs(e - _drumCad) > 0.015f)

@@ -401,7 +401,7 @@ namespace DifferentStrokes
                         rt.GetWorldCorners(corners);
                         // corners[0] is the bottom-left corner. Screen y grows upward while GUI y
                         // grows downward, hence the flip.
-                        float low = (float)Screen.height -
+                        float low = Screen.height -
                                     RectTransformUtility.WorldToScreenPoint(cam, corners[0]).y;
                         // Icons at or below the bottom of the screen are ignored.
                         if (low > bottom && low < Screen.height)
@@ -506,7 +506,7 @@ namespace DifferentStrokes
 					HintRow row = _rows[i];
 					int size = row.Head ? Mathf.RoundToInt(36f * s * scale) : Mathf.RoundToInt(21f * s * scale);
 					float kwR = TextW(row.Head ? hHead : hKey, size, row.Key),
-						cwR = TextW(row.Head ? hHead : hAct, row.Head ? size : size, row.Act);
+						cwR = TextW(row.Head ? hHead : hAct, size, row.Act);
 					kw = Mathf.Max(kw, kwR);
 					cw = Mathf.Max(cw, cwR);
 					pillH += Mathf.Max(13f, size * Cfg.UiTextSize.Value) * 1.3f + (row.Head ? 6f * s : 0f);
