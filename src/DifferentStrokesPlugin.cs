@@ -574,17 +574,17 @@ namespace DifferentStrokes
             if (_rowing)
             {
                 double phase = PhaseNow();
-                bool chatOk = Compat.InputAllowed();
+                bool allowed = Compat.InputAllowed();
 
                 // Sides swap only between strokes, and the new side goes to the ZDO.
-                if (chatOk && !_holding && SwapPressed()) { _side = -_side; z.Set(Keys.Side, _side); }
+                if (allowed && !_holding && SwapPressed()) { _side = -_side; z.Set(Keys.Side, _side); }
 
-                UpdateKeyStack(chatOk, !spentRow);
+                UpdateKeyStack(allowed, !spentRow);
 
                 if (!_holding)
                 {
                     int cmd = NextBufferedCmd();
-                    if (cmd >= 0 && !spentRow && chatOk)
+                    if (cmd >= 0 && !spentRow && allowed)
                     {
                         float downAt = -1f;
                         // The loop doesn't break, so the last matching key in the stack sets
@@ -603,7 +603,7 @@ namespace DifferentStrokes
                             if (Mathf.Abs((float)(ph * Per)) > Cfg.GoodSeconds.Value + 0.05f) { _kStack.Clear(); cmd = -1; }
                         }
                     }
-                    if (!spentRow && chatOk && Time.time >= _nextStrokeOk && cmd >= 0)
+                    if (!spentRow && allowed && Time.time >= _nextStrokeOk && cmd >= 0)
                     {
                         BeginStroke(p, z, phase, cmd);
                         _kStack.Clear();
@@ -613,14 +613,14 @@ namespace DifferentStrokes
                 {
                     // Input being blocked (chat, menus, pop-up) ends the stroke the same way a
                     // release does.
-                    bool released = !CmdPressed(_heldCmd) || !chatOk;
+                    bool released = !CmdPressed(_heldCmd) || !allowed;
                     double err = FinishErrSec(phase);
                     // A stroke times out after one full period, or once the finish is more than
                     // GoodSeconds + 0.30 s late. Only a timeout without a release is flagged as
                     // one.
                     bool timedOut = Time.time - _holdStart > Per || (err > Cfg.GoodSeconds.Value + 0.30);
                     // Logged at most every 2 s.
-                    if (!chatOk && Time.time > _nextEndLog)
+                    if (!allowed && Time.time > _nextEndLog)
                     {
                         _nextEndLog = Time.time + 2.0f;
                         Log.LogInfo("DifferentStrokes: stroke ended because input is blocked (chat=" +
