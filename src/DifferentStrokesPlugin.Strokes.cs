@@ -10,23 +10,23 @@ namespace DifferentStrokes
     {
         // Timing error of the finish, in seconds. Works forwards, and for the reversed pull as
         // well, where the stroke ends back at the catch rather than at the drive point.
-        private double FinishErrSec(double c)
+        private double FinishErrSec(double phase)
         {
             if (_rev)
             {
                 // The error is the time held, plus the catch's own error, minus the reach time.
                 // With Drv 0.6 and Per 2 the reach is 0.8 s, so holding 0.9 s after a catch 0.05 s
                 // early is 0.05 s late. A negative result means early.
-                double w = UnityEngine.Time.time - _holdStart + _pressErrSec;
-                double u = (1.0 - Drv) * Per;   // how long the reach part runs
-                return w - u;
+                double held = UnityEngine.Time.time - _holdStart + _pressErrSec;
+                double reach = (1.0 - Drv) * Per;   // how long the reach part runs
+                return held - reach;
             }
-            double release = _pressPhase;
+            double press = _pressPhase;
             // Floor wraps both phase distances into [0, 1), so a press late in one cycle still
             // measures forward into the next. With Drv 0.5, a press at 0.95 and now at 0.55 give
             // dS 0.6 and tS 0.55, so the release is 0.05 of a period late.
-            double dS = c - release - Math.Floor(c - release);
-            double tS = Drv - release - Math.Floor(Drv - release);
+            double dS = phase - press - Math.Floor(phase - press);
+            double tS = Drv - press - Math.Floor(Drv - press);
             return (dS - tS) * Per;
         }
 
@@ -291,13 +291,13 @@ namespace DifferentStrokes
         }
 
 
-        private void BeginStroke(Player p, ZDO zdo, double c, int cmd)
+        private void BeginStroke(Player p, ZDO zdo, double phase, int cmd)
         {
             bool rev; float td;
             Classify(cmd, _side, out rev, out td);
             _rev = rev; _heldCmd = cmd;
             // Forwards the catch is at the start of the cycle, reversed it is at the drive point.
-            double err = Beat.Wrap(c - (rev ? Drv : 0d)) * Per;
+            double err = Beat.Wrap(phase - (rev ? Drv : 0d)) * Per;
             _pressErrSec = (float)err;
             float abs = Mathf.Abs((float)err);
             float q = Grade(abs);
@@ -326,7 +326,7 @@ namespace DifferentStrokes
             if (q <= 0f) _streak = 0;
             zdo.Set(Keys.Streak, _streak, false);
             _untilCatch = Time.time + 1.2f; _untilFinish = 0f;
-            _pressPhase = (float)c; _pressRev = rev; _pressPath = Beat.PathPhase(c, Drv, rev);
+            _pressPhase = (float)phase; _pressRev = rev; _pressPath = Beat.PathPhase(phase, Drv, rev);
             _tickCatchUntil = Time.time + 2.5f; _tickFinishUntil = 0f;
             _evtCatch = true;
 
@@ -358,7 +358,7 @@ namespace DifferentStrokes
             zdo.Set(Keys.Stroke, zdo.GetInt(Keys.Stroke, 0) + 1, false);
         }
 
-        private void EndStroke(ZDO zdo, double c, bool forced)
+        private void EndStroke(ZDO zdo, double phase, bool forced)
         {
 
             _holding = false; _heldCmd = -1;
@@ -367,7 +367,7 @@ namespace DifferentStrokes
             _lastActivity = Time.time;
 
             // Grade the release against the finish point.
-            double err = FinishErrSec(c);
+            double err = FinishErrSec(phase);
             float q2 = forced ? 0f : Grade(Mathf.Abs((float)err));
             // Runs before the failed-catch return, so a failed catch can still add a sore stack,
             // except when it failed for lack of stamina.
@@ -398,7 +398,7 @@ namespace DifferentStrokes
             else if (q2 > 0f) { _flashFinish = "FINISH: GOOD"; _colFinish = Ui.Ok; }
             else { _flashFinish = (err < 0) ? "FINISH: TOO EARLY" : "FINISH: TOO LATE"; _colFinish = Ui.Bad; }
             _untilFinish = Time.time + 1.2f;
-            _releasePhase = (float)c; _releaseRev = _rev; _releasePath = Beat.PathPhase(c, Drv, _rev);
+            _releasePhase = (float)phase; _releaseRev = _rev; _releasePath = Beat.PathPhase(phase, Drv, _rev);
             _tickFinishUntil = Time.time + 2.5f;
             _evtFinish = true;
 
