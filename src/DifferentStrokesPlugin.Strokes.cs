@@ -191,13 +191,13 @@ namespace DifferentStrokes
             // 2.7% at 60 fps.
             float tr = 1f - Mathf.Exp(-Time.deltaTime / 0.6f);   // about a second to settle either way
             // streak progress, rowing or drumming
-            float perfectZone = Mathf.Clamp01((_drumming ? _drumStreak : _streak) / 10f);
+            float streakT = Mathf.Clamp01((_drumming ? _drumStreak : _streak) / 10f);
             // With a min scale below 1, Max keeps the larger scale. A window tightens only as far
             // as the weaker of speed and streak allows, so both must be high for the full squeeze.
             float d = Mathf.Max(Mathf.Lerp(1f, Cfg.WindowMinScale.Value, t),
-                                Mathf.Lerp(1f, Cfg.WindowMinScale.Value, perfectZone));
+                                Mathf.Lerp(1f, Cfg.WindowMinScale.Value, streakT));
             float p = Mathf.Max(Mathf.Lerp(1f, Cfg.PerfectMinScale.Value, t),
-                                Mathf.Lerp(1f, Cfg.PerfectMinScale.Value, perfectZone));
+                                Mathf.Lerp(1f, Cfg.PerfectMinScale.Value, streakT));
             _winScale = Mathf.Lerp(_winScale, d, tr); _winScaleP = Mathf.Lerp(_winScaleP, p, tr);
         }
         /// <summary>
@@ -214,17 +214,17 @@ namespace DifferentStrokes
             if (_soreEvt != _shSoEvt)    { zdo.Set(Keys.SoreEvt, _soreEvt, false); _shSoEvt = _soreEvt; }
 
             // The UI is re-applied only when the count changes or the expiry moves by over 0.5 s.
-            bool visC = _blister != _shBl || Mathf.Abs(_blisterAt - _shBlAt) > 0.5f;
-            bool visT = _sore    != _shSo || Mathf.Abs(_soreAt    - _shSoAt) > 0.5f;
+            bool blisterChanged = _blister != _shBl || Mathf.Abs(_blisterAt - _shBlAt) > 0.5f;
+            bool soreChanged    = _sore    != _shSo || Mathf.Abs(_soreAt    - _shSoAt) > 0.5f;
 
-            if (visC)
+            if (blisterChanged)
             {
                 DebuffUi.Apply(p, 0, _blister, _blisterAt - Time.time, true);
                 // Only the count is shared, and only on change. The expiry stays local.
                 if (_blister != _shBl) zdo.Set(Keys.Blister, _blister, false);
                 _shBl = _blister; _shBlAt = _blisterAt;
             }
-            if (visT)
+            if (soreChanged)
             {
                 DebuffUi.Apply(p, 1, _sore, _soreAt - Time.time, true);
                 if (_sore != _shSo) zdo.Set(Keys.Sore, _sore, false);
@@ -368,10 +368,10 @@ namespace DifferentStrokes
 
             // Grade the release against the finish point.
             double err = FinishErrSec(phase);
-            float q2 = forced ? 0f : Grade(Mathf.Abs((float)err));
+            float finishQ = forced ? 0f : Grade(Mathf.Abs((float)err));
             // Runs before the failed-catch return, so a failed catch can still add a sore stack,
             // except when it failed for lack of stamina.
-            if (forced || q2 <= 0f) { if (!_exhausted) AddDebuff(false); }
+            if (forced || finishQ <= 0f) { if (!_exhausted) AddDebuff(false); }
 
             // A failed catch has already been reported.
             if (_failed) {
@@ -380,12 +380,12 @@ namespace DifferentStrokes
             }
 
             // The stroke's own quality is the two windows it was judged on, and nothing to do with speed.
-            float quality = (0.65f * _catchQ + 0.35f * q2) * Strength;
+            float quality = (0.65f * _catchQ + 0.35f * finishQ) * Strength;
 
             // Both windows perfect adds one. Both graded costs two, never going below 0. A missed
             // finish or a forced end resets the streak.
-            if (!forced && q2 >= 1f && _catchQ >= 1f) _streak++;
-            else if (!forced && q2 > 0f && _catchQ > 0f) _streak = Mathf.Max(0, _streak - 2);
+            if (!forced && finishQ >= 1f && _catchQ >= 1f) _streak++;
+            else if (!forced && finishQ > 0f && _catchQ > 0f) _streak = Mathf.Max(0, _streak - 2);
             else _streak = 0;
             zdo.Set(Keys.Streak, _streak, false);
 
@@ -394,8 +394,8 @@ namespace DifferentStrokes
             if (!forced && ++_strokesDone >= 8 && !Cfg.TutorialDone.Value) Cfg.TutorialDone.Value = true;
 
             if (forced) { _flashFinish = "TOO LONG"; _colFinish = Ui.Bad; }
-            else if (q2 >= 1f) { _flashFinish = "FINISH: PERFECT"; _colFinish = Ui.Good; }
-            else if (q2 > 0f) { _flashFinish = "FINISH: GOOD"; _colFinish = Ui.Ok; }
+            else if (finishQ >= 1f) { _flashFinish = "FINISH: PERFECT"; _colFinish = Ui.Good; }
+            else if (finishQ > 0f) { _flashFinish = "FINISH: GOOD"; _colFinish = Ui.Ok; }
             else { _flashFinish = (err < 0) ? "FINISH: TOO EARLY" : "FINISH: TOO LATE"; _colFinish = Ui.Bad; }
             _untilFinish = Time.time + 1.2f;
             _releasePhase = (float)phase; _releaseRev = _rev; _releasePath = Beat.PathPhase(phase, Drv, _rev);
@@ -642,15 +642,15 @@ namespace DifferentStrokes
             _gSpeed += (inst - _gSpeed) * 0.6f;        // light easing, readable but not twitchy
 
             // Acceleration measured against the newest sample at least 0.2 s old.
-            double now2 = Compat.NetTime();
+            double netNow = Compat.NetTime();
             float acc = 0f;
             // Searching newest-first finds the latest sample at least 0.2 s old, or leaves 0 if
             // there is none. 5 m/s now against 4 m/s 0.25 s ago gives 4 m/s².
             for (int i = _g.Count - 1; i >= 0; i--)
-                if (now2 - _g[i].t >= 0.2) { acc = (_gSpeed - _g[i].v) / (float)(now2 - _g[i].t); break; }
+                if (netNow - _g[i].t >= 0.2) { acc = (_gSpeed - _g[i].v) / (float)(netNow - _g[i].t); break; }
             _gAcc += (acc - _gAcc) * 0.5f;
-            _g.Add(new GSample { t = now2, v = _gSpeed, a = _gAcc });
-            while (_g.Count > 0 && now2 - _g[0].t > 14d) _g.RemoveAt(0);
+            _g.Add(new GSample { t = netNow, v = _gSpeed, a = _gAcc });
+            while (_g.Count > 0 && netNow - _g[0].t > 14d) _g.RemoveAt(0);
         }
     }
 }
