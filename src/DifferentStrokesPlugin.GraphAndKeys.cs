@@ -287,10 +287,10 @@ namespace DifferentStrokes
             // The hull is drawn with the bow to the right, so the oar side flips on screen when
             // the rower faces the stern: the shaft goes out the lower edge when faceBow and right
             // agree, and out the upper edge otherwise.
-            bool shaftRight = faceBow == right;
-            float rootY = faceBow == right ? op.yMax : op.y;
-            float nutY = c.y + (shaftRight ? 1f : -1f) * oh * 0.28f;
-            float sgn = shaftRight ? 1f : -1f;
+            bool shaftDown = faceBow == right;
+            float rootY = shaftDown ? op.yMax : op.y;
+            float nutY = c.y + (shaftDown ? 1f : -1f) * oh * 0.28f;
+            float sgn = shaftDown ? 1f : -1f;
             Vector2 root = new Vector2(c.x, nutY);
             Carve.Line(root, new Vector2(root.x, rootY + sgn * 34f * s), 3f * s,
                 new Color(0.85f, 0.65f, 0.35f, a));
