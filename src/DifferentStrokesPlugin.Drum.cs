@@ -237,16 +237,16 @@ namespace DifferentStrokes
             double now = Compat.NetTime();
             // The lamps follow the drum ship's stroke clock.
             float ph = (float)(_drumShip != null ? _drumShip.PhaseAt(now) : Beat.Phase(now, Beat.Bar));
-            float gx = panel.x + 90f * s, gX = panel.xMax - 90f * s, gy = panel.y + 28f * s;
+            float lampL = panel.x + 90f * s, lampR = panel.xMax - 90f * s, lampY = panel.y + 28f * s;
             for (int i = 0; i < 4; i++)
             {
-                float x = Mathf.Lerp(gx, gX, i / 3f);
+                float x = Mathf.Lerp(lampL, lampR, i / 3f);
                 // Lamp i is lit while the phase is within a third of a quarter-period of i/4;
                 // lamps 0 and 2 are drawn larger as the strong beats.
                 float d = Mathf.Abs(Mathf.Repeat(ph * 4f - i + 0.5f, 4f) - 0.5f), k = Mathf.Clamp01(1f - d * 3f);
                 bool hot = i == 0 || i == 2;
-                Carve.Hard(new Vector2(x, gy), (hot ? 9f : 7f) * s, new Color(0.04f, 0.03f, 0.025f, 0.9f));
-                Carve.Hard(new Vector2(x, gy), (hot ? 6.5f : 5f) * s, Color.Lerp(new Color(0.35f, 0.28f, 0.2f), new Color(1f, 0.75f, 0.3f), k));
+                Carve.Hard(new Vector2(x, lampY), (hot ? 9f : 7f) * s, new Color(0.04f, 0.03f, 0.025f, 0.9f));
+                Carve.Hard(new Vector2(x, lampY), (hot ? 6.5f : 5f) * s, Color.Lerp(new Color(0.35f, 0.28f, 0.2f), new Color(1f, 0.75f, 0.3f), k));
             }
             Vector2 c = new Vector2(panel.center.x, panel.y + 118f * s); float r = 38f * s;
             Carve.Hard(c, r * 1.18f, new Color(0.04f, 0.03f, 0.025f, 0.9f));
@@ -347,11 +347,11 @@ namespace DifferentStrokes
         private void TickDrum(Player p, ZDO zdo, bool allowed, bool opening)
         {
             GridSync();
-            double q = GQ, now = Compat.NetTime(), eT = now - GA;
+            double q = GQ, now = Compat.NetTime(), elapsed = now - GA;
             int S = GSlots, fin = Beat.FinishSlot(GCode);
             float good = DrumGood + Cfg.LatencyGrace.Value, perf = DrumPerf + Cfg.LatencyGrace.Value;
             if (Time.time >= _drumHb) { _drumHb = Time.time + 1f; zdo.Set(Keys.DrumTime, (long)(now * 1000d)); }
-            long idx = (long)System.Math.Floor(eT / q);
+            long idx = (long)System.Math.Floor(elapsed / q);
             // Once over 40 entries, results more than 10 slots behind are dropped; the panel only
             // looks 3 slots back.
             if (_slotRes.Count > 40)
@@ -364,7 +364,7 @@ namespace DifferentStrokes
             // misses.
             if (idx - _drumJudged > 20L) _drumJudged = idx - 1L;
             // A slot is closed only once its whole good window has passed.
-            while ((_drumJudged + 1L) * q + good < eT)
+            while ((_drumJudged + 1L) * q + good < elapsed)
             {                                      // silent: a target nobody played
                 _drumJudged++;                     // breaks the measured run
                 if (IsTarget(_drumJudged)) { _slotRes[_drumJudged] = (int)RowRes.Miss; DrumResult(zdo, 0f, false, p, Beat.AccentAt(_drumJudged, S, fin)); }
@@ -372,15 +372,15 @@ namespace DifferentStrokes
             if (opening || !allowed || !KeyIn.Down(Cfg.DrumKey.Value)) return;
             _drumLastAct = Time.time;
             // The tap is judged against the nearest slot; off is its distance in seconds.
-            long k2 = (long)System.Math.Round(eT / q);
-            float off = Mathf.Abs((float)(eT - k2 * q));
+            long nearest = (long)System.Math.Round(elapsed / q);
+            float off = Mathf.Abs((float)(elapsed - nearest * q));
             // Only slots not yet judged can score, so one slot is never counted twice and a missed
             // slot can't be reclaimed.
-            if (k2 > _drumJudged && off <= good && IsTarget(k2))
+            if (nearest > _drumJudged && off <= good && IsTarget(nearest))
             {
-                _drumJudged = k2;
-                _slotRes[k2] = off <= perf ? (int)RowRes.Perfect : (int)RowRes.Good;
-                DrumResult(zdo, off <= perf ? 1f : 0.6f, true, p, Beat.AccentAt(k2, S, fin));
+                _drumJudged = nearest;
+                _slotRes[nearest] = off <= perf ? (int)RowRes.Perfect : (int)RowRes.Good;
+                DrumResult(zdo, off <= perf ? 1f : 0.6f, true, p, Beat.AccentAt(nearest, S, fin));
                 _drumTickPhase = (float)(_drumShip != null ? _drumShip.PhaseAt(now) : Beat.Phase(now, Beat.Bar));
                 _drumTickUntil = Time.time + 1.5f;
             }
@@ -391,13 +391,13 @@ namespace DifferentStrokes
             float before = _drumCad;
             // Full groove multiplies gains by 1.5; an accent by another 1.5.
             float bonus = 1f + 0.5f * DrumGroove;
-            float acen = accent ? 1.5f : 1f;
+            float accentMul = accent ? 1.5f : 1f;
             int prev = _drumStreak;
             if (qual >= 1f)
             {
                 // Perfect adds 0.14 × accent × groove, e.g. an accented perfect at full groove
                 // adds 0.315.
-                _drumCad = Mathf.Min(1f, _drumCad + 0.14f * acen * bonus);
+                _drumCad = Mathf.Min(1f, _drumCad + 0.14f * accentMul * bonus);
                 _drumStreak++;
                 if (tap) _drumEvt = 2;
                 // Every 8th perfect in a row shows the groove count instead of PERFECT.
@@ -407,14 +407,14 @@ namespace DifferentStrokes
             else if (qual > 0f)
             {
                 if (tap) _drumEvt = 1;
-                _drumCad = Mathf.Min(1f, _drumCad + 0.07f * acen * bonus);
+                _drumCad = Mathf.Min(1f, _drumCad + 0.07f * accentMul * bonus);
                 _drumFlash = "GOOD"; _drumFlashCol = Ui.Ok;
             }
             else
             {
                 // A silent miss costs 0.1 and an off-beat tap 0.07, both ×1.5 on accents; good
                 // hits neither grow nor break the streak.
-                _drumCad = Mathf.Max(0f, _drumCad - (tap ? 0.07f : 0.1f) * acen);
+                _drumCad = Mathf.Max(0f, _drumCad - (tap ? 0.07f : 0.1f) * accentMul);
                 if (tap) _drumEvt = 3;
                 _drumStreak = 0;
                 if (tap) { _drumFlash = "OFF BEAT"; _drumFlashCol = Ui.Bad; }
@@ -440,7 +440,7 @@ namespace DifferentStrokes
         {
             double now = Compat.NetTime(); GridSync();
             double q = GQ; int S = GSlots;
-            double eT = now - GA, cur = eT / q;
+            double elapsed = now - GA, cur = elapsed / q;
             // The current cycle's mask is set before peeking, so PeekMask reads the right current,
             // next and previous masks.
             long cyc = (long)System.Math.Floor(cur / S); MaskFor(cyc);
