@@ -23,7 +23,7 @@ namespace DifferentStrokes
             }
             try
             {
-                _hi = new Harmony("veldetec.differentstrokes.input");
+                _inputHarmony = new Harmony("veldetec.differentstrokes.input");
                 int applied = 0;
                 foreach (System.Reflection.MethodInfo m in typeof(Player).GetMethods(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
                 {
@@ -38,7 +38,7 @@ namespace DifferentStrokes
                     HarmonyMethod hm = new HarmonyMethod(typeof(InputPatches).GetMethod("SetControlsPre", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
                     // Priority.Last makes our prefix run after the other prefixes on this method.
                     hm.priority = Priority.Last;
-                    _hi.Patch(m, prefix: hm);
+                    _inputHarmony.Patch(m, prefix: hm);
                     applied++;
                     // Print who else has already wrapped this method, if anyone.
                     Patches mpi = Harmony.GetPatchInfo(m);
@@ -71,7 +71,7 @@ namespace DifferentStrokes
             _guardOff = true;
             // UnpatchSelf removes only patches under this instance's Harmony id. Failures are
             // swallowed so the off switch always completes.
-            try { if (_hi != null) _hi.UnpatchSelf(); } catch (Exception) { }
+            try { if (_inputHarmony != null) _inputHarmony.UnpatchSelf(); } catch (Exception) { }
         }
 
         // ---- pet test: seat a character beside you on a ship --------------------------------------------------

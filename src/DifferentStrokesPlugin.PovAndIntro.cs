@@ -339,7 +339,7 @@ namespace DifferentStrokes
             // Set before the config check, so a switched-off setting is logged once only.
             _patched = true;
             if (!Cfg.IntroGuards.Value) { Log.LogInfo("DifferentStrokes: popup input guards are switched off in the config; nothing is patched."); return; }
-            _h = new Harmony("veldetec.differentstrokes.intro");
+            _introHarmony = new Harmony("veldetec.differentstrokes.intro");
             ApplyGuard(typeof(Player), "TakeInput", "TakeInputPost", prefix: false);
             ApplyGuard(typeof(PlayerController), "TakeInput", "TakeInputPost", prefix: false);
             ApplyGuard(typeof(Menu), "Show", "ShowPre", prefix: true);
@@ -360,8 +360,8 @@ namespace DifferentStrokes
                         var hm = new HarmonyMethod(typeof(IntroPatches).GetMethod(ours, BindingFlags.Static | BindingFlags.NonPublic));
                         // Priority.Last makes this run after other patches on the same method.
                         hm.priority = Priority.Last;
-                        if (prefix) _h.Patch(m, prefix: hm);
-                        else _h.Patch(m, postfix: hm);
+                        if (prefix) _introHarmony.Patch(m, prefix: hm);
+                        else _introHarmony.Patch(m, postfix: hm);
                         applied++;
                         Patches info = Harmony.GetPatchInfo(m);
                         if (info != null)
@@ -396,7 +396,7 @@ namespace DifferentStrokes
             IntroOpen = false;
             try
             {
-                if (_h != null) _h.UnpatchSelf();
+                if (_introHarmony != null) _introHarmony.UnpatchSelf();
             }
             catch (Exception) { }
             Log.LogWarning("DifferentStrokes: a pop-up guard failed (" + (e != null ? e.Message : "?") + "); the guards were removed.");

@@ -149,7 +149,7 @@ namespace DifferentStrokes
         internal static float IntroClosedAt = -99f;
         internal static int IntroEscFrame = -99;
         private static bool _guardsDead;
-        private static Harmony _h;
+        private static Harmony _introHarmony;
         private int _introPage;
         private GUIStyle _introBody;
         private float _paceVis;
@@ -182,7 +182,7 @@ namespace DifferentStrokes
         private const float IW = 760f, IH = 290f;
 
         private static bool _inputPatched;
-        private static Harmony _hi;
+        private static Harmony _inputHarmony;
         internal static bool _guardOff;
 
         private CrewShip _probeShipSeen;
