@@ -402,7 +402,7 @@ namespace DifferentStrokes
             Log.LogWarning("DifferentStrokes: a pop-up guard failed (" + (e != null ? e.Message : "?") + "); the guards were removed.");
         }
 
-        private static bool QuestionPressed() { return KeyIn.Down(QL) || KeyIn.Down(QR); }
+        private static bool QuestionPressed() { return KeyIn.Down(QuestionLeftShift) || KeyIn.Down(QuestionRightShift); }
         private static bool Pressed(KeyCode k) { return Input.GetKeyDown(k); }
 
         internal static void IntroLate()

@@ -163,8 +163,8 @@ namespace DifferentStrokes
         /// <summary>
         /// Either Shift with Slash, matching the [?] shown in the hint text.
         /// </summary>
-        private static readonly KeyboardShortcut QL = new KeyboardShortcut(KeyCode.Slash, KeyCode.LeftShift);
-        private static readonly KeyboardShortcut QR = new KeyboardShortcut(KeyCode.Slash, KeyCode.RightShift);
+        private static readonly KeyboardShortcut QuestionLeftShift = new KeyboardShortcut(KeyCode.Slash, KeyCode.LeftShift);
+        private static readonly KeyboardShortcut QuestionRightShift = new KeyboardShortcut(KeyCode.Slash, KeyCode.RightShift);
         internal static bool InviteMode;
         private Vector2 _io;
         private const float PW = 1120f, PH = 760f;
