@@ -167,7 +167,7 @@ namespace DifferentStrokes
         private static readonly KeyboardShortcut QuestionRightShift = new KeyboardShortcut(KeyCode.Slash, KeyCode.RightShift);
         internal static bool InviteMode;
         private Vector2 _io;
-        private const float PW = 1120f, PH = 760f;
+        private const float PagesW = 1120f, PagesH = 760f;
         private static readonly Color Amber = new Color(1f, 0.58f, 0.18f);
         private static readonly Color Hot   = new Color(1f, 0.88f, 0.50f);
         private static readonly Color Ink   = new Color(0.04f, 0.03f, 0.025f);
@@ -179,7 +179,7 @@ namespace DifferentStrokes
         private int _dmEvt;
         private float _dmBase;
         private float _sigLvAt;
-        private const float IW = 760f, IH = 290f;
+        private const float InviteW = 760f, InviteH = 290f;
 
         private static bool _inputPatched;
         private static Harmony _inputHarmony;
