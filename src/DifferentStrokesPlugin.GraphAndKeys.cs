@@ -47,8 +47,8 @@ namespace DifferentStrokes
 
             // lo is never above zero, so the zero line always lies on the speed plot. hi keeps the
             // range at least 2 wide, so InverseLerp never gets lo == hi.
-            float lo = Mathf.Min(0f, vMin - KeyBuffer);
-            float hi = Mathf.Max(vMax + KeyBuffer, lo + 2f);
+            float lo = Mathf.Min(0f, vMin - 0.3f);
+            float hi = Mathf.Max(vMax + 0.3f, lo + 2f);
             // Adds 15% headroom and rounds up, so a peak of 2.6 gives ceil(2.99) = 3. Since aMax
             // starts at 1, the scale is never tighter than ±2.
             aMax = Mathf.Ceil(aMax * 1.15f);
@@ -249,14 +249,14 @@ namespace DifferentStrokes
             Player pl = Player.m_localPlayer;
             // Fall back to the boarded ship before rowing starts.
             CrewShip ship = _rowShip != null ? _rowShip : _aboardShip;
-            if (age < 0f || age > 9f || pl == null || ship == null)
+            if (age < 0f || age > GuideSeconds || pl == null || ship == null)
             {
                 return;
             }
             Carve.Init();
             // Fades in over 0.25 s and out over the last 0.6 s of the 9 s window; at age 8.7 the
             // alpha is 0.5.
-            float a = Mathf.Clamp01(age / 0.25f) * Mathf.Clamp01((9f - age) / 0.6f);
+            float a = Mathf.Clamp01(age / 0.25f) * Mathf.Clamp01((GuideSeconds - age) / 0.6f);
             // A dot product down to -0.2 still counts as facing the bow, so standing slightly
             // sideways reads as ahead.
             bool faceBow = Vector3.Dot(pl.transform.forward, ship.transform.forward) >= -0.2f;
@@ -287,10 +287,10 @@ namespace DifferentStrokes
             // The hull is drawn with the bow to the right, so the oar side flips on screen when
             // the rower faces the stern: the shaft goes out the lower edge when faceBow and right
             // agree, and out the upper edge otherwise.
-            bool shaftRight = faceBow == right;
-            float rootY = faceBow == right ? op.yMax : op.y;
-            float nutY = c.y + (shaftRight ? 1f : -1f) * oh * 0.28f;
-            float sgn = shaftRight ? 1f : -1f;
+            bool shaftDown = faceBow == right;
+            float rootY = shaftDown ? op.yMax : op.y;
+            float nutY = c.y + (shaftDown ? 1f : -1f) * oh * 0.28f;
+            float sgn = shaftDown ? 1f : -1f;
             Vector2 root = new Vector2(c.x, nutY);
             Carve.Line(root, new Vector2(root.x, rootY + sgn * 34f * s), 3f * s,
                 new Color(0.85f, 0.65f, 0.35f, a));
@@ -401,7 +401,7 @@ namespace DifferentStrokes
                         rt.GetWorldCorners(corners);
                         // corners[0] is the bottom-left corner. Screen y grows upward while GUI y
                         // grows downward, hence the flip.
-                        float low = (float)Screen.height -
+                        float low = Screen.height -
                                     RectTransformUtility.WorldToScreenPoint(cam, corners[0]).y;
                         // Icons at or below the bottom of the screen are ignored.
                         if (low > bottom && low < Screen.height)
@@ -506,7 +506,7 @@ namespace DifferentStrokes
 					HintRow row = _rows[i];
 					int size = row.Head ? Mathf.RoundToInt(36f * s * scale) : Mathf.RoundToInt(21f * s * scale);
 					float kwR = TextW(row.Head ? hHead : hKey, size, row.Key),
-						cwR = TextW(row.Head ? hHead : hAct, row.Head ? size : size, row.Act);
+						cwR = TextW(row.Head ? hHead : hAct, size, row.Act);
 					kw = Mathf.Max(kw, kwR);
 					cw = Mathf.Max(cw, cwR);
 					pillH += Mathf.Max(13f, size * Cfg.UiTextSize.Value) * 1.3f + (row.Head ? 6f * s : 0f);
@@ -527,7 +527,7 @@ namespace DifferentStrokes
                 // Keeps clear of the graph and speed card when the card's left edge reaches into
                 // their centred area.
                 if (graphG && hx < cxG + 280f * gsG * 0.78f + 8f * s) hy = Mathf.Max(hy, 112f * gsG);
-                if (Cfg.ShowHud.Value && !Cfg.MinimalUi.Value && hx < cxG + IH * cardSG)
+                if (Cfg.ShowHud.Value && !Cfg.MinimalUi.Value && hx < cxG + 290f * cardSG)
                     hy = Mathf.Max(hy, ((graphG ? 134f * gsG : 12f * cardSG)) + 74f * cardSG + 30f * s);
                 float ny = Screen.height - pad - hy;
                 float fit = Mathf.Min(new float[]{1f, cap / hw, ny / pillH});

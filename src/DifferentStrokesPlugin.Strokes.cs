@@ -10,23 +10,23 @@ namespace DifferentStrokes
     {
         // Timing error of the finish, in seconds. Works forwards, and for the reversed pull as
         // well, where the stroke ends back at the catch rather than at the drive point.
-        private double FinishErrSec(double c)
+        private double FinishErrSec(double phase)
         {
             if (_rev)
             {
                 // The error is the time held, plus the catch's own error, minus the reach time.
                 // With Drv 0.6 and Per 2 the reach is 0.8 s, so holding 0.9 s after a catch 0.05 s
                 // early is 0.05 s late. A negative result means early.
-                double w = UnityEngine.Time.time - _holdStart + _pressErrSec;
-                double u = (1.0 - Drv) * Per;   // how long the reach part runs
-                return w - u;
+                double held = UnityEngine.Time.time - _holdStart + _pressErrSec;
+                double reach = (1.0 - Drv) * Per;   // how long the reach part runs
+                return held - reach;
             }
-            double release = _pressPhase;
+            double press = _pressPhase;
             // Floor wraps both phase distances into [0, 1), so a press late in one cycle still
             // measures forward into the next. With Drv 0.5, a press at 0.95 and now at 0.55 give
             // dS 0.6 and tS 0.55, so the release is 0.05 of a period late.
-            double dS = c - release - Math.Floor(c - release);
-            double tS = Drv - release - Math.Floor(Drv - release);
+            double dS = phase - press - Math.Floor(phase - press);
+            double tS = Drv - press - Math.Floor(Drv - press);
             return (dS - tS) * Per;
         }
 
@@ -191,13 +191,13 @@ namespace DifferentStrokes
             // 2.7% at 60 fps.
             float tr = 1f - Mathf.Exp(-Time.deltaTime / 0.6f);   // about a second to settle either way
             // streak progress, rowing or drumming
-            float perfectZone = Mathf.Clamp01((_drumming ? _drumStreak : _streak) / 10f);
+            float streakT = Mathf.Clamp01((_drumming ? _drumStreak : _streak) / 10f);
             // With a min scale below 1, Max keeps the larger scale. A window tightens only as far
             // as the weaker of speed and streak allows, so both must be high for the full squeeze.
             float d = Mathf.Max(Mathf.Lerp(1f, Cfg.WindowMinScale.Value, t),
-                                Mathf.Lerp(1f, Cfg.WindowMinScale.Value, perfectZone));
+                                Mathf.Lerp(1f, Cfg.WindowMinScale.Value, streakT));
             float p = Mathf.Max(Mathf.Lerp(1f, Cfg.PerfectMinScale.Value, t),
-                                Mathf.Lerp(1f, Cfg.PerfectMinScale.Value, perfectZone));
+                                Mathf.Lerp(1f, Cfg.PerfectMinScale.Value, streakT));
             _winScale = Mathf.Lerp(_winScale, d, tr); _winScaleP = Mathf.Lerp(_winScaleP, p, tr);
         }
         /// <summary>
@@ -214,17 +214,17 @@ namespace DifferentStrokes
             if (_soreEvt != _shSoEvt)    { zdo.Set(Keys.SoreEvt, _soreEvt, false); _shSoEvt = _soreEvt; }
 
             // The UI is re-applied only when the count changes or the expiry moves by over 0.5 s.
-            bool visC = _blister != _shBl || Mathf.Abs(_blisterAt - _shBlAt) > 0.5f;
-            bool visT = _sore    != _shSo || Mathf.Abs(_soreAt    - _shSoAt) > 0.5f;
+            bool blisterChanged = _blister != _shBl || Mathf.Abs(_blisterAt - _shBlAt) > 0.5f;
+            bool soreChanged    = _sore    != _shSo || Mathf.Abs(_soreAt    - _shSoAt) > 0.5f;
 
-            if (visC)
+            if (blisterChanged)
             {
                 DebuffUi.Apply(p, 0, _blister, _blisterAt - Time.time, true);
                 // Only the count is shared, and only on change. The expiry stays local.
                 if (_blister != _shBl) zdo.Set(Keys.Blister, _blister, false);
                 _shBl = _blister; _shBlAt = _blisterAt;
             }
-            if (visT)
+            if (soreChanged)
             {
                 DebuffUi.Apply(p, 1, _sore, _soreAt - Time.time, true);
                 if (_sore != _shSo) zdo.Set(Keys.Sore, _sore, false);
@@ -287,17 +287,17 @@ namespace DifferentStrokes
             // _side flips the player's right to where the oar points, and d is near ±1 when the
             // oar lies across the ship.
             float d = Vector3.Dot(p.transform.right * _side, _rowShip.transform.right);
-            return Mathf.Abs(d) < KeyBuffer ? 0f : Mathf.Sign(d);
+            return Mathf.Abs(d) < 0.3f ? 0f : Mathf.Sign(d);
         }
 
 
-        private void BeginStroke(Player p, ZDO zdo, double c, int cmd)
+        private void BeginStroke(Player p, ZDO zdo, double phase, int cmd)
         {
             bool rev; float td;
             Classify(cmd, _side, out rev, out td);
             _rev = rev; _heldCmd = cmd;
             // Forwards the catch is at the start of the cycle, reversed it is at the drive point.
-            double err = Beat.Wrap(c - (rev ? Drv : 0d)) * Per;
+            double err = Beat.Wrap(phase - (rev ? Drv : 0d)) * Per;
             _pressErrSec = (float)err;
             float abs = Mathf.Abs((float)err);
             float q = Grade(abs);
@@ -326,7 +326,7 @@ namespace DifferentStrokes
             if (q <= 0f) _streak = 0;
             zdo.Set(Keys.Streak, _streak, false);
             _untilCatch = Time.time + 1.2f; _untilFinish = 0f;
-            _pressPhase = (float)c; _pressRev = rev; _pressPath = Beat.PathPhase(c, Drv, rev);
+            _pressPhase = (float)phase; _pressRev = rev; _pressPath = Beat.PathPhase(phase, Drv, rev);
             _tickCatchUntil = Time.time + 2.5f; _tickFinishUntil = 0f;
             _evtCatch = true;
 
@@ -358,7 +358,7 @@ namespace DifferentStrokes
             zdo.Set(Keys.Stroke, zdo.GetInt(Keys.Stroke, 0) + 1, false);
         }
 
-        private void EndStroke(ZDO zdo, double c, bool forced)
+        private void EndStroke(ZDO zdo, double phase, bool forced)
         {
 
             _holding = false; _heldCmd = -1;
@@ -367,11 +367,11 @@ namespace DifferentStrokes
             _lastActivity = Time.time;
 
             // Grade the release against the finish point.
-            double err = FinishErrSec(c);
-            float q2 = forced ? 0f : Grade(Mathf.Abs((float)err));
+            double err = FinishErrSec(phase);
+            float finishQ = forced ? 0f : Grade(Mathf.Abs((float)err));
             // Runs before the failed-catch return, so a failed catch can still add a sore stack,
             // except when it failed for lack of stamina.
-            if (forced || q2 <= 0f) { if (!_exhausted) AddDebuff(false); }
+            if (forced || finishQ <= 0f) { if (!_exhausted) AddDebuff(false); }
 
             // A failed catch has already been reported.
             if (_failed) {
@@ -380,12 +380,12 @@ namespace DifferentStrokes
             }
 
             // The stroke's own quality is the two windows it was judged on, and nothing to do with speed.
-            float quality = (0.65f * _catchQ + 0.35f * q2) * Strength;
+            float quality = (0.65f * _catchQ + 0.35f * finishQ) * Strength;
 
             // Both windows perfect adds one. Both graded costs two, never going below 0. A missed
             // finish or a forced end resets the streak.
-            if (!forced && q2 >= 1f && _catchQ >= 1f) _streak++;
-            else if (!forced && q2 > 0f && _catchQ > 0f) _streak = Mathf.Max(0, _streak - 2);
+            if (!forced && finishQ >= 1f && _catchQ >= 1f) _streak++;
+            else if (!forced && finishQ > 0f && _catchQ > 0f) _streak = Mathf.Max(0, _streak - 2);
             else _streak = 0;
             zdo.Set(Keys.Streak, _streak, false);
 
@@ -394,11 +394,11 @@ namespace DifferentStrokes
             if (!forced && ++_strokesDone >= 8 && !Cfg.TutorialDone.Value) Cfg.TutorialDone.Value = true;
 
             if (forced) { _flashFinish = "TOO LONG"; _colFinish = Ui.Bad; }
-            else if (q2 >= 1f) { _flashFinish = "FINISH: PERFECT"; _colFinish = Ui.Good; }
-            else if (q2 > 0f) { _flashFinish = "FINISH: GOOD"; _colFinish = Ui.Ok; }
+            else if (finishQ >= 1f) { _flashFinish = "FINISH: PERFECT"; _colFinish = Ui.Good; }
+            else if (finishQ > 0f) { _flashFinish = "FINISH: GOOD"; _colFinish = Ui.Ok; }
             else { _flashFinish = (err < 0) ? "FINISH: TOO EARLY" : "FINISH: TOO LATE"; _colFinish = Ui.Bad; }
             _untilFinish = Time.time + 1.2f;
-            _releasePhase = (float)c; _releaseRev = _rev; _releasePath = Beat.PathPhase(c, Drv, _rev);
+            _releasePhase = (float)phase; _releaseRev = _rev; _releasePath = Beat.PathPhase(phase, Drv, _rev);
             _tickFinishUntil = Time.time + 2.5f;
             _evtFinish = true;
 
@@ -500,13 +500,13 @@ namespace DifferentStrokes
 
             Ui.Use(Cfg.MinigameOpacity);
             if (_rowing && _streak >= 10 && Cfg.MinigameStyle.Value != "Bar")
-                Carve.Vignette(new Color(KeyBuffer, 0.6f, 1f), 0.10f + 0.04f * Mathf.Sin(Time.unscaledTime * 6f), scale);
+                Carve.Vignette(new Color(0.3f, 0.6f, 1f), 0.10f + 0.04f * Mathf.Sin(Time.unscaledTime * 6f), scale);
             float sm = Ui.ScaleOf(Cfg.MinigameScale) * 0.75f;
             _label.fontSize = Mathf.RoundToInt(36f * sm); _small.fontSize = Mathf.RoundToInt(28f * sm);
             float cx = Screen.width * 0.5f;
             Vector2 mini = Ui.MinigameCentre();
             // Keep the minigame, sized for either style, fully on screen.
-            float capW = Mathf.Max(700f, 780f) * sm * 0.5f, capH = 350f * sm * 0.5f;
+            float capW = Mathf.Max(EmberHud.PanelW, DrumHud.PanelW) * sm * 0.5f, capH = EmberHud.PanelH * sm * 0.5f;
             // Bounding against the centre keeps min no greater than max on a screen smaller than
             // the box. At 600 px wide with capW 390, both bounds collapse to 300 and the box is
             // centred.
@@ -516,7 +516,7 @@ namespace DifferentStrokes
             // Saved and restored so the pop scale touches only the minigame.
             Matrix4x4 miniMatrix = GUI.matrix;
             // Mounting takes a beat: a quick settle from just under-size with a hair of overshoot.
-            float settle = Cfg.CalmMode.Value ? 1f : Mathf.Clamp01((Time.time - _modeAt) / KeyBuffer);
+            float settle = Cfg.CalmMode.Value ? 1f : Mathf.Clamp01((Time.time - _modeAt) / 0.3f);
             if (settle < 1f && (_rowing || _drumming))
             {
                 float k = 1f - Mathf.Pow(1f - settle, 3f);
@@ -595,7 +595,7 @@ namespace DifferentStrokes
             Color lc = new[]
             {
                 new Color(0.45f, 0.95f, 0.4f), new Color(1f, 0.86f, 0.24f),
-                new Color(1f, KeyBuffer, 0.2f), new Color(0.78f, 0.92f, 1f)
+                new Color(1f, 0.3f, 0.2f), new Color(0.78f, 0.92f, 1f)
             }[Mathf.Clamp(lvl, 0, 3)];
             float segW = 190f * s;
             var seg = new Rect(outer.x + 8f * s, outer.y + 8f * s, segW, h - 16f * s);
@@ -642,15 +642,15 @@ namespace DifferentStrokes
             _gSpeed += (inst - _gSpeed) * 0.6f;        // light easing, readable but not twitchy
 
             // Acceleration measured against the newest sample at least 0.2 s old.
-            double now2 = Compat.NetTime();
+            double netNow = Compat.NetTime();
             float acc = 0f;
             // Searching newest-first finds the latest sample at least 0.2 s old, or leaves 0 if
             // there is none. 5 m/s now against 4 m/s 0.25 s ago gives 4 m/s².
             for (int i = _g.Count - 1; i >= 0; i--)
-                if (now2 - _g[i].t >= 0.2) { acc = (_gSpeed - _g[i].v) / (float)(now2 - _g[i].t); break; }
+                if (netNow - _g[i].t >= 0.2) { acc = (_gSpeed - _g[i].v) / (float)(netNow - _g[i].t); break; }
             _gAcc += (acc - _gAcc) * 0.5f;
-            _g.Add(new GSample { t = now2, v = _gSpeed, a = _gAcc });
-            while (_g.Count > 0 && now2 - _g[0].t > 14d) _g.RemoveAt(0);
+            _g.Add(new GSample { t = netNow, v = _gSpeed, a = _gAcc });
+            while (_g.Count > 0 && netNow - _g[0].t > 14d) _g.RemoveAt(0);
         }
     }
 }

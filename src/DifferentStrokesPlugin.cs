@@ -149,7 +149,7 @@ namespace DifferentStrokes
         internal static float IntroClosedAt = -99f;
         internal static int IntroEscFrame = -99;
         private static bool _guardsDead;
-        private static Harmony _h;
+        private static Harmony _introHarmony;
         private int _introPage;
         private GUIStyle _introBody;
         private float _paceVis;
@@ -163,11 +163,11 @@ namespace DifferentStrokes
         /// <summary>
         /// Either Shift with Slash, matching the [?] shown in the hint text.
         /// </summary>
-        private static readonly KeyboardShortcut QL = new KeyboardShortcut(KeyCode.Slash, KeyCode.LeftShift);
-        private static readonly KeyboardShortcut QR = new KeyboardShortcut(KeyCode.Slash, KeyCode.RightShift);
+        private static readonly KeyboardShortcut QuestionLeftShift = new KeyboardShortcut(KeyCode.Slash, KeyCode.LeftShift);
+        private static readonly KeyboardShortcut QuestionRightShift = new KeyboardShortcut(KeyCode.Slash, KeyCode.RightShift);
         internal static bool InviteMode;
         private Vector2 _io;
-        private const float PW = 1120f, PH = 760f;
+        private const float PagesW = 1120f, PagesH = 760f;
         private static readonly Color Amber = new Color(1f, 0.58f, 0.18f);
         private static readonly Color Hot   = new Color(1f, 0.88f, 0.50f);
         private static readonly Color Ink   = new Color(0.04f, 0.03f, 0.025f);
@@ -179,10 +179,10 @@ namespace DifferentStrokes
         private int _dmEvt;
         private float _dmBase;
         private float _sigLvAt;
-        private const float IW = 760f, IH = 290f;
+        private const float InviteW = 760f, InviteH = 290f;
 
         private static bool _inputPatched;
-        private static Harmony _hi;
+        private static Harmony _inputHarmony;
         internal static bool _guardOff;
 
         private CrewShip _probeShipSeen;
@@ -431,12 +431,12 @@ namespace DifferentStrokes
         /// With no ship, a 2.4 s period is used. PhaseNow and Drv fall back to the same period and
         /// a 0.5 drive share.
         /// </summary>
-        double Per { get { return _rowShip != null ? _rowShip.Period : (_aboardShip != null ? _aboardShip.Period : 2.4); } }
+        double Per { get { return _rowShip != null ? _rowShip.Period : (_aboardShip != null ? _aboardShip.Period : Beat.Bar); } }
         double PhaseNow()
         {
             CrewShip s = _rowShip != null ? _rowShip : _aboardShip;
             double now = Compat.NetTime();
-            return s != null ? s.PhaseAt(now) : Beat.Phase(now, 2.4);
+            return s != null ? s.PhaseAt(now) : Beat.Phase(now, Beat.Bar);
         }
         float Drv { get { return _rowShip != null ? _rowShip.Drive : (_aboardShip != null ? _aboardShip.Drive : 0.5f); } }
         /// <summary>
@@ -574,17 +574,17 @@ namespace DifferentStrokes
             if (_rowing)
             {
                 double phase = PhaseNow();
-                bool chatOk = Compat.InputAllowed();
+                bool allowed = Compat.InputAllowed();
 
                 // Sides swap only between strokes, and the new side goes to the ZDO.
-                if (chatOk && !_holding && SwapPressed()) { _side = -_side; z.Set(Keys.Side, _side); }
+                if (allowed && !_holding && SwapPressed()) { _side = -_side; z.Set(Keys.Side, _side); }
 
-                UpdateKeyStack(chatOk, !spentRow);
+                UpdateKeyStack(allowed, !spentRow);
 
                 if (!_holding)
                 {
                     int cmd = NextBufferedCmd();
-                    if (cmd >= 0 && !spentRow && chatOk)
+                    if (cmd >= 0 && !spentRow && allowed)
                     {
                         float downAt = -1f;
                         // The loop doesn't break, so the last matching key in the stack sets
@@ -603,7 +603,7 @@ namespace DifferentStrokes
                             if (Mathf.Abs((float)(ph * Per)) > Cfg.GoodSeconds.Value + 0.05f) { _kStack.Clear(); cmd = -1; }
                         }
                     }
-                    if (!spentRow && chatOk && Time.time >= _nextStrokeOk && cmd >= 0)
+                    if (!spentRow && allowed && Time.time >= _nextStrokeOk && cmd >= 0)
                     {
                         BeginStroke(p, z, phase, cmd);
                         _kStack.Clear();
@@ -613,14 +613,14 @@ namespace DifferentStrokes
                 {
                     // Input being blocked (chat, menus, pop-up) ends the stroke the same way a
                     // release does.
-                    bool released = !CmdPressed(_heldCmd) || !chatOk;
+                    bool released = !CmdPressed(_heldCmd) || !allowed;
                     double err = FinishErrSec(phase);
                     // A stroke times out after one full period, or once the finish is more than
                     // GoodSeconds + 0.30 s late. Only a timeout without a release is flagged as
                     // one.
                     bool timedOut = Time.time - _holdStart > Per || (err > Cfg.GoodSeconds.Value + 0.30);
                     // Logged at most every 2 s.
-                    if (!chatOk && Time.time > _nextEndLog)
+                    if (!allowed && Time.time > _nextEndLog)
                     {
                         _nextEndLog = Time.time + 2.0f;
                         Log.LogInfo("DifferentStrokes: stroke ended because input is blocked (chat=" +
