@@ -54,9 +54,9 @@ namespace DifferentStrokes
                     bool hot = (i - 1) == flash;
                     Fill(IR(bx - 2, y + 132f, 140f, 56f),
                          hot ? (k == 0 ? new Color(1f, 0.7f, 0.45f) : new Color(1f, 0.58f, 0.55f))
-                         : new Color(0.62f, 0.45f, 0.17f, KeyBuffer));
+                         : new Color(0.62f, 0.45f, 0.17f, 0.30f));
                     Fill(IR(bx, y + 134f, 136f, 52f),
-                         hot ? new Color(KeyBuffer, 0.20f, 0.10f, 0.98f) : new Color(0.09f, 0.065f, 0.04f, 0.95f));
+                         hot ? new Color(0.30f, 0.20f, 0.10f, 0.98f) : new Color(0.09f, 0.065f, 0.04f, 0.95f));
                     IT(bx, y + 136f, 136f, 22f, "stack " + i, hot ? Ui.Gold : Dim, 15, TextAnchor.MiddleCenter, false, 1);
                     // Each stack shows i times the configured strength. For example,
                     // DebuffStrength 0.15 gives pct 15, and stack 3 reads "-45%".
@@ -361,8 +361,8 @@ namespace DifferentStrokes
             if (Event.current.type == EventType.Repaint)
             {
                 Fill(new Rect(r.x - 2 * s, r.y - 2 * s, r.width + 4 * s, r.height + 4 * s), new Color(0.03f, 0.025f, 0.02f, 0.95f));
-                Fill(r, hot ? new Color(0.42f, KeyBuffer, 0.12f, 0.98f) : new Color(0.20f, 0.14f, 0.08f, 0.96f));
-                Fill(new Rect(r.x, r.y, r.width, 2 * s), new Color(0.62f, 0.45f, 0.17f, enabled ? 0.9f : KeyBuffer));
+                Fill(r, hot ? new Color(0.42f, 0.30f, 0.12f, 0.98f) : new Color(0.20f, 0.14f, 0.08f, 0.96f));
+                Fill(new Rect(r.x, r.y, r.width, 2 * s), new Color(0.62f, 0.45f, 0.17f, enabled ? 0.9f : 0.30f));
                 // IT takes panel coordinates, so the screen rect is mapped back by removing the
                 // offset and dividing by the scale.
                 IT((r.x - _io.x) / _is, (r.y - _io.y) / _is, r.width / _is, r.height / _is, label,

@@ -82,8 +82,8 @@ namespace DifferentStrokes
             float baseAngle = OarAngle(Beat.OarPos(now, drv));    // where the oar should be now
             DrawOar(pivot, bodyLen, baseAngle, right, new Color(1f, 1f, 1f, 0.32f), s);
             float oarAngle = OarAngle(_oarPos);
-            var oarNow = _failed ? new Color(0.8f, KeyBuffer, 0.25f)
-                : _holding ? new Color(0.9f, 0.65f, KeyBuffer)
+            var oarNow = _failed ? new Color(0.8f, 0.30f, 0.25f)
+                : _holding ? new Color(0.9f, 0.65f, 0.30f)
                 : new Color(0.55f, 0.38f, 0.2f);
             DrawOar(pivot, bodyLen, oarAngle, right, oarNow, s);
             Fill(new Rect(pivot.x - 7f * s, pivot.y - 7f * s, 14f * s, 14f * s), new Color(0.15f, 0.15f, 0.15f));
@@ -108,7 +108,7 @@ namespace DifferentStrokes
             Fill(new Rect(bar.x, bar.y, drv * len, h),
                 chain
                     ? Color.Lerp(new Color(0.55f, 0.4f, 0.1f, 0.95f), new Color(0.8f, 0.6f, 0.15f, 0.95f), breath)
-                    : new Color(KeyBuffer, 0.37f, 0.34f, 0.9f));
+                    : new Color(0.30f, 0.37f, 0.34f, 0.9f));
             // Windows are converted from seconds to pixels through the stroke period: GoodWin 0.15
             // s over Per 1.5 s on a 360 px bar gives 36 px.
             float good = GoodWin / (float)Per * len;
@@ -117,9 +117,9 @@ namespace DifferentStrokes
             // The bar is one stroke in phase 0..1, so the catch window sits at both ends and the
             // finish window is centred on the drive point. The good bands go first so the perfect
             // bands paint over them.
-            Fill(new Rect(bar.x, bar.y, good, h), new Color(1f, 0.8f, KeyBuffer, 0.55f));
-            Fill(new Rect(bar.xMax - good, bar.y, good, h), new Color(1f, 0.8f, KeyBuffer, 0.55f));
-            Fill(new Rect(cxp - good, bar.y, 2f * good, h), new Color(1f, 0.8f, KeyBuffer, 0.55f));
+            Fill(new Rect(bar.x, bar.y, good, h), new Color(1f, 0.8f, 0.30f, 0.55f));
+            Fill(new Rect(bar.xMax - good, bar.y, good, h), new Color(1f, 0.8f, 0.30f, 0.55f));
+            Fill(new Rect(cxp - good, bar.y, 2f * good, h), new Color(1f, 0.8f, 0.30f, 0.55f));
             Fill(new Rect(bar.x, bar.y, perf, h), new Color(0.45f, 0.88f, 0.4f, 0.92f));
             Fill(new Rect(bar.xMax - perf, bar.y, perf, h), new Color(0.45f, 0.88f, 0.4f, 0.92f));
             Fill(new Rect(cxp - perf, bar.y, 2f * perf, h), new Color(0.45f, 0.88f, 0.4f, 0.92f));
@@ -128,7 +128,7 @@ namespace DifferentStrokes
                 // A 28 px glint sweeps 0.9 of the bar per second, clamped so it never leaves the
                 // bar.
                 Fill(new Rect(Mathf.Clamp(bar.x + Mathf.Repeat(Time.time * 0.9f, 1f) * len - 14f * s, bar.x, bar.xMax - 28f * s),
-                    bar.y, 28f * s, h), new Color(1f, 1f, 0.75f, KeyBuffer));
+                    bar.y, 28f * s, h), new Color(1f, 1f, 0.75f, 0.30f));
                 var goldL = new Color(1f, 0.95f, 0.5f, 0.45f + 0.4f * breath);
                 Fill(new Rect(bar.x, bar.y, perf, h), goldL);
                 Fill(new Rect(bar.xMax - perf, bar.y, perf, h), goldL);
