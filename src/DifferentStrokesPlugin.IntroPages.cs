@@ -378,14 +378,14 @@ namespace DifferentStrokes
         {
             // The panel scale is the requested scale, shrunk if needed to leave a 15 px margin on
             // each side of the screen.
-            _is = Mathf.Min(s, (Screen.width - 30f) / 760f, (Screen.height - 30f) / IH);
-            _io = new Vector2((Screen.width - 760f * _is) * 0.5f,
+            _is = Mathf.Min(s, (Screen.width - 30f) / IW, (Screen.height - 30f) / IH);
+            _io = new Vector2((Screen.width - IW * _is) * 0.5f,
                               (Screen.height - IH * _is) * 0.5f);
             bool repaint = ev.type == EventType.Repaint;
             if (repaint)
             {
                 Fill(new Rect(0, 0, Screen.width, Screen.height), new Color(0, 0, 0, 0.25f));
-                Ui.PanelBox(IR(0, 0, 760, IH), _is, 0.98f, 1f);
+                Ui.PanelBox(IR(0, 0, IW, IH), _is, 0.98f, 1f);
                 Carve.Init();
                 IT(30, 26, 700, 50, "Take the Different Strokes tutorial?", Ui.Gold, 32, TextAnchor.MiddleCenter, false, 0);
                 Fill(IR(60, 86, 640, 1.5f), new Color(0.62f, 0.45f, 0.17f, 0.6f));
@@ -441,18 +441,18 @@ namespace DifferentStrokes
             // While the invitation is up, the tabbed pages are not drawn.
             if (InviteMode) { DrawInvite(s, ev); GUI.matrix = _rigM; return; }
 
-            _is = Mathf.Min(s * 1f, (Screen.width - 30f) / PW, (Screen.height - 30f) / 760f);
-            _io = new Vector2((Screen.width - PW * _is) * 0.5f, (Screen.height - 760f * _is) * 0.5f);
+            _is = Mathf.Min(s, (Screen.width - 30f) / PW, (Screen.height - 30f) / PH);
+            _io = new Vector2((Screen.width - PW * _is) * 0.5f, (Screen.height - PH * _is) * 0.5f);
             bool repaint = ev.type == EventType.Repaint;
             if (repaint)
             {
                 Fill(new Rect(0, 0, Screen.width, Screen.height), new Color(0, 0, 0, 0.4f));
-                Ui.PanelBox(IR(0, 0, PW, 760), _is, 0.98f, 1f);
+                Ui.PanelBox(IR(0, 0, PW, PH), _is, 0.98f, 1f);
                 Carve.Init();
             }
 
             // Tabs
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < IntroPages; i++)
             {
                 const float w = 204f, g = 10f; float bx = 30f + i * (w + g);
                 Rect r = IR(bx, 20, w, 50);
@@ -492,7 +492,7 @@ namespace DifferentStrokes
             }
             Rect rn = IR(1084 - bw, by + 6, bw, bh), rb = IR(1084 - bw * 2 - gap, by + 6, bw, bh), ro = IR(1084 - bw * 3 - gap * 2, by + 6, bw, bh);
             if (IntroButton(ro, "< Back", _introPage > 0, _is)) _introPage--;
-            if (IntroButton(rb, "Next >", _introPage < 4, _is)) _introPage++;
+            if (IntroButton(rb, "Next >", _introPage < IntroPages - 1, _is)) _introPage++;
             // OK is always enabled, so the overlay can always be closed from here.
             if (IntroButton(rn, "OK", true, _is)) CloseIntro();
 

@@ -538,7 +538,7 @@ namespace DifferentStrokes
                     return;
                 }
                 // Pages run 0 to 4; arrows and A/D both turn them.
-                if (Pressed(KeyCode.RightArrow) || Pressed(KeyCode.D)) _introPage = Mathf.Min(4, _introPage + 1);
+                if (Pressed(KeyCode.RightArrow) || Pressed(KeyCode.D)) _introPage = Mathf.Min(IntroPages - 1, _introPage + 1);
                 if (Pressed(KeyCode.LeftArrow) || Pressed(KeyCode.A)) _introPage = Mathf.Max(0, _introPage - 1);
             }
             else if (_aboardShip != null && Compat.InputAllowed() && QuestionPressed())
