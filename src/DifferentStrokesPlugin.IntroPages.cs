@@ -12,7 +12,7 @@ namespace DifferentStrokes
     {
         void ArtDebuffs()
         {
-            float T = Time.unscaledTime;
+            float t = Time.unscaledTime;
             float x0 = 30f, y0 = 118f;
             Card(x0, y0, 610f, 500f);
 
@@ -27,7 +27,7 @@ namespace DifferentStrokes
 
             // Steps every 1.5 s through 0, 1, 2, so one stack box per row is lit at a time in a
             // 4.5 s cycle. Both rows share this phase.
-            int flash = ((int)(T / 1.5f)) % 3;
+            int flash = ((int)(t / 1.5f)) % 3;
             for (int k = 0; k < 2; k++)
             {
                 float y = y0 + 14f + k * 244f;
@@ -61,7 +61,7 @@ namespace DifferentStrokes
                     // Each stack shows i times the configured strength. For example,
                     // DebuffStrength 0.15 gives pct 15, and stack 3 reads "-45%".
                     IT(bx, y + 154f, 136f, 30f, "-" + Mathf.RoundToInt(pct * i) + "%",
-                        hot ? (k == 0 ? Rcol(new Color(1f, 0.7f, 0.45f)) : Rcol(new Color(1f, 0.58f, 0.55f))) : Dim,
+                        hot ? (k == 0 ? Lighter(new Color(1f, 0.7f, 0.45f)) : Lighter(new Color(1f, 0.58f, 0.55f))) : Dim,
                         24, TextAnchor.MiddleCenter, false, 0);
                 }
                 IT(x0 + 146f, y + 192f, 450f, 20f, "each stack wears off after " + life + ", and a new miss restarts the timer",
@@ -78,7 +78,7 @@ namespace DifferentStrokes
                 + " s, and every new miss restarts the timer.", Dim, 17, TextAnchor.MiddleCenter, false, 3);
         }
 
-        static Color Rcol(Color c) { return Color.Lerp(c, Color.white, 0.25f); }
+        static Color Lighter(Color c) { return Color.Lerp(c, Color.white, 0.25f); }
 
         void ArtDrumming()
         {
@@ -86,11 +86,11 @@ namespace DifferentStrokes
             Card(x0, y0, 610f, 500f);
 
             float t = Time.unscaledTime;
-            int lv = ((int)(t / 8f)) % 4;
+            int level = ((int)(t / 8f)) % 4;
             // A new pattern restarts the clock at slot 0. Setting _dmCs to -999 makes sure slot 0
             // still differs from the last seen slot, so its tap event fires.
-            if (lv != _dmLevel) { _dmLevel = lv; _dmBase = t; _dmCs = -999; }
-            int c = Beat.Codes[lv];
+            if (level != _dmLevel) { _dmLevel = level; _dmBase = t; _dmCs = -999; }
+            int c = Beat.Codes[level];
             int beats = Beat.BeatsOf(c), subs = Beat.SubsOf(c), slots = beats * subs;
             int fin = Beat.FinishSlot(c);
             // A beat always lasts 0.6 s. A slot is one subdivision of it, e.g. 0.2 s when subs is
@@ -113,7 +113,7 @@ namespace DifferentStrokes
                 // C# % keeps the sign, so adding slots before the second % keeps the index in
                 // 0..slots-1 when aFirst is negative. Negative slots pass bar -1 and are zeroed
                 // just below.
-                int lane = DemoTarget((int)(((slot % slots) + slots) % slots), subs, lv, slot >= 0 ? slot / slots : -1, fin);
+                int lane = DemoTarget((int)(((slot % slots) + slots) % slots), subs, level, slot >= 0 ? slot / slots : -1, fin);
                 _dmT[j] = slot >= 0 ? lane : 0;
                 // The demo plays itself: a target slot counts as hit once the clock is 0.35 slots
                 // past it.
@@ -126,7 +126,7 @@ namespace DifferentStrokes
             if (cs != _dmCs)
             {
                 _dmCs = cs;
-                if (cs >= 0 && DemoTarget((int)(cs % slots), subs, lv, cs / slots, fin) == 1) _dmEvt = 1;
+                if (cs >= 0 && DemoTarget((int)(cs % slots), subs, level, cs / slots, fin) == 1) _dmEvt = 1;
             }
 
             int step = ((int)(t / 1.4f)) % 11;
@@ -205,11 +205,11 @@ namespace DifferentStrokes
         /// subdivision of every beat. Level 1 adds the second subdivision on even bars, but not in
         /// the first beat.
         /// </summary>
-        static int DemoTarget(int k, int subs, int level, long bar, int fin)
+        static int DemoTarget(int slot, int subs, int level, long bar, int fin)
         {
-            if (k % subs == 0 || k == fin) return 1;
-            if (level >= 2 && k % subs == subs - 1 && (bar & 1) == 1) return 1;
-            if (level == 1 && k % subs == 1 && (bar & 1) == 0 && k > subs) return 1;
+            if (slot % subs == 0 || slot == fin) return 1;
+            if (level >= 2 && slot % subs == subs - 1 && (bar & 1) == 1) return 1;
+            if (level == 1 && slot % subs == 1 && (bar & 1) == 0 && slot > subs) return 1;
             return 0;
         }
 
@@ -421,7 +421,7 @@ namespace DifferentStrokes
                 _sigLvSeen = -1;                // the speed page starts its sequence from the beginning
             }
 
-            Matrix4x4 _rigM = GUI.matrix;
+            Matrix4x4 oldMatrix = GUI.matrix;
             // All rects are computed in screen pixels through _is and _io, so the GUI matrix is
             // cleared here. It is restored on both exits.
             GUI.matrix = Matrix4x4.identity;
@@ -439,7 +439,7 @@ namespace DifferentStrokes
             _stB.font = Ui.Body;
 
             // While the invitation is up, the tabbed pages are not drawn.
-            if (InviteMode) { DrawInvite(s, ev); GUI.matrix = _rigM; return; }
+            if (InviteMode) { DrawInvite(s, ev); GUI.matrix = oldMatrix; return; }
 
             _is = Mathf.Min(s, (Screen.width - 30f) / PW, (Screen.height - 30f) / PH);
             _io = new Vector2((Screen.width - PW * _is) * 0.5f, (Screen.height - PH * _is) * 0.5f);
@@ -490,14 +490,14 @@ namespace DifferentStrokes
                 IT(36, by + 6, 620, 46, "Press " + Gd("[?]") + " any time to open this again.   " + Gd("[Esc]") + " or " + Gd("OK") + " closes it.   Left / right arrows turn the pages.",
                     Dim, 17, TextAnchor.MiddleLeft, false, 3);
             }
-            Rect rn = IR(1084 - bw, by + 6, bw, bh), rb = IR(1084 - bw * 2 - gap, by + 6, bw, bh), ro = IR(1084 - bw * 3 - gap * 2, by + 6, bw, bh);
-            if (IntroButton(ro, "< Back", _introPage > 0, _is)) _introPage--;
-            if (IntroButton(rb, "Next >", _introPage < IntroPages - 1, _is)) _introPage++;
+            Rect okRect = IR(1084 - bw, by + 6, bw, bh), nextRect = IR(1084 - bw * 2 - gap, by + 6, bw, bh), backRect = IR(1084 - bw * 3 - gap * 2, by + 6, bw, bh);
+            if (IntroButton(backRect, "< Back", _introPage > 0, _is)) _introPage--;
+            if (IntroButton(nextRect, "Next >", _introPage < IntroPages - 1, _is)) _introPage++;
             // OK is always enabled, so the overlay can always be closed from here.
-            if (IntroButton(rn, "OK", true, _is)) CloseIntro();
+            if (IntroButton(okRect, "OK", true, _is)) CloseIntro();
 
             if (ev.type == EventType.MouseDown || ev.type == EventType.MouseUp || ev.type == EventType.MouseDrag || ev.type == EventType.ScrollWheel) ev.Use();
-            GUI.matrix = _rigM;
+            GUI.matrix = oldMatrix;
         }
     }
 }
