@@ -157,7 +157,7 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         if (finEvt) _dmFinAt = t;
         float catchAge = t - _dmCatchAt, finAge = t - _dmFinAt;
         bool holding = u < drv;
-        var st = new EmberHud.State {
+        var state = new EmberHud.State {
             C = u, Drv = drv, Period = 2.4f, PerfSec = PerfWin, GoodSec = GoodWin,
             Right = true, Holding = holding, Streak = bank, Cap = cap,
             BonusPct = Cfg.RhythmFor(bank) * 100f,
@@ -174,7 +174,7 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         float rs = _is * 0.86f;
         var area = new Rect(_io.x + (cx + 4f) * _is, _io.y + (cy + 8f) * _is, 700f * rs, 350f * rs);
         try {
-            EmberHud.Draw(area, rs, ref st, _small, StoneAlpha);
+            EmberHud.Draw(area, rs, ref state, _small, StoneAlpha);
         } catch (Exception) {
         }
 

@@ -12,41 +12,41 @@ namespace DifferentStrokes
     {
         private void DrawEmberInner(float cx, float y, float s)
         {
-            var fo = new EmberHud.State();
-            fo.C = (float)PhaseNow(); fo.Drv = Drv; fo.Period = (float)Per;
-            fo.PerfSec = PerfWin; fo.GoodSec = GoodWin;
-            fo.Right = _side > 0; fo.Holding = _holding;
-            fo.Streak = _streak;
-            fo.Cap = 10;
-            fo.CatchEvt = _evtCatch; fo.FinEvt = _evtFinish;
+            var state = new EmberHud.State();
+            state.C = (float)PhaseNow(); state.Drv = Drv; state.Period = (float)Per;
+            state.PerfSec = PerfWin; state.GoodSec = GoodWin;
+            state.Right = _side > 0; state.Holding = _holding;
+            state.Streak = _streak;
+            state.Cap = 10;
+            state.CatchEvt = _evtCatch; state.FinEvt = _evtFinish;
             // The catch and finish events are one-shot: they are cleared once copied, so the ember
             // sees each on a single frame only.
             _evtCatch = _evtFinish = false;
-            fo.CatchCol = _colCatch; fo.FinCol = _colFinish;
-            fo.CatchTick = Time.time < _tickCatchUntil; fo.FinTick = Time.time < _tickFinishUntil;
-            fo.CatchTickPhase = _pressPath; fo.FinTickPhase = _releasePath;
-            fo.Rev = _rev; fo.Held = _holding ? _heldCmd : -1;
-            fo.NoHints = Cfg.MinimalUi.Value;
-            fo.BonusPct = Cfg.RhythmFor(_streak) * 100f;
-            fo.Blister = _blister; fo.Sore = _sore;
+            state.CatchCol = _colCatch; state.FinCol = _colFinish;
+            state.CatchTick = Time.time < _tickCatchUntil; state.FinTick = Time.time < _tickFinishUntil;
+            state.CatchTickPhase = _pressPath; state.FinTickPhase = _releasePath;
+            state.Rev = _rev; state.Held = _holding ? _heldCmd : -1;
+            state.NoHints = Cfg.MinimalUi.Value;
+            state.BonusPct = Cfg.RhythmFor(_streak) * 100f;
+            state.Blister = _blister; state.Sore = _sore;
             // The floor of 0.1 s keeps the division below finite when the debuff duration is set
             // to zero or less.
             float dsec = Mathf.Max(0.1f, Cfg.DebuffSeconds.Value);
             // The fraction of the debuff still left, from 1 down to 0: with 10 s duration and 4 s
             // remaining it is 0.4.
-            fo.BlisterFrac = _blister > 0 ? Mathf.Clamp01((_blisterAt - Time.time) / dsec) : 0f;
-            fo.SoreFrac = _sore > 0 ? Mathf.Clamp01((_soreAt - Time.time) / dsec) : 0f;
-            fo.WinPct = Cfg.DebuffStrength.Value * _blister * 100f;
-            fo.ThrustPct = Cfg.DebuffStrength.Value * _sore * 100f;
-            fo.Speed = Mathf.Max(0f, _gSpeed);
-            fo.CatchText = _flashCatch; fo.FinText = _flashFinish;
+            state.BlisterFrac = _blister > 0 ? Mathf.Clamp01((_blisterAt - Time.time) / dsec) : 0f;
+            state.SoreFrac = _sore > 0 ? Mathf.Clamp01((_soreAt - Time.time) / dsec) : 0f;
+            state.WinPct = Cfg.DebuffStrength.Value * _blister * 100f;
+            state.ThrustPct = Cfg.DebuffStrength.Value * _sore * 100f;
+            state.Speed = Mathf.Max(0f, _gSpeed);
+            state.CatchText = _flashCatch; state.FinText = _flashFinish;
             // Age counts up from 0 when 1.2 s remain before _untilCatch; for example, 0.9 s
             // remaining gives age 0.3. -1 tells the HUD no flash is showing.
-            fo.CatchAge = Time.time < _untilCatch ? 1.2f - (_untilCatch - Time.time) : -1f;
-            fo.FinAge = Time.time < _untilFinish ? 1.2f - (_untilFinish - Time.time) : -1f;
+            state.CatchAge = Time.time < _untilCatch ? 1.2f - (_untilCatch - Time.time) : -1f;
+            state.FinAge = Time.time < _untilFinish ? 1.2f - (_untilFinish - Time.time) : -1f;
             float w = 700f * s, h = 350f * s;
             var ember = new Rect(cx - w * 0.5f, y - h * 0.5f, w, h);
-            EmberHud.Draw(ember, s, ref fo, _small, StoneAlpha);
+            EmberHud.Draw(ember, s, ref state, _small, StoneAlpha);
             // The REVERSE STROKE label fades in and out with the reverse state.
             _paceVis = Mathf.MoveTowards(_paceVis, _rev ? 1f : 0f, Time.unscaledDeltaTime * 6f);
             if (_paceVis > 0.05f)
@@ -265,26 +265,26 @@ namespace DifferentStrokes
         {
             var sh = _aboardShip;
             if (sh == null || Cfg.MinimalUi.Value) return;
-            int code = Beat.Level(sh.Code);
+            int level = Beat.Level(sh.Code);
             // A negative _sigSeen means nothing has been seen yet: the first level is recorded
             // without an announcement.
-            if (_sigSeen < 0) _sigSeen = code;                 // first look: quiet
-            else if (code != _sigSeen) { _sigUp = code > _sigSeen; _sigSeen = code; _sigAt = Time.time; }
+            if (_sigSeen < 0) _sigSeen = level;                // first look: quiet
+            else if (level != _sigSeen) { _sigUp = level > _sigSeen; _sigSeen = level; _sigAt = Time.time; }
 
             float cx = Screen.width * 0.5f;
             float top = Screen.height * 0.205f;
             double nt = Compat.NetTime();
-            bool prev = (_rowing || _drumming) || (Player.m_localPlayer != null && Compat.IsSeated(Player.m_localPlayer));
+            bool involved = (_rowing || _drumming) || (Player.m_localPlayer != null && Compat.IsSeated(Player.m_localPlayer));
             // A pending change is announced only in its last 2.4 s.
             if (sh.PendingAt > 0 && sh.PendingAt - nt > 0 && sh.PendingAt - nt < 2.4)
             {
-                int nc = Beat.Level(sh.PendingCode);
-                bool faster = nc > code;
+                int nextLevel = Beat.Level(sh.PendingCode);
+                bool faster = nextLevel > level;
                 // Speed-ups are shown to everyone aboard; slow-downs only to those rowing,
                 // drumming or seated.
-                if (faster || prev)
+                if (faster || involved)
                 {
-                    var col = SigCol[nc];
+                    var col = SigCol[nextLevel];
                     _small.fontSize = Mathf.RoundToInt(18 * s);
                     Text(new Rect(cx - 220f * s, top - 12f * s, 440f * s, 26f * s),
                         (faster ? "Faster: " : "Slower: ") + Beat.Name(sh.PendingCode) + " from the next stroke",
@@ -302,10 +302,9 @@ namespace DifferentStrokes
             }
             float since = Time.time - _sigAt;
             // The same audience rule applies to the new level's name.
-            if (since >= 0f && since < 2.2f && (_sigUp || prev))
+            if (since >= 0f && since < 2.2f && (_sigUp || involved))
             {
-                int show = code;
-                var col = SigCol[show];
+                var col = SigCol[level];
                 // Fades in over 0.2 s and out over the last 0.9 s of the 2.2 s: at 1.75 s the
                 // alpha factor is 0.5.
                 float fade = Mathf.Clamp01(since / 0.2f) * Mathf.Clamp01((2.2f - since) / 0.9f);
