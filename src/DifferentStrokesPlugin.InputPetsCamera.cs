@@ -41,13 +41,13 @@ namespace DifferentStrokes
                     _hi.Patch(m, prefix: hm);
                     applied++;
                     // Print who else has already wrapped this method, if anyone.
-                    Patches mpi = Harmony.GetPatchInfo(m);
-                    if (mpi != null)
+                    Patches info = Harmony.GetPatchInfo(m);
+                    if (info != null)
                     {
                         List<string> others = new List<string>();
                         // Owners also lists our own Harmony id. It is filtered out so that only
                         // other mods are reported.
-                        foreach (string owner in mpi.Owners) if (owner != "veldetec.differentstrokes.input") others.Add(owner);
+                        foreach (string owner in info.Owners) if (owner != "veldetec.differentstrokes.input") others.Add(owner);
                         Log.LogInfo("DifferentStrokes: walking guard on Player.SetControls applied" +
                             (others.Count > 0 ? " (other patches here from: " + string.Join(", ", others.ToArray()) + "; ours runs last and only acts while you row)" : "") + ".");
                     }
@@ -127,12 +127,12 @@ namespace DifferentStrokes
             Character best = null;
             // This compares squared distances, so 144 means a 12 m radius. The strict < keeps the
             // first of two equally distant pets.
-            float bd = 12f * 12f;
+            float bestSq = 12f * 12f;
             foreach (Character c in Character.GetAllCharacters())
             {
                 if (c == null || c.IsPlayer() || c.IsDead() || !c.IsTamed()) continue;
                 float d = (c.transform.position - p.transform.position).sqrMagnitude;
-                if (d < bd) { bd = d; best = c; }
+                if (d < bestSq) { bestSq = d; best = c; }
             }
             return best;
         }
@@ -149,18 +149,18 @@ namespace DifferentStrokes
         internal static string OwnerName(ZNetView nv)
         {
             if (nv == null || !nv.IsValid()) return "none";
-            long o = nv.GetZDO().GetOwner();
+            long owner = nv.GetZDO().GetOwner();
             // An owner id of 0 means no peer owns the object.
-            if (o == 0) return "nobody";
+            if (owner == 0) return "nobody";
             foreach (Player pl in Player.GetAllPlayers())
             {
-                ZDO z = Compat.GetZdo(pl);
+                ZDO zdo = Compat.GetZdo(pl);
                 // A player is matched by comparing the owner of that player's ZDO with this
                 // object's owner. The ZDO owner is the peer id, not the character.
-                if (z != null && z.GetOwner() == o) return pl.GetPlayerName() + (pl == Player.m_localPlayer ? " (this PC)" : "");
+                if (zdo != null && zdo.GetOwner() == owner) return pl.GetPlayerName() + (pl == Player.m_localPlayer ? " (this PC)" : "");
             }
             // Falls back to the raw peer id when no loaded player shares the owner.
-            return "peer " + o + (nv.IsOwner() ? " (this PC)" : "");
+            return "peer " + owner + (nv.IsOwner() ? " (this PC)" : "");
         }
 
         private void PetProbeList(Player p, CrewShip ship, string why)
@@ -219,8 +219,8 @@ namespace DifferentStrokes
                     sb.Append("\n    follows: ").Append(followP != null ? followP.GetPlayerName() : follow != null ? follow.name : "nobody").Append(" (saved name \"").Append(follSaved).Append("\")");
                     sb.Append(" | controlled by: ").Append(OwnerName(nv));
                     sb.Append(" | AI: ").Append(mai == null ? "none" : mai.enabled ? "on" : "off");
-                    Tameable tab = c.GetComponent<Tameable>();
-                    if (tab != null) sb.Append("\n    tameable: commandable=").Append(tab.m_commandable).Append(" unsummonDistance=").Append(tab.m_unsummonDistance).Append(" unsummonOnOwnerLogoutSeconds=").Append(tab.m_unsummonOnOwnerLogoutSeconds);
+                    Tameable tame = c.GetComponent<Tameable>();
+                    if (tame != null) sb.Append("\n    tameable: commandable=").Append(tame.m_commandable).Append(" unsummonDistance=").Append(tame.m_unsummonDistance).Append(" unsummonOnOwnerLogoutSeconds=").Append(tame.m_unsummonOnOwnerLogoutSeconds);
                     sb.Append("\n    distance to ship centre: ").Append((c.transform.position - ship.transform.position).magnitude.ToString("0.0")).Append(" m");
                     sb.Append(" | standing on a ship: ").Append(Compat.StandingOn(c) != null ? "yes" : "no");
                     sb.Append("\n    other components: ").Append(ForeignComponents(c.gameObject));
@@ -351,7 +351,7 @@ namespace DifferentStrokes
             VolSlider(panel, ref y, s, rowH, "Splash", Cfg.SplashVolume, false, repaint);
         }
 
-        private void VolSlider(Rect r, ref float y, float s, float rowH, string label, ConfigEntry<float> e, bool preview, bool rep)
+        private void VolSlider(Rect r, ref float y, float s, float rowH, string label, ConfigEntry<float> e, bool preview, bool repaint)
         {
             Rect track = new Rect(r.x + 96f * s, y + rowH * 0.5f - 3f * s, r.width - 96f * s - 62f * s, 6f * s);
             // GUIStyle.none makes the built-in slider invisible. It only handles input, and the
@@ -370,7 +370,7 @@ namespace DifferentStrokes
                 }
             }
             // Non-repaint events still advance y, so hit areas line up with what is drawn.
-            if (!rep) { y += rowH; return; }
+            if (!repaint) { y += rowH; return; }
             Text(new Rect(r.x + 14f * s, y, 80f * s, rowH), label, Ui.Parchment, _left);
             Ui.Fill(new Rect(track.x - 1f * s, track.y - 1f * s, track.width + 2f * s, track.height + 2f * s), new Color(0.03f, 0.025f, 0.02f, 0.9f));
             Ui.Fill(track, new Color(0.11f, 0.09f, 0.07f));
@@ -467,8 +467,8 @@ namespace DifferentStrokes
             // frame.
             UndoCam(c);
             _camApplied = false;
-            bool t = _shiftNow.sqrMagnitude > 1e-6f;
-            if (!t && _driveFov <= 0.01f) return;
+            bool shift = _shiftNow.sqrMagnitude > 1e-6f;
+            if (!shift && _driveFov <= 0.01f) return;
             Transform tr = c.transform;
             _cam = c;
             _savedFov = c.fieldOfView; _savedPos = tr.position; _savedRot = tr.rotation; _camApplied = true;
@@ -479,7 +479,7 @@ namespace DifferentStrokes
             Player lp = Player.m_localPlayer;
             // The shift is skipped when the camera is within 1.2 m of a point 1.6 m above the
             // player's feet, a first-person-style view.
-            if (t && lp != null && Vector3.Distance(tr.position, lp.transform.position + Vector3.up * 1.6f) > 1.2f) tr.position += _shiftNow;
+            if (shift && lp != null && Vector3.Distance(tr.position, lp.transform.position + Vector3.up * 1.6f) > 1.2f) tr.position += _shiftNow;
             // The FOV is capped at 120°.
             if (_driveFov > 0.01f) c.fieldOfView = Mathf.Min(_savedFov + _driveFov, 120f);
             // The applied values are recorded so UndoCam can tell if anything changed them.
@@ -511,8 +511,7 @@ namespace DifferentStrokes
                     if (_hdGui == null) { _tagFail = true; return null; }
                     GameObject go = _hdGui.GetValue(e.Value) as GameObject;
                     if (go == null || !go.activeInHierarchy) continue;
-                    Vector3 world = TagPoint(who);
-                    Vector3 scr = c.WorldToScreenPoint(world);
+                    Vector3 scr = c.WorldToScreenPoint(TagPoint(who));
                     list.Add(new KeyValuePair<Character, Vector3>(who, scr));
                 }
                 return list;
