@@ -10,12 +10,12 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
     // them (GUI y grows downward, so up is Vector2.down). Every arrow in the intro is
     // drawn here so the keys and the swimming marker agree.
     private void Arrow(Vector2 c, int dir, float r, Color col) {
-        Vector2 i = dir == 0 ? Vector2.down : dir == 1 ? Vector2.up : dir == 2 ? Vector2.left : Vector2.right;
-        Vector2 p = new Vector2(-i.y, i.x);
-        Vector2 head = c + i * r;
-        Carve.Line(c - i * r, head, 3.4f * _is, col);
-        Carve.Line(head, head - i * r * 0.8f + p * r * 0.7f, 3.4f * _is, col);
-        Carve.Line(head, head - i * r * 0.8f - p * r * 0.7f, 3.4f * _is, col);
+        Vector2 along = dir == 0 ? Vector2.down : dir == 1 ? Vector2.up : dir == 2 ? Vector2.left : Vector2.right;
+        Vector2 across = new Vector2(-along.y, along.x);
+        Vector2 head = c + along * r;
+        Carve.Line(c - along * r, head, 3.4f * _is, col);
+        Carve.Line(head, head - along * r * 0.8f + across * r * 0.7f, 3.4f * _is, col);
+        Carve.Line(head, head - along * r * 0.8f - across * r * 0.7f, 3.4f * _is, col);
     }
 
     // A keycap drawn as an ACTUAL KEYBOARD KEY: the shortcut's own name on a
