@@ -139,7 +139,7 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         Fill(IR(x, y, w, h), CardC);
     }
 
-    // Page 3: the ember IS your oar. A genuine EmberHud instance drawn at card
+    // The ember IS your oar. A genuine EmberHud instance drawn at card
     // scale, with its phase evolution faked here so every glyph you see is
     // the one the game shows during a row.
     private void ArtRowing() {
