@@ -43,7 +43,7 @@ namespace DifferentStrokes
     /// doodad controller is active.
     internal static class InputPatches
     {
-        private static FieldInfo _doodad;
+        private static FieldInfo _doodadField;
         private static bool _doodadTried;
 
         private static void SetControlsPre(Player __instance, ref Vector3 movedir)
@@ -68,10 +68,10 @@ namespace DifferentStrokes
                 // The reflection lookup is tried once; if the field is missing, movement is always
                 // zeroed while rowing.
                 _doodadTried = true;
-                _doodad = typeof(Player).GetField("m_doodadController",
+                _doodadField = typeof(Player).GetField("m_doodadController",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             }
-            if (_doodad != null && _doodad.GetValue(__instance) != null) return;
+            if (_doodadField != null && _doodadField.GetValue(__instance) != null) return;
             // Assigning the ref argument replaces the direction the original method receives.
             movedir = Vector3.zero;
         }
