@@ -24,11 +24,11 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         float h = 38f, sink = pressed ? 3f : 0f;
         Fill(IR(x - w * 0.5f - 2f, y - h * 0.5f - 2f + 3f, w + 4f, h + 4f), Ink);      // bevel
         Fill(IR(x - w * 0.5f, y - h * 0.5f + 4f, w, h), new Color(0.3f, 0.22f, 0.12f, 1f)); // underside
-        Rect t = IR(x - w * 0.5f, y - h * 0.5f + sink, w, h);
-        Fill(t, pressed ? new Color(1f, 0.78f, 0.30f, 1f) : new Color(0.7f, 0.58f, 0.38f, 1f)); // the cap
-        Fill(new Rect(t.x, t.y, t.width, 2f * _is), new Color(1f, 1f, 1f, 0.35f));       // highlight
-        int ad = ArrowDir(key);
-        if (ad >= 0) Arrow(t.center, ad, 8f * _is, Ink);
+        Rect cap = IR(x - w * 0.5f, y - h * 0.5f + sink, w, h);
+        Fill(cap, pressed ? new Color(1f, 0.78f, 0.30f, 1f) : new Color(0.7f, 0.58f, 0.38f, 1f)); // the cap
+        Fill(new Rect(cap.x, cap.y, cap.width, 2f * _is), new Color(1f, 1f, 1f, 0.35f));       // highlight
+        int arrow = ArrowDir(key);
+        if (arrow >= 0) Arrow(cap.center, arrow, 8f * _is, Ink);
         else ITxt(x - w * 0.5f, y - h * 0.5f + sink, w, h, KeyLabel(key), Ink, 20, TextAnchor.MiddleCenter, false);
     }
 
@@ -118,11 +118,11 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
     private void KeyCapMini(Vector2 c, KeyboardShortcut key, bool pressed) {
         float w = 36f * _is, h = 30f * _is, sink = pressed ? 2f * _is : 0f;
         Fill(new Rect(c.x - w * 0.5f, c.y - h * 0.5f + 3f * _is, w, h), new Color(0.3f, 0.22f, 0.12f));
-        Rect t = new Rect(c.x - w * 0.5f, c.y - h * 0.5f + sink, w, h);
-        Fill(t, pressed ? new Color(1f, 0.78f, 0.30f) : new Color(0.7f, 0.58f, 0.38f));
-        int ad = ArrowDir(key);
-        if (ad >= 0) Arrow(t.center, ad, 7f * _is, Ink);
-        else { _introBody.fontSize = Mathf.RoundToInt(17f * _is); _introBody.alignment = TextAnchor.MiddleCenter; _introBody.wordWrap = false; Text(t, KeyLabel(key), Ink, _introBody); }
+        Rect cap = new Rect(c.x - w * 0.5f, c.y - h * 0.5f + sink, w, h);
+        Fill(cap, pressed ? new Color(1f, 0.78f, 0.30f) : new Color(0.7f, 0.58f, 0.38f));
+        int arrow = ArrowDir(key);
+        if (arrow >= 0) Arrow(cap.center, arrow, 7f * _is, Ink);
+        else { _introBody.fontSize = Mathf.RoundToInt(17f * _is); _introBody.alignment = TextAnchor.MiddleCenter; _introBody.wordWrap = false; Text(cap, KeyLabel(key), Ink, _introBody); }
     }
 
     // One explanation: icon + name + plain words, left block of the two-column reel
