@@ -10,12 +10,12 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
     // them (GUI y grows downward, so up is Vector2.down). Every arrow in the intro is
     // drawn here so the keys and the swimming marker agree.
     private void Arrow(Vector2 c, int dir, float r, Color col) {
-        Vector2 i = dir == 0 ? Vector2.down : dir == 1 ? Vector2.up : dir == 2 ? Vector2.left : Vector2.right;
-        Vector2 p = new Vector2(-i.y, i.x);
-        Vector2 head = c + i * r;
-        Carve.Line(c - i * r, head, 3.4f * _is, col);
-        Carve.Line(head, head - i * r * 0.8f + p * r * 0.7f, 3.4f * _is, col);
-        Carve.Line(head, head - i * r * 0.8f - p * r * 0.7f, 3.4f * _is, col);
+        Vector2 along = dir == 0 ? Vector2.down : dir == 1 ? Vector2.up : dir == 2 ? Vector2.left : Vector2.right;
+        Vector2 across = new Vector2(-along.y, along.x);
+        Vector2 head = c + along * r;
+        Carve.Line(c - along * r, head, 3.4f * _is, col);
+        Carve.Line(head, head - along * r * 0.8f + across * r * 0.7f, 3.4f * _is, col);
+        Carve.Line(head, head - along * r * 0.8f - across * r * 0.7f, 3.4f * _is, col);
     }
 
     // A keycap drawn as an ACTUAL KEYBOARD KEY: the shortcut's own name on a
@@ -24,11 +24,11 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         float h = 38f, sink = pressed ? 3f : 0f;
         Fill(IR(x - w * 0.5f - 2f, y - h * 0.5f - 2f + 3f, w + 4f, h + 4f), Ink);      // bevel
         Fill(IR(x - w * 0.5f, y - h * 0.5f + 4f, w, h), new Color(0.3f, 0.22f, 0.12f, 1f)); // underside
-        Rect t = IR(x - w * 0.5f, y - h * 0.5f + sink, w, h);
-        Fill(t, pressed ? new Color(1f, 0.78f, 0.30f, 1f) : new Color(0.7f, 0.58f, 0.38f, 1f)); // the cap
-        Fill(new Rect(t.x, t.y, t.width, 2f * _is), new Color(1f, 1f, 1f, 0.35f));       // highlight
-        int ad = ArrowDir(key);
-        if (ad >= 0) Arrow(t.center, ad, 8f * _is, Ink);
+        Rect cap = IR(x - w * 0.5f, y - h * 0.5f + sink, w, h);
+        Fill(cap, pressed ? new Color(1f, 0.78f, 0.30f, 1f) : new Color(0.7f, 0.58f, 0.38f, 1f)); // the cap
+        Fill(new Rect(cap.x, cap.y, cap.width, 2f * _is), new Color(1f, 1f, 1f, 0.35f));       // highlight
+        int arrow = ArrowDir(key);
+        if (arrow >= 0) Arrow(cap.center, arrow, 8f * _is, Ink);
         else ITxt(x - w * 0.5f, y - h * 0.5f + sink, w, h, KeyLabel(key), Ink, 20, TextAnchor.MiddleCenter, false);
     }
 
@@ -118,11 +118,11 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
     private void KeyCapMini(Vector2 c, KeyboardShortcut key, bool pressed) {
         float w = 36f * _is, h = 30f * _is, sink = pressed ? 2f * _is : 0f;
         Fill(new Rect(c.x - w * 0.5f, c.y - h * 0.5f + 3f * _is, w, h), new Color(0.3f, 0.22f, 0.12f));
-        Rect t = new Rect(c.x - w * 0.5f, c.y - h * 0.5f + sink, w, h);
-        Fill(t, pressed ? new Color(1f, 0.78f, 0.30f) : new Color(0.7f, 0.58f, 0.38f));
-        int ad = ArrowDir(key);
-        if (ad >= 0) Arrow(t.center, ad, 7f * _is, Ink);
-        else { _introBody.fontSize = Mathf.RoundToInt(17f * _is); _introBody.alignment = TextAnchor.MiddleCenter; _introBody.wordWrap = false; Text(t, KeyLabel(key), Ink, _introBody); }
+        Rect cap = new Rect(c.x - w * 0.5f, c.y - h * 0.5f + sink, w, h);
+        Fill(cap, pressed ? new Color(1f, 0.78f, 0.30f) : new Color(0.7f, 0.58f, 0.38f));
+        int arrow = ArrowDir(key);
+        if (arrow >= 0) Arrow(cap.center, arrow, 7f * _is, Ink);
+        else { _introBody.fontSize = Mathf.RoundToInt(17f * _is); _introBody.alignment = TextAnchor.MiddleCenter; _introBody.wordWrap = false; Text(cap, KeyLabel(key), Ink, _introBody); }
     }
 
     // One explanation: icon + name + plain words, left block of the two-column reel
@@ -139,7 +139,7 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         Fill(IR(x, y, w, h), CardC);
     }
 
-    // Page 3: the ember IS your oar. A genuine EmberHud instance drawn at card
+    // The ember IS your oar. A genuine EmberHud instance drawn at card
     // scale, with its phase evolution faked here so every glyph you see is
     // the one the game shows during a row.
     private void ArtRowing() {
@@ -157,7 +157,7 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         if (finEvt) _dmFinAt = t;
         float catchAge = t - _dmCatchAt, finAge = t - _dmFinAt;
         bool holding = u < drv;
-        var st = new EmberHud.State {
+        var state = new EmberHud.State {
             C = u, Drv = drv, Period = 2.4f, PerfSec = PerfWin, GoodSec = GoodWin,
             Right = true, Holding = holding, Streak = bank, Cap = cap,
             BonusPct = Cfg.RhythmFor(bank) * 100f,
@@ -174,7 +174,7 @@ public partial class DifferentStrokesPlugin : BaseUnityPlugin {
         float rs = _is * 0.86f;
         var area = new Rect(_io.x + (cx + 4f) * _is, _io.y + (cy + 8f) * _is, 700f * rs, 350f * rs);
         try {
-            EmberHud.Draw(area, rs, ref st, _small, StoneAlpha);
+            EmberHud.Draw(area, rs, ref state, _small, StoneAlpha);
         } catch (Exception) {
         }
 
