@@ -27,11 +27,10 @@ internal static class Cfg
     /// </summary>
     public const int StreakNeeded = 3;
     /// <summary>
-    /// The StreakBonusMax and WindowMinScale help texts quote 10 strokes, as does the n / 10 in
-    /// RhythmFor.
+    /// The StreakBonusMax and WindowMinScale help texts quote 10 strokes, so change both together.
     /// </summary>
     public const int StreakCap = 10;
-    public static ConfigEntry<float> WindowShrinkSpeed, WindowMinScale, PerfectMinScale, BoxOpacity, MusicVolume, AudioOffsetMs, StrokePulse;
+    public static ConfigEntry<float> WindowShrinkSpeed, WindowMinScale, PerfectMinScale, BoxOpacity, Volume, AudioOffsetMs, StrokePulse;
     public static ConfigEntry<float> EffectVolume, BandVolume;
     public static ConfigEntry<float> WindDeltaMin, DrumFlat, StreakBonus, HotBonus, CrabSlowdown;
     public static ConfigEntry<string> ExcludedShips;
@@ -78,7 +77,7 @@ internal static class Cfg
         if (n <= 0) return 0f;
         // Streaks longer than 10 clamp to w = 1, so strokes counted after the cap leave the bonus
         // unchanged.
-        float w = Mathf.Clamp01(n / 10f);
+        float w = Mathf.Clamp01((float)n / StreakCap);
         // The weights 0.35 and 0.65 add up to 1, so curve is 0 at w = 0 and exactly 1 at w = 1.
         // The fourth-power term holds most of the gain back for the last strokes: half way (w =
         // 0.5) the curve is only 0.216.
@@ -203,7 +202,7 @@ internal static class Cfg
         MusicEnabled = c.Bind("Audio", "DrumsAndChant", true, "Play the rowing sounds near boats that are being rowed: the heave-ho chant, foot stomps, the 6/8 song, and the band if BandInstruments is on.");
         EffectVolume = F(c, "Audio", "EffectsVolume", 0.8f, 0f, 1f, "Volume of the sound effects other players can hear too: the blister and sore-back voices, the lightning crackle and the max-streak thunderclap.");
         BandVolume = F(c, "Audio", "BandVolume", 0.6f, 0f, 1f, "Volume of the band (bass, fiddle, clap, shaker, horn) that joins the drums and chant as the boat climbs through 12/8, 4/4, 2/4 and 6/8. 0 turns it off.");
-        MusicVolume = F(c, "Audio", "Volume", 0.7f, 0f, 1f, "Master volume: every DifferentStrokes sound is multiplied by it.");
+        Volume = F(c, "Audio", "Volume", 0.7f, 0f, 1f, "Master volume: every DifferentStrokes sound is multiplied by it.");
         AudioOffsetMs = F(c, "Audio", "LatencyCompensationMs", 0f, -200f, 200f, "Play the hits this many ms EARLIER to cancel your audio device's delay, so they land exactly on the visual targets.");
         DrumVolume = F(c, "Audio", "DrumVolume", 1f, 0f, 1f, "Drum level (the helmsman's drum and the band's drums), relative to Volume.");
         ChantVolume = F(c, "Audio", "ChantVolume", 1f, 0f, 1f, "Heave-ho chant level, relative to Volume.");

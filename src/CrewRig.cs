@@ -145,7 +145,7 @@ namespace DifferentStrokes
 
             double now = Compat.NetTime();
             double age = now - zdo.GetLong(Keys.Time) / 1000.0;
-            double period = _ship != null ? _ship.Period : 2.4;
+            double period = _ship != null ? _ship.Period : Beat.Bar;
             // Seated for 1.6 periods after the last report, and at least 3.84 s. After that the
             // rower relaxes toward the rest pose.
             bool seating = rowing && age < Math.Max(period, 2.4) * 1.6;

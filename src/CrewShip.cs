@@ -26,7 +26,7 @@ namespace DifferentStrokes
         public double Anchor;
         public float Drive = 0.5f;
         public int Code = 4;
-        public double Period = 2.4;
+        public double Period = Beat.Bar;
 
         public int Meter = 4;               // beats per stroke
         /// <summary>Everyone adopts simultaneously at PendingAt. CodeAt/AnchorAt make that available per timestamp.</summary>

@@ -332,7 +332,7 @@ namespace DifferentStrokes
             if (repaint)
             {
                 Carve.Plate(btn, s, 0.5f, _volOpen ? 1f : 0.7f);
-                Carve.Speaker(btn.center, s, Cfg.MusicVolume.Value, _volOpen ? 1f : 0.6f);
+                Carve.Speaker(btn.center, s, Cfg.Volume.Value, _volOpen ? 1f : 0.6f);
             }
             if (!_volOpen) return;
 
@@ -342,7 +342,7 @@ namespace DifferentStrokes
             float y = panel.y + pad;
             // The sliders run on every IMGUI event so they get input. Drawing happens only on
             // Repaint.
-            VolSlider(panel, ref y, s, rowH, "Master", Cfg.MusicVolume, true, repaint);
+            VolSlider(panel, ref y, s, rowH, "Master", Cfg.Volume, true, repaint);
             VolSlider(panel, ref y, s, rowH, "Chant", Cfg.ChantVolume, false, repaint);
             VolSlider(panel, ref y, s, rowH, "Stomps", Cfg.StompVolume, false, repaint);
             VolSlider(panel, ref y, s, rowH, "Song", Cfg.SongVolume, false, repaint);

@@ -95,7 +95,7 @@ namespace DifferentStrokes
             int fin = Beat.FinishSlot(c);
             // A beat always lasts 0.6 s. A slot is one subdivision of it, e.g. 0.2 s when subs is
             // 3.
-            double unit = 0.6 / subs;
+            double unit = Beat.BeatLen / subs;
             double now = (t - _dmBase) / unit;
 
             long bar = (long)Math.Floor(now / slots);

@@ -17,7 +17,7 @@ namespace DifferentStrokes
             state.PerfSec = PerfWin; state.GoodSec = GoodWin;
             state.Right = _side > 0; state.Holding = _holding;
             state.Streak = _streak;
-            state.Cap = 10;
+            state.Cap = Cfg.StreakCap;
             state.CatchEvt = _evtCatch; state.FinEvt = _evtFinish;
             // The catch and finish events are one-shot: they are cleared once copied, so the ember
             // sees each on a single frame only.

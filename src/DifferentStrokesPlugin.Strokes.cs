@@ -191,7 +191,7 @@ namespace DifferentStrokes
             // 2.7% at 60 fps.
             float tr = 1f - Mathf.Exp(-Time.deltaTime / 0.6f);   // about a second to settle either way
             // streak progress, rowing or drumming
-            float streakT = Mathf.Clamp01((_drumming ? _drumStreak : _streak) / 10f);
+            float streakT = Mathf.Clamp01((float)(_drumming ? _drumStreak : _streak) / Cfg.StreakCap);
             // With a min scale below 1, Max keeps the larger scale. A window tightens only as far
             // as the weaker of speed and streak allows, so both must be high for the full squeeze.
             float d = Mathf.Max(Mathf.Lerp(1f, Cfg.WindowMinScale.Value, t),

@@ -53,7 +53,7 @@ namespace DifferentStrokes
                 a.pitch = UnityEngine.Random.Range(0.97f, 1.03f);
                 // Quality 0 gives 0.35 and quality 1 gives 0.95. For example, music 1, drum 1,
                 // quality 0.5 on a tap gives 0.65 * 0.85 ≈ 0.55.
-                a.volume = Mathf.Clamp01(Cfg.MusicVolume.Value * Cfg.DrumVolume.Value
+                a.volume = Mathf.Clamp01(Cfg.Volume.Value * Cfg.DrumVolume.Value
                                          * Mathf.Lerp(0.35f, 0.95f, Mathf.Clamp01(quality))
                                          * (kind == 0 ? 0.85f : 1f));
                 a.Play();

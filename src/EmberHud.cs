@@ -153,7 +153,7 @@ internal static class EmberHud
 
 	private static float _prevC = -1f;
 
-	private static readonly Vector2[] _pts = new Vector2[200];
+	private static readonly Vector2[] _pts = new Vector2[N];
 
 	private static readonly float[] _ys = new float[10];
 
@@ -390,12 +390,12 @@ internal static class EmberHud
 		float headPhase = (st.Rev ? Mathf.Repeat(RevMap(phase, st.Drv), 1f) : phase);
 		Vector2 headPos = Scr(EmberPath.Along(headPhase, st.Drv), position, s, sg);
 		Vector2 cen = Vector2.zero;
-		for (int i = 0; i < 200; i++)
+		for (int i = 0; i < N; i++)
 		{
-			_pts[i] = Scr(EmberPath.Along((float)i / 200f, st.Drv), position, s, sg);
+			_pts[i] = Scr(EmberPath.Along((float)i / N, st.Drv), position, s, sg);
 			cen += _pts[i];
 		}
-		cen /= 200f;
+		cen /= N;
 		float pf = st.PerfSec / st.Period;
 		float gf = st.GoodSec / st.Period;
 		Vector2 toPivot = EmberPath.Pivot - EmberPath.Along(headPhase, st.Drv);
@@ -408,7 +408,7 @@ internal static class EmberHud
 		float waterSg = (st.Rev ? -sg : sg);
 		float xMin = float.MaxValue;
 		float xMax = float.MinValue;
-		for (int j = 0; j < 200; j++)
+		for (int j = 0; j < N; j++)
 		{
 			xMin = Mathf.Min(xMin, _pts[j].x);
 			xMax = Mathf.Max(xMax, _pts[j].x);
@@ -444,10 +444,10 @@ internal static class EmberHud
 			float stripX = xMin + k * stripW;
 			float midX = stripX + stripW * 0.5f;
 			int hits = 0;
-			for (int l = 0; l < 200 && hits < 8; l++)
+			for (int l = 0; l < N && hits < 8; l++)
 			{
 				Vector2 p0 = _pts[l];
-				Vector2 p1 = _pts[(l + 1) % 200];
+				Vector2 p1 = _pts[(l + 1) % N];
 				if ((p0.x <= midX && p1.x > midX) || (p1.x <= midX && p0.x > midX))
 				{
 					_ys[hits++] = p0.y + (midX - p0.x) / (p1.x - p0.x) * (p1.y - p0.y);
@@ -555,19 +555,19 @@ internal static class EmberHud
 				Carve.Hard(_bub[i].pos + new Vector2(-0.4f, -0.5f) * s, _bub[i].size * 0.45f * s, new Color(1f, 1f, 1f, 0.7f * fade));
 			}
 		}
-		for (int i = 0; i < 200; i++)
+		for (int i = 0; i < N; i++)
 		{
 			Carve.Hard(_pts[i] + new Vector2(0f, 1.8f * s), 8.6f * s, new Color(0.85f, 0.8f, 0.7f, 0.16f));
 		}
-		for (int i = 0; i < 200; i++)
+		for (int i = 0; i < N; i++)
 		{
 			Carve.Hard(_pts[i], 7.6f * s, new Color(0.03f, 0.025f, 0.02f, 0.93f));
 		}
 		float tailLen = 0.5f;
 		float leadLen = 0.07f + 0.03f * skSm;
-		for (int i = 0; i < 200; i++)
+		for (int i = 0; i < N; i++)
 		{
-			float ptC = i / 200f;
+			float ptC = (float)i / N;
 			// behind is how far this point lies behind the head in the direction of travel; the
 			// tail fades over half a cycle. ahead is how far ahead it lies; a short lead of 0.07 to
 			// 0.10 cycle glows at 0.7 strength.
@@ -737,11 +737,11 @@ internal static class EmberHud
 			{
 				int j = _arcPathJ[i];
 				float[] jit = _arcPathJit[i];
-				Vector2 prev = _pts[j % 200];
-				Vector2 along = (_pts[(j + 12) % 200] - _pts[j % 200]).normalized;
+				Vector2 prev = _pts[j % N];
+				Vector2 along = (_pts[(j + 12) % N] - _pts[j % N]).normalized;
 				for (int k = 1; k < jit.Length; k++)
 				{
-					Vector2 next = Vector2.Lerp(_pts[j % 200], _pts[(j + 12) % 200], (float)k / (jit.Length - 1));
+					Vector2 next = Vector2.Lerp(_pts[j % N], _pts[(j + 12) % N], (float)k / (jit.Length - 1));
 					// The last jitter value is zeroed so each path arc ends on the path. The first
 					// value is never read, since the loop starts at 1.
 					next += new Vector2(0f - along.y, along.x) * jit[k] * s * ((k == jit.Length - 1) ? 0f : 1f);
@@ -934,7 +934,7 @@ internal static class EmberHud
 		_arcPathJit = new float[pathArcs][];
 		for (int k = 0; k < pathArcs; k++)
 		{
-			_arcPathJ[k] = UnityEngine.Random.Range(0, 200);
+			_arcPathJ[k] = UnityEngine.Random.Range(0, N);
 			float[] jit = new float[7];
 			for (int l = 0; l < jit.Length; l++)
 			{

@@ -48,7 +48,7 @@ namespace DifferentStrokes
                 a.clip = clip;
                 a.pitch = pitch;
                 // Example: volume 1 * music 0.8 * effect 0.5 = 0.4, clamped into 0..1.
-                a.volume = Mathf.Clamp01(volume * Cfg.MusicVolume.Value * Cfg.EffectVolume.Value);
+                a.volume = Mathf.Clamp01(volume * Cfg.Volume.Value * Cfg.EffectVolume.Value);
                 a.Play();
             }
             catch (Exception)

@@ -249,7 +249,7 @@ public class ShipAudio : MonoBehaviour
         if (_band == null) return;
         // Fuller with more rowers
         float fullness = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        float v = Cfg.MusicVolume.Value * fullness * Cfg.BandVolume.Value;
+        float v = Cfg.Volume.Value * fullness * Cfg.BandVolume.Value;
         // The band runs on a 0.1 s tick grid. The window covers ticks from 0.03 s late to
         // Lookahead ahead, and the -0.03 matches the lateness check in HitX.
         long g0 = (long)Math.Ceiling((now - 0.03) / 0.1);
@@ -392,7 +392,7 @@ public class ShipAudio : MonoBehaviour
     /// a slower, lower one when switching down.</summary>
     void PlanCue(double at, int from, int to)
     {
-        float v = Cfg.MusicVolume.Value * Cfg.EffectVolume.Value * 1.2f;
+        float v = Cfg.Volume.Value * Cfg.EffectVolume.Value * 1.2f;
         float d = v * Cfg.DrumVolume.Value, lead = v * Cfg.BandVolume.Value * 1.2f;
         if (to > from)
         {
@@ -584,7 +584,7 @@ public class ShipAudio : MonoBehaviour
         if (i <= 1)
         {
             var o = ChantClips.OarLock();
-            if (o != null) Play(o, Mathf.Clamp01(Cfg.MusicVolume.Value * Cfg.SplashVolume.Value * 0.7f), 0.97f + 0.06f * ChantClips.Random01(), delay);
+            if (o != null) Play(o, Mathf.Clamp01(Cfg.Volume.Value * Cfg.SplashVolume.Value * 0.7f), 0.97f + 0.06f * ChantClips.Random01(), delay);
         }
         if (lv < 1 || lv > 3) return;
         // In level 3 the chants stay silent until the song's last measures, then fade in.
@@ -594,7 +594,7 @@ public class ShipAudio : MonoBehaviour
         if (i == 0 && lv >= 2) FireStomps(delay, fullness * scale);
         if (i > 1) return; // everything below is the heave/ho voice
         AudioClip clip = i == 0 ? ChantClips.Heave(lv) : ChantClips.Ho(lv);
-        float vol = Cfg.MusicVolume.Value * Cfg.ChantVolume.Value * fullness * scale * 1.25f;
+        float vol = Cfg.Volume.Value * Cfg.ChantVolume.Value * fullness * scale * 1.25f;
         // A louder heave and ho once a streak is reached
         if (i == 0 && _boostHeave) { vol *= 1.33f; _boostHeave = false; }
         else if (i == 1 && _boostHo) { vol *= 1.33f; _boostHo = false; }
@@ -625,7 +625,7 @@ public class ShipAudio : MonoBehaviour
         for (int k = 0; k < slots.Length; k++)
         {
             float accent = k == 0 ? 0.85f : 1f; // the bar's first stomp is a little softer
-            float vol = Cfg.MusicVolume.Value * Cfg.StompVolume.Value * level * accent * (0.9f + 0.1f * ChantClips.Random01()) * 0.9f;
+            float vol = Cfg.Volume.Value * Cfg.StompVolume.Value * level * accent * (0.9f + 0.1f * ChantClips.Random01()) * 0.9f;
             float jitter = (ChantClips.Random01() - 0.5f) * 0.012f; // a slap, not a grid
             // Stomps sit 25 ms ahead of their slot. The delay is clamped so nothing is scheduled
             // in the past.
@@ -640,7 +640,7 @@ public class ShipAudio : MonoBehaviour
         // Code 6, the raw code not the level, is the song mode.
         bool active = _ship.Code == 6;
         bool due = !active && _ship.PendingAt >= 0 && _ship.PendingCode == 6; // switching in: start it on time
-        float gain = Mathf.Clamp01(Cfg.MusicVolume.Value * Cfg.SongVolume.Value * 0.6f);
+        float gain = Mathf.Clamp01(Cfg.Volume.Value * Cfg.SongVolume.Value * 0.6f);
         if (due)
         {
             // Scheduled from its start at the switch
@@ -689,7 +689,7 @@ public class ShipAudio : MonoBehaviour
         if (!Cfg.BandSounds.Value) { FireChant(i, delay, lv, stroke); return; }
         // Fuller with more rowers
         float fullness = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01((_rowers - 1) / 3f));
-        float vm = Cfg.MusicVolume.Value * fullness, v = vm * Cfg.DrumVolume.Value, vc = vm * Cfg.ChantVolume.Value;
+        float vm = Cfg.Volume.Value * fullness, v = vm * Cfg.DrumVolume.Value, vc = vm * Cfg.ChantVolume.Value;
         bool fall = lv >= 1 && Synth.More[Synth.MHeaveG] != null;
         // The call sequence starts at stroke 28. Each phrase is 8 strokes and the four phrases
         // repeat every 32.

@@ -349,7 +349,7 @@ namespace DifferentStrokes
                     snd.outputAudioMixerGroup = Mix.Group;
                     snd.clip = ac;
                     // A dip plays at 45% of a full splash's volume.
-                    snd.volume = Mathf.Clamp01(Cfg.MusicVolume.Value * Cfg.SplashVolume.Value * (dip ? 0.45f : 1f));
+                    snd.volume = Mathf.Clamp01(Cfg.Volume.Value * Cfg.SplashVolume.Value * (dip ? 0.45f : 1f));
                     snd.pitch = dip ? UnityEngine.Random.Range(0.9f, 1.1f) : UnityEngine.Random.Range(0.92f, 1.05f);
                     snd.Play();
                 }

@@ -116,7 +116,7 @@ namespace DifferentStrokes.Tests
             Assert.Contains("ChantVolume = 0.29", File.ReadAllText(World.CfgFile));
             Assert.Empty(Sounds.Sounds);
             h.Play(new[] { "1.9 mouse 1772 332 down", "2.0 mouse 1772 332 up" });
-            Assert.Equal(0.5f, Cfg.MusicVolume.Value);
+            Assert.Equal(0.5f, Cfg.Volume.Value);
             Assert.Single(Sounds.Sounds, s => s.StartsWith("DS_Outer"));
         }
     }
